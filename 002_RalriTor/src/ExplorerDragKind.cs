@@ -1,0 +1,11 @@
+namespace RalriTor;
+
+public enum ExplorerDragKind
+{
+    Pattern,
+    BankEntry,
+    Loop,
+    PackLoop,
+    External,
+    Trick,
+}

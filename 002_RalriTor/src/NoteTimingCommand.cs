@@ -1,0 +1,8 @@
+namespace RalriTor;
+
+internal enum NoteTimingCommand
+{
+    Quantize,
+    Swing,
+    Humanize,
+}

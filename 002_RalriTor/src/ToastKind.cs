@@ -1,0 +1,8 @@
+namespace RalriTor;
+
+public enum ToastKind
+{
+    Done,
+    Info,
+    Problem,
+}
