@@ -62,7 +62,7 @@ internal static class ReaperInstrumentFallback
                         : "None of the installed instruments fits the part it played.";
             ReaperInstruments.Add(result.Notes, where,
                 $"No instrument: this track played \"{patch.Plugin}\", a plugin this app does not have. {reason} " +
-                $"The patterns are all here; add an instrument to hear them.", bad: true);
+                $"The patterns are all here; add an instrument to hear them.", lost: true);
             AddSuggestion(installed, patch, where, notes, null, result);
             return;
         }
@@ -84,11 +84,11 @@ internal static class ReaperInstrumentFallback
         channel.Wires = ChainMath.DefaultFlowWires(channel.Chain);
         result.MatchedInstruments++;
 
-        ReaperInstruments.Add(result.Notes, where, ReaperInstrumentMatcher.Describe(module, patch), bad: false);
+        ReaperInstruments.Add(result.Notes, where, ReaperInstrumentMatcher.Describe(module, patch), lost: false);
         if (passedOver.Count > 0)
             ReaperInstruments.Add(result.Notes, where,
                 "Passed over because they would play silence here: " + string.Join("; ", passedOver) + ".",
-                bad: false);
+                lost: false);
 
         // The drum kit's pads answer one sound each, so General MIDI percussion is moved onto them, but only
         // when the notes really are General MIDI: a track that already speaks the kit's pads is untouched.
@@ -110,7 +110,7 @@ internal static class ReaperInstrumentFallback
         var role = match?.Role ?? ReaperInstrumentMatcher.Classify(patch, where, notes).Primary;
         var hint = ReaperInstrumentMatcher.Suggest(installed, role, match?.Module);
         if (hint is not null)
-            ReaperInstruments.Add(result.Notes, where, hint, bad: false);
+            ReaperInstruments.Add(result.Notes, where, hint, lost: false);
     }
 
     /// <summary>Produces the device a stand-in is made of: a fresh device from the module, with the preset's
@@ -178,6 +178,6 @@ internal static class ReaperInstrumentFallback
                   "(kick, snare, hats, clap, rim, tom, crash).";
         if (skipped > 0)
             how += $" {skipped} hit{(skipped == 1 ? "" : "s")} on drums the kit does not have {(skipped == 1 ? "was" : "were")} removed.";
-        ReaperInstruments.Add(result.Notes, where, how, bad: skipped > 0);
+        ReaperInstruments.Add(result.Notes, where, how, lost: skipped > 0);
     }
 }

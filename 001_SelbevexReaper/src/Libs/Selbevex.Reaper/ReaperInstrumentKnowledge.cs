@@ -240,7 +240,7 @@ public static class ReaperInstrumentKnowledge
     ];
 
     /// <summary>Patch modules that belong to each role - the ones built for them.</summary>
-    public static IReadOnlyList<(Guid Id, string Label)> MadeFor(InstrumentRole role) => role switch
+    public static IReadOnlyList<(Guid Module, string Name)> MadeFor(InstrumentRole role) => role switch
     {
         InstrumentRole.Bass => [(Rat030, "Rat 030"), (LadderOne, "LadderOne"), (Laufeyson, "Laufeyson")],
         InstrumentRole.Lead => [(Laufeyson, "Laufeyson"), (Bifrost, "Bifrost"), (LadderOne, "LadderOne")],
@@ -311,7 +311,7 @@ public static class ReaperInstrumentKnowledge
     }
 
     /// <summary>Everything the file name alone says, prefix code included.</summary>
-    public static List<(InstrumentRole Role, string Evidence)> RolesIn(string text, bool allowPrefixCode)
+    public static List<(InstrumentRole Role, string Evidence)> RolesIn(string text, bool descriptorOnly = false)
     {
         var found = new List<(InstrumentRole, string)>();
         var tokens = Tokens(text);
@@ -329,7 +329,7 @@ public static class ReaperInstrumentKnowledge
             }
             // "BS" at the start of "BS Knob Wob 06" - but not in the middle of a name, and
             // not when the code is the whole name.
-            else if (i == 0 && allowPrefixCode && tokens.Count > 1 && PrefixCodes.TryGetValue(token, out var code))
+            else if (i == 0 && descriptorOnly && tokens.Count > 1 && PrefixCodes.TryGetValue(token, out var code))
             {
                 found.Add((code, token.ToUpperInvariant()));
             }

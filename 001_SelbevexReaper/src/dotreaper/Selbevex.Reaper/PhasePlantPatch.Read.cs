@@ -34,7 +34,7 @@ public sealed class PhasePlantModule
 
 	public bool IsGroup => Type == "group";
 
-	public double Num(string path, double fallback) =>
+	public double Num(string path, double fallback = 0) =>
 		PhasePlantPatch.Number(Json, path, fallback);
 
 	public string Text(string path, string fallback = "") =>

@@ -1,0 +1,101 @@
+using System.Text.Json.Serialization;
+
+namespace Selbevex.Core;
+
+/// <summary>How a channel's automation lanes play and record.</summary>
+public enum AutomationMode
+{
+    Read = 0,
+    None = 1,
+    Touch = 2,
+    Latch = 3,
+    Write = 4,
+}
+
+/// <summary>One row of the song: its device chain, its clips and its automation.</summary>
+public sealed class Channel
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public string? CustomName { get; set; }
+    /// <summary>The folder channel this one sits in; null at the top level.</summary>
+    public Guid? ParentId { get; set; }
+    public int Position { get; set; }
+    public bool IsMaster { get; set; }
+    public bool IsReturn { get; set; }
+    public bool IsMuted { get; set; }
+    public bool IsSolo { get; set; }
+    public bool IsCollapsed { get; set; }
+    public bool HoistsDescendantClips { get; set; }
+    public float MixerVolume { get; set; } = 0.75f;
+    /// <summary>-1 left to 1 right.</summary>
+    public float Pan { get; set; }
+    public uint ColorArgb { get; set; }
+    public Guid? KeySourceChannelId { get; set; }
+    public string? SourceChannelType { get; set; }
+    public AutomationMode AutomationMode { get; set; }
+    public List<ChainDevice> Chain { get; set; } = [];
+    public List<Wire> Wires { get; set; } = [];
+    public List<ModuleInstance> Modules { get; set; } = [];
+    public List<LoopClip> Clips { get; set; } = [];
+    public List<AutomationLane> AutomationLanes { get; set; } = [];
+    public List<ChannelSend> Sends { get; set; } = [];
+}
+
+/// <summary>Part of a channel's signal sent on to a return channel.</summary>
+public sealed class ChannelSend
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public Guid TargetChannelId { get; set; }
+    /// <summary>0..1, where 1 is unity.</summary>
+    public float Level { get; set; } = 0.5f;
+    public bool PreFader { get; set; }
+}
+
+/// <summary>
+/// A clip on a channel: a pattern or a sample placed on the timeline. Positions are bars, or ticks
+/// (192 a bar) where the clip does not sit on a bar line; -1 in a tick field means "the bar value".
+/// </summary>
+public sealed class LoopClip
+{
+    public const int TicksPerBar = 192;
+
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public int Bar { get; set; }
+    public int LengthBars { get; set; } = 1;
+    public int StartTick { get; set; } = -1;
+    public int LengthTicks { get; set; } = -1;
+    /// <summary>Where in its content the clip starts playing.</summary>
+    public int ContentOffsetTicks { get; set; }
+    public int Slice { get; set; } = -1;
+    public Guid? PatternId { get; set; }
+    public Guid? LoopId { get; set; }
+    public Guid? BetterLoopId { get; set; }
+    public Guid? SampleDefinitionId { get; set; }
+    public SampleClipSource? Sample { get; set; }
+
+    [JsonIgnore] public int EffectiveStartTick => StartTick >= 0 ? StartTick : Bar * TicksPerBar;
+    [JsonIgnore] public int EffectiveLengthTicks => LengthTicks >= 0 ? LengthTicks : LengthBars * TicksPerBar;
+}
+
+/// <summary>What a sample clip plays: a region of a wave bank entry, stretched over its ticks.</summary>
+public sealed class SampleClipSource
+{
+    public Guid EntryId { get; set; }
+    /// <summary>The region, in frames of the entry; an end of -1 is the entry's end.</summary>
+    public long RegionStart { get; set; }
+    public long RegionEnd { get; set; } = -1;
+    /// <summary>How many ticks the region lasts at the song's tempo.</summary>
+    public double RegionTicks { get; set; }
+    public float GainDb { get; set; }
+    public float Pan { get; set; }
+    public float PitchCents { get; set; }
+    public bool Reverse { get; set; }
+    public int FadeInTicks { get; set; }
+    public int FadeOutTicks { get; set; }
+    /// <summary>Null follows the song's time-stretch setting.</summary>
+    public bool? PitchCorrection { get; set; }
+    public bool? PreserveFormants { get; set; }
+    public string? Algorithm { get; set; }
+    public long? IntroStart { get; set; }
+}
