@@ -27,23 +27,23 @@ public sealed partial class ModuleUiSurface
         public void Draw()
         {
             if (device == null) return;
-            float time = hbx("time");
-            bool sync = hbx("sync") >= 0.5f;
-            float division = hbx("division");
+            float time = Link("time");
+            bool sync = Link("sync") >= 0.5f;
+            float division = Link("division");
             var s = new Selbevex.Audio.DelaySettings(
                 time,
                 sync,
                 division,
                 SongRepository.Song?.Bpm is > 0 and var b ? b : 120,
-                hbx("feedback"),
-                hbx("tone"),
-                hbx("lowCut"),
-                hbx("highCut"),
-                hbx("pingPong") >= 0.5f,
-                hbx("width"),
-                hbx("offset"),
-                hbx("ratio"),
-                hbx("crosstalk"));
+                Link("feedback"),
+                Link("tone"),
+                Link("lowCut"),
+                Link("highCut"),
+                Link("pingPong") >= 0.5f,
+                Link("width"),
+                Link("offset"),
+                Link("ratio"),
+                Link("crosstalk"));
             if (s == shown) return;
             shown = s;
             Draw(s);
@@ -55,30 +55,30 @@ public sealed partial class ModuleUiSurface
             var taps = Selbevex.Audio.DelayTapMath.Taps(settings, 60d);
             double seconds = Selbevex.Audio.Delay2Module.EffectiveSeconds(settings.Time, settings.Sync, settings.Division, settings.Bpm);
             var shown = taps.Where(t => Height(Math.Max(t.Left, t.Right)) >= 0.05f).Take(8).ToList();
-            double axis = NiceSpan(Math.Max(shown.Count > 0 ? shown[^1].Seconds : seconds, seconds * 2) * 1.08);
-            int inset = hbw!.S(8), plotX = inset + hbw.S(14), plotW = Math.Max(1, w - plotX - inset);
-            int axisH = hbw.S(16), midY = (h - axisH) / 2, half = Math.Max(1, midY - hbw.S(6));
+            double axis = NiceDelaySpan(Math.Max(shown.Count > 0 ? shown[^1].Seconds : seconds, seconds * 2) * 1.08);
+            int inset = owner!.S(8), plotX = inset + owner.S(14), plotW = Math.Max(1, w - plotX - inset);
+            int axisH = owner.S(16), midY = (h - axisH) / 2, half = Math.Max(1, midY - owner.S(6));
             for (var i = 0; i <= 4; i++)
             {
                 int x = plotX + (int)Math.Round(plotW * i / 4.0);
-                layer.AddChild(new FilledRectangleElement(x, hbw.S(4), 1, h - axisH - hbw.S(4), new TVFillSolidColor(grid * 0.6f), 0, null), "grid-" + i);
+                layer.AddChild(new FilledRectangleElement(x, owner.S(4), 1, h - axisH - owner.S(4), new TVFillSolidColor(grid * 0.6f), 0, null), "grid-" + i);
                 if (i > 0)
                 {
-                    var label = Text(Selbevex.Core.ValueUnits.Format(Selbevex.Core.ValueUnit.Seconds, (float)(axis * i / 4)), hbw.fontSmall, dim, hbw.S(64));
-                    label.Set<PositionTrait>(new TVVector(Math.Min(x - hbw.S(32), w - hbw.S(66)), h - axisH), "BuildDelayTaps");
+                    var label = Text(Selbevex.Core.ValueUnits.Format(Selbevex.Core.ValueUnit.Seconds, (float)(axis * i / 4)), owner.fontSmall, dim, owner.S(64));
+                    label.Set<PositionTrait>(new TVVector(Math.Min(x - owner.S(32), w - owner.S(66)), h - axisH), "BuildDelayTaps");
                     label.Set<HorizontalAlignmentTrait>(new TVHorizontalAlignment { Alignment = i == 4 ? GustUI.TraitValues.HorizontalAlignment.Right : GustUI.TraitValues.HorizontalAlignment.Center }, "BuildDelayTaps");
                     layer.AddChild(label, "grid-label-" + i);
                 }
             }
             layer.AddChild(new FilledRectangleElement(plotX, midY, plotW, 1, new TVFillSolidColor(grid), 0, null), "centre");
-            var labelL = Text("L", hbw.fontSmall, dim, hbw.S(GainTraceRangeDb));
-            labelL.Set<PositionTrait>(new TVVector(inset, midY - hbw.S(NotchLowHz)), "BuildDelayTaps");
+            var labelL = Text("L", owner.fontSmall, dim, owner.S(GainTraceRangeDb));
+            labelL.Set<PositionTrait>(new TVVector(inset, midY - owner.S(NotchLowHz)), "BuildDelayTaps");
             layer.AddChild(labelL, "side-l");
-            var labelR = Text("R", hbw.fontSmall, dim, hbw.S(GainTraceRangeDb));
-            labelR.Set<PositionTrait>(new TVVector(inset, midY + hbw.S(2)), "BuildDelayTaps");
+            var labelR = Text("R", owner.fontSmall, dim, owner.S(GainTraceRangeDb));
+            labelR.Set<PositionTrait>(new TVVector(inset, midY + owner.S(2)), "BuildDelayTaps");
             layer.AddChild(labelR, "side-r");
-            layer.AddChild(new FilledRectangleElement(plotX, midY - half, Math.Max(1, hbw.S(2)), half * 2, new TVFillSolidColor(dim * 0.7f), 0, null), "dry");
-            int barW = Math.Max(2, hbw.S(4));
+            layer.AddChild(new FilledRectangleElement(plotX, midY - half, Math.Max(1, owner.S(2)), half * 2, new TVFillSolidColor(dim * 0.7f), 0, null), "dry");
+            int barW = Math.Max(2, owner.S(4));
             var right = Microsoft.Xna.Framework.Color.Lerp(accent, well, 0.3f);
             for (var i = 0; i < taps.Count; i++)
             {
@@ -95,8 +95,8 @@ public sealed partial class ModuleUiSurface
             var readout = Selbevex.Core.ValueUnits.Format(Selbevex.Core.ValueUnit.Seconds, (float)timeSide);
             if (settings.Sync) readout = Selbevex.Audio.Dsp.TempoDivision.FromIndex(settings.Division).Label + "  " + readout;
             if (settings.Ratio != 1f) readout += "  /  " + Selbevex.Core.ValueUnits.Format(Selbevex.Core.ValueUnit.Seconds, (float)Selbevex.Audio.Delay2Module.SideSeconds(timeSide, settings.Ratio, 0f).Item2);
-            var status = Text(readout, hbw.fontSmall, () => theme!.BodyText, hbw.S(160));
-            status.Set<PositionTrait>(new TVVector(w - inset - hbw.S(160), hbw.S(4)), "BuildDelayTaps");
+            var status = Text(readout, owner.fontSmall, () => theme!.BodyText, owner.S(160));
+            status.Set<PositionTrait>(new TVVector(w - inset - owner.S(160), owner.S(4)), "BuildDelayTaps");
             status.Set<HorizontalAlignmentTrait>(new TVHorizontalAlignment { Alignment = GustUI.TraitValues.HorizontalAlignment.Right }, "BuildDelayTaps");
             layer.AddChild(status, "time");
         }
@@ -113,7 +113,7 @@ public sealed partial class ModuleUiSurface
     }
 
     /// <summary>One transfer module's curve with its threshold, low-threshold and knee markers, and a live marker while the song plays.</summary>
-    private sealed class TransferCurveLayers
+    private sealed partial class TransferCurveLayers
     {
         public ModuleUiSurface owner = default!;
         public UiElementSpec spec = default!;
@@ -181,7 +181,7 @@ public sealed partial class ModuleUiSurface
             }
             float vx = X(settings.ThresholdDb);
             thresholdLine?.Set<PositionTrait>(new TVVector(vx, 1f), "BuildTransferCurve");
-            ModuleUiSurface.bpz(thresholdDot!, vx, MathHelper.Clamp(Y(Selbevex.Core.TransferCurveMath.OutputDb(spec.TransferMode, ref settings, settings.ThresholdDb)), 0f, h));
+            ModuleUiSurface.PlaceDot(thresholdDot!, vx, MathHelper.Clamp(Y(Selbevex.Core.TransferCurveMath.OutputDb(spec.TransferMode, ref settings, settings.ThresholdDb)), 0f, h));
             if (thresholdText != null)
             {
                 thresholdText.Set<TextTrait>(new TVText(ValueUnits.Db(settings.ThresholdDb)), "BuildTransferCurve");
@@ -192,18 +192,18 @@ public sealed partial class ModuleUiSurface
                 float below = settings.ThresholdDb - Math.Max(0f, settings.ToleranceDb);
                 float vlx = X(below);
                 lowLine.Set<PositionTrait>(new TVVector(vlx, 1f), "BuildTransferCurve");
-                ModuleUiSurface.bpz(lowDot!, vlx, MathHelper.Clamp(Y(below), 0f, h));
+                ModuleUiSurface.PlaceDot(lowDot!, vlx, MathHelper.Clamp(Y(below), 0f, h));
             }
             else if (lowLine != null)
             {
                 float lx = X(settings.LowThresholdDb);
                 lowLine.Set<PositionTrait>(new TVVector(lx, 1f), "BuildTransferCurve");
-                ModuleUiSurface.bpz(lowDot!, lx, MathHelper.Clamp(Y(Selbevex.Core.TransferCurveMath.OutputDb(spec.TransferMode, ref settings, settings.LowThresholdDb)), 0f, h));
+                ModuleUiSurface.PlaceDot(lowDot!, lx, MathHelper.Clamp(Y(Selbevex.Core.TransferCurveMath.OutputDb(spec.TransferMode, ref settings, settings.LowThresholdDb)), 0f, h));
             }
             if (kneeDot != null)
             {
                 float knee = spec.TransferMode == TransferCurveMode.SoftKnee ? settings.ThresholdDb - settings.KneeDb / 2 - 4f : settings.ThresholdDb + settings.KneeDb / 2 + 4f;
-                ModuleUiSurface.bpz(kneeDot, X(knee), MathHelper.Clamp(Y(Selbevex.Core.TransferCurveMath.OutputDb(spec.TransferMode, ref settings, knee)), 0f, h));
+                ModuleUiSurface.PlaceDot(kneeDot, X(knee), MathHelper.Clamp(Y(Selbevex.Core.TransferCurveMath.OutputDb(spec.TransferMode, ref settings, knee)), 0f, h));
             }
         }
         /// <summary>How far a level lies below the threshold, in decibels.</summary>
@@ -240,7 +240,7 @@ public sealed partial class ModuleUiSurface
     }
 
     /// <summary>One or two tap level bars, each a moving fill on a ticked track.</summary>
-    private sealed class TapBar
+    private sealed partial class TapBar
     {
         public int w, barH;
         public Microsoft.Xna.Framework.Color well;

@@ -24,12 +24,7 @@ public static class Program
             return 2;
         }
 
-        AppDataRoot.Use(dataRoot);
-        UseSystemSdl();
-        CrashReporter.Install();
-        MemoryDiagnostics.Install();
-        SystemClipboard.Install();
-        GameThreadSyncContext.InstallIfMissing();
+        Prepare(dataRoot);
 
         try
         {
@@ -46,6 +41,21 @@ public static class Program
     }
 
     /// <summary>
+    /// Installs what the rest of the program expects before the first frame: the data folder,
+    /// the system SDL, crash and memory reports, the clipboard, and the game thread's
+    /// synchronization context. Call on the thread that will run the game.
+    /// </summary>
+    public static void Prepare(string dataRoot)
+    {
+        AppDataRoot.Use(dataRoot);
+        UseSystemSdl();
+        CrashReporter.Install();
+        MemoryDiagnostics.Install();
+        SystemClipboard.Install();
+        GameThreadSyncContext.InstallIfMissing();
+    }
+
+    /// <summary>
     /// Fills <see cref="StudioOptions"/> from the command line: a song to open (bare or after
     /// --open), a demo key, the control port, hold-for-click, and the data folder.
     /// </summary>
@@ -56,47 +66,47 @@ public static class Program
         for (int i = 0; i < args.Length; i++)
         {
             string arg = args[i];
-            string Next()
+            if (arg == "--hold-for-click")
             {
-                if (i + 1 < args.Length) return args[++i];
-                error = arg + " needs a value";
-                return null;
+                StudioOptions.HoldForClick = true;
+                continue;
             }
-
+            if (!arg.StartsWith("--", StringComparison.Ordinal))
+            {
+                StudioOptions.OpenSong = arg;
+                continue;
+            }
+            if (arg is not ("--open" or "--demo" or "--control-port" or "--data"))
+            {
+                error = "unknown option " + arg;
+                return false;
+            }
+            if (i + 1 >= args.Length)
+            {
+                error = arg + " needs a value";
+                return false;
+            }
+            string value = args[++i];
             switch (arg)
             {
                 case "--open":
-                    StudioOptions.OpenSong = Next() ?? "";
+                    StudioOptions.OpenSong = value;
                     break;
                 case "--demo":
-                    StudioOptions.DemoSong = Next() ?? "";
-                    break;
-                case "--control-port":
-                    string port = Next();
-                    if (port == null) return false;
-                    if (!int.TryParse(port, out int parsed) || parsed is < 1 or > 65535)
-                    {
-                        error = "--control-port takes a port from 1 to 65535, not " + port;
-                        return false;
-                    }
-                    StudioOptions.ControlPort = parsed;
-                    break;
-                case "--hold-for-click":
-                    StudioOptions.HoldForClick = true;
+                    StudioOptions.DemoSong = value;
                     break;
                 case "--data":
-                    dataRoot = Next();
+                    dataRoot = value;
                     break;
                 default:
-                    if (arg.StartsWith("--", StringComparison.Ordinal))
+                    if (!int.TryParse(value, out int port) || port is < 1 or > 65535)
                     {
-                        error = "unknown option " + arg;
+                        error = "--control-port takes a port from 1 to 65535, not " + value;
                         return false;
                     }
-                    StudioOptions.OpenSong = arg;
+                    StudioOptions.ControlPort = port;
                     break;
             }
-            if (error != null) return false;
         }
         return true;
     }
@@ -105,8 +115,12 @@ public static class Program
     /// The window and DPI helpers name SDL by its macOS file; elsewhere the same library goes by
     /// its own name. Only consulted when a name did not load as written.
     /// </summary>
+    private static bool sdlResolverInstalled;
+
     private static void UseSystemSdl()
     {
+        if (sdlResolverInstalled) return;
+        sdlResolverInstalled = true;
         AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
         {
             if (!name.Contains("SDL2", StringComparison.OrdinalIgnoreCase)) return IntPtr.Zero;

@@ -1,10 +1,12 @@
 using System.Diagnostics;
+using System.Net.Http;
 using GustUI.Elements;
 using GustUI.Managers;
 using GustUI.Resources;
 using GustUI.TraitValues;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using RalriTor.Audio;
 using RalriTor.Data;
 
 namespace RalriTor;
@@ -28,6 +30,12 @@ public partial class RalriTorGame : Game
     /// <summary>Benchmark mode: VSync off and focus held, for measuring frame times.</summary>
     public static bool BenchmarkMode { get; private set; }
 
+    /// <summary>
+    /// The client every fetch of the program's own files goes through (the changelog, the supporters,
+    /// cursor art, the bundled demos): answered off disk from the data folder beside the program.
+    /// </summary>
+    internal HttpClient ContentHttp { get; private set; }
+
     public RalriTorGame()
     {
         Current = this;
@@ -49,6 +57,10 @@ public partial class RalriTorGame : Game
     {
         base.Initialize();
         Window.ClientSizeChanged += (_, _) => KeepBackBufferOnWindow();
+        Window.FileDrop += (_, e) =>
+        {
+            foreach (var file in e.Files) DropImport.Queue(file);
+        };
     }
 
     protected override void LoadContent()
@@ -61,12 +73,24 @@ public partial class RalriTorGame : Game
 
         UserPreferences.ApplyThemePreferences();
         UserPreferences.ApplyStartupOverride();
+        UserPreferences.ApplyWaveformPreferences();
+        UserPreferences.ApplyMetronomePreferences();
         ApplyUiScale();
         Toasts.Attach(window);
         StartControlPlane();
 
-        ShowWelcome();
+        ContentHttp = new HttpClient(new LocalContentHandler()) { BaseAddress = new Uri("http://content.ralritor/") };
+        ServiceHost.EnsureStarted(ContentHttp);
+        CursorLibrary.EnsureLoaded(ContentHttp);
+        ChangelogService.EnsureLoaded(ContentHttp);
+        SupporterRoll.EnsureLoaded(ContentHttp);
+        LegacySongImportService.Open = OpenLegacyImport;
+        _ = BetaAccessGate.EvaluateAsync(window);
+
+        ShowSequencer();
+        if (!OpenStartSong()) ShowWelcome();
         StartCurtain.BeginIfRequested(this, window);
+        if (UserPreferences.FullScreen) SetFullScreen(true);
     }
 
     /// <summary>Starts the control server for a port given on the command line, else as Preferences › Advanced says.</summary>
@@ -99,16 +123,31 @@ public partial class RalriTorGame : Game
     {
         GameThreadSyncContext.PumpCurrent();
         ControlCommandExecutor.Advance();
+        ApplyUiScale();
 
         var before = (input.CurrentMouseState, input.CurrentKeyboardState);
         input.Update(window, draw.RenderScale, IsActive || BenchmarkMode);
         if (input.CurrentMouseState != before.CurrentMouseState || input.CurrentKeyboardState != before.CurrentKeyboardState)
             sinceInput.Restart();
+
+        UpdateViews(gameTime);
         window.Update();
 
         WelcomeReveal.Pump();
         StartCurtain.Pump();
         Toasts.Pump();
+        FileDrops.Pump();
+        PackArt.Pump();
+        WaveBrowser.PumpAll();
+        PresetBrowserModal.Pump();
+        FileBrowserModal.Pump();
+        RecordSampleModal.Pump();
+        BuddiesModal.Pump();
+        ServiceSignInDialog.Tick();
+        BetaAccessGate.Tick();
+        BuddyHost.Tick(IsActive);
+        TransportRecorder.Pump();
+        ServiceHost.TickServices(SongRepository.Song?.Bpm ?? 0, SongAudioBridge.IsPlaying);
         SettleCompactor.Tick(this, sinceInput.Elapsed);
         UsageTelemetry.Tick(this);
         base.Update(gameTime);
@@ -174,7 +213,7 @@ public partial class RalriTorGame : Game
         graphics.ApplyChanges();
     }
 
-    /// <summary>Leaves or enters full screen (borderless, the display's size).</summary>
+    /// <summary>Leaves or enters full screen (borderless, the display's size), and remembers it.</summary>
     public void SetFullScreen(bool on)
     {
         UserPreferences.FullScreen = on;
@@ -184,11 +223,15 @@ public partial class RalriTorGame : Game
         graphics.ApplyChanges();
     }
 
+    public void ToggleFullScreen() => SetFullScreen(!graphics.IsFullScreen);
+
     /// <summary>Quits the program the way closing its window does.</summary>
     public void RequestExit() => Exit();
 
     protected override void OnExiting(object sender, ExitingEventArgs args)
     {
+        CloseAllViews();
+        SongAudioBridge.Shutdown();
         UsageTelemetry.Shutdown();
         ControlServerBridge.SetEnabled(false, 0);
         base.OnExiting(sender, args);

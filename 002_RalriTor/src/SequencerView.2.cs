@@ -53,7 +53,6 @@ namespace RalriTor
 
         private FruitPopupMenu addChannelPopup;
 
-        internal static readonly System.Collections.Generic.HashSet<System.Guid> ExpandedLaneChannelIds = new System.Collections.Generic.HashSet<System.Guid>();
         private void OpenAddChannelMenu(Vector2 screenPos)
         {
             addChannelPopup?.Kill();

@@ -73,7 +73,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         var mixed = SelectedClipsWithChannels();
         if (!ClipGlueService.GroupByChannel(mixed).Any(group => group.Kind == ClipGlueKind.Mixed))
             return "the selection has no channel with both pattern and sample clips";
-        GlueClips(mixed, ask: false);
+        GlueClips(mixed, mixedAsSample: true);
         return null;
     }
 
@@ -163,7 +163,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         editHistory.Do(new CompositeEdit(
             $"place {channel.Name} to {verb}",
             new IEdit[] { new AddChannelEdit(channel, $"add a channel to {verb} {channel.Name}"), add })
-        { AcceptsFollowUp = edit => edit is SetNotesOffsetEdit or RemoveWireEdit or AddWireEdit or SetClipRepeatEdit
+        { AcceptsFollowUp = edit => edit is SetNotesOffsetEdit or DeleteWireEdit or AddWireEdit or SetClipRepeatEdit
                 or SetLoopRegionEdit or AddCueEdit or RemoveCueEdit });
         if (tempoInput is not null) FitDroppedSampleAsync(channel, guid, entry.Id, tempoInput, renderId, renderSeconds);
         open(add.Clip);

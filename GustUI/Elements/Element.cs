@@ -21,9 +21,20 @@ public class Element
     /// <summary>The children, in the order they were added.</summary>
     public ElementChildren Children { get; }
 
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, Type[]> declaredTraits = new();
+
     public Element()
     {
         Children = new ElementChildren(this, children);
+        // The traits the class says it is made with (see ElementTraitsAttribute).
+        foreach (var kind in declaredTraits.GetOrAdd(GetType(), t =>
+                     t.GetCustomAttributes(typeof(Attributes.ElementTraitsAttribute), true)
+                      .Cast<Attributes.ElementTraitsAttribute>().SelectMany(a => a.Traits).Distinct().ToArray()))
+        {
+            if (traits.ContainsKey(kind) || Activator.CreateInstance(kind) is not Trait trait) continue;
+            trait.Owner = this;
+            traits[kind] = trait;
+        }
     }
 
     /// <summary>The name it was added under, which the control API's tree and lookups show.</summary>
@@ -211,7 +222,12 @@ public class Element
         return position == null ? new TVVector(0, 0) : position.Value();
     }
 
-    public void SetPosition(float x, float y) => Set<PositionTrait>(new TVVector(x, y));
+    /// <summary>Places the element; returns it, so a placement can sit inside an expression.</summary>
+    public Element SetPosition(float x, float y)
+    {
+        Set<PositionTrait>(new TVVector(x, y));
+        return this;
+    }
 
     /// <summary>Where this element puts its children's origin, relative to its own; scrolling moves it.</summary>
     public virtual Vector2 ChildOrigin => Vector2.Zero;
@@ -298,7 +314,11 @@ public class Element
         if (!Visible || Opacity <= 0f) return;
         var draw = StaticResources.DrawManager;
         draw.PushOpacity(Opacity);
-        try { Draw(); }
+        try
+        {
+            Draw();
+            if (StaticResources.DebugMode == DebugMode.Bounds) draw.DrawRectangleOutline(Bounds, 1, Microsoft.Xna.Framework.Color.Magenta * 0.6f);
+        }
         finally { draw.PopOpacity(); }
     }
 

@@ -16,6 +16,9 @@ public class FilledRectangleElement : Element
     /// <summary>An empty box at the origin, to be placed and filled through its traits.</summary>
     public FilledRectangleElement() : this(0, 0, 0, 0, null) { }
 
+    /// <summary>A box with a fill and a border whose colour is read each frame; a border colour left out or null means none.</summary>
+    /// <remarks>Preferred where the border colour is only <c>null</c> or <c>default</c>, which every border overload would take.</remarks>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public FilledRectangleElement(float x, float y, float w, float h, TVFill fill,
         int borderSize = 0, Func<Color> borderColor = null)
     {
@@ -36,6 +39,15 @@ public class FilledRectangleElement : Element
         : this(x, y, w, h, fill, (int)MathF.Round(borderThickness), borderColorFunc)
     {
     }
+
+    /// <summary>A box ruled into <paramref name="gridCellsPerX"/> columns by faint lines; 0 for none.</summary>
+    public FilledRectangleElement(float x, float y, float w, float h, TVFill fill, float gridCellsPerX)
+        : this(x, y, w, h, fill)
+    {
+        this.gridCells = (int)gridCellsPerX;
+    }
+
+    private readonly int gridCells;
 
     /// <summary>A box whose solid fill has rounded corners, over an optional drop shadow.</summary>
     public FilledRectangleElement(float x, float y, float w, float h, TVFill fill, float rounding, Color? shadowColor)
@@ -79,6 +91,8 @@ public class FilledRectangleElement : Element
             fill?.Draw(draw, bounds);
         if (borderSize > 0 && borderColor != null)
             draw.DrawRectangleOutline(bounds, borderSize, borderColor());
+        for (int i = 1; i < gridCells; i++)
+            draw.DrawFilledRectangle(new RectangleF(bounds.X + bounds.Width * i / gridCells, bounds.Y, 1, bounds.Height), StaticResources.Theme.SurfaceBorder * 0.5f);
         DrawBorderTraits(this, bounds);
         DrawChildren();
     }

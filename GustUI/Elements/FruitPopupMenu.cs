@@ -247,8 +247,7 @@ public class FruitPopupMenu : Element, IScrollable
         var input = StaticResources.InputManager;
         if (input != null && ParentMenu == null)
         {
-            bool pressed = (input.CurrentMouseState.LeftButton == ButtonState.Pressed && input.PreviousMouseState.LeftButton == ButtonState.Released)
-                || (input.CurrentMouseState.RightButton == ButtonState.Pressed && input.PreviousMouseState.RightButton == ButtonState.Released);
+            bool pressed = FloatingPanel.PressBegan(input);
             var point = input.MousePosition;
             if (settled && pressed && !ChainContains(point) && !(anchor != null && anchor.IsShown && anchor.Contains(point)))
             {
@@ -290,9 +289,7 @@ public class FruitPopupMenu : Element, IScrollable
         var draw = StaticResources.DrawManager;
         var theme = StaticResources.Theme;
         var b = Bounds;
-        draw.DrawRoundedRectangle(new RectangleF(b.X + 1, b.Y + 3, b.Width, b.Height), 6, Color.Black * 0.25f);
-        draw.DrawRoundedRectangle(b, 5, theme.SurfaceBorder);
-        draw.DrawRoundedRectangle(new RectangleF(b.X + 1, b.Y + 1, b.Width - 2, b.Height - 2), 4, theme.SurfaceRaised);
+        FloatingPanel.DrawFrame(b, 5);
 
         var font = theme.UiFontSecondary;
         var small = theme.UiFontSmall;

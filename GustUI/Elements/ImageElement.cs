@@ -23,6 +23,20 @@ public class ImageElement : Element
 
     public ImageElement(Texture2D texture) => Texture = texture;
 
+    public ImageElement(Texture2D texture, ImageScaleMode scaleMode)
+    {
+        Texture = texture;
+        ScaleMode = scaleMode;
+    }
+
+    /// <summary>An image placed at (<paramref name="x"/>, <paramref name="y"/>) in a box of the given size.</summary>
+    public ImageElement(Texture2D texture, float x, float y, float width, float height, ImageScaleMode scaleMode = ImageScaleMode.Stretch)
+        : this(texture, scaleMode)
+    {
+        Set<PositionTrait>(new TVVector(x, y));
+        Set<SizeTrait>(new TVVector(width, height));
+    }
+
     public Texture2D Texture { get; set; }
 
     public ImageScaleMode ScaleMode { get; set; } = ImageScaleMode.Stretch;

@@ -81,6 +81,9 @@ public abstract class ScrollbarElement : Element
     /// <summary>Called with the new position when the person moves the bar.</summary>
     public Action<float> OnUserScroll { get; set; }
 
+    /// <summary>Whether the thumb is being dragged now.</summary>
+    public bool IsDragging => dragging;
+
     /// <summary>Whether the content is longer than the view.</summary>
     public bool IsNeeded => ContentSize > ViewportSize + 0.5f;
 
@@ -191,11 +194,20 @@ public class VerticalScrollElement : Element, IScrollable
     }
 
     /// <summary>How tall the content is.</summary>
-    public float ContentHeight => ScrollMath.Extent(content.Children.Items).Y;
+    public virtual float ContentHeight => ScrollMath.Extent(content.Children.Items).Y;
+
+    /// <summary>The element that scrolls: it holds the children.</summary>
+    protected Element ContentElement => content;
+
+    /// <summary>How tall the visible part is.</summary>
+    protected float ViewportHeight => GetSize().Y;
 
     private float MaxScroll => Math.Max(0, ContentHeight - GetSize().Y);
 
     public override void AddChild(Element element, string name = null) => content.AddChild(element, name);
+
+    /// <summary>The same as <see cref="AddChild"/>: the element goes into the content.</summary>
+    public void AddChildElement(Element element, string name = null) => content.AddChild(element, name);
 
     public override void ClearChildren() => content.ClearChildren();
 

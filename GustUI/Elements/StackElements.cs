@@ -110,3 +110,13 @@ public class HorizontalStackElement : Element
         DrawChildren();
     }
 }
+
+/// <summary>A window's strip of tools: each item sits where its own position puts it, over the header colour.</summary>
+public class ToolbarElement : Element
+{
+    public override void Draw()
+    {
+        StaticResources.DrawManager.DrawFilledRectangle(Bounds, StaticResources.Theme.SurfaceHeader);
+        DrawChildren();
+    }
+}

@@ -181,7 +181,12 @@ public class ToggleSwitchElement : Element
     public ToggleSwitchElement()
     {
         Set<SizeTrait>(new TVVector(48, 24));
-        ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ => { if (Enabled) Value = !Value; }));
+        ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ =>
+        {
+            if (!Enabled) return;
+            Value = !Value;
+            OnDragCompleted?.Invoke(Value);
+        }));
     }
 
     public bool Value
@@ -197,6 +202,10 @@ public class ToggleSwitchElement : Element
 
     public bool Enabled { get; set; } = true;
     public Action<bool> OnValueChanged { get; set; }
+
+    /// <summary>Fires when a click has finished flipping the switch, with the value it left; the place to commit it.</summary>
+    public Action<bool> OnDragCompleted { get; set; }
+
     public ControlSkin Skin { get; set; }
 
     public Color OnColor { get => OnColorSource?.Invoke() ?? Color.White; set => OnColorSource = () => value; }

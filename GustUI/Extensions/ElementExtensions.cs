@@ -28,6 +28,9 @@ public static class ElementExtensions
     public static BackgroundFillTrait BackgroundFillTrait(this Element element) => element.ElementTrait<BackgroundFillTrait>();
     public static BorderFillTrait BorderFillTrait(this Element element) => element.ElementTrait<BorderFillTrait>();
     public static BorderSizeTrait BorderSizeTrait(this Element element) => element.ElementTrait<BorderSizeTrait>();
+    public static OnMousePress OnMousePress(this Element element) => element.ElementTrait<OnMousePress>();
+    public static OnMouseRelease OnMouseRelease(this Element element) => element.ElementTrait<OnMouseRelease>();
+    public static OnMouseButtonHeldDown OnMouseButtonHeldDown(this Element element) => element.ElementTrait<OnMouseButtonHeldDown>();
 }
 
 public static class ShapeDrawExtensions

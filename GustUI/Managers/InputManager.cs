@@ -179,7 +179,7 @@ public sealed partial class InputManager
         UpdateHover(root);
         DeliverButtons();
         DeliverRightAndMiddle();
-        DeliverWheel();
+        DeliverWheel(root);
         DeliverKeys(syntheticKeyboard.HasValue);
         DeliverHooks();
         CursorManager.BeginFrame(CursorFromHover());
@@ -389,11 +389,30 @@ public sealed partial class InputManager
         }
     }
 
-    private void DeliverWheel()
+    /// <summary>The deepest shown element at <paramref name="point"/>, whether or not it takes the pointer.</summary>
+    internal static Element DeepestAt(Element root, Vector2 point)
+    {
+        if (root == null || !root.Visible) return null;
+        bool inside = root.Contains(point);
+        if (root.ClipChildren && !inside) return null;
+        var ordered = root.ChildrenInDrawOrder();
+        for (int i = ordered.Count - 1; i >= 0; i--)
+        {
+            var hit = DeepestAt(ordered[i], point);
+            if (hit != null) return hit;
+        }
+        return inside ? root : null;
+    }
+
+    private void DeliverWheel(Element root)
     {
         int delta = CurrentMouseState.ScrollWheelValue - PreviousMouseState.ScrollWheelValue;
         if (delta == 0) return;
-        for (var e = Hovered; e != null; e = e.Parent)
+        // From the deepest element under the pointer, so a pane that takes no clicks still scrolls;
+        // never past the element that takes the pointer there, so nothing beneath a window hears it.
+        var start = DeepestAt(root, MousePosition);
+        if (Hovered != null && (start == null || !start.IsInside(Hovered))) start = Hovered;
+        for (var e = start; e != null; e = e.Parent)
         {
             var wheel = e.FindTrait<OnScrollWheelChanged>();
             if (wheel != null && wheel.HasValue)

@@ -134,6 +134,8 @@ public readonly record struct RectangleF(float X, float Y, float Width, float He
         return new RectangleF(x, y, Math.Max(0, r - x), Math.Max(0, b - y));
     }
 
+    public static implicit operator RectangleF(Rectangle r) => new(r.X, r.Y, r.Width, r.Height);
+
     public Rectangle ToRectangle() => new((int)MathF.Floor(X), (int)MathF.Floor(Y),
         (int)MathF.Ceiling(Width), (int)MathF.Ceiling(Height));
 }

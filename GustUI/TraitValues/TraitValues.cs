@@ -5,6 +5,8 @@ namespace GustUI.TraitValues;
 /// <summary>What a trait holds. Values are small objects, replaced rather than mutated.</summary>
 public abstract class TraitValue
 {
+    /// <summary>Text stands for a text value wherever a value is taken.</summary>
+    public static implicit operator TraitValue(string text) => new TVText(text);
 }
 
 /// <summary>A point or a size, in logical pixels.</summary>
@@ -78,6 +80,12 @@ public enum HorizontalAlignment
     Left,
     Center,
     Right,
+    // The other spellings callers use.
+    LEFT = Left,
+    CENTER = Center,
+    Centre = Center,
+    center = Center,
+    Middle = Center,
 }
 
 public enum VerticalAlignment

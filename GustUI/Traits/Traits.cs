@@ -87,6 +87,7 @@ public sealed class ForegroundColorTrait : Trait<TVColor>
     public ForegroundColorTrait() { }
     public ForegroundColorTrait(TVColor colour) => Set(colour);
     public ForegroundColorTrait(Func<Microsoft.Xna.Framework.Color> colour) => Set(new TVColor(colour));
+    public ForegroundColorTrait(Microsoft.Xna.Framework.Color colour) => Set(new TVColor(colour));
 }
 
 public sealed class BackgroundFillTrait : Trait<TVFill>

@@ -146,7 +146,7 @@ public static class BuiltInEffects
         Knob("Low", -24, 24, 0, ValueUnit.Decibels), Knob("Mid", -24, 24, 0, ValueUnit.Decibels), Knob("High", -24, 24, 0, ValueUnit.Decibels),
         Knob("Low split", 20, 1000, 220, ValueUnit.Hertz, ControlCurve.NaturalLog), Knob("High split", 500, 16000, 2200, ValueUnit.Hertz, ControlCurve.NaturalLog));
 
-    public static EffectDeclaration ParametricEq { get; } = Declare("Parametric EQ", "fx.parametriceq",
+    public static EffectDeclaration ParametricEq { get; } = Declare("Parametric EQ", "fx.parametriceq", BandIsOn,
         Enumerable.Range(1, 8).SelectMany(b => new[]
         {
             Switch("On " + b), Choice("Type " + b, ["Bell", "Low shelf", "High shelf", "High-pass", "Low-pass", "Notch"]),
@@ -196,6 +196,18 @@ public static class BuiltInEffects
 
     private static EffectDeclaration Declare(string name, string primitive, params EffectControl[] controls) =>
         new() { Id = StableId("builtin-effect:" + primitive), Name = name, PrimitiveTypeId = primitive, Controls = controls };
+
+    private static EffectDeclaration Declare(string name, string primitive, Func<ChainDevice, EffectControl, bool> cardFilter,
+        params EffectControl[] controls) =>
+        new() { Id = StableId("builtin-effect:" + primitive), Name = name, PrimitiveTypeId = primitive, Controls = controls, CardFilter = cardFilter };
+
+    /// <summary>The Parametric EQ's card: every band's switch, and the rest of a band's controls while it is on.</summary>
+    private static bool BandIsOn(ChainDevice device, EffectControl control)
+    {
+        var space = control.Name.LastIndexOf(' ');
+        if (space < 0 || control.Name.StartsWith("On ", StringComparison.Ordinal)) return true;
+        return EffectTemplate.GetControl(ParametricEq, device, "On " + control.Name[(space + 1)..]) is >= 0.5f;
+    }
 
     /// <summary>A fixed id made from a name, the same on every machine.</summary>
     internal static Guid StableId(string name) => new(MD5.HashData(Encoding.UTF8.GetBytes(name)));

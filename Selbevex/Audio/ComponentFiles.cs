@@ -9,6 +9,19 @@ public static class LuaComponentFiles
 {
     public const string Compressed = ".deflate";
 
+    /// <summary>
+    /// The file as a script reads it: inflated when stored deflated; null when there is none or its format is not one
+    /// of <paramref name="formats"/> (any format when none are given).
+    /// </summary>
+    public static LuaComponentFile? ForScript(LuaComponentFile? file, IReadOnlyList<string>? formats)
+    {
+        if (file is null) return null;
+        var plain = file.Format.EndsWith(Compressed, StringComparison.Ordinal)
+            ? new LuaComponentFile { Name = file.Name, Format = file.Format[..^Compressed.Length], Data = ComponentAudio.Inflate(file.Data) }
+            : file;
+        return formats is { Count: > 0 } && !formats.Contains(plain.Format, StringComparer.OrdinalIgnoreCase) ? null : plain;
+    }
+
     /// <summary>The file deflated, its format marked so; a file already compressed is returned as it is.</summary>
     public static LuaComponentFile Compress(LuaComponentFile file)
     {
@@ -41,6 +54,40 @@ public static class ImportedWavetableCodec
                 BinaryPrimitives.WriteSingleLittleEndian(bytes.AsSpan(at), i < frame.Length ? frame[i] : 0);
         return bytes;
     }
+
+    /// <summary>The frames an encoded table holds, plain or deflated; none when the bytes are not a table.</summary>
+    public static float[][] Decode(byte[] bytes)
+    {
+        lock (DecodedTables)
+            if (DecodedTables.TryGetValue(bytes, out var known)) return known;
+        if (bytes.Length < 11 || bytes[0] != 'W' || bytes[1] != 'T' || bytes[2] is not (Plain or Deflated)) return [];
+        var count = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(3));
+        var length = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(7));
+        if (count <= 0 || length <= 0 || (long)count * length > 1 << 24) return [];
+        byte[] body;
+        if (bytes[2] == Deflated)
+        {
+            using var inflate = new DeflateStream(new MemoryStream(bytes, 11, bytes.Length - 11), CompressionMode.Decompress);
+            using var output = new MemoryStream();
+            inflate.CopyTo(output);
+            body = output.ToArray();
+        }
+        else body = bytes[11..];
+        var frames = new float[count][];
+        for (var f = 0; f < count; f++)
+        {
+            frames[f] = new float[length];
+            for (var i = 0; i < length; i++)
+            {
+                var at = (f * length + i) * 4;
+                if (at + 4 <= body.Length) frames[f][i] = BinaryPrimitives.ReadSingleLittleEndian(body.AsSpan(at));
+            }
+        }
+        lock (DecodedTables) DecodedTables.AddOrUpdate(bytes, frames);
+        return frames;
+    }
+
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<byte[], float[][]> DecodedTables = new();
 
     /// <summary>Deflates every imported wavetable the definition carries that is not deflated yet.</summary>
     public static void CompressTables(ModuleDefinition definition)

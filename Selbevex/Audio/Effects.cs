@@ -84,6 +84,12 @@ public sealed class EffectDeclaration
     public string Category { get; init; } = "Effects";
     public required IReadOnlyList<EffectControl> Controls { get; init; }
 
+    /// <summary>
+    /// Which controls a device's card shows as the device is set now, while its face follows the declaration; null
+    /// shows every control.
+    /// </summary>
+    public Func<ChainDevice, EffectControl, bool>? CardFilter { get; init; }
+
     /// <summary>The control with this name; throws when there is none.</summary>
     public EffectControl Control(string name) =>
         Controls.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.Ordinal))
@@ -157,6 +163,21 @@ public static class EffectTemplate
         var component = device.Components.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.Ordinal)
             && c.ModuleTypeId.StartsWith("ctl.", StringComparison.Ordinal));
         return control is null || component is null ? null : control.Value(component.Params.GetValueOrDefault("value"));
+    }
+
+    /// <summary>
+    /// A primitive port's plain value on the device: its control's position (as <paramref name="live"/> reads it
+    /// while playing, else as stored) through the control's law; the primitive's own value for a port no control sets.
+    /// </summary>
+    public static float PortValue(EffectDeclaration effect, ChainDevice device, string port, Func<ModuleInstance, float?> live)
+    {
+        var control = effect.Controls.FirstOrDefault(c => string.Equals(c.Port, port, StringComparison.Ordinal));
+        var component = control is null ? null : device.Components.FirstOrDefault(c => string.Equals(c.Name, control.Name, StringComparison.Ordinal)
+            && c.ModuleTypeId.StartsWith("ctl.", StringComparison.Ordinal));
+        if (control is not null && component is not null)
+            return control.Value(live(component) ?? component.Params.GetValueOrDefault("value", control.Position(control.Default)));
+        var primitive = device.Components.FirstOrDefault(c => c.ModuleTypeId == effect.PrimitiveTypeId);
+        return primitive is not null && primitive.Params.TryGetValue(port, out var value) ? value : control?.Default ?? 0;
     }
 
     /// <summary>Whether the control shows on the device as it is set now.</summary>

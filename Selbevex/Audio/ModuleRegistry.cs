@@ -1,58 +1,14 @@
+using Selbevex.Audio.Kernels;
 using Selbevex.Core;
 
 namespace Selbevex.Audio;
 
-public enum PortDirection
-{
-    Input = 0,
-    Output = 1,
-    /// <summary>An input that a control sets rather than a signal drives.</summary>
-    InControl = 2,
-}
-
-public enum PortKind
-{
-    Continuous = 0,
-    Switch = 1,
-    Choice = 2,
-    Enum = 3,
-    Modulation = 4,
-    Content = 5,
-}
-
-public enum PortRate
-{
-    Control = 0,
-    Scalar = 1,
-}
-
-/// <summary>One port of a module type: its range and how it is set.</summary>
-public sealed class PortDescriptor
-{
-    public required string Id { get; init; }
-    public string Name { get; init; } = "";
-    public float Min { get; init; }
-    public float Max { get; init; } = 1;
-    public float Default { get; init; }
-    public PortKind Kind { get; init; }
-    public PortDirection Direction { get; init; } = PortDirection.InControl;
-    public PortRate Rate { get; init; }
-    public string[]? Choices { get; init; }
-}
-
-/// <summary>A module type's ports.</summary>
-public sealed class ModuleDescriptor
-{
-    public required string Id { get; init; }
-    public string Name { get; init; } = "";
-    public IReadOnlyList<PortDescriptor> Ports { get; init; } = [];
-
-    public PortDescriptor? FindPort(string id) => Ports.FirstOrDefault(p => string.Equals(p.Id, id, StringComparison.Ordinal));
-}
-
 /// <summary>The module types this build knows, and devices made from definitions.</summary>
-public static class ModuleRegistry
+public static partial class ModuleRegistry
 {
+    /// <summary>The prefix of a user module type: "user." and its definition's id.</summary>
+    public const string UserPrefix = "user.";
+
     private static readonly Dictionary<string, ModuleDescriptor> Types = new(StringComparer.Ordinal);
     private static readonly object Gate = new();
 
@@ -65,9 +21,56 @@ public static class ModuleRegistry
     public static ModuleDescriptor? Find(string? moduleTypeId)
     {
         if (moduleTypeId is null) return null;
+        if (ModuleTypes.Find(moduleTypeId) is { } type) return type.Descriptor;
         BuiltInEffects.EnsureRegistered();
         StockEffects.EnsureRegistered();
         lock (Gate) return Types.GetValueOrDefault(moduleTypeId);
+    }
+
+    /// <summary>A component's type: a built-in one, or its user module's definition among <paramref name="definitions"/>.</summary>
+    public static ModuleDescriptor? Find(ModuleInstance? component, IReadOnlyList<ModuleDefinition>? definitions = null)
+    {
+        if (component is null) return null;
+        if (IsUserType(component.ModuleTypeId))
+            return FindDefinition(component.ModuleTypeId, definitions) is { } definition ? DefinitionDescriptor(definition, definitions) : null;
+        if (component.ModuleTypeId == "script.lua") return LuaComponent.For(component);
+        return Find(component.ModuleTypeId);
+    }
+
+    /// <summary>Whether a type id names a user module (a definition) rather than a built-in type.</summary>
+    public static bool IsUserType(string? typeId) => typeId is not null && typeId.StartsWith(UserPrefix, StringComparison.Ordinal);
+
+    /// <summary>The definition a user type id names.</summary>
+    public static ModuleDefinition? FindDefinition(string? typeId, IReadOnlyList<ModuleDefinition>? definitions)
+    {
+        if (!IsUserType(typeId) || definitions is null || !Guid.TryParse(typeId.AsSpan(UserPrefix.Length), out var id)) return null;
+        return definitions.FirstOrDefault(d => d.Id == id);
+    }
+
+    /// <summary>
+    /// A user module's ports: audio in and out, and each inner parameter it exposes, addressed as
+    /// <see cref="ChainMath.ParamPortId"/>.
+    /// </summary>
+    public static ModuleDescriptor DefinitionDescriptor(ModuleDefinition definition, IReadOnlyList<ModuleDefinition>? definitions)
+    {
+        var ports = new List<PortDescriptor>
+        {
+            new() { Id = ChainMath.AudioIn, Name = "In", Direction = PortDirection.Input, Rate = PortRate.Audio },
+            new() { Id = ChainMath.AudioOut, Name = "Out", Direction = PortDirection.Output, Rate = PortRate.Audio },
+        };
+        foreach (var component in definition.Components)
+        {
+            if (IsUserType(component.ModuleTypeId)) continue;
+            if (Find(component.ModuleTypeId) is not { } inner) continue;
+            foreach (var port in inner.Ports.Where(p => p.Direction == PortDirection.InControl))
+                ports.Add(new PortDescriptor
+                {
+                    Id = ChainMath.ParamPortId(component.Id, port.Id), Name = (string.IsNullOrEmpty(component.Name) ? inner.Name : component.Name) + " " + port.Name,
+                    Min = port.Min, Max = port.Max, Default = component.Params.GetValueOrDefault(port.Id, port.Default), Kind = port.Kind,
+                    Direction = PortDirection.InControl, Rate = port.Rate, Choices = port.Choices, Formats = port.Formats,
+                });
+        }
+        return new ModuleDescriptor { Id = UserPrefix + definition.Id.ToString("N"), Name = definition.Name, Ports = ports };
     }
 
     /// <summary>A device holding a fresh copy of the definition's components and wires, new ids throughout.</summary>
@@ -85,8 +88,8 @@ public static class ModuleRegistry
         foreach (var wire in copy.Wires)
         {
             wire.Id = Guid.NewGuid();
-            wire.FromModuleId = ids.GetValueOrDefault(wire.FromModuleId, wire.FromModuleId);
-            wire.ToModuleId = ids.GetValueOrDefault(wire.ToModuleId, wire.ToModuleId);
+            wire.FromModuleId = wire.FromModuleId is { } from ? ids.GetValueOrDefault(from, from) : null;
+            wire.ToModuleId = wire.ToModuleId is { } to ? ids.GetValueOrDefault(to, to) : null;
         }
         return new ChainDevice
         {

@@ -146,6 +146,36 @@ public static class KorbenModule
     public static ModuleInstance? BandChainComponent(ChainDevice device, int band) =>
         device.Components.Where(c => c.ModuleTypeId == "fx.chain").ElementAtOrDefault(band);
 
+    /// <summary>
+    /// Sets the device to a preset: its splits, which bands play, and each band's and the post chain's devices
+    /// (stock devices by name, through <paramref name="resolveStock"/>, with their controls set).
+    /// </summary>
+    public static void ApplyPreset(ChainDevice device, KorbenPreset preset, Func<string, ChainDevice?> resolveStock)
+    {
+        if (device.Components.FirstOrDefault(c => c.ModuleTypeId == "fx.crossover") is { } crossover)
+            for (var i = 0; i < 4; i++)
+            {
+                crossover.Params[$"split{i + 1}"] = i < preset.Splits.Count ? preset.Splits[i] : DefaultSplits()[i];
+                crossover.Params[$"band{i + 1}"] = 1;
+            }
+        for (var band = 0; band <= Bands; band++)
+        {
+            if (BandChainComponent(device, band) is not { } chain) continue;
+            chain.Chain.Clear();
+            foreach (var (name, controls) in preset.Chains.ElementAtOrDefault(band) ?? [])
+            {
+                if (resolveStock(name) is not { } stock) continue;
+                foreach (var (control, value) in controls) StockEffects.SetControl(stock, control, value);
+                chain.Chain.Add(stock);
+            }
+        }
+        device.Name = "Korben: " + preset.Name;
+    }
+
+    /// <summary>A fresh stock device by its name; null for a name that is none.</summary>
+    public static ChainDevice? ResolveStock(string name) =>
+        StockEffects.All.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.Ordinal)).Create?.Invoke();
+
     public static void SetBandMute(ChainDevice device, int band, bool on)
     {
         if (BandGains(device).ElementAtOrDefault(band) is { } gain) gain.Params["mute"] = on ? 1 : 0;
@@ -155,6 +185,29 @@ public static class KorbenModule
     {
         if (BandGains(device).ElementAtOrDefault(band) is { } gain) gain.Params["solo"] = on ? 1 : 0;
     }
+}
+
+/// <summary>
+/// A Korben preset: its four splits and, per band then for the post chain, the stock devices by name with the
+/// controls to set on them.
+/// </summary>
+public sealed record KorbenPreset(string Name, IReadOnlyList<float> Splits,
+    IReadOnlyList<IReadOnlyList<(string Device, IReadOnlyList<(string Control, float Value)> Controls)>> Chains);
+
+/// <summary>Korben's factory presets.</summary>
+public static class KorbenPresets
+{
+    /// <summary>Mastering glue: the lows tightened, the highs eased, a gentle bus compressor and a limiter after the bands.</summary>
+    public static KorbenPreset Glue() => new("Glue", [120, 800, 3000, 9000],
+    [
+        [("Compressor", [("Threshold", -18), ("Ratio", 2.5f), ("Attack", 0.02f), ("Release", 0.2f)])],
+        [],
+        [],
+        [],
+        [("Compressor", [("Threshold", -22), ("Ratio", 1.8f), ("Attack", 0.005f), ("Release", 0.1f)])],
+        [("Compressor", [("Threshold", -12), ("Ratio", 2), ("Knee", 6), ("Attack", 0.03f), ("Release", 0.25f)]),
+         ("Limiter", [("Ceiling", -0.3f), ("Release", 0.05f)])],
+    ]);
 }
 
 /// <summary>The Trance Gate's rates and its factory patterns.</summary>

@@ -28,6 +28,9 @@ public static class StockEffects
         Stock("Gain", Knob("Gain", 0, 4, 1, ValueUnit.Coefficient), Knob("Pan", -1, 1, 0, ValueUnit.Percent)),
     }.ToDictionary(d => d.Name, StringComparer.Ordinal);
 
+    /// <summary>The stock devices' declarations.</summary>
+    internal static IEnumerable<EffectDeclaration> Declarations => Devices.Values;
+
     /// <summary>Every stock device: its name, its browser category and how a fresh one is made.</summary>
     public static IReadOnlyList<(string Name, string Category, Func<ChainDevice> Create)> All { get; } =
         Devices.Values.Select(d => (d.Name, d.Category, (Func<ChainDevice>)(() => Create(d)))).ToList();

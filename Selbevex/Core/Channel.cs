@@ -33,6 +33,8 @@ public sealed class Channel
     public uint ColorArgb { get; set; }
     public Guid? KeySourceChannelId { get; set; }
     public string? SourceChannelType { get; set; }
+    /// <summary>The pack the channel is bound to; null for a channel of no pack.</summary>
+    public PackBinding? Pack { get; set; }
     public AutomationMode AutomationMode { get; set; }
     public List<ChainDevice> Chain { get; set; } = [];
     public List<Wire> Wires { get; set; } = [];
@@ -40,6 +42,10 @@ public sealed class Channel
     public List<LoopClip> Clips { get; set; } = [];
     public List<AutomationLane> AutomationLanes { get; set; } = [];
     public List<ChannelSend> Sends { get; set; } = [];
+    /// <summary>The tabs of the channel's pattern bank, in tab order.</summary>
+    public List<PatternFolder> PatternFolders { get; set; } = [];
+    /// <summary>The channel's trigger-effect lanes, at most one per placement.</summary>
+    public List<TfxLane> TfxLanes { get; set; } = [];
 }
 
 /// <summary>Part of a channel's signal sent on to a return channel.</summary>
@@ -67,11 +73,15 @@ public sealed class LoopClip
     public int LengthTicks { get; set; } = -1;
     /// <summary>Where in its content the clip starts playing.</summary>
     public int ContentOffsetTicks { get; set; }
+    /// <summary>Content ticks played per timeline tick when the clip is stretched; null plays at 1.</summary>
+    public double? TempoRatio { get; set; }
     public int Slice { get; set; } = -1;
     public Guid? PatternId { get; set; }
     public Guid? LoopId { get; set; }
     public Guid? BetterLoopId { get; set; }
     public Guid? SampleDefinitionId { get; set; }
+    /// <summary>The pack the clip's loop comes from; null for content of no pack.</summary>
+    public Guid? PackId { get; set; }
     public SampleClipSource? Sample { get; set; }
 
     [JsonIgnore] public int EffectiveStartTick => StartTick >= 0 ? StartTick : Bar * TicksPerBar;
@@ -98,4 +108,60 @@ public sealed class SampleClipSource
     public bool? PreserveFormants { get; set; }
     public string? Algorithm { get; set; }
     public long? IntroStart { get; set; }
+    /// <summary>The region as fractions 0..1 of the entry, kept beside the frames so the region survives a change of the entry's rate.</summary>
+    public double? RegionStartFraction { get; set; }
+    public double? RegionEndFraction { get; set; }
+    public SampleFadeShape FadeInShape { get; set; }
+    public SampleFadeShape FadeOutShape { get; set; }
+    /// <summary>Named points in the entry, in frames, in frame order; null when there are none.</summary>
+    public List<SampleCue>? Cues { get; set; }
+
+    /// <summary>A copy of the source, cues included, sharing nothing with it.</summary>
+    public SampleClipSource Clone() => SongSerializer.CloneValue(this);
+
+    /// <summary>True when both sources hold the same cues (a missing list is the same as an empty one).</summary>
+    public static bool SameCues(SampleClipSource? a, SampleClipSource? b)
+    {
+        var x = a?.Cues ?? [];
+        var y = b?.Cues ?? [];
+        if (x.Count != y.Count) return false;
+        for (var i = 0; i < x.Count; i++)
+            if (x[i].Frame != y[i].Frame || !string.Equals(x[i].Name ?? "", y[i].Name ?? "", StringComparison.Ordinal)) return false;
+        return true;
+    }
+}
+
+/// <summary>How a sample clip's fade runs from silence to full level.</summary>
+public enum SampleFadeShape
+{
+    Linear = 0,
+    FastStart = 1,
+    FastEnd = 2,
+    FastStartSteep = 3,
+    FastEndSteep = 4,
+    SlowStartEnd = 5,
+    SlowStartEndSteep = 6,
+}
+
+/// <summary>A named point in a sample, in frames of its wave bank entry.</summary>
+public sealed class SampleCue
+{
+    public SampleCue() { }
+
+    public SampleCue(long frame, string? name)
+    {
+        Frame = frame;
+        Name = name;
+    }
+
+    public long Frame { get; set; }
+    public string? Name { get; set; }
+}
+
+/// <summary>A tab of a channel's pattern bank: a named, ordered set of the song's patterns.</summary>
+public sealed class PatternFolder
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public List<Guid> PatternIds { get; set; } = [];
 }

@@ -64,35 +64,45 @@ public static class ValueUnits
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly string[] Names = ["C", "C#", "D", "D#", "E", "F", "F#", "G", "G#", "A", "A#", "B"];
 
-    /// <summary>A value in its unit; <paramref name="signed"/> puts a + before a positive value of a signed unit.</summary>
-    public static string Format(ValueUnit unit, float value, bool signed = true) => unit switch
+    /// <summary>
+    /// A value in its unit; <paramref name="signed"/> puts a + before a positive value of a signed unit,
+    /// and without <paramref name="showUnit"/> only the number is written.
+    /// </summary>
+    public static string Format(ValueUnit unit, float value, bool signed = true, bool showUnit = true)
     {
-        ValueUnit.Percent => Percent(value, signed),
-        ValueUnit.Decibels or ValueUnit.DecibelsFull => Db(value, signed),
-        ValueUnit.Hertz => Hz(value),
-        ValueUnit.Seconds => Time(value),
-        ValueUnit.Milliseconds => Time(value / 1000f),
-        ValueUnit.Semitones => Sign(value, signed) + value.ToString("0.##", Inv) + " st",
-        ValueUnit.Degrees or ValueUnit.CrossTalkDegrees => Sign(value, signed) + value.ToString("0.#", Inv) + "°",
-        ValueUnit.Coefficient or ValueUnit.Ratio => "×" + value.ToString("0.##", Inv),
-        _ => Plain(value),
-    };
+        var (number, suffix) = unit switch
+        {
+            ValueUnit.Percent => (Sign(value, signed) + MathF.Round(value * 100).ToString(Inv), "%"),
+            ValueUnit.Decibels or ValueUnit.DecibelsFull => value <= -90
+                ? ("-inf", " dB")
+                : (Sign(value, signed) + value.ToString("0.#", Inv), " dB"),
+            ValueUnit.Hertz => value < 1000
+                ? (MathF.Round(value).ToString(Inv), " Hz")
+                : ((value / 1000).ToString("0.##", Inv), " kHz"),
+            ValueUnit.Seconds => TimeParts(value),
+            ValueUnit.Milliseconds => TimeParts(value / 1000f),
+            ValueUnit.Semitones => (Sign(value, signed) + value.ToString("0.##", Inv), " st"),
+            ValueUnit.Degrees or ValueUnit.CrossTalkDegrees => (Sign(value, signed) + value.ToString("0.#", Inv), "°"),
+            ValueUnit.Coefficient or ValueUnit.Ratio => (value.ToString("0.##", Inv), "×"),
+            _ => (Plain(value), ""),
+        };
+        if (!showUnit) return number;
+        return unit is ValueUnit.Coefficient or ValueUnit.Ratio ? suffix + number : number + suffix;
+    }
+
+    private static (string Number, string Unit) TimeParts(float seconds) => Math.Abs(seconds) >= 1
+        ? (seconds.ToString("0.##", Inv), " s")
+        : ((seconds * 1000).ToString(Math.Abs(seconds) < 0.01f ? "0.#" : "0", Inv), " ms");
 
     public static string Plain(float value) => value.ToString("0.##", Inv);
 
-    public static string Percent(float fraction, bool signed = true) =>
-        Sign(fraction, signed) + MathF.Round(fraction * 100).ToString(Inv) + "%";
+    public static string Percent(float fraction, bool signed = true) => Format(ValueUnit.Percent, fraction, signed);
 
-    public static string Db(float db, bool signed = true) =>
-        db <= -90 ? "-inf dB" : Sign(db, signed) + db.ToString("0.#", Inv) + " dB";
+    public static string Db(float db, bool signed = true) => Format(ValueUnit.Decibels, db, signed);
 
-    public static string Hz(float hz) => hz < 1000
-        ? MathF.Round(hz).ToString(Inv) + " Hz"
-        : (hz / 1000).ToString("0.##", Inv) + " kHz";
+    public static string Hz(float hz) => Format(ValueUnit.Hertz, hz);
 
-    public static string Time(float seconds) => Math.Abs(seconds) >= 1
-        ? seconds.ToString("0.##", Inv) + " s"
-        : (seconds * 1000).ToString(Math.Abs(seconds) < 0.01f ? "0.#" : "0", Inv) + " ms";
+    public static string Time(float seconds) => Format(ValueUnit.Seconds, seconds);
 
     /// <summary>A MIDI note's name, middle C (60) being C4.</summary>
     public static string NoteName(int midi) => Names[((midi % 12) + 12) % 12] + ((int)Math.Floor(midi / 12.0) - 1).ToString(Inv);

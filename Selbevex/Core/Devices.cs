@@ -32,9 +32,17 @@ public sealed class ChainDevice
     /// <summary>Why the device is bypassed; null while it plays.</summary>
     public string? BypassReason { get; set; }
     public bool PanelFaceEdited { get; set; }
+    /// <summary>The picture the device gives its channel's row; null for the catalogue's own.</summary>
+    public Guid? ChannelArtAssetId { get; set; }
+    /// <summary>Which editor the device's patterns open in.</summary>
+    public PatternEditorKind PatternEditor { get; set; }
     public List<ModuleInstance> Components { get; set; } = [];
     public List<Wire> Wires { get; set; } = [];
     public List<ChainDevice> SubDevices { get; set; } = [];
+    /// <summary>The ports the user added to the device's banks, beyond the ones its kind gives it.</summary>
+    public List<CustomPort> CustomPorts { get; set; } = [];
+    /// <summary>The store module the device is an instance of; null for a device of the song's own.</summary>
+    public ModuleRef? Ref { get; set; }
     public float? BankInX { get; set; }
     public float? BankInY { get; set; }
     public float? BankOutX { get; set; }
@@ -61,6 +69,18 @@ public sealed class ModuleInstance
     public Guid? ContentItemId { get; set; }
     public Guid? ContentPackId { get; set; }
     public Guid? SoundFontId { get; set; }
+    /// <summary>How a readout shows the value: decimals, a unit after it, a format with "{v}" for the value, and whether a plus sign leads positive values.</summary>
+    public int DisplayDecimals { get; set; } = 2;
+    public string DisplayUnit { get; set; } = "";
+    public string DisplayFormat { get; set; } = "";
+    public bool DisplaySigned { get; set; }
+    /// <summary>Names for the values 0, 1, 2...; when given they are shown instead of the number.</summary>
+    public List<string> DisplayChoices { get; set; } = [];
+    /// <summary>The parameter's value; null when it is unset.</summary>
+    public float? GetCurrent(string paramId) => Params.TryGetValue(paramId, out var value) ? value : null;
+
+    /// <summary>The ports the user chose to show on the device's panel face.</summary>
+    public List<string> InPanelPorts { get; set; } = [];
     /// <summary>The devices a chain component runs, in order.</summary>
     public List<ChainDevice> Chain { get; set; } = [];
     public List<Wire> Wires { get; set; } = [];
@@ -76,15 +96,32 @@ public sealed class ModuleDefinition
     public Guid? ChannelArtAssetId { get; set; }
     public List<ModuleInstance> Components { get; set; } = [];
     public List<Wire> Wires { get; set; } = [];
+    /// <summary>The files the module carries, which its components play.</summary>
+    public List<EmbeddedContentItem> EmbeddedContent { get; set; } = [];
+    /// <summary>The SoundFonts the module carries.</summary>
+    public List<SoundFontEntry> SoundFonts { get; set; } = [];
+    /// <summary>Where the module came from: the store product it was published as or remixed from; null for one made here.</summary>
+    public ModuleOrigin? Origin { get; set; }
+}
+
+/// <summary>A port added to a device's bank: an input or an output, carrying audio or values.</summary>
+public sealed class CustomPort
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public bool IsInput { get; set; }
+    public bool IsAudio { get; set; }
 }
 
 /// <summary>A connection from one module's output port to another's input port.</summary>
 public sealed class Wire
 {
     public Guid Id { get; set; } = Guid.NewGuid();
-    public Guid FromModuleId { get; set; }
+    /// <summary>The module the wire leaves; null for the device's (or the channel's) own input bank.</summary>
+    public Guid? FromModuleId { get; set; }
     public string FromPortId { get; set; } = "";
-    public Guid ToModuleId { get; set; }
+    /// <summary>The module the wire reaches; null for the device's (or the channel's) own output bank.</summary>
+    public Guid? ToModuleId { get; set; }
     public string ToPortId { get; set; } = "";
     /// <summary>The range the source is scaled into at the destination; null passes it as it is.</summary>
     public float? ScaleMin { get; set; }
@@ -117,4 +154,10 @@ public sealed class Preset
     public List<string> ImportNotes { get; set; } = [];
     public bool IsTfx { get; set; }
     public string? Code { get; set; }
+    /// <summary>Component slot to what the component holds beyond its parameters (a script, a drawn table), as text.</summary>
+    public Dictionary<string, string> ComponentState { get; set; } = new(StringComparer.Ordinal);
+    /// <summary>The modulation sources (envelopes, LFOs) the preset puts in the device.</summary>
+    public List<ModuleInstance> ModSources { get; set; } = [];
+    /// <summary>The modulation routes: wires from the sources to parameter ports, their scale the depth.</summary>
+    public List<Wire> Modulation { get; set; } = [];
 }

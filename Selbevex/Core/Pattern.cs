@@ -24,4 +24,15 @@ public sealed class Note
     public double LengthBeats { get; set; } = 1;
     /// <summary>0..1.</summary>
     public float Velocity { get; set; } = 0.8f;
+    /// <summary>The pitch bend over the note, in beat order from its start; null when the note holds its pitch.</summary>
+    public List<BendVertex>? Bend { get; set; }
+}
+
+/// <summary>One point of a note's pitch bend: semitones off the note's pitch, beats from its start.</summary>
+public sealed class BendVertex
+{
+    public double Beats { get; set; }
+    public float Semitones { get; set; }
+    /// <summary>-1..1: how the stretch to the next point bends; 0 is straight.</summary>
+    public float Curvature { get; set; }
 }

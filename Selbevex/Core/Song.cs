@@ -25,6 +25,40 @@ public sealed class Song
     public List<ConversionNote>? ConversionNotes { get; set; }
     /// <summary>Set by a conversion until its report has been shown; never saved.</summary>
     [JsonIgnore] public bool ConversionJustHappened { get; set; }
+    /// <summary>Where the sounds the song uses came from, one credit a sample.</summary>
+    public List<WaveCredit> Credits { get; set; } = [];
+    /// <summary>The store modules the song uses, one credit a module.</summary>
+    public List<ModuleCredit> ModuleCredits { get; set; } = [];
+    /// <summary>The song's own SoundFonts, which its SoundFont players play.</summary>
+    public List<SoundFontEntry> SoundFonts { get; set; } = [];
+    /// <summary>The content-pack items the song's components play.</summary>
+    public List<ContentRef> Content { get; set; } = [];
+    /// <summary>Set when the song is the source of a loop pack: what the pack is published as.</summary>
+    public PackSource? PackSource { get; set; }
+    /// <summary>How the song came to be open; never saved, so a song read from a file is <see cref="SongOrigin.Loaded"/>.</summary>
+    [JsonIgnore] public SongOrigin Origin { get; set; }
+}
+
+/// <summary>How the open song came to be.</summary>
+public enum SongOrigin
+{
+    /// <summary>Read from a file or a service.</summary>
+    Loaded = 0,
+    /// <summary>Made new, from nothing or a template.</summary>
+    New = 1,
+}
+
+/// <summary>Where a sample's tempo came from.</summary>
+public enum BpmSource
+{
+    /// <summary>No tempo is known.</summary>
+    None = 0,
+    /// <summary>The file's own header declared it.</summary>
+    Header = 1,
+    /// <summary>Its source (a pack, a service) stated it.</summary>
+    Known = 2,
+    /// <summary>Detected from the audio.</summary>
+    Detected = 3,
 }
 
 /// <summary>The song's own samples.</summary>
@@ -47,6 +81,11 @@ public sealed class WaveBankEntry
     public string? SourceChannelType { get; set; }
     public double? DeclaredBars { get; set; }
     public double? SourceBpm { get; set; }
+    public BpmSource BpmSource { get; set; }
+    /// <summary>The entry this one was made from (a rendered or edited copy); null for an original.</summary>
+    public Guid? DerivedFrom { get; set; }
+    /// <summary>The sample's length in frames as its source had it, before any trim; 0 when unknown.</summary>
+    public long SourceLengthFrames { get; set; }
 
     /// <summary>Frames held in <see cref="Pcm"/>.</summary>
     [JsonIgnore] public long Frames => (Pcm?.Length ?? 0) / 4;

@@ -20,11 +20,17 @@ public static class SongSerializer
     public static Song? Deserialize(string json) => JsonSerializer.Deserialize<Song>(json, Options);
 
     /// <summary>The song as saved bytes, taken now so a later edit doesn't change what is written.</summary>
-    public static MemoryStream Capture(Song song) => new(JsonSerializer.SerializeToUtf8Bytes(song, Options), writable: false);
+    public static SongCapture Capture(Song song) => new(JsonSerializer.SerializeToUtf8Bytes(song, Options));
 
     public static string SerializePreset(Preset preset) => JsonSerializer.Serialize(preset, Options);
 
     public static Preset? DeserializePreset(string json) => JsonSerializer.Deserialize<Preset>(json, Options);
+
+    public static string SerializeUiLayout(ModuleUiLayout layout) => JsonSerializer.Serialize(layout, Options);
+
+    /// <summary>The panel layout a saved text holds; throws <see cref="JsonException"/> for text that is not one.</summary>
+    public static ModuleUiLayout DeserializeUiLayout(string json) =>
+        JsonSerializer.Deserialize<ModuleUiLayout>(json, Options) ?? throw new JsonException("The text holds no panel layout.");
 
     public static Song? DeepClone(Song song) => CloneValue(song);
 

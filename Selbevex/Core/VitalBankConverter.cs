@@ -85,6 +85,42 @@ public static class VitalBankConverter
         return (device, preset);
     }
 
+    /// <summary>What a bank's conversion made: how many presets, and why each one that failed did.</summary>
+    public sealed record Summary(int Converted, IReadOnlyList<string> Failures);
+
+    /// <summary>One Vital patch (a .vital file) as a Bifrost preset, its wavetables carried.</summary>
+    public static Preset ConvertPreset(byte[] json, string bankName, string author) =>
+        ConvertDevice(json, bankName, author, resample: true).Preset;
+
+    /// <summary>
+    /// Every patch in a Vital bank (a .vitalbank, a zip of .vital files) as a preset, handed to
+    /// <paramref name="add"/> one by one; <paramref name="progress"/> hears (done, total) after each.
+    /// </summary>
+    public static Summary ConvertBank(Stream bank, string bankName, Action<Preset> add, Action<int, int>? progress = null)
+    {
+        using var zip = new System.IO.Compression.ZipArchive(bank, System.IO.Compression.ZipArchiveMode.Read, leaveOpen: true);
+        var patches = zip.Entries.Where(e => e.FullName.EndsWith(".vital", StringComparison.OrdinalIgnoreCase)).ToList();
+        var failures = new List<string>();
+        var converted = 0;
+        for (var i = 0; i < patches.Count; i++)
+        {
+            try
+            {
+                using var stream = patches[i].Open();
+                using var copy = new MemoryStream();
+                stream.CopyTo(copy);
+                add(ConvertPreset(copy.ToArray(), bankName, bankName));
+                converted++;
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidDataException or IOException)
+            {
+                failures.Add($"{patches[i].Name}: {ex.Message}");
+            }
+            progress?.Invoke(i + 1, patches.Count);
+        }
+        return new Summary(converted, failures);
+    }
+
     private static string Text(JsonElement root, string key) =>
         root.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 

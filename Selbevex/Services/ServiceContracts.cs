@@ -18,30 +18,39 @@ public enum ServiceCapabilities
     Import = Importing,
 }
 
-/// <summary>Where a service's connection stands.</summary>
+/// <summary>
+/// Where a service's connection stands. The program names the same few states in several words, so each
+/// name below the first of its group is that state under another name.
+/// </summary>
 public enum ServiceConnectionState
 {
+    /// <summary>Not connected, and not signed in.</summary>
     NotConnected = 0,
-    Connecting,
-    Connected,
-    Disconnected,
-    Off,
-    Offline,
-    Pending,
-    Running,
-    Syncing,
-    Publishing,
-    Error,
-    Failed,
-    Expired,
-    NeedsReconnect,
-    NeedsSignIn,
-    AuthenticationNeeded,
-    EmailCode,
-    Monetary,
-    SigningIn,
-    SignedIn,
-    SignedOut,
+    Disconnected = NotConnected,
+    SignedOut = NotConnected,
+    /// <summary>Connecting, or waiting on a sign-in.</summary>
+    Connecting = 1,
+    SigningIn = Connecting,
+    Pending = Connecting,
+    /// <summary>Connected, signed in where the service signs in, and working.</summary>
+    Connected = 2,
+    SignedIn = Connected,
+    Running = Connected,
+    Syncing = Connected,
+    Publishing = Connected,
+    Monetary = Connected,
+    EmailCode = Connected,
+    /// <summary>The service can't be reached; what it had before is still used.</summary>
+    Offline = 3,
+    Off = Offline,
+    /// <summary>The connection failed.</summary>
+    Error = 4,
+    Failed = Error,
+    /// <summary>The sign-in ran out or was refused: the person has to sign in again.</summary>
+    Expired = 5,
+    NeedsReconnect = Expired,
+    NeedsSignIn = Expired,
+    AuthenticationNeeded = Expired,
 }
 
 /// <summary>A service the app can turn on: storage, a sound library, publishing or import.</summary>
@@ -56,8 +65,27 @@ public interface IMuzeService
     /// <summary>What went wrong last, in words; null when nothing did.</summary>
     string? LastError { get; }
     event Action<IMuzeService>? StateChanged;
+    /// <summary>Who is signed in; null when nobody is, or the service has no accounts.</summary>
+    ServiceAccount? Account { get; }
+    /// <summary>How the service signs in; null for a service that has no sign-in.</summary>
+    IServiceAuthenticator? Authenticator { get; }
+    /// <summary>The settings the service's page offers, in order.</summary>
+    IReadOnlyList<ServiceSettingDescriptor> Settings { get; }
     Task ConnectAsync(CancellationToken cancellationToken = default);
     Task DisconnectAsync(CancellationToken cancellationToken = default);
+    /// <summary>Forgets the signed-in account and what was stored for it.</summary>
+    Task SignOutAsync(CancellationToken cancellationToken = default);
+}
+
+/// <summary>The account a service is signed in to.</summary>
+public sealed class ServiceAccount
+{
+    /// <summary>The service's own id for the account.</summary>
+    public string Id { get; init; } = "";
+    /// <summary>The name shown for it.</summary>
+    public string DisplayName { get; init; } = "";
+    /// <summary>Further lines about it (plan, e-mail, since when), shown under the name.</summary>
+    public IReadOnlyList<string> Details { get; init; } = [];
 }
 
 /// <summary>The common part of a service: its state, raising a change whenever it moves.</summary>
@@ -72,6 +100,16 @@ public abstract class ServiceBase : IMuzeService
     public abstract ServiceCapabilities Capabilities { get; }
     public string? LastError { get; protected set; }
     public event Action<IMuzeService>? StateChanged;
+    public virtual ServiceAccount? Account => null;
+    public virtual IServiceAuthenticator? Authenticator => null;
+    public virtual IReadOnlyList<ServiceSettingDescriptor> Settings => [];
+
+    /// <summary>What the program offers the service (settings, secrets, caches, the network); null until
+    /// the service is registered.</summary>
+    protected ServiceEnvironment? HostEnvironment { get; private set; }
+
+    /// <summary>Hands the service the program's environment; the registry does this on registering it.</summary>
+    internal void Attach(ServiceEnvironment environment) => HostEnvironment = environment;
 
     public ServiceConnectionState State
     {
@@ -92,8 +130,11 @@ public abstract class ServiceBase : IMuzeService
         return Task.CompletedTask;
     }
 
+    /// <summary>Signs out by disconnecting; a service that keeps an account forgets it as well.</summary>
+    public virtual Task SignOutAsync(CancellationToken cancellationToken = default) => DisconnectAsync(cancellationToken);
+
     /// <summary>Stops waiting on a sign-in that was started and not finished.</summary>
-    protected virtual void AbandonSignIn()
+    public virtual void AbandonSignIn()
     {
         if (State == ServiceConnectionState.SigningIn) State = ServiceConnectionState.SignedOut;
     }

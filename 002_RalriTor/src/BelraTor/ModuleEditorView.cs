@@ -253,6 +253,9 @@ public partial class ModuleEditorView : IViewMenuContext
         TooltipElement.Attach(sign, "Whether a positive mapped value gets a leading “+” — what tells a reader the control has a negative half");
         string SignText() => signed ? "Signed: on" : "Signed: off";
         void RefreshSign() => signLabel.SetText(SignText());
+        void Apply() => SetReadout(module, new Readout(ParseFloat(minField.Text), ParseFloat(maxField.Text), ParseInt(decimalsField.Text),
+            unitField.Text ?? "", formatField.Text ?? "", signed, Readout.ParseChoices(choicesField.Text)));
+        void ClearOverride() => SetReadout(module, Readout.None);
 
         void CloseAnd(Action work)
         {

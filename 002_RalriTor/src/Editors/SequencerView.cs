@@ -15,7 +15,7 @@ using GustUI.Resources;
 using GustUI.Templated;
 using GustUI.TraitValues;
 using GustUI.Traits;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using Selbevex.Core;
 using GustUI.Models;
 using Xna = Microsoft.Xna.Framework;
@@ -486,10 +486,10 @@ namespace RalriTor
             var items = new List<MenuItemModel>();
             foreach (var item in TfxPlacements)
             {
-                var placement = item.placement;
+                var placement = item.Placement;
                 items.Add(new MenuItemModel
                 {
-                    Text = item.label,
+                    Text = item.Label,
                     Enabled = TfxLaneMath.Find(channel, placement) == null,
                     Action = _ => AddTfxLane(channelId, placement),
                 });
@@ -552,7 +552,7 @@ namespace RalriTor
                 ? StaticResources.Theme.SurfaceBorder
                 : new Xna.Color(40, 40, 50);
 
-        private (ChainDevice, ModuleInstance, PortDescriptor)? ResolveLaneTarget(
+        private (ChainDevice Device, ModuleInstance Instance, PortDescriptor Desc)? ResolveLaneTarget(
             Channel channel, AutomationLane lane)
         {
             if (SendMath.IsLevelLane(lane))
@@ -606,7 +606,7 @@ namespace RalriTor
             return null;
         }
 
-        private static float BeatsToPixel(double beats, float bw, float pan)
+        private float BeatsToPixel(double beats, float bw, float pan)
         {
             return (float)(beats / PatternBeats.PerBar) * bw - pan;
         }
@@ -616,7 +616,7 @@ namespace RalriTor
             return (localX + pan) / bw * PatternBeats.PerBar;
         }
 
-        private static float ValueToLocalY(float value, PortDescriptor desc, float h)
+        private float ValueToLocalY(float value, PortDescriptor desc, float h)
         {
             float range = desc.Max - desc.Min;
             if (range <= 0f) range = 1f;
@@ -628,7 +628,7 @@ namespace RalriTor
         // input, so the timeline graph — raw parameter space on its vertical axis —
         // and the readout both plot what the lane row's editor reads. The live
         // param itself is unaffected: it reads the raw automation value.
-        private static float ShownLaneValue(AutomationLane lane, float stored)
+        private float ShownLaneValue(AutomationLane lane, float stored)
         {
             return LaneTransformMath.ToParam(lane.Transform, stored);
         }

@@ -26,7 +26,7 @@ public sealed partial class SampleClipEditorPanel
         sample.Cues = SampleEditMapping.Normalize(cues, shownAudio.Frames);
         if (SampleClipSource.SameCues(sample, clip.Sample)) return;
         history.BreakCoalescing();
-        history.Do(new SetSampleClipEdit(channel.Id, clip.Id, sample, Description: description));
+        history.Do(new SetSampleClipEdit(channel.Id, clip.Id, sample, description: description));
         history.BreakCoalescing();
         lastValues = ""; // the region set has changed under the view
     }
@@ -48,7 +48,7 @@ public sealed partial class SampleClipEditorPanel
             (double)played / (regionEnd - regionStart) * SampleClipMath.RegionTicks(sample)) : 0;
         history.BreakCoalescing();
         history.Do(new SetSampleClipEdit(channel.Id, clip.Id, sample,
-            NewChannelStepOffset: offset, Description: "start clip at cue"));
+            newOffsetTicks: offset, description: "start clip at cue"));
         history.BreakCoalescing();
     }
     /// <summary>Select one cue's stretch, up to the next cue or the end of the sample.</summary>
@@ -88,7 +88,7 @@ public sealed partial class SampleClipEditorPanel
         if (sample.IntroStart == clip.Sample.IntroStart) return null;
         history.BreakCoalescing();
         history.Do(new SetSampleClipEdit(channel.Id, clip.Id, sample,
-                                         Description: description));
+                                         description: description));
         history.BreakCoalescing();
         lastValues = "";
         return null;

@@ -45,6 +45,8 @@ internal sealed class AutomationRecorder
         this.song = song;
         this.history = history;
         if (history is not null) history.Changed += OnHistoryChanged;
+        Engine.Recording = () => IsRecording;
+        Engine.GestureEnded = () => pass?.Release(HeardBeat());
     }
 
     public void Detach()

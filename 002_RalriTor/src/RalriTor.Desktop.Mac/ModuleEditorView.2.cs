@@ -338,7 +338,7 @@ public partial class ModuleEditorView : IViewMenuContext
         }
 
         FilePicker.Open(".wav,.sf2,.ezsf,.sfz");
-        var picked = FilePicker.TakePicked();
+        (string FileName, byte[] Bytes)? picked = FilePicker.TakePicked();
         if (picked == null) return;
 
         string format = ContentFormats.FromExtension(picked.Value.FileName);

@@ -8,7 +8,7 @@ using GustUI.Models;
 using GustUI.Resources;
 using GustUI.TraitValues;
 using GustUI.Traits;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using Microsoft.Xna.Framework;
 
 namespace RalriTor;

@@ -209,7 +209,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
             "Loop the section the playhead is in (it becomes the selection); with keyboard jamming off");
     }
 
-    private int TimelineTop => modal.ContentTop;
+    private int TimelineTop => (int)modal.ContentTop;
 
     private bool HorizontalScrollbarNeeded => scrollbar is null || scrollbar.IsNeeded;
 
@@ -299,7 +299,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         return "{\"ok\":true,\"open\":" + (clipEditor.IsOpen ? "true" : "false")
              + ",\"clip\":" + (SampleClipEditorPanel.EditedClipId is { } cid ? "\"" + cid + "\"" : "null")
              + ",\"found\":" + (edited is not null ? "true" : "false")
-             + ",\"channel\":" + (edited is { } f ? JsonSerializer.Serialize(f.Channel.Name) : "null")
+             + ",\"channel\":" + (edited is { } f ? JsonSerializer.Serialize(f.channel.Name) : "null")
              + ",\"marked\":" + (markedClipId is { } mid ? "\"" + mid + "\"" : "null")
              + ",\"sample\":" + (clipEditor.IsOpen ? clipEditor.StateJson() : "null") + "}";
     }

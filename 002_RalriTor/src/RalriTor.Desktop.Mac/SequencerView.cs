@@ -55,8 +55,6 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private const int ToolbarButtonStep = 30;
     private const int CostStripHeight = 14;
     private const bool ShowMixerStrip = false;
-    internal static Guid? OpenStackChannelId;
-    internal static Guid? SelectedChannelId;
     internal static Guid? SelectedLaneId;
     internal static bool GlobalMiniRoll;
     private int rowHeight;
@@ -95,10 +93,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private const float MinLoopSeamTileWidth = 18f;
     private const float RenderBarHeight = 2f;
     private const int TfxCodeMinHeight = 14;
-    private readonly WindowElement window;
     private readonly RalriTorGame studioGame;
-    private readonly SequencerModel model;
-    private ModalWindowElement modal;
     private ModalWindowElement builtModal;
     private static TVVector preservedModalPosition;
     private static TVVector preservedModalSize;
@@ -149,7 +144,6 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private VerticalScrollbarElement vScrollbar;
     private FilledRectangleElement stripPanel;
     private MixerStripView mixerStrip;
-    private PatternExplorerPanel patternExplorer;
     private SampleClipEditorPanel clipEditor;
     private Guid? markedClipId;
     private readonly System.Collections.Generic.List<FilledRectangleElement> rowStripes;
@@ -218,11 +212,9 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private readonly Stopwatch transportClock;
     private double transportOriginBars;
     private double pausedAtBars;
-    private bool playing;
     private readonly Dictionary<int, SequencerBlockVm> blockIndex;
     private readonly HashSet<Guid> visiblePatternScratch;
     private HashSet<Guid> publishedVisiblePatterns;
-    private readonly EditHistory editHistory;
     private readonly Dictionary<WaveformSourceId, CachedWave> waveCache;
     private bool wavesEnabled;
     private WaveformRenderMode waveRenderMode;
@@ -292,14 +284,6 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private SequencerBlockBinder blockBinderInstance;
     private const float EditMarkHeight = 4f;
     private int nextWaveGroup;
-    private FruitPopupMenu channelMenu;
-    private int headerDoubleClickRow;
-    private readonly Stopwatch headerDoubleClickClock;
-    private Guid? pendingPanelOpenChannelId;
-    private bool pendingOpenStack;
-    private bool pendingOpenExplorer;
-    private readonly Stopwatch pendingPanelOpenClock;
-    private double pendingPanelOpenDelaySeconds;
     private FilledRectangleElement dragDropGhost;
     private FilledRectangleElement dragDropBadge;
     private TextElement dragDropBadgeText;
@@ -352,8 +336,6 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private FruitPopupMenu laneMenu;
     private readonly System.Collections.Generic.List<AddLaneRowView> addLaneRows;
     private readonly System.Collections.Generic.List<AddLaneRowView> addTfxRows;
-    private FilledRectangleElement addChannelRow;
-    private FruitPopupMenu addChannelPopup;
     private readonly System.Collections.Generic.List<OverlayCurveView> overlayCurves;
     private FruitPopupMenu addLanePopup;
     private LaneBandView dragLaneBand;

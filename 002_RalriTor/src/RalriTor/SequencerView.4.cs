@@ -310,7 +310,7 @@ namespace RalriTor
                         (startBar + length) * Selbevex.Core.SongTiming.TicksPerBar,
                         index, index));
 
-                    PatternClip clip = new() { Bar = startBar, LengthBars = length, PatternId = pattern.Id };
+                    LoopClip clip = new() { Bar = startBar, LengthBars = length, PatternId = pattern.Id };
                     edits.Add(new AddPatternClipEdit(channel.Id, pattern, clip));
                     tookNotes.Add(channel.Id);
                 }
@@ -518,7 +518,7 @@ namespace RalriTor
                     trickDragResultStart = region.StartBeats;
 
                     // A slider value changes at once on press; the other parts wait for the drag to move.
-                    if (part == TrickPart.Start || part == TrickPart.End)
+                    if (part == TrickPart.StartSlider || part == TrickPart.EndSlider)
                         ApplyTrickDrag(band, localX, localY);
 
                     band.Strip.CapturePointer();

@@ -6,7 +6,7 @@ using GustUI.Elements;
 using GustUI.Resources;
 using GustUI.Traits;
 using GustUI.TraitValues;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using RalriTor.Data;
 
 namespace RalriTor;

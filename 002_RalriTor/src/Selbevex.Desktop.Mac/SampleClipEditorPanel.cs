@@ -6,7 +6,7 @@ using GustUI.Models;
 using GustUI.Resources;
 using GustUI.Traits;
 using GustUI.TraitValues;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using System;
@@ -505,7 +505,7 @@ public sealed partial class SampleClipEditorPanel
         Item("Redo", Symbol.redo, MelodyRedo),
         Item("Pin every note", Symbol.push_pin, () => MelodyEdit(m => m.PinAll())),
         Item("Reset the notes to what is detected", Symbol.restart_alt, () => MelodyEdit(m => m.Reset())),
-        Item("Make the melody on a new channel", Symbol.piano, () => Report(MakeMelody())),
+        Item("Make the melody on a new channel", Symbol.piano, () => Report(MakeMelody(null))),
         Item("Leave Sequence melody", Symbol.close, LeaveMelody),
     };
 

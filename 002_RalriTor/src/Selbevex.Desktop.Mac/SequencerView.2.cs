@@ -57,7 +57,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
             clipEditor = new SampleClipEditorPanel(window, model, editHistory, fontSmall, TogglePlay)
             {
                 SendCuesToPads = SendCuesToPadsAsync,
-                MakeChopKit = MakeChopKitAsync,
+                MakeChopKit = CuesToPadsAsync,
             };
             if (preservedClipEditorOpen)
             {
@@ -83,7 +83,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         rulerPanel.ElementTrait<OnMouseButtonHeldDown>().Set(new TVEvent<ClickEventArgs>(HandleRulerHeld));
         rulerPanel.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(HandleRulerRelease));
         rulerPanel.AddTrait<OnPointerCaptureCancelled>().Set(new TVEvent<ClickEventArgs>(HandleRulerCancel));
-        BindRightDragMarquee(rulerPanel, allowTempoHere: true);
+        BindRightDragMarquee(rulerPanel, acrossAllChannels: true);
         rulerPanel.AddTrait<CursorTrait>().Set(new TVText("SongPosition"));
         timelinePanel.AddChild(rulerPanel, "ruler");
         BuildMarkerLane();
@@ -104,7 +104,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         bodyPanel.AddTrait<OnPointerCaptureCancelled>().Set(new TVEvent<ClickEventArgs>(HandleTimelineCancel));
         bodyPanel.AddTrait<OnScrollWheelChanged>().Set(new TVEvent<ScrollEventArgs>(HandleScroll));
         BindMiddleDragPan();
-        BindRightDragMarquee(bodyPanel, allowTempoHere: false);
+        BindRightDragMarquee(bodyPanel, acrossAllChannels: false);
         timelinePanel.AddChild(bodyPanel, "body");
 
         // Per-channel backgrounds: alternating stripes.

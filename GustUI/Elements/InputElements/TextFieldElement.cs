@@ -30,6 +30,37 @@ public class TextFieldElement : Element
         Set<SizeTrait>(new TVVector(width, height));
     }
 
+    /// <summary>A box painted with <paramref name="fill"/> and a border of <paramref name="borderSize"/> in <paramref name="borderColor"/>.</summary>
+    public TextFieldElement(float x, float y, float width, float height, TVFill fill, int borderSize, TVColor borderColor)
+        : this(x, y, width, height)
+    {
+        Fill = fill;
+        BorderSize = borderSize;
+        if (borderColor != null) BorderColour = borderColor.Value;
+        borderSource = borderColor;
+    }
+
+    private TVColor borderSource;
+
+    /// <summary>Paints the box instead of the theme's colours, when set.</summary>
+    public TVFill Fill { get; set; }
+
+    public int BorderSize { get; set; } = 1;
+
+    /// <summary>The text's colour; the theme's when not set.</summary>
+    public TVColor TextColor { get; set; }
+
+    /// <summary>The text's colour, as a plain colour.</summary>
+    public Color? Ink { get; set; }
+
+    /// <summary>The box's colour, at rest and while it has the keyboard.</summary>
+    public Color? Surface { get; set; }
+    public Color? SurfaceFocused { get; set; }
+
+    /// <summary>The border's colour, at rest and while it has the keyboard.</summary>
+    public Color? BorderColour { get; set; }
+    public Color? BorderFocusedColour { get; set; }
+
     public int MaxLength { get; set; } = 256;
 
     public string Placeholder { get; set; } = "";
@@ -159,9 +190,21 @@ public class TextFieldElement : Element
         var draw = StaticResources.DrawManager;
         var b = Bounds;
         bool focused = HasFocus;
-        draw.DrawRoundedRectangle(b, 4, focused ? StaticResources.Theme.AccentSelection : StaticResources.Theme.SurfaceBorder);
-        var inner = new RectangleF(b.X + 1, b.Y + 1, b.Width - 2, b.Height - 2);
-        draw.DrawRoundedRectangle(inner, 3, StaticResources.Theme.SurfaceBackdrop);
+        var theme = StaticResources.Theme;
+        var border = focused ? BorderFocusedColour ?? theme.AccentSelection : borderSource?.Value ?? BorderColour ?? theme.SurfaceBorder;
+        float edge = Math.Max(0, BorderSize);
+        var inner = new RectangleF(b.X + edge, b.Y + edge, b.Width - edge * 2, b.Height - edge * 2);
+        if (Fill != null)
+        {
+            Fill.Draw(draw, b);
+            if (edge > 0) draw.DrawRectangleOutline(b, edge, border);
+        }
+        else
+        {
+            if (edge > 0) draw.DrawRoundedRectangle(b, 4, border);
+            draw.DrawRoundedRectangle(inner, 3, focused ? SurfaceFocused ?? Surface ?? theme.SurfaceBackdrop : Surface ?? theme.SurfaceBackdrop);
+        }
+        var ink = TextColor?.Value ?? Ink ?? theme.BodyText;
 
         var font = Font ?? StaticResources.Theme.UiFontSecondary;
         var sprite = StaticResources.FontManager.Get(font);
@@ -186,10 +229,10 @@ public class TextFieldElement : Element
                     float w = StaticResources.FontManager.Measure(font, text).X;
                     draw.DrawFilledRectangle(new RectangleF(x, y, w, lineHeight), StaticResources.Theme.AccentSelection * 0.45f);
                 }
-                draw.DrawText(sprite, text, new Vector2(MathF.Round(x), y), StaticResources.Theme.BodyText);
+                draw.DrawText(sprite, text, new Vector2(MathF.Round(x), y), ink);
             }
             if (focused && blink.Elapsed.TotalMilliseconds % 1000 < 550)
-                draw.DrawFilledRectangle(new RectangleF(x + caretX, y + 1, 1, lineHeight - 2), StaticResources.Theme.BodyText);
+                draw.DrawFilledRectangle(new RectangleF(x + caretX, y + 1, 1, lineHeight - 2), ink);
             draw.PopClip();
         }
         DrawChildren();

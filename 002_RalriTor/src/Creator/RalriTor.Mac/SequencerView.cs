@@ -202,25 +202,25 @@ public partial class SequencerView
             {
                 Text = "Cut", Icon = UIFont.Icon(UIFont.Symbol.SingleCut), EnabledWhen = hasSelection,
                 Shortcut = new InputManager.KeyboardShortcut(XnaKeys.X, InputManager.KeyboardModifiers.Control),
-                Action = _ => CutSelection(closeGap: false),
+                Action = _ => CutSelection(collapse: false),
             },
             new MenuItemModel
             {
                 Text = "Cut and close the gap", Icon = UIFont.Icon(UIFont.Symbol.SingleCut), EnabledWhen = hasSelection,
                 Shortcut = new InputManager.KeyboardShortcut(XnaKeys.X, InputManager.KeyboardModifiers.Control, InputManager.KeyboardModifiers.Shift),
-                Action = _ => CutSelection(closeGap: true),
+                Action = _ => CutSelection(collapse: true),
             },
             new MenuItemModel
             {
                 Text = "Paste", Icon = UIFont.Icon(UIFont.Symbol.SinglePaste), EnabledWhen = canPaste,
                 Shortcut = new InputManager.KeyboardShortcut(XnaKeys.V, InputManager.KeyboardModifiers.Control),
-                Action = _ => PasteAtSelection(pushRest: false),
+                Action = _ => PasteAtSelection(insert: false),
             },
             new MenuItemModel
             {
                 Text = "Paste, pushing the rest right", Icon = UIFont.Icon(UIFont.Symbol.SinglePaste), EnabledWhen = canPaste,
                 Shortcut = new InputManager.KeyboardShortcut(XnaKeys.V, InputManager.KeyboardModifiers.Control, InputManager.KeyboardModifiers.Shift),
-                Action = _ => PasteAtSelection(pushRest: true),
+                Action = _ => PasteAtSelection(insert: true),
             },
             new MenuItemModel { Text = "" },
             new MenuItemModel
@@ -285,13 +285,13 @@ public partial class SequencerView
             {
                 Text = "Cut", Icon = UIFont.Icon(UIFont.Symbol.SingleCut),
                 Shortcut = new InputManager.KeyboardShortcut(XnaKeys.X, InputManager.KeyboardModifiers.Control),
-                Action = _ => { SelectBlock(block); CutSelection(closeGap: false); },
+                Action = _ => { SelectBlock(block); CutSelection(collapse: false); },
             },
             new MenuItemModel
             {
                 Text = "Paste", Icon = UIFont.Icon(UIFont.Symbol.SinglePaste), Enabled = HasClipboard,
                 Shortcut = new InputManager.KeyboardShortcut(XnaKeys.V, InputManager.KeyboardModifiers.Control),
-                Action = _ => { SelectBlock(block); PasteAtSelection(pushRest: false); },
+                Action = _ => { SelectBlock(block); PasteAtSelection(insert: false); },
             },
             new MenuItemModel
             {

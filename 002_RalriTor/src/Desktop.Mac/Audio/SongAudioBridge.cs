@@ -379,7 +379,7 @@ public static class SongAudioBridge
         gcPauseAtSubmit = GC.GetTotalPauseDuration();
     }
 
-    public static void RequestPlay(double fromBar, bool countIn = false)
+    public static void RequestPlay(double fromBar, bool countIn = false, bool respectLoop = true)
     {
         if (renderer == null || sound == null)
             return;
@@ -388,7 +388,7 @@ public static class SongAudioBridge
         if (countIn && MetronomeSettings.CountInBars > 0)
             metronome.BeginCountIn(MetronomeSettings.CountInBars, renderer.BeatsPerBar, renderer.BarFrames);
         int loopBars = renderer.PlayExtentBars;
-        if (loopBars > 0 && fromBar >= loopBars)
+        if (respectLoop && loopBars > 0 && fromBar >= loopBars)
             fromBar = 0;
         startBar = Math.Floor(fromBar);
         pump!.Play(startBar);

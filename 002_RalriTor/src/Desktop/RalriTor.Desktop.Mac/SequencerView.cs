@@ -44,14 +44,14 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
             ?? (samplePitch ? SampleClipPitchLane.Descriptor : null)
             ?? new PortDescriptor { Id = lane.ParamId, Name = lane.ParamId, Direction = PortDirection.Input, Rate = PortRate.Control, Min = 0f, Max = 1f };
         band.Desc = descriptor;
-        TextElement labelText = SequencerView.MakeText(labelValue, this.fontSmall, new TVColor(() => target.HasValue || samplePitch ? GustUI.Resources.StaticResources.Theme.BodyText : GustUI.Resources.StaticResources.Theme.SecondaryText), 96f);
+        TextElement labelText = MakeText(labelValue, this.fontSmall, new TVColor(() => target.HasValue || samplePitch ? GustUI.Resources.StaticResources.Theme.BodyText : GustUI.Resources.StaticResources.Theme.SecondaryText), 96f);
         ((Trait<TVVector>)labelText.ElementTrait<PositionTrait>()).Set(new TVVector(4f, 5f));
         gutter.AddChild((Element) labelText, "label");
         Guid laneId    = lane.Id;
         Guid channelId = channel.Id;
         bool trickOn   = SequencerView.TrickModeLaneIds.Contains(lane.Id);
         FilledRectangleElement trickButton = new FilledRectangleElement(SequencerView.DepthBlockWaveBase, 4, SequencerView.RulerHeight, 14, (TVFill) (trickOn ? this.soloOnFill : this.toggleOffFill), 0, null);
-        TextElement trickText = SequencerView.MakeText("Trick", this.fontSmall, trickOn ? this.onIconText : this.toggleOffText, 34f);
+        TextElement trickText = MakeText("Trick", this.fontSmall, trickOn ? this.onIconText : this.toggleOffText, 34f);
         ((Trait<TVHorizontalAlignment>)trickText.ElementTrait<HorizontalAlignmentTrait>()).Set(new TVHorizontalAlignment { Alignment = GustUI.TraitValues.HorizontalAlignment.Center });
         trickButton.AddChild((Element) trickText, "label");
         ((Trait<TVEvent<ClickEventArgs>>)trickButton.ElementTrait<OnMouseRelease>()).Set(new TVEvent<ClickEventArgs>(_ => this.ToggleTrickMode(band)));
@@ -60,7 +60,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         band.TrickText   = trickText;
         TooltipElement.Attach((Element) trickButton, "Trick mode: show this lane's tricks as clips you can move, resize and re-rate, and draw the lane with them applied. Off, you edit the raw points and the tricks sit faintly behind.");
         FilledRectangleElement removeButton = new FilledRectangleElement(this.GutterWidth - 22, 4, SequencerView.MarkerLaneHeight, 14, (TVFill) new TVFillSolidColor(new Microsoft.Xna.Framework.Color(70, 44, 48)), 1, new Microsoft.Xna.Framework.Color(76, 76, 94));
-        TextElement removeText = SequencerView.MakeText("x", this.fontSmall, this.toggleOnText, 16f);
+        TextElement removeText = MakeText("x", this.fontSmall, this.toggleOnText, 16f);
         ((Trait<TVHorizontalAlignment>)removeText.ElementTrait<HorizontalAlignmentTrait>()).Set(new TVHorizontalAlignment { Alignment = GustUI.TraitValues.HorizontalAlignment.Center });
         removeButton.AddChild((Element) removeText, "x");
         ((Trait<TVEvent<ClickEventArgs>>)removeButton.ElementTrait<OnMouseRelease>()).Set(new TVEvent<ClickEventArgs>(_ =>
@@ -114,7 +114,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         int            rowLeftInset = this.LaneIndentOf(channel.Id);
         FilledRectangleElement row = new FilledRectangleElement(rowLeftInset, y, this.GutterWidth - rowLeftInset, 24, (TVFill) new TVFillSolidColor(() => GustUI.Resources.StaticResources.Theme.SurfaceHeader), 1, () => GustUI.Resources.StaticResources.Theme.SurfaceBorder);
         this.gutterPanel.AddChild((Element) row, "laneadd-" + channel.Id);
-        TextElement label = SequencerView.MakeText("+ Add lane", this.fontSmall, new TVColor(new Microsoft.Xna.Framework.Color(140, 200, 255)), (float) (this.GutterWidth - 8));
+        TextElement label = MakeText("+ Add lane", this.fontSmall, new TVColor(new Microsoft.Xna.Framework.Color(140, 200, 255)), (float) (this.GutterWidth - 8));
         ((Trait<TVVector>) label.ElementTrait<PositionTrait>()).Set(new TVVector(6f, 5f));
         row.AddChild((Element) label, "label");
         Guid id = channel.Id;

@@ -1207,7 +1207,7 @@ public sealed class WaveBrowser
             var play = new FilledRectangleElement(4, 16, 18, 22,
                 new TVFillSolidColor(new Color(42, 42, 54)), 1, new Color(70, 70, 86));
             play.SwallowsPointer = true;
-            play.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ =>
+            play.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(args =>
             {
                 if (PreviewFeedback.IsActive(key)) PlayInTime.Stop();
                 else _ = PreviewAsync(item, select: false);

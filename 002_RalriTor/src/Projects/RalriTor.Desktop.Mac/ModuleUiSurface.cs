@@ -218,7 +218,7 @@ public sealed partial class ModuleUiSurface
     // The fan's half-angle follows Width, its centre line the mid level and its edges the side level, turned
     // by Pan. The two meters read the module's correlation and balance taps.
 
-    private sealed class StereoSurface
+    private sealed partial class StereoSurface
     {
         public int w;
         public int h;
@@ -251,7 +251,7 @@ public sealed partial class ModuleUiSurface
         /// <summary>
         /// A glow curve of this field's size, already parented to the scene box.
         /// </summary>
-        internal GlowCurveElement GlowLine(string key, Color colour, int thickness)
+        internal GlowCurveElement Outline(string key, Color colour, int thickness = 1)
         {
             var line = new GlowCurveElement { LineColor = colour, ShowFill = false, Glow = false,
                                               Thickness = Math.Max(1, thickness) };
@@ -269,7 +269,7 @@ public sealed partial class ModuleUiSurface
         /// <para>Straight ahead is screen-up and positive turns to the right, so the sine carries the x offset and
         /// the cosine the y offset.</para>
         /// </summary>
-        internal Vector2 FieldPoint(float degrees, float length)
+        internal Vector2 At(float degrees, float length)
         {
             float from = degrees * MathF.PI / 180f;
 
@@ -279,7 +279,7 @@ public sealed partial class ModuleUiSurface
         /// <summary>
         /// One comparison bar with its title, reading and end labels; returns the bar, the reading and the bar's top.
         /// </summary>
-        internal (FilledRectangleElement bar, TextElement value, int barTop) MeterPair(string key, string label, string leftEnd,
+        internal (FilledRectangleElement bar, TextElement value, int barTop) Meter(string key, string label, string leftEnd,
                                                                                         string rightEnd, int top)
         {
             owner.Caption(box, $"{key}-label", label, dim, meterLeft, top, meterWidth);
@@ -334,7 +334,7 @@ public sealed partial class ModuleUiSurface
                 // -1 at the left edge to +1 at the right.
                 float edge = index / 24f * 2f - 1;
                 float reach = radius * (level + (edgeLevel - level) * MathF.Abs(edge));
-                Vector2 rim = FieldPoint(centre + edge * angle, Math.Max(0, reach));
+                Vector2 rim = At(centre + edge * angle, Math.Max(0, reach));
 
                 edgePoints.Add(rim);
                 fanPoints.Add(new Vector2(cx, cy));
@@ -343,7 +343,7 @@ public sealed partial class ModuleUiSurface
 
             fan.Points = fanPoints;
             this.edge.Points = angle <= 0.01f
-                ? new List<Vector2>([new Vector2(cx, cy), FieldPoint(centre, radius * level)])
+                ? new List<Vector2>([new Vector2(cx, cy), At(centre, radius * level)])
                 : edgePoints;
 
             string policy = $"width {ValueUnits.Percent(width)}   mid {ValueUnits.Percent(mid)}";
@@ -540,7 +540,7 @@ public sealed partial class ModuleUiSurface
     }
     // ---- The level bars: a gain module's tick per lane, and peak-held levels from its levelL/levelR meters ------
 
-    private sealed class LevelBarsSurface
+    private sealed partial class LevelBarsSurface
     {
         public int left;
         public int scaleW;
@@ -572,7 +572,7 @@ public sealed partial class ModuleUiSurface
             => theme.BodyText;
 
         /// <summary>Colour for the level bars, taken from the current theme.</summary>
-        internal Color BarColour()
+        internal Color TraceColor
             => theme.BodyText;
 
         /// <summary>Recomputes every tick and bar from the live ports, when any of them actually moved.</summary>

@@ -13,7 +13,7 @@ namespace RalriTor;
 
 public sealed partial class ModuleUiSurface
 {
-    private sealed class adc
+    private sealed class MotionCurveView
     {
         public Guid channel;
         public bool playing;
@@ -31,15 +31,15 @@ public sealed partial class ModuleUiSurface
         public TextElement? rightLabel;
         public TextElement? yLabel;
         public string? drawnKey;
-        public ModuleUiSurface hhf;
+        public ModuleUiSurface owner;
         public int left;
         public int top;
         public FilledRectangleElement? dot;
         public int dotSize;
 
-        internal (Guid, bool) hhg() => (channel, playing);
-        internal Color hhh() => theme.BodyText;
-        internal void hhi()
+        internal (Guid, bool) Live() => (channel, playing);
+        internal Color CaptionColour() => theme.BodyText;
+        internal void Sync()
         {
             if (layout is null)
             {
@@ -69,7 +69,7 @@ public sealed partial class ModuleUiSurface
                 drawnKey = null;
             }
 
-            (double, double)? phase = hhf.LivePhase(channel, core);
+            (double, double)? phase = owner.LivePhase(channel, core);
             double position = phase is { } p ? p.Item1 : 1;
 
             string key = position + "|" + phase.HasValue;
@@ -84,18 +84,18 @@ public sealed partial class ModuleUiSurface
             dot!.Set<PositionTrait>(new TVVector(cx - dotSize / 2f, cy - dotSize / 2f));
             dot.Opacity = phase.HasValue ? 1 : 0.45f;
         }
-        internal void hhj(Guid channelId, bool isPlaying) { channel = channelId; playing = isPlaying; hhi(); }
+        internal void SyncLive(Guid channelId, bool isPlaying) { channel = channelId; playing = isPlaying; Sync(); }
     }
-    private sealed partial class acz
+    private sealed partial class StepGridView
     {
-        internal void hgo()
+        internal void SyncStepGrid()
         {
             if (drag is null)
             {
-                shown = hgl();
+                shown = StoredPattern();
             }
 
-            double swing = hgn();
+            double swing = Swing();
             string key = shown.ToString(32) + "|" + shown.Length + "|" + ModuleUiSurface.SettingsKey(core, port) + "|" + swing;
             if (key == drawnKey)
             {
@@ -105,7 +105,7 @@ public sealed partial class ModuleUiSurface
             drawnKey = key;
 
             int totalGates = shown.Length;
-            int strong = Math.Max(1, (int)Math.Round(1 / Math.Max(1e-6, hgm().Beats)));
+            int strong = Math.Max(1, (int)Math.Round(1 / Math.Max(1e-6, Division().Beats)));
             for (int i = 1; i < 32; i++)
             {
                 dividers[i].Opacity = i % strong == 0 ? 1f : 0.35f;
@@ -116,14 +116,14 @@ public sealed partial class ModuleUiSurface
             {
                 bool used = i < gates.Count;
                 bars[i].Visible = used;
-                ends[i].Visible = used && hge.Interactive;
+                ends[i].Visible = used && owner.Interactive;
                 if (used)
                 {
-                    int left = (int)hgi(gates[i].Start) + 2 * gap;
-                    int right = (int)hgi(gates[i].End) - 2 * gap;
+                    int left = (int)Boundary(gates[i].Start) + 2 * gap;
+                    int right = (int)Boundary(gates[i].End) - 2 * gap;
                     bars[i].Set<PositionTrait>(new TVVector(left, bottom - footH));
                     bars[i].Set<SizeTrait>(new TVVector(Math.Max(2, right - left), footH));
-                    ends[i].Set<PositionTrait>(new TVVector((int)hgi(gates[i].End) - edgeW, top));
+                    ends[i].Set<PositionTrait>(new TVVector((int)Boundary(gates[i].End) - edgeW, top));
                 }
             }
 
@@ -145,26 +145,26 @@ public sealed partial class ModuleUiSurface
 
             level.Points = points;
 
-            int patternX = (int)hgi(totalGates);
+            int patternX = (int)Boundary(totalGates);
             veil.Visible = totalGates < 32;
             veil.Set<PositionTrait>(new TVVector(patternX, top));
             veil.Set<SizeTrait>(new TVVector(Math.Max(1, right - patternX), plotH));
 
-            marker.Set<PositionTrait>(new TVVector(Math.Min(patternX, right - markerW), top - hge.S(6)));
-            tab.Set<PositionTrait>(new TVVector(Math.Clamp(patternX - tabW / 2, left - tabW / 2, right - tabW), top - tabH - hge.S(2)));
-            tabHandle.Set<PositionTrait>(new TVVector(Math.Clamp(patternX - tabW / 2 - hge.S(4), 0, w - tabW - hge.S(8)), 0));
+            marker.Set<PositionTrait>(new TVVector(Math.Min(patternX, right - markerW), top - owner.S(6)));
+            tab.Set<PositionTrait>(new TVVector(Math.Clamp(patternX - tabW / 2, left - tabW / 2, right - tabW), top - tabH - owner.S(2)));
+            tabHandle.Set<PositionTrait>(new TVVector(Math.Clamp(patternX - tabW / 2 - owner.S(4), 0, w - tabW - owner.S(8)), 0));
 
             int hits = shown.Gates().Count;
-            readout.Set<TextTrait>(new TVText("Pattern " + (hgk() + 1) + "  ·  " + hits + (hits == 1 ? " gate" : " gates")));
-            stepsText.Set<TextTrait>(new TVText(totalGates + " × " + hgm().Label));
+            readout.Set<TextTrait>(new TVText("Pattern " + (PatternIndex() + 1) + "  ·  " + hits + (hits == 1 ? " gate" : " gates")));
+            stepsText.Set<TextTrait>(new TVText(totalGates + " × " + Division().Label));
         }
-        internal float hgp(float screenX)
+        internal float PlotPosition(float screenX)
         {
             Vector2 left = surface.GetActualXnaPosition();
             return Math.Clamp((screenX - left.X) / Math.Max(1, plotW), 0, 0.99999f);
         }
-        internal void hgq(StepGridEdit edit) { drag = edit; shown = drag.Result; drawnKey = null; hgo(); }
-        internal void hgr(float screenX)
+        internal void BeginDrag(StepGridEdit edit) { drag = edit; shown = drag.Result; drawnKey = null; SyncStepGrid(); }
+        internal void DragTo(float screenX)
         {
             if (drag is null)
             {
@@ -174,12 +174,12 @@ public sealed partial class ModuleUiSurface
             Vector2 left = surface.GetActualXnaPosition();
             float stepPosition = drag.Gesture == StepGridGesture.Length
                 ? Math.Clamp((screenX - left.X) / Math.Max(1, plotW), 0, 1)
-                : hgp(screenX);
+                : PlotPosition(screenX);
             drag.MoveTo(stepPosition);
             shown = drag.Result;
-            hgo();
+            SyncStepGrid();
         }
-        internal void hgs()
+        internal void EndDrag()
         {
             if (drag is null)
             {
@@ -188,37 +188,37 @@ public sealed partial class ModuleUiSurface
 
             StepGridEdit edit = drag;
             drag = null;
-            if (edit.Result.Equals(hgl()) && StepPattern.IsStored(core, hgk()))
+            if (edit.Result.Equals(StoredPattern()) && StepPattern.IsStored(core, PatternIndex()))
             {
                 drawnKey = null;
-                hgo();
+                SyncStepGrid();
                 return;
             }
 
             var before = new Dictionary<string, float>(core.Params);
-            edit.Result.Write(core, hgk());
-            hge.CommitComponentParams?.Invoke(core, before, new Dictionary<string, float>(core.Params),
+            edit.Result.Write(core, PatternIndex());
+            owner.CommitComponentParams?.Invoke(core, before, new Dictionary<string, float>(core.Params),
                 edit.Gesture == StepGridGesture.Hold ? "hold gate"
                 : edit.Gesture == StepGridGesture.Length ? "pattern length"
                 : "edit steps");
             drawnKey = null;
-            hgo();
+            SyncStepGrid();
         }
-        internal void hgt(Element element, Func<float, StepGridEdit> press, string cursor)
+        internal void AddDirectedDrag(Element element, Func<float, StepGridEdit> press, string cursor)
         {
             element.ElementTrait<OnMousePress>().Set(new(args =>
             {
                 element.CapturePointer();
-                hgq(press(args.MouseState.X));
+                BeginDrag(press(args.MouseState.X));
             }));
-            element.ElementTrait<OnMouseButtonHeldDown>().Set(new(args => hgr(args.MouseState.X)));
-            element.ElementTrait<OnMouseRelease>().Set(new(args => hgs()));
+            element.ElementTrait<OnMouseButtonHeldDown>().Set(new(args => DragTo(args.MouseState.X)));
+            element.ElementTrait<OnMouseRelease>().Set(new(args => EndDrag()));
             element.AddTrait<CursorTrait>().Set(new(cursor));
         }
-        internal StepGridEdit hgw(float sx) => StepGridEdit.Press(hgl(), hgp(sx));
-        internal StepGridEdit hgx(float sx) => StepGridEdit.Press(hgl(), hgp(sx));
-        internal StepGridEdit hgy(float a) => StepGridEdit.PressLength(hgl(), hgl().Length / 32f);
-        internal void hgz()
+        internal StepGridEdit PaintEdit(float sx) => StepGridEdit.Press(StoredPattern(), PlotPosition(sx));
+        internal StepGridEdit GateEndEdit(float sx) => StepGridEdit.Press(StoredPattern(), PlotPosition(sx));
+        internal StepGridEdit LengthEdit(float a) => StepGridEdit.PressLength(StoredPattern(), StoredPattern().Length / 32f);
+        internal void SyncPlayhead()
         {
             if (layout.PositionPort.Length == 0 || channel == Guid.Empty)
             {
@@ -227,34 +227,34 @@ public sealed partial class ModuleUiSurface
             }
 
             if (!SongAudioBridge.TapsLive
-                || !SongAudioBridge.CopyTapSamples(channel, core.Id, layout.PositionPort, hge.stepTap)
+                || !SongAudioBridge.CopyTapSamples(channel, core.Id, layout.PositionPort, owner.stepTap)
                 || !playing)
             {
                 playhead.Visible = false;
                 return;
             }
 
-            float[] tap = hge.stepTap;
+            float[] tap = owner.stepTap;
             int step = Math.Clamp((int)(tap[tap.Length - 1] * 32), 0, 31);
-            int from = (int)hgi(step);
-            int to = (int)hgi(step + 1);
+            int from = (int)Boundary(step);
+            int to = (int)Boundary(step + 1);
             playhead.Visible = true;
             playhead.Set<PositionTrait>(new TVVector(from, top));
             playhead.Set<SizeTrait>(new TVVector(Math.Max(1, to - from), plotH));
         }
-        internal void hha(Guid channelId, bool isPlaying)
+        internal void SyncSamples(Guid channelId, bool isPlaying)
         {
             channel = channelId;
             playing = isPlaying;
             if (drag is null)
             {
-                hgo();
+                SyncStepGrid();
             }
 
-            hgz();
+            SyncPlayhead();
         }
     }
-    private sealed class adb
+    private sealed class ScopeView
     {
         public bool master;
         public Element notLive;
@@ -266,13 +266,13 @@ public sealed partial class ModuleUiSurface
         public int plotW;
         public int plotH;
         public TextElement timeText;
-        internal void hhd(Guid channel)
+        internal void Sync(Guid channel)
         {
             bool live = master || SongAudioBridge.TapsLive;
             notLive.Visible = !live;
             if (!live)
             {
-                trace.Points = new();
+                trace.Points = new List<Vector2>();
                 return;
             }
 
@@ -285,7 +285,7 @@ public sealed partial class ModuleUiSurface
                 Array.Clear(samples);
             }
 
-            ScopeView view = ScopeTrigger.Find(samples, sampleRate);
+            var view = ScopeTrigger.Find(samples, sampleRate);
             points.Clear();
             int segments = Math.Max(2, plotW / 2);
             for (int i = 0; i <= segments; i++)
@@ -295,11 +295,11 @@ public sealed partial class ModuleUiSurface
                 points.Add(new Vector2(plotW * i / (float)segments, plotH / 2f * (1 - sample)));
             }
 
-            trace.Points = new(points);
+            trace.Points = new List<Vector2>(points);
             string time = ValueUnits.Format(ValueUnit.Seconds, view.Length / (float)sampleRate);
             timeText.Set<TextTrait>(new TVText(view.Triggered ? ValueUnits.Format(ValueUnit.Hertz, sampleRate / view.PeriodSamples) + "  ·  " + time : time));
         }
-        internal void hhe(Guid channelId, bool a) { hhd(channelId); }
+        internal void SyncLive(Guid channelId, bool a) { Sync(channelId); }
     }
     private struct acp
     {

@@ -15,7 +15,6 @@ namespace RalriTor.Data;
 
 public static partial class ControlCommandExecutor
 {
-    private enum GestureKind { Click, Move, Key, MouseDown, DragMove, MouseUp, Scroll }
 
     private static void SetWindowState(ControlCommand cmd)
     {
@@ -144,7 +143,7 @@ public static partial class ControlCommandExecutor
         if (!ControlPointerGate.IsPointerPath(cmd.Path, cmd.Method))
             return false;
 
-        bool minimized = WindowControlBridge.GetState().Minimized;
+        bool minimized = WindowControlBridge.GetState().Iconic;
         var rootSize = StaticResources.RootWindow is { } root
             ? root.GetSize()
             : new TVVector(-1, -1);

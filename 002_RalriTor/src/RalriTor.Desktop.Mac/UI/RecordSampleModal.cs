@@ -13,7 +13,7 @@ using GustUI.Elements.InputElements;
 using GustUI.Resources;
 using GustUI.Traits;
 using GustUI.TraitValues;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using Microsoft.Xna.Framework;
 
 namespace RalriTor;

@@ -64,12 +64,12 @@ public static partial class ControlCommandExecutor
         }
 
         var chosen = PublishModuleModal.PreviewForControl();
-        var source = chosen.HasValue ? chosen.Value.Source : null;
+        var source = chosen.HasValue ? chosen.Value.Selection : null;
 
         Complete(cmd, ControlResult.Json(
             "{\"ok\":true,\"module\":" + System.Text.Json.JsonSerializer.Serialize(found.Name)
             + ",\"moduleId\":\"" + found.Id + "\",\"version\":" + PublishedModuleRegistry.NextVersionFor(found.Id)
-            + ",\"previewFrom\":\"" + (chosen.HasValue && chosen.Value.UsedSelection ? "selection" : "default") + "\""
+            + ",\"previewFrom\":\"" + (chosen.HasValue && chosen.Value.FromSelection ? "selection" : "default") + "\""
             + ",\"publishAs\":" + (PublishModuleModal.PublishAsForControl() is { } pub ? "\"" + pub + "\"" : "null")
             + ",\"publishingModuleId\":" + (PublishModuleModal.PublishingModuleIdForControl() is { } render ? "\"" + render + "\"" : "null")
             + ",\"selection\":" + (source == null ? "null" : System.Text.Json.JsonSerializer.Serialize(SelectionPreview.Describe(source))) + "}", 200));
@@ -96,7 +96,7 @@ public static partial class ControlCommandExecutor
         if (module == null)
         {
             Complete(cmd, ControlResult.Json("{\"ok\":true,\"rendered\":false,\"previewFrom\":\""
-                + (preview.Value.UsedSelection ? "selection" : "default") + "\"}", 200));
+                + (preview.Value.FromSelection ? "selection" : "default") + "\"}", 200));
 
             return;
         }
@@ -110,7 +110,7 @@ public static partial class ControlCommandExecutor
 
         Complete(cmd, ControlResult.Json(
             "{\"ok\":true,\"rendered\":true"
-            + ",\"previewFrom\":\"" + (preview.Value.UsedSelection ? "selection" : "default") + "\""
+            + ",\"previewFrom\":\"" + (preview.Value.FromSelection ? "selection" : "default") + "\""
             + ",\"shape\":" + System.Text.Json.JsonSerializer.Serialize(module.Shape ?? "")
             + ",\"seconds\":" + module.Seconds.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
             + ",\"rawPeak\":" + module.RawPeak.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture)

@@ -109,7 +109,7 @@ public static class UpdateService
         if (central == null)
             return;
         var signedIn = central.HasSignIn;
-        central.StateChanged += _ =>
+        central.StateChanged += service =>
         {
             var now = central.HasSignIn;
             if (now == signedIn)

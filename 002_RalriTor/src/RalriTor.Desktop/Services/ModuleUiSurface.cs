@@ -149,7 +149,7 @@ namespace RalriTor
 
             var points = LfoShape.Read(lfo);
             int grabbed = -1;
-            void SyncCurve() => curve.Set(LfoShape.Legalise(points), "BuildLfoEditor");
+            void SyncCurve() => curve.Points = LfoShape.Legalise(points).Select(p => new Vector2(p.X * w, (1f - p.Y) * h)).ToList();
 
             if (Interactive) {
                 handles.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(args => {
@@ -169,7 +169,7 @@ namespace RalriTor
                 },
                 ApplyMulti = () => {
                     SyncCurve();
-                    foreach (var child in handles.GetChildren().ToList()) handles.RemoveChild(child);
+                    foreach (var child in handles.Children.Items.ToList()) handles.RemoveChild(child);
                     for (int i = 0; i < points.Count; i++) {
                         int hx = (int)(points[i].X * (w - curve.Thickness) - curve.Thickness / 2f);
                         int hy = (int)((1f - points[i].Y) * h - curve.Thickness / 2f);
@@ -239,7 +239,7 @@ namespace RalriTor
             ex += widths[3] + gap;
             var shapeBox = EditorField(box, ex, y + pad, widths[4], innerH, accent);
             FieldText(shapeBox, "Shape", widths[4], new Color(180, 186, 202));
-            if (Interactive) Press(shapeBox, BuildPresetMenu);
+            if (Interactive) Press(shapeBox, () => OpenLfoShapes?.Invoke(lfo));
             TooltipElement.Attach(shapeBox, "Load a saved shape, or save this one");
 
             void RefreshLfoStrip() {
@@ -283,12 +283,12 @@ namespace RalriTor
                     },
                     RefreshLfoStrip, () => CommitParam?.Invoke());
                 // A click on the mode opens its list.
-                Press(modeField, () => ChoiceMenu(modeField, LfoParams.ModeNames, mode.Scalar,
+                Press(modeField, () => ChoiceMenu.Open(modeField, LfoParams.ModeNames, (int)MathF.Round(mode.Scalar),
                     i => {
                         mode.Scalar = i;
                         CommitParam?.Invoke();
                         RefreshLfoStrip();
-                    }, (_, __, ___) => { }, null));
+                    }));
                 DragField(phaseBox, () => (LfoParams.Phase(lfo), 1f, 0f, 359f,
                         v => WriteParam?.Invoke(spec.ComponentSlot, "phase", v)),
                     RefreshLfoStrip, () => CommitParam?.Invoke());
@@ -429,7 +429,7 @@ namespace RalriTor
 
             // Declared meters take a bay on the right edge; knobs fill the rest.
             var declared = MeterStack.Declared(owner);
-            float bay = MeterStack.BayWidth(declared.Select(m => m.display));
+            float bay = MeterStack.BayWidth(declared.Select(m => m.Meter));
             int knobSize = S(34);
             int pitch = S(50);
             int rowPitch = S(54);
@@ -444,9 +444,9 @@ namespace RalriTor
                 BuildCardKnob(owner, controls[i], kx, ky, knobSize, card);
             }
             // One meter stack per owning module.
-            foreach (var stack in declared.GroupBy(m => m.owner.Id))
-                meters.Build(card, stack.First().owner,
-                    stack.Select(m => m.display),
+            foreach (var stack in declared.GroupBy(m => m.Component.Id))
+                meters.Build(card, stack.First().Component,
+                    stack.Select(m => m.Meter),
                     w - S(bay), top - S(2), h - top - S(4));
             currentItem = outerOwner;
         }

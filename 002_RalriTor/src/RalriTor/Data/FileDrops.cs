@@ -41,7 +41,7 @@ namespace RalriTor.Data
             return false;
         }
 
-        static Element Root => GustUI.Resources.StaticResources?.RootWindow;
+        static Element Root => GustUI.Resources.StaticResources.RootWindow;
 
         /// <summary>The active window's space is in GustUI units, which the client canvas is not.</summary>
         public static Vector2 ClientToGustUi(int clientX, int clientY)

@@ -70,7 +70,7 @@ public static class PackArt
             Texture2D? texture = null;
             try
             {
-                if (GustUI.Resources.StaticResources?.GraphicsDevice != null)
+                if (GustUI.Resources.StaticResources.GraphicsDevice != null)
                     using (var stream = new MemoryStream(bytes))
                         texture = Texture2D.FromStream(GustUI.Resources.StaticResources.GraphicsDevice, stream);
             }

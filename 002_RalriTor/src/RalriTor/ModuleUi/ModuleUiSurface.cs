@@ -57,7 +57,7 @@ namespace RalriTor
                             ModuleUiMath.ToggleGroup(spec.TargetGroupId ?? "", spec, modules ?? System.Linq.Enumerable.Empty<UiElementSpec>(), Hidden!);
                     }
                     generation++;
-                    StableIds.PulseHidden();
+                    Rebuild(); OnGroupsChanged?.Invoke();
                 }));
                 button.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ =>
                     Apply(ModuleUiMath.IsToggleActive(spec, Hidden!))));
@@ -151,7 +151,7 @@ namespace RalriTor
 
                 if (Interactive) AttachTypedEntry(knob, valueLabel, binding, entry);
 
-                entry.ApplyLive = v => binding.Component!.LiveValue = v;
+                entry.ApplyLive = v => knob.LiveValue = v;
 
                 if (Interactive && ModDepthProvider != null)
                 {
@@ -226,8 +226,8 @@ namespace RalriTor
                 {
                     cell.ElementTrait<OnMousePress>().Set(new TVEvent<ClickEventArgs>(_ =>
                     {
-                        binding.Component!.DisplayOverlay = null;             // first touch steps the REAL param
-                        binding.Component.CommittedValue = ComponentKeyboard.ChoiceValue(index, binding.Desc);
+                        binding.Commit?.Invoke();             // first touch steps the REAL param
+                        binding.Write(ParamText.ChoiceValue(binding.Component!, binding.Desc, index));
                         Arm(binding.Desc);
                         generation++;
                     }));
@@ -302,9 +302,9 @@ namespace RalriTor
             else
                 button.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ =>
                 {
-                    Chooser.Open(button, options, w, index =>
+                    ChoiceMenu.Open(button, options, ParamText.ChoiceIndex(binding.Component!, binding.Desc, binding.Read()), index =>
                     {
-                        binding.Component!.CommittedValue = ComponentKeyboard.ChoiceValue(index, binding.Desc);
+                        binding.Write(ParamText.ChoiceValue(binding.Component!, binding.Desc, index));
                         Arm(binding.Desc);
                         generation++;
                     });

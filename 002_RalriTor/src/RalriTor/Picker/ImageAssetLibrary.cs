@@ -131,7 +131,7 @@ namespace RalriTor.Data
             {
                 var asset = Find(key);
                 if (asset != null && !string.IsNullOrEmpty(asset.Data)
-                    && GustUI.Resources.StaticResources?.GraphicsDevice != null)
+                    && GustUI.Resources.StaticResources.GraphicsDevice != null)
                 {
                     using var stream = new MemoryStream(Convert.FromBase64String(asset.Data));
                     texture = Texture2D.FromStream(GustUI.Resources.StaticResources.GraphicsDevice, stream);

@@ -302,7 +302,7 @@ public static partial class ControlCommandExecutor
     }
 
     static string ShortcutsJson() {
-        var input = GustUI.Resources.StaticResources?.InputManager;
+        var input = GustUI.Resources.StaticResources.InputManager;
         int active = input?.ActiveHookScope ?? 0;
         var stack  = input?.HookScopes ?? (IReadOnlyList<int>)Array.Empty<int>();
         var screens = ShortcutRegistry.All()

@@ -10,7 +10,7 @@ using GustUI.Extensions;
 using GustUI.Resources;
 using GustUI.TraitValues;
 using GustUI.Traits;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using Microsoft.Xna.Framework;
 
 using TT = GustUI.Elements.TextTabsElement;
@@ -283,7 +283,7 @@ internal static class ServicesTab
                 var logout = new BasicButtonElement("Log out", () => StaticResources.Theme.BodyText,
                     fill: new TVSmartFill { States = StaticResources.Theme.NeutralButtonStates },
                     relativePos: new TVVector(0f, y), fixedSize: new TVVector(110f, 26f),
-                    onClick: new TVEvent<ClickEventArgs>(_ => { _ = service.SignOutAsync(); refreshStatus(); Rebuild(); resize(); }));
+                    onClick: new TVEvent<ClickEventArgs>(args => { _ = service.SignOutAsync(); refreshStatus(); Rebuild(); resize(); }));
                 logout.Set(new FontTrait(PreferencesModal.Body));
                 host.AddChild(logout, "logout");
                 y += 30f;

@@ -1388,7 +1388,7 @@ internal static class PackStoreView
             Color.White,
             new TraitValues.TVSmartFill { States = StaticResources.Theme.PositiveButtonStates },
             new TraitValues.TVVector(0, 0), new TraitValues.TVVector(120, RailWidth),
-            new TraitValues.TVEvent<TraitValues.ClickEventArgs>(_ =>
+            new TraitValues.TVEvent<TraitValues.ClickEventArgs>(args =>
             {
                 if (!busy) _ = InstallStudioPackAsync(window, product, studio);
             }));

@@ -96,7 +96,7 @@ public static class ClipGlueService
         if (work.Count == 0)
             return (null!, "Select two or more clips on one channel to glue them", 0);
 
-        if (!mixedAsSample && work.Any(g => g.Kind == ClipGlueKind.PatternMix))
+        if (!mixedAsSample && work.Any(g => g.Kind == ClipGlueKind.Mixed))
             return (null!, "Can't glue pattern and sample clips together", 0);
 
         // One pass over the clips of every group that renders audio decides the whole glue: a single bank

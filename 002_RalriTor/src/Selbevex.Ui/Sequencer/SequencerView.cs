@@ -375,7 +375,7 @@ namespace RalriTor
 
             if (presetPackArtPick != null)
             {
-                var art = FilePicker.TakePicked();
+                (string Name, byte[] Data)? art = FilePicker.TakePicked();
                 if (art != null)
                 {
                     var onArt = presetPackArtPick;
@@ -388,7 +388,7 @@ namespace RalriTor
 
             if (contentPackPickPending)
             {
-                var picked = FilePicker.TakePicked();
+                (string Name, byte[] Data)? picked = FilePicker.TakePicked();
                 if (picked != null)
                 {
                     contentPackPickPending = false;
@@ -402,7 +402,7 @@ namespace RalriTor
 
             if (PublishLoopPackModal.WantsPickedFile)
             {
-                var picked = FilePicker.TakePicked();
+                (string Name, byte[] Data)? picked = FilePicker.TakePicked();
                 if (picked != null)
                 {
                     PublishLoopPackModal.AttachDemo(picked.Value.Name, picked.Value.Data);
@@ -412,7 +412,7 @@ namespace RalriTor
 
             if (contentPackPublishPending)
             {
-                var picked = FilePicker.TakePicked();
+                (string Name, byte[] Data)? picked = FilePicker.TakePicked();
                 if (picked != null)
                 {
                     contentPackPublishPending = false;
@@ -428,7 +428,7 @@ namespace RalriTor
 
             if (moduleBundlePickPending)
             {
-                var picked = FilePicker.TakePicked();
+                (string Name, byte[] Data)? picked = FilePicker.TakePicked();
                 if (picked != null)
                 {
                     moduleBundlePickPending = false;

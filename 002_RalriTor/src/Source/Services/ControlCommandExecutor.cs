@@ -541,7 +541,7 @@ namespace RalriTor.Data
                               RalriTor.Audio.LoopPreview.IsLooping,
                 ["looping"] = RalriTor.Audio.LoopPreview.IsLooping,
                 // Where the loop's playhead is, in heard bar units.
-                ["heardBarsNow"] = bwp(PlayInTime.HeardBarsNow())
+                ["heardBarsNow"] = Double(PlayInTime.HeardBarsNow())
             };
             var p = PlayInTime.Last;
             if (p != null)
@@ -561,19 +561,19 @@ namespace RalriTor.Data
                     ["songBpm"] = p.SongBpm,
                     ["keepPitch"] = p.KeepPitch,
                     ["transportPlaying"] = p.TransportPlaying,
-                    ["clickBars"] = bwp(p.ClickBars),
-                    ["submitBars"] = bwp(p.SubmitBars),
+                    ["clickBars"] = Double(p.ClickBars),
+                    ["submitBars"] = Double(p.SubmitBars),
                     ["algorithm"] = p.Algorithm,
                     ["sourceHz"] = p.SourceHz,
                     ["fittedHz"] = p.FittedHz,
-                    ["anchorBar"] = bwp(p.AnchorBar),
+                    ["anchorBar"] = Double(p.AnchorBar),
                     ["startOffsetFrames"] = p.StartOffsetFrames,
                     ["barFrames"] = p.BarFrames,
                     ["stretchMs"] = p.StretchMs,
                     // Where the loop will stand when it comes back to its top, and
                     // the phase error an entry would wear.
-                    ["heardBarsAtLoopTop"] = bwp(p.HeardBarsAtLoopTop),
-                    ["phaseErrorMs"] = bwp(p.PhaseErrorMs)
+                    ["heardBarsAtLoopTop"] = Double(p.HeardBarsAtLoopTop),
+                    ["phaseErrorMs"] = Double(p.PhaseErrorMs)
                 };
             }
             return j;

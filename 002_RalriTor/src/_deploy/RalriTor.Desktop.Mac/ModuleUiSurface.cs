@@ -117,7 +117,7 @@ public sealed partial class ModuleUiSurface
         Texture2D? texture = null;
         try
         {
-            if (GustUI.Resources.StaticResources?.GraphicsDevice is not null)
+            if (GustUI.Resources.StaticResources.GraphicsDevice is not null)
             {
                 using var stream = new MemoryStream(Convert.FromBase64String(base64));
                 texture = Texture2D.FromStream(GustUI.Resources.StaticResources.GraphicsDevice, stream);

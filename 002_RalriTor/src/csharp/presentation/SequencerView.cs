@@ -15,7 +15,7 @@ namespace RalriTor
 {
     public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISequencerGutterHost
     {
-        private void SelectChannel(Channel channel, Guid? laneId, bool fromHeader)
+        private void SelectChannel(Channel channel, Guid? laneId = null, bool fromHeader = false)
         {
             if (channel == null) return;
 

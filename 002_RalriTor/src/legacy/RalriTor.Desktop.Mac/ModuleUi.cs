@@ -13,11 +13,11 @@ namespace RalriTor;
 
 public sealed partial class ModuleUiSurface
 {
-    private sealed partial class PathBinding
+    private sealed partial class WavetableDisplayState
     {
         internal void Refresh(bool force)
         {
-            var device = gzy.DeviceProvider?.Invoke();
+            var device = surface.DeviceProvider?.Invoke();
 
             ModuleInstance? osc;
             if (!force && device is not null && device == resolvedFor && resolved is not null
@@ -39,7 +39,7 @@ public sealed partial class ModuleUiSurface
                 return;
             }
 
-            extractionCache ??= new(gzy.WaveBankProvider?.Invoke());
+            extractionCache ??= new(surface.WaveBankProvider?.Invoke());
 
             int table = (int)ModuleUiMath.ResolveInput(device!, osc, "table", 0);
             float pos = ModuleUiMath.ResolveInput(device!, osc, "position", 0);
@@ -68,7 +68,7 @@ public sealed partial class ModuleUiSurface
             lastDesignKey = designKey;
 
             float[][] frames = WavetableInspection.ImportedFrames(imported)
-                ?? haf(osc)
+                ?? ResolveDesignFrames(osc)
                 ?? WavetableInspection.Frames(table, source, extractionCache, mode);
             if (frames.Length == 0)
             {
@@ -79,7 +79,7 @@ public sealed partial class ModuleUiSurface
 
             int n = Math.Clamp(w, 48, 192);
             var pts = new List<Vector2>(n);
-            hae(pts, WavetableInspection.Read(frames, pos, warp, warpAmt, n, morph, morphAmt),
+            AddTrace(pts, WavetableInspection.Read(frames, pos, warp, warpAmt, n, morph, morphAmt),
                 Math.Clamp(pos, 0, 1), false);
             curve.Points = pts;
 
@@ -93,26 +93,26 @@ public sealed partial class ModuleUiSurface
                 float at = layers == 1 ? 1 : i / (float)(layers - 1);
                 int frame = (int)MathF.Round(at * (frames.Length - 1));
                 var p = new List<Vector2>();
-                hae(p, WavetableInspection.Read(frames, frame / (float)Math.Max(1, frames.Length - 1), warp, warpAmt, Math.Clamp(w / 2, 32, 72), morph, morphAmt), at, shade);
+                AddTrace(p, WavetableInspection.Read(frames, frame / (float)Math.Max(1, frames.Length - 1), warp, warpAmt, Math.Clamp(w / 2, 32, 72), morph, morphAmt), at, shade);
                 stackLayers[i].Points = p;
                 shade = !shade;
             }
             for (int i = layers; i < stackLayers.Count; i++) stackLayers[i].Points = new List<Vector2>();
         }
 
-        internal void Poll(Guid id, bool changed)
+        internal void ApplyLiveDirect(Guid id, bool changed)
         {
             int tick = this.tick + 1; this.tick = tick;
             if (tick % 3 == 0) Refresh(false);
         }
 
-        internal void Rebuild()
+        internal void ApplyMulti()
         {
             Refresh(true);
         }
     }
 
-    private sealed class FilterBinding
+    private sealed class TableDesignerState
     {
         public string? tipText;
         public ModuleInstance? osc;
@@ -124,12 +124,12 @@ public sealed partial class ModuleUiSurface
         public Color accent;
         public int polls;
 
-        internal void Tip(ClickEventArgs args)
+        internal void OnEnter(ClickEventArgs args)
         {
             TooltipElement.Show(tipText!, args.GlobalMousePosition.AsXna);
         }
 
-        internal void Poll()
+        internal void Refresh()
         {
             var recipe = WavetableDesign.Read(osc!);
             string id = recipe?.FamilyId ?? "";
@@ -166,20 +166,20 @@ public sealed partial class ModuleUiSurface
         }
 
 
-        internal void Click()
+        internal void OnPress()
         {
             surface.OpenTableDesigner?.Invoke(osc!, accent);
         }
 
-        internal void Hover(Guid id, bool entered)
+        internal void ApplyLiveDirect(Guid id, bool entered)
         {
             int polls = this.polls + 1; this.polls = polls;
 
-            if (polls % 12 == 0) Poll();
+            if (polls % 12 == 0) Refresh();
         }
     }
 
-    private sealed class ADSRBinding
+    private sealed class EnvelopeGraphState
     {
         public UiElementSpec spec = null!;
         public ModuleUiSurface surface = null!;
@@ -253,7 +253,7 @@ public sealed partial class ModuleUiSurface
             };
         }
 
-        internal void PlayChanged(Guid channelId, bool playing)
+        internal void ApplyLiveDirect(Guid channelId, bool playing)
         {
             if (ampEnvId is null)
             {
@@ -546,7 +546,7 @@ public sealed partial class ModuleUiSurface
         }
     }
 
-    private sealed partial class SpectrumBinding
+    private sealed partial class DelayTapTimeline
     {
         public ChainDevice? device;
         public EffectDeclaration? effect;
@@ -556,7 +556,7 @@ public sealed partial class ModuleUiSurface
         public DelaySettings shown;
         public FilledRectangleElement layer = null!;
 
-        public ModuleUiSurface hbw = null!;
+        public ModuleUiSurface owner = null!;
 
         public int w, h;
         public Color grid, dim, accent, well;

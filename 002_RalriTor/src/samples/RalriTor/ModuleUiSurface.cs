@@ -20,7 +20,7 @@ namespace RalriTor
         private void BuildPackPicker(UiElementSpec spec, int x, int y, int w, int h)
         {
             var state = new PackPickerState();
-            state.owner = this;
+            state.surface = this;
             state.spec = spec;
             var (controlHeight, valueBandTop, valueBandHeight) = Rows(state.spec, h);
             var card = new FilledRectangleElement();
@@ -59,7 +59,7 @@ namespace RalriTor
         {
             var state = new PackItemNameState();
             state.spec = spec;
-            state.owner = this;
+            state.surface = this;
             TVFont font = state.spec.TextSize > 0f ? AuthorFont(state.spec) : fontBody;
             state.label = Text("", font, new Func<Color>(state.LabelColour), w);
             state.label.ElementTrait<PositionTrait>().Set(new TVVector(x, y));
@@ -72,7 +72,7 @@ namespace RalriTor
         private void BuildSlider(UiElementSpec spec, int x, int y, int w, int h)
         {
             var state = new SliderState();
-            state.owner = this;
+            state.surface = this;
             state.binding = Bind(spec);
             PortDescriptor desc = state.binding?.Desc;
             var (controlHeight, valueBandTop, valueBandHeight) = Rows(spec, h);
@@ -137,7 +137,7 @@ namespace RalriTor
         private void BuildToggle(UiElementSpec spec, int x, int y, int w, int h)
         {
             var state = new ToggleState();
-            state.owner = this;
+            state.surface = this;
             ToggleStyle style = spec.ToggleStyle == ToggleStyle.Switch && spec.Compact ? ToggleStyle.Chip : spec.ToggleStyle;
             if (style != ToggleStyle.Switch)
             {
@@ -184,7 +184,7 @@ namespace RalriTor
         {
             var state = new ToggleFaceState();
             state.style = style;
-            state.owner = this;
+            state.surface = this;
             state.binding = Bind(spec);
             state.onFill = Colour(spec.AccentColor, StateChip.MuteOn);
             state.offFill = string.IsNullOrEmpty(spec.FillColor) ? StateChip.OffFill : Colour(spec.FillColor, StateChip.OffFill);
@@ -233,7 +233,7 @@ namespace RalriTor
         {
             var state = new WavetableDisplayState();
             state.spec = spec;
-            state.owner = this;
+            state.surface = this;
             state.w = w;
             state.h = h;
             state.accent = Colour(state.spec.AccentColor, DefaultAccent);
@@ -241,7 +241,7 @@ namespace RalriTor
             card.ElementTrait<PositionTrait>().Set(new TVVector(x, y));
             card.ElementTrait<SizeTrait>().Set(new TVVector(state.w, state.h));
             card.ElementTrait<BackgroundFillTrait>().Set(
-                new TVFillRoundedColor(new Func<Color>(state.FillColour), 0, new Func<Color>(state.BorderColour), 1));
+                new TVFillRoundedColor(new Func<Color>(state.FaceColor), 0, new Func<Color>(state.AccentColor), 1));
             Canvas.AddChild(card, "wtdisplay-" + state.spec.Id.ToString());
             state.stackLayers = new List<GlowCurveElement>();
             for (int i = 0; i < CardInset; i++)
@@ -294,7 +294,7 @@ namespace RalriTor
         private void BuildTableDesigner(UiElementSpec spec, int x, int y, int w, int h)
         {
             var state = new TableDesignerState();
-            state.owner = this;
+            state.surface = this;
             ChainDevice device = DeviceProvider?.Invoke();
             state.osc = device == null ? null : ModuleUiMath.ResolveComponent(device, spec.ComponentSlot);
             if (state.osc == null || root == null)
@@ -329,7 +329,7 @@ namespace RalriTor
         {
             var state = new EnvelopeGraphState();
             state.spec = spec;
-            state.owner = this;
+            state.surface = this;
             state.h = h;
             state.w = w;
             state.accent = Colour(state.spec.AccentColor, DefaultAccent);
@@ -337,7 +337,7 @@ namespace RalriTor
             card.ElementTrait<PositionTrait>().Set(new TVVector(x, y));
             card.ElementTrait<SizeTrait>().Set(new TVVector(state.w, state.h));
             card.ElementTrait<BackgroundFillTrait>().Set(
-                new TVFillRoundedColor(new Func<Color>(state.FillColour), 0, new Func<Color>(state.BorderColour), 1));
+                new TVFillRoundedColor(new Func<Color>(state.Fill), 0, new Func<Color>(state.Accent), 1));
             Canvas.AddChild(card, "envgraph-" + state.spec.Id.ToString());
             state.curve = new GlowCurveElement { LineColor = state.accent, FillColor = state.accent, Thickness = Math.Max(1, S(2f)) };
             state.curve.ElementTrait<PositionTrait>().Set(new TVVector(0f, 0f));

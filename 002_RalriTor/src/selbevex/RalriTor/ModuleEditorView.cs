@@ -151,7 +151,7 @@ public partial class ModuleEditorView : IViewMenuContext
         return device.Components.Count == 0 ? (Vector2.Zero, Vector2.Zero) : (min, max);
     }
 
-    private (Vector2 Min, Vector2 Max) GraphBoundsModel()
+    private (Vector2 Origin, Vector2 Max) GraphBoundsModel()
     {
         (var min, var max) = NodeBoundsModel();
         foreach (var isInput in new[] { true, false })

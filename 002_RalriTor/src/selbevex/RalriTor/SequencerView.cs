@@ -52,7 +52,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     bool ISequencerBlockHost.wavesEnabled => wavesEnabled;
     WaveformRenderMode ISequencerBlockHost.waveRenderMode => waveRenderMode;
     bool ISequencerBlockHost.GlobalMiniRoll => GlobalMiniRoll;
-    Dictionary<Guid, (float Lo, float Hi)> ISequencerBlockHost.miniRollPitchRangeCache => miniRollPitchRangeCache;
+    Dictionary<Guid, (float, float)> ISequencerBlockHost.miniRollPitchRangeCache => miniRollPitchRangeCache;
     CachedWave ISequencerBlockHost.GetWaveData(Selbevex.Audio.WaveformSourceId id, bool forceOverlay) => GetWaveData(id, forceOverlay);
     void ISequencerBlockHost.BindFades(BlockView view, SequencerBlockVm block, float width, int blockHeight, bool resizable)
         => BindFades(view, block, width, blockHeight, resizable);

@@ -19,8 +19,8 @@ namespace RalriTor
     {
         private void BuildDecayGraph(UiElementSpec spec, int x, int y, int w, int h)
         {
-            Color accent = this.Colour(spec.AccentColor, this.DefaultAccent);
-            Color face = this.Colour(spec.FillColor, this.DefaultKnobFace);
+            Color accent = Colour(spec.AccentColor, this.DefaultAccent);
+            Color face = Colour(spec.FillColor, this.DefaultKnobFace);
             Color plotLine = ModuleUiSurface.Blend(face, this.DimText, 0.22f);
             Color textLine = this.DimText;
             FilledRectangleElement plot = new FilledRectangleElement();
@@ -36,13 +36,18 @@ namespace RalriTor
             int top = this.S(24f);
             int bottom = h - this.S(20f);
             int plotW = Math.Max(1, right - left), plotH = Math.Max(1, bottom - top);
+            // The plot's scale: levels run from 0 dB at its top to DecayCeiling dB down at its bottom (a height map's
+            // 0..1 spans that as 0..100 dB down). The readouts: the tail reaches -60 dB between DecayLow and DecayLowEnd
+            // seconds; the top band settles DecayHighFloor dB down, too deep to name a -60 dB time.
+            const float DecayCeiling = 100f, DecayLow = 1f, DecayLowEnd = 2f, DecayHighFloor = -48f;
+            float DecayY(float db) => plotH * Math.Clamp(Math.Abs(db) / DecayCeiling, 0f, 1f);
             // 0dB and -60dB reference lines give the traces a scale.
             plot.AddChild(new FilledRectangleElement(left, top, plotW, 1,
                 (TVFill)new TVFillSolidColor(plotLine)), "zero");
             int y60 = top + (int)Math.Round(DecayY(-60f));
             plot.AddChild(new FilledRectangleElement(left, y60, plotW, 1,
                 (TVFill)new TVFillSolidColor(plotLine)), "sixty");
-            TextElement sixtyLabel = this.Text("-60 dB", this.fontSmall, textLine, (float)this.S(60f));
+            TextElement sixtyLabel = Text("-60 dB", this.fontSmall, textLine, (float)this.S(60f));
             ((Trait<TVVector>)sixtyLabel.ElementTrait<PositionTrait>()).Set(
                 new TVVector((float)(right - this.S(44f)), (float)(y60 - this.S(16f))));
             plot.AddChild(sixtyLabel, "sixty-label");
@@ -63,10 +68,10 @@ namespace RalriTor
             ((Trait<TVVector>)tail.ElementTrait<PositionTrait>()).Set(new TVVector((float)left, (float)top));
             ((Trait<TVVector>)tail.ElementTrait<SizeTrait>()).Set(new TVVector((float)plotW, (float)plotH));
             plot.AddChild(tail, "tail");
-            TextElement readout = this.Text("", this.fontSmall, () => this.BodyText, (float)this.S(200f));
+            TextElement readout = Text("", this.fontSmall, () => this.BodyText, (float)this.S(200f));
             ((Trait<TVVector>)readout.ElementTrait<PositionTrait>()).Set(new TVVector((float)left, (float)this.S(4f)));
             plot.AddChild(readout, "rt60");
-            TextElement highReadout = this.Text("", this.fontSmall, textLine, (float)this.S(160f));
+            TextElement highReadout = Text("", this.fontSmall, textLine, (float)this.S(160f));
             ((Trait<TVVector>)highReadout.ElementTrait<PositionTrait>()).Set(
                 new TVVector((float)(right - this.S(160f)), (float)this.S(4f)));
             ((Trait<TVHorizontalAlignment>)highReadout.ElementTrait<HorizontalAlignmentTrait>()).Set(
@@ -75,21 +80,21 @@ namespace RalriTor
             TextElement[] ticks = new TextElement[3];
             for (int i = 0; i < ticks.Length; i++)
             {
-                ticks[i] = this.Text("", this.fontSmall, textLine, (float)this.S(60f));
+                ticks[i] = Text("", this.fontSmall, textLine, (float)this.S(60f));
                 plot.AddChild(ticks[i], "tick-" + i);
             }
             (float low, float lowEnd, float highFloorDb, float ceiling)? drawn = null;
             Action update = () =>
             {
                 for (int i = 0; i < 3; i++)
-                    ticks[i].IsVisible = false;
+                    ticks[i].Visible = false;
                 if (spec.HeightMapId != Guid.Empty)
                 {
                     drawn = (DecayLow, DecayLowEnd, DecayHighFloor, DecayCeiling);
                     tail.Width = plotW;
                     tail.Height = plotH;
                     tail.Points = HeightMapMath.SampleCurve(
-                        HeightMapResolver.Resolve(this.DeviceProvider?.Invoke(), spec), 64, v => DecayY(v * 100f));
+                        HeightMapResolver.Resolve(this.DeviceProvider?.Invoke(), spec), 64, plotW, v => DecayY(v * 100f));
                     tail.InvalidateGeometry();
                     high.Width = plotW;
                     high.Height = plotH;
@@ -137,7 +142,7 @@ namespace RalriTor
         }
         private void BuildXYPad(UiElementSpec spec, int x, int y, int w, int h)
         {
-            Color accent = this.Colour(spec.AccentColor, this.DefaultAccent);
+            Color accent = Colour(spec.AccentColor, this.DefaultAccent);
             // Transparent host around the pad.
             FilledRectangleElement host = new FilledRectangleElement();
             ((Trait<TVVector>)host.ElementTrait<PositionTrait>()).Set(new TVVector((float)x, (float)y));
@@ -147,7 +152,7 @@ namespace RalriTor
             this.Canvas.AddChild(host, "xypad-" + spec.Id);
             XYPadElement pad = new XYPadElement
             {
-                PadColor = this.Colour(spec.FillColor, this.DefaultKnobFace),
+                PadColor = Colour(spec.FillColor, this.DefaultKnobFace),
                 BorderColor = ModuleUiSurface.Blend(accent, new Color(150, 150, 168), 0.45f),
                 HandleColor = accent, LiveColor = ModuleUiSurface.LiveAccent
             };
@@ -163,8 +168,8 @@ namespace RalriTor
             (ModuleInstance yComp, UiTarget yTarget, PortDescriptor yDesc) = ModuleUiSurface.ResolveTargetDesc(device, spec, "y");
             Action repaint = () =>
             {
-                pad.XLabel = xComp == null ? "X" : xTarget.ParamId + " " + ModuleUiSurface.Lettered(xDesc?.Name ?? xTarget.ParamId);
-                pad.YLabel = yComp == null ? "Y" : yTarget.ParamId + " " + ModuleUiSurface.Lettered(yDesc?.Name ?? yTarget.ParamId);
+                pad.XLabel = xComp == null ? "X" : xTarget.ParamId + " " + Lettered(xDesc?.Name ?? xTarget.ParamId);
+                pad.YLabel = yComp == null ? "Y" : yTarget.ParamId + " " + Lettered(yDesc?.Name ?? yTarget.ParamId);
                 if (xComp != null && xDesc != null)
                     pad.X = TargetMath.Normalize(
                         ReadTargetShown(device, spec, "x", ModuleUiSurface.Midpoint(xDesc)), xDesc, null);
@@ -253,7 +258,7 @@ namespace RalriTor
         }
         private void BuildModMatrixList(UiElementSpec spec, int x, int y, int w, int h)
         {
-            Color accent = this.Colour(spec.AccentColor, this.DefaultAccent);
+            Color accent = Colour(spec.AccentColor, this.DefaultAccent);
             int rowsTop = string.IsNullOrEmpty(spec.Label) ? this.S(6f) : this.S(26f);
             int rowHeight = Math.Max(14, this.S(20f));
             FilledRectangleElement box = new FilledRectangleElement();
@@ -264,7 +269,7 @@ namespace RalriTor
             this.Canvas.AddChild(box, "matrixlist-" + spec.Id);
             if (!string.IsNullOrEmpty(spec.Label))
             {
-                TextElement title = this.Text(ModuleUiSurface.Lettered(spec.Label), this.fontSmall, accent,
+                TextElement title = Text(Lettered(spec.Label), this.fontSmall, accent,
                     (float)(w - this.S(16f)));
                 ((Trait<TVVector>)title.ElementTrait<PositionTrait>()).Set(
                     new TVVector((float)this.S(8f), (float)this.S(4f)));
@@ -279,7 +284,7 @@ namespace RalriTor
         {
             if (spec.ShowLabel)
             {
-                TextElement label = this.Text(TextElement.Ellipsise(caption, (float)w, this.fontSmall),
+                TextElement label = Text(TextElement.Ellipsise(caption, (float)w, this.fontSmall),
                     this.fontSmall, () => this.DimText, (float)w);
                 ((Trait<TVVector>)label.ElementTrait<PositionTrait>()).Set(new TVVector(0f, (float)labelY));
                 ((Trait<TVHorizontalAlignment>)label.ElementTrait<HorizontalAlignmentTrait>()).Set(
@@ -290,7 +295,7 @@ namespace RalriTor
                 return null;
             string text = binding != null ? binding.Format(binding.Read()) : "--";
             Color color = binding != null ? Color.Lerp(this.BodyText, Color.White, 0.28f) : new Color(145, 150, 170);
-            TextElement value = this.Text(text, this.fontBody, color, (float)w);
+            TextElement value = Text(text, this.fontBody, color, (float)w);
             ((Trait<TVVector>)value.ElementTrait<PositionTrait>()).Set(new TVVector(0f, (float)valueY));
             ((Trait<TVHorizontalAlignment>)value.ElementTrait<HorizontalAlignmentTrait>()).Set(
                 new TVHorizontalAlignment { Alignment = HorizontalAlignment.Centre });
@@ -382,14 +387,14 @@ namespace RalriTor
         {
             if (!string.IsNullOrEmpty(spec.Label))
             {
-                return ModuleUiSurface.Lettered(spec.Label);
+                return Lettered(spec.Label);
             }
             string d = desc?.Name;
             if (d == null)
             {
                 d = string.IsNullOrEmpty(spec.ParamId) ? "unbound" : spec.ParamId;
             }
-            return ModuleUiSurface.Lettered(d);
+            return Lettered(d);
         }
         // The font in the given family, or the font unchanged when no other
         // family is named.

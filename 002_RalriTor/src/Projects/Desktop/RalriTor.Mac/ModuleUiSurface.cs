@@ -14,6 +14,8 @@ namespace RalriTor;
 
 public sealed partial class ModuleUiSurface
 {
+	private sealed partial class LevelBarsSurface
+	{
 	/// <summary>
 	/// A stereo level meter: an L and an R bar on a decibel scale, each with a hold line and a tick, with a readout and flags
 	/// above them and a not-live note until the levels arrive.
@@ -90,12 +92,15 @@ public sealed partial class ModuleUiSurface
 		// Until the first sample lands the bars are empty, which reads as silence rather than as no data: this line says so.
 		notLive = NotLivePill(plate, "Not live: press play again to see the levels", w, false);
 
-		ApplyLevelBars();
-		ApplyLevelBarsLive();
+		Rebuild();
+		Hold();
 
-		built.Add(new Built { Spec = spec, Root = plate, ApplyMulti = ApplyLevelBars, ApplyLiveDirect = ApplyLevelBarsLive });
+		built.Add(new Built { Spec = spec, Root = plate, ApplyMulti = Rebuild, ApplyLiveDirect = Bind });
+	}
 	}
 
+	private sealed partial class StereoSurface
+	{
 	/// <summary>
 	/// A stereo-field meter: an arc with the L and R speaker corners, a fan with its edge, and correlation and balance meters
 	/// beside it.
@@ -117,7 +122,7 @@ public sealed partial class ModuleUiSurface
 		dim = theme.SecondaryText;
 		warning = theme.AccentWarning;
 
-		plate = UtilityWell(spec, x, y, this.w, this.h, "stereo-field");
+		box = UtilityWell(spec, x, y, this.w, this.h, "stereo-field");
 		reader = ReaderFor(spec, "fx.stereo2");
 
 		var gutter = S(10);
@@ -138,8 +143,8 @@ public sealed partial class ModuleUiSurface
 
 		var cornerL = At(-45, radius + S(10));
 		var cornerR = At(45, radius + S(10));
-		Caption(plate, "speaker-l", "L", dim, (int)cornerL.X - S(6), (int)cornerL.Y - S(8), S(12), HorizontalAlignment.Center);
-		Caption(plate, "speaker-r", "R", dim, (int)cornerR.X - S(6), (int)cornerR.Y - S(8), S(12), HorizontalAlignment.Center);
+		Caption(box, "speaker-l", "L", dim, (int)cornerL.X - S(6), (int)cornerL.Y - S(8), S(12), HorizontalAlignment.Center);
+		Caption(box, "speaker-r", "R", dim, (int)cornerR.X - S(6), (int)cornerR.Y - S(8), S(12), HorizontalAlignment.Center);
 
 		fan = Outline("fan", Color.Lerp(well, accent, 0.55f), 1);
 		edge = Outline("edge", accent, S(2));
@@ -148,16 +153,17 @@ public sealed partial class ModuleUiSurface
 		meterWidth = Math.Max(S(40), this.w - gutter - meterLeft);
 		barH = S(10);
 
-		settings = Caption(plate, "settings", "", theme.BodyText, meterLeft, S(6), meterWidth, HorizontalAlignment.Right);
+		settings = Caption(box, "settings", "", theme.BodyText, meterLeft, S(6), meterWidth, HorizontalAlignment.Right);
 
 		(correlationBar, correlationText, correlationTop) = Meter("correlation", "Correlation", "-1", "+1", S(28));
 		(balanceBar, balanceText, balanceTop) = Meter("balance", "Balance", "L", "R", S(76));
 
 		shown = null;
-		ApplyStereoField();
-		ApplyStereoFieldLive();
+		RefreshField();
+		RefreshMeters();
 
-		built.Add(new Built { Spec = spec, Root = plate, ApplyMulti = ApplyStereoField, ApplyLiveDirect = ApplyStereoFieldLive });
+		built.Add(new Built { Spec = spec, Root = box, ApplyMulti = RefreshField, ApplyLiveDirect = Bind });
+	}
 	}
 
 	/// <summary>
@@ -179,6 +185,8 @@ public sealed partial class ModuleUiSurface
 		return spans[^1];
 	}
 
+	private sealed partial class LaneSurface
+	{
 	/// <summary>
 	/// A Haas width view: two delay lanes, one above the other, drawn on one layer under a caption.
 	/// </summary>
@@ -221,7 +229,10 @@ public sealed partial class ModuleUiSurface
 
 		built.Add(new Built { Spec = spec, Root = plate, ApplyMulti = ApplyHaasLanes, ApplyLiveDirect = ApplyHaasLanesLive });
 	}
+	}
 
+	private sealed partial class ChannelMatrixSurface
+	{
 	/// <summary>
 	/// A channel-mixer matrix: two rows ("out L", "out R") by two columns ("from L", "from R"), one cell per mixer amount.
 	/// Each cell holds a bar starting from its centre line and the amount's value.
@@ -292,7 +303,10 @@ public sealed partial class ModuleUiSurface
 
 		built.Add(new Built { Spec = spec, Root = plate, ApplyMulti = ApplyChannelMatrix, ApplyLiveDirect = ApplyChannelMatrixLive });
 	}
+	}
 
+	private sealed partial class LoudnessSurface
+	{
 	/// <summary>
 	/// A loudness meter: momentary (M) and short-term (S) bars on one decibel scale, a target line, and beside them the
 	/// integrated figure, its verdict, the range, the true peak and the loudest reading.
@@ -385,7 +399,10 @@ public sealed partial class ModuleUiSurface
 
 		built.Add(new Built { Spec = spec, Root = plate, ApplyMulti = ApplyLoudness, ApplyLiveDirect = ApplyLoudnessLive });
 	}
+	}
 
+	private sealed partial class WavePreviewSurface
+	{
 	/// <summary>
 	/// A wave preview: the reference input and the effect's output drawn over a zero line, with a caption. The response
 	/// chooses between the crush and the phase-distortion preview.
@@ -428,6 +445,7 @@ public sealed partial class ModuleUiSurface
 		ApplyWavePreview();
 
 		built.Add(new Built { Spec = spec, Root = plate, ApplyMulti = ApplyWavePreview, ApplyLiveDirect = ApplyWavePreviewLive });
+	}
 	}
 
 	/// <summary>

@@ -11,7 +11,7 @@ namespace RalriTor;
 public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISequencerGutterHost {
 
     /// <summary>Control surface: build a pad kit from a sample clip's cues. Returns an error message, or the result as JSON.</summary>
-    async Task<(string? Error, string? Json)> CuesToPadsForControlAsync(string? clipId) {
+    internal async Task<(string? Error, string? Json)> CuesToPadsForControlAsync(string? clipId) {
         if (model.Song == null) return ("no song is open", null);
         if (!Guid.TryParse(clipId ?? "", out Guid id)) return ("clip: a sample clip id from GET /clips", null);
         var channel = model.Song.Channels.FirstOrDefault(c => c.Clips.Any(x => x.Id == id));
@@ -32,7 +32,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     }
 
     /// <summary>Control surface: glue the given clips. Returns an error message, or the selected clips as JSON.</summary>
-    async Task<(string? Error, string? Json)> GlueForControlAsync(string op, string clipIds, bool asSample) {
+    internal async Task<(string? Error, string? Json)> GlueForControlAsync(string op, string clipIds, bool asSample) {
         string? error = await GlueForControlCore(op, clipIds, asSample);
         return (error, error == null ? SelectedClipsJsonForControl() : null);
     }

@@ -189,12 +189,12 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     /// Builds a toolbar button: a filled box with a centred glyph label and a tooltip.
     /// </summary>
     private (FilledRectangleElement box, TextElement label) BuildToolbarButton(
-        string glyph, string tooltip, System.Action onClick, string elementName)
+        string glyph, string tooltip, System.Action onClick, string tag)
     {
         FilledRectangleElement box = new FilledRectangleElement(0, 0, 26, 22,
             new TVSmartFill { States = toolbarButtonStates });
         box.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ => onClick()));
-        toolbarButtons.AddChild(box, elementName);
+        toolbarButtons.AddChild(box, tag);
 
         // Glyph rendered as a TextElement, sized and centred in its parent box.
         Vector2 measured = StaticResources.FontManager.MeasureSdfText(fontIcon, glyph);

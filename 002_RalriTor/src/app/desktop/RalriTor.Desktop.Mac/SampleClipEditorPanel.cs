@@ -261,7 +261,7 @@ public sealed partial class SampleClipEditorPanel
                 });
             }
             ShowMenu(items, MousePosition(), "clip-menu-" + label, 240);
-        }, name: "row-" + label);
+        }, id: "row-" + label);
         shown = chip.Children.Get("label") as TextElement;
 
         syncs.Add((source, clip) => shown?.Set<TextTrait>(
@@ -290,7 +290,7 @@ public sealed partial class SampleClipEditorPanel
     }
 
     private FilledRectangleElement Chip(FilledRectangleElement parent, float x, float y, int width, int height,
-        string text, string tooltip, Action onClick, string name)
+        string text, string tooltip, Action onClick, string id)
     {
         FilledRectangleElement chip = new((int)x, (int)y, width, height, new TVFillRoundedColor(
             () => GustUI.Resources.StaticResources.Theme.SurfaceRaised, 0,
@@ -304,7 +304,7 @@ public sealed partial class SampleClipEditorPanel
         chip.AddChild(textElement, "label");
         chip.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ => onClick()));
         TooltipElement.Attach(chip, tooltip);
-        parent.AddChild(chip, name);
+        parent.AddChild(chip, id);
         return chip;
     }
 

@@ -150,13 +150,13 @@ namespace RalriTor
             var slotForMeter = ModuleUiExpand.ResolveSlot(spec.ComponentSlot, currentItem);
             var named = ModuleUiMath.ResolveComponent(device, slotForMeter);
             var meters = named != null
-                ? MeterStack.Declared(named).Select(m => (Owner: named, Meter: m)).ToList()
+                ? MeterStack.Declared(named).Select(m => (Component: named, Meter: m)).ToList()
                 : MeterStack.Declared(device);
             if (meters.Count == 0) return;
             var host = new FilledRectangleElement(x, y, w, h, new TVFillSolidColor(Color.Transparent), 0);
             Canvas.AddChild(host, "meter-host-" + spec.Id);
-            foreach (var group in meters.GroupBy(g => g.Owner.Id))
-                this.meters.Build(host, group.First().Owner, group.Select(g => g.Meter), 0, 0, h);
+            foreach (var group in meters.GroupBy(g => g.Component.Id))
+                this.meters.Build(host, group.First().Component, group.Select(g => g.Meter), 0, 0, h);
         }
 
         private TVFill BackgroundFill()

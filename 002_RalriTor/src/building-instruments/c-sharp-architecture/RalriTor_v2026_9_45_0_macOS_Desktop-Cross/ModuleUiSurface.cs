@@ -346,7 +346,7 @@ public sealed partial class ModuleUiSurface
         public void Apply(float _) => Refresh();
     }
 
-    private sealed class PackPicker
+    private sealed class PackPickerState
     {
         public ModuleUiSurface surface = null!;
         public Color face;
@@ -355,7 +355,7 @@ public sealed partial class ModuleUiSurface
         public TextElement? valueLabel;
         public FilledRectangleElement box = null!;
 
-        public Color CaptionColor() => InkOn(surface.BodyText, face);
+        public Color CaptionColour() => InkOn(surface.BodyText, face);
 
         public void Refresh()
         {
@@ -369,28 +369,28 @@ public sealed partial class ModuleUiSurface
         public void OnRelease(ClickEventArgs a) => surface.OnPickPack!.Invoke(spec);
     }
 
-    private sealed class PackLabel
+    private sealed class PackItemNameState
     {
         public UiElementSpec spec = null!;
         public ModuleUiSurface surface = null!;
         public TextElement label = null!;
 
-        public Color TextColor() => Colour(spec.AccentColor, surface.BodyText);
+        public Color LabelColour() => Colour(spec.AccentColor, surface.BodyText);
 
         public void Refresh()
             => label.ElementTrait<TextTrait>().Set(new TVText(surface.PackItemName?.Invoke(spec) ?? "(none)"));
     }
 
-    private sealed class SliderControl
+    private sealed class SliderState
     {
         public ModuleUiSurface surface = null!;
         public ControlBinding binding = null!;
         public TextElement? valueLabel;
         public SliderElement slider = null!;
 
-        public void Commit(float _) => binding.Commit?.Invoke();
+        public void OnDragCompleted(float _) => binding.Commit?.Invoke();
 
-        public void Apply(float v)
+        public void ApplyValue(float v)
         {
             surface.syncing = true;
             slider.Value = Normalize(v, binding.Desc);
@@ -398,34 +398,34 @@ public sealed partial class ModuleUiSurface
             valueLabel?.ElementTrait<TextTrait>().Set(new TVText(binding.Format(v)));
         }
 
-        public void ShowLive(float? v) => slider.LiveValue = v;
+        public void ApplyLive(float? v) => slider.LiveValue = v;
     }
 
-    private sealed class SliderDrag
+    private sealed class SliderSpanState
     {
         public float span;
-        public SliderControl control = null!;
+        public SliderState state = null!;
 
-        public void OnChanged(float t)
+        public void OnValueChanged(float t)
         {
-            if (control.surface.syncing)
+            if (state.surface.syncing)
             {
                 return;
             }
-            float value = control.binding.Desc.Min + t * span;
-            control.binding.Write(value);
-            control.valueLabel?.ElementTrait<TextTrait>().Set(new TVText(control.binding.Format(value)));
+            float value = state.binding.Desc.Min + t * span;
+            state.binding.Write(value);
+            state.valueLabel?.ElementTrait<TextTrait>().Set(new TVText(state.binding.Format(value)));
         }
     }
 
-    private sealed class ToggleControl
+    private sealed class ToggleState
     {
         public ModuleUiSurface surface = null!;
         public ControlBinding binding = null!;
         public TextElement? valueLabel;
         public ToggleSwitchElement toggle = null!;
 
-        public void OnToggled(bool on)
+        public void OnValueChanged(bool on)
         {
             if (surface.syncing)
             {
@@ -436,9 +436,9 @@ public sealed partial class ModuleUiSurface
             valueLabel?.ElementTrait<TextTrait>().Set(new TVText(binding.Format(value)));
         }
 
-        public void Commit(bool _) => binding.Commit?.Invoke();
+        public void OnDragCompleted(bool _) => binding.Commit?.Invoke();
 
-        public void Apply(float v)
+        public void ApplyValue(float v)
         {
             surface.syncing = true;
             toggle.Value = v >= Midpoint(binding.Desc);
@@ -447,7 +447,7 @@ public sealed partial class ModuleUiSurface
         }
     }
 
-    private sealed class ToggleChip
+    private sealed class ToggleFaceState
     {
         public ToggleStyle style;
         public FilledRectangleElement box = null!;
@@ -472,7 +472,7 @@ public sealed partial class ModuleUiSurface
             label.ElementTrait<TextTrait>().Set(new TVText(engaged ? onFace : offFace));
         }
 
-        public void OnClick(ClickEventArgs a)
+        public void OnRelease(ClickEventArgs a)
         {
             bool on = binding.Read() >= Midpoint(binding.Desc);
             binding.Write(on ? binding.Desc.Min : binding.Desc.Max);
@@ -480,11 +480,11 @@ public sealed partial class ModuleUiSurface
             surface.SyncValues();
         }
 
-        public void Apply(float v) => Paint(v >= Midpoint(binding.Desc));
+        public void ApplyValue(float v) => Paint(v >= Midpoint(binding.Desc));
     }
 
     /// <summary>Wavetable display: traces, stacked layers and the authored design preview.</summary>
-    private sealed partial class WavetableView
+    private sealed partial class WavetableDisplayState
     {
         public UiElementSpec spec = null!;
         public ModuleUiSurface surface = null!;

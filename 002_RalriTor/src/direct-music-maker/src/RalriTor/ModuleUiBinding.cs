@@ -85,7 +85,7 @@ internal static class ModuleUiBinding
         var typeId = exposed.Component.ModuleTypeId;
         string innerPortId = default!;
         if (Selbevex.Audio.ModuleRegistry.IsUserType(typeId)
-            && Core.ChainMath.TryParseParamPortId(exposed.PortId, ref innerId, ref innerPortId)
+            && Core.ChainMath.TryParseParamPortId(exposed.PortId, out innerId, out innerPortId)
             && Selbevex.Audio.ModuleRegistry.FindDefinition(typeId, song?.ModuleDefinitions)?
                    .Components.Find(c => c.Id == innerId) is { } inner)
             typeId = inner.ModuleTypeId;                 // hooked shader → its inner component
@@ -176,7 +176,7 @@ internal static class ModuleUiBinding
             Guid innerId = default;
             string innerPortId = default!;
             if (Selbevex.Audio.ModuleRegistry.IsUserType(component.ModuleTypeId)
-                && Core.ChainMath.TryParseParamPortId(spec.ParamId, ref innerId, ref innerPortId))
+                && Core.ChainMath.TryParseParamPortId(spec.ParamId, out innerId, out innerPortId))
             {
                 var definition = Selbevex.Audio.ModuleRegistry.FindDefinition(component.ModuleTypeId, song?.ModuleDefinitions);
                 var inner = definition?.Components.Find(c => c.Id == innerId);

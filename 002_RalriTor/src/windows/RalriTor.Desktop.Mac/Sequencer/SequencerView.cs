@@ -287,7 +287,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
             int row = RowOfChannel(channel.Id);
             int length = row < 0 ? 0 : LoopBrowserMath.PlacementLength(
                 clip.Bar, WholeBars(region / 192d), EditBars,
-                b => !blockIndex.TryGetValue(BlockKey(row, b), out SequencerBlockVm? block) || ReferenceEquals(block.Clip, clip));
+                b => blockIndex.TryGetValue(BlockKey(row, b), out SequencerBlockVm? block) && !ReferenceEquals(block.Clip, clip));
             if (length > 0)
             {
                 int lengthTicks = System.Math.Min(length * 192, System.Math.Max(1, (int)System.Math.Round(region)));

@@ -3,7 +3,7 @@ using GustUI.Elements;
 using GustUI.Extensions;
 using GustUI.Resources;
 using GustUI.TraitValues;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using Selbevex.Core;
 
 namespace RalriTor;

@@ -65,7 +65,7 @@ internal static class SongSettingsModal
                 value => pendingBpm = value),
             "bpmRow");
 
-        var signatures = SongTiming.Supported.Select(s => $"{s.beats}/{s.unit}").ToArray();
+        var signatures = SongTiming.Supported.Select(s => $"{s.BeatsPerBar}/{s.BeatUnit}").ToArray();
         content.AddChild(
             PreferencesModal.CycleRow(
                 "Time signature",

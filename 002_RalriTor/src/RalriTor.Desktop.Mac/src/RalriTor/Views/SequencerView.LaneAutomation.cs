@@ -185,7 +185,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         if (SelectedLaneId == band.LaneId && SelectedChannelId == band.ChannelId) return;
 
         Channel? channel = model.Song?.Channels.Find(c => c.Id == band.ChannelId);
-        if (channel != null) SelectChannel(channel, band.LaneId, toggle: false);
+        if (channel != null) SelectChannel(channel, band.LaneId, fromHeader: false);
         else
         {
             // No Channel to select through; set directly.

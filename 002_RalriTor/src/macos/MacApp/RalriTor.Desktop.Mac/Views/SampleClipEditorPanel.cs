@@ -154,10 +154,10 @@ public sealed partial class SampleClipEditorPanel
     }
 
     /// <summary>Plays a region of audio through the shared preview, under a fresh id.</summary>
-    private void PlayPreview(short[] left, short[] right, long from, long frames, int rate, long shownFrom)
+    private void PlayPreview(short[] left, short[] right, long from, long frames, int rate, long startInSong)
     {
         previewSource = Guid.NewGuid();
-        previewFrom = shownFrom;
+        previewFrom = startInSong;
         previewFrames = frames;
         Audio.LoopPreview.Play(left, right, (int)from, (int)frames, rate, previewSource);
     }
@@ -216,11 +216,11 @@ public sealed partial class SampleClipEditorPanel
     private async System.Threading.Tasks.Task<string?> MakeChopKitAsync()
     {
         if (Resolve(model.Song) is not (var owner, var clip) || chop == null)
-            return bnd("No clip is being chopped");
+            return RecordChopMake("No clip is being chopped");
         var grouping = CurrentGrouping;
-        if (grouping == null) return bnd("Still working out the pads — try again in a moment");
-        if (chopMaking || MakeChopKit == null) return bnd("A kit is already being made");
-        if (chop.Markers.Count == 0) return bnd("There are no markers to cut at: add some, or raise the sensitivity");
+        if (grouping == null) return RecordChopMake("Still working out the pads — try again in a moment");
+        if (chopMaking || MakeChopKit == null) return RecordChopMake("A kit is already being made");
+        if (chop.Markers.Count == 0) return RecordChopMake("There are no markers to cut at: add some, or raise the sensitivity");
         chopMaking = true;
         StopPreview();
         try

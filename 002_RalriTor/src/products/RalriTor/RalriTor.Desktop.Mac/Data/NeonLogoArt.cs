@@ -54,7 +54,7 @@ internal static class NeonLogoArt
             var denseBytes = await client.GetByteArrayAsync(Folder + "smoke-dense.png").ConfigureAwait(true);
             var wispBytes = await client.GetByteArrayAsync(Folder + "smoke-wisp.png").ConfigureAwait(true);
 
-            var device = GustUI.Resources.StaticResources?.GraphicsDevice;
+            var device = GustUI.Resources.StaticResources.GraphicsDevice;
 
             if (device is null)
                 return;
