@@ -56,6 +56,7 @@ namespace Selbevex.Services.Extensions { }
 namespace Selbevex.Services.Lane { }
 namespace Selbevex.Services.Store { }
 namespace Selbevex.Theme { }
+namespace Selbevex.Theme.Engines { }
 namespace Selbevex.Webcore { }
 namespace UI.Windows.Story { }
 namespace AudioEngine { }

@@ -57,11 +57,11 @@ public partial class RalriTorGame
     }
 
     /// <summary>Starts or stops recording the armed channels, as the record button does.</summary>
-    public string ToggleRecordForControl()
+    public bool ToggleRecordForControl()
     {
-        if (LiveSequencer == null) return NoSong;
+        if (LiveSequencer == null) return false;
         LiveSequencer.ToggleRecordFromOutside();
-        return null;
+        return true;
     }
 
     /// <summary>Shows one tab of the pattern explorer.</summary>

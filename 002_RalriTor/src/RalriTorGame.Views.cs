@@ -3,6 +3,7 @@ using GustUI.Managers;
 using Microsoft.Xna.Framework;
 using RalriTor.Audio;
 using RalriTor.Data;
+using Selbevex.Audio;
 using Selbevex.Core;
 
 namespace RalriTor;

@@ -85,6 +85,12 @@ public partial class RalriTorGame : Game
         ChangelogService.EnsureLoaded(ContentHttp);
         SupporterRoll.EnsureLoaded(ContentHttp);
         LegacySongImportService.Open = OpenLegacyImport;
+        // MIDI input: no device is here, so the stand-in plays the file a setting names (stubs/Devices).
+        MidiInput.BackendName = "MIDI file (stand-in)";
+        MidiInput.DesktopEnumerate = Stubs.Devices.MidiFileInput.Enumerate;
+        MidiInput.DesktopOpen = device => Stubs.Devices.MidiFileInput.Open(device, MidiInput.Receive);
+        MidiInput.DesktopClose = Stubs.Devices.MidiFileInput.Close;
+        MidiInput.Start();
         _ = BetaAccessGate.EvaluateAsync(window);
 
         ShowSequencer();
@@ -147,6 +153,7 @@ public partial class RalriTorGame : Game
         BetaAccessGate.Tick();
         BuddyHost.Tick(IsActive);
         TransportRecorder.Pump();
+        MidiInput.Pump(SongRepository.Song, LiveSequencer?.MidiTargetChannel());
         ServiceHost.TickServices(SongRepository.Song?.Bpm ?? 0, SongAudioBridge.IsPlaying);
         SettleCompactor.Tick(this, sinceInput.Elapsed);
         UsageTelemetry.Tick(this);

@@ -83,6 +83,13 @@ public class BasicButtonElement : FilledRectangleElement
     {
     }
 
+    /// <summary>Sets the label's font and hands the button back, for setting it where the button is made.</summary>
+    public new BasicButtonElement Set(TVFont font, string context = null)
+    {
+        base.Set(font, context);
+        return this;
+    }
+
     /// <summary>The label.</summary>
     public string Text
     {

@@ -16,7 +16,8 @@ public sealed class PianoRollBendPointView
 public sealed class PianoRollNoteView
 {
     public Guid Id { get; set; }
-    public int Pitch { get; set; }
+    /// <summary>The note's pitch in semitones; a fraction sits between rows.</summary>
+    public float Pitch { get; set; }
     public double StartBeats { get; set; }
     public double LengthBeats { get; set; }
 
@@ -195,7 +196,7 @@ public class PianoRollRulerElement : Element
 /// <summary>A note in a <see cref="MiniPianoRollElement"/>.</summary>
 public sealed class MiniRollNote
 {
-    public int Pitch { get; set; }
+    public float Pitch { get; set; }
     public double StartBeats { get; set; }
     public double LengthBeats { get; set; }
     public float Velocity { get; set; } = 1f;
@@ -205,8 +206,8 @@ public sealed class MiniRollNote
 /// <summary>A pattern's notes in miniature: pitch <see cref="MinPitch"/> to <see cref="MaxPitch"/> bottom to top, <see cref="BeatsVisible"/> across.</summary>
 public class MiniPianoRollElement : Element
 {
-    public int MinPitch { get; set; } = 48;
-    public int MaxPitch { get; set; } = 72;
+    public float MinPitch { get; set; } = 48;
+    public float MaxPitch { get; set; } = 72;
     public double BeatsVisible { get; set; } = 16;
     public Color NoteColor { get; set; } = Color.White;
     public List<MiniRollNote> Notes { get; } = new();
@@ -215,7 +216,7 @@ public class MiniPianoRollElement : Element
     {
         var draw = StaticResources.DrawManager;
         var b = Bounds;
-        int span = Math.Max(1, MaxPitch - MinPitch + 1);
+        float span = Math.Max(1f, MaxPitch - MinPitch + 1);
         float row = b.Height / span;
         float bw = (float)(b.Width / Math.Max(0.0001, BeatsVisible));
         foreach (var note in Notes)

@@ -76,7 +76,10 @@ public sealed class TooltipElement : Element
     }
 
     /// <summary>Shows <paramref name="text"/> while the pointer is over <paramref name="element"/>.</summary>
-    public static void Attach(Element element, string text)
+    public static void Attach(Element element, string text) => Attach(element, () => text);
+
+    /// <summary>Shows what <paramref name="text"/> gives, read each time the pointer comes over <paramref name="element"/>.</summary>
+    public static void Attach(Element element, Func<string> text)
     {
         if (element == null) return;
         var enter = element.ElementTrait<OnEnterTrait>();
@@ -86,7 +89,7 @@ public sealed class TooltipElement : Element
         enter.Set(new TVEvent<ClickEventArgs>(args =>
         {
             previousEnter?.Invoke(args);
-            Show(text, args.GlobalMousePosition.AsXna);
+            Show(text?.Invoke(), args.GlobalMousePosition.AsXna);
         }));
         exit.Set(new TVEvent<ClickEventArgs>(args =>
         {

@@ -241,6 +241,19 @@ public sealed class DrawManager : IFontStashRenderer2
         Quad(centre - ax - ay, centre + ax - ay, centre + ax + ay, centre - ax + ay, colour, colour, colour, colour);
     }
 
+    /// <summary>
+    /// <paramref name="area"/>'s size turned by <paramref name="radians"/> about <paramref name="origin"/> (a point
+    /// of the rectangle, from its top-left), with that point placed at <paramref name="area"/>'s top-left.
+    /// </summary>
+    public void DrawRotatedFilledRectangle(Rectangle area, Color colour, float radians, Vector2 origin)
+    {
+        var size = new Vector2(area.Width, area.Height);
+        var (sin, cos) = MathF.SinCos(radians);
+        var offset = size / 2f - origin;
+        var centre = new Vector2(area.X + offset.X * cos - offset.Y * sin, area.Y + offset.X * sin + offset.Y * cos);
+        DrawRotatedFilledRectangle(centre, size, radians, colour);
+    }
+
     /// <summary>A filled rectangle with rounded corners.</summary>
     public void DrawRoundedRectangle(RectangleF area, float radius, Color colour)
     {
@@ -300,6 +313,10 @@ public sealed class DrawManager : IFontStashRenderer2
         var across = new Vector2(-along.Y, along.X) / length * (thickness / 2f);
         Quad(from + across, to + across, to - across, from - across, colour, colour, colour, colour);
     }
+
+    /// <summary>A straight line <paramref name="thickness"/> whole pixels wide from <paramref name="from"/> to <paramref name="to"/>.</summary>
+    public void DrawThickLine(Vector2 from, Vector2 to, Color colour, int thickness)
+        => DrawThickLine(from, to, (float)thickness, colour);
 
     /// <summary>A rectangle whose corners take their own colours, blended across it.</summary>
     public void DrawGradientRectangle(RectangleF area, Color topLeft, Color topRight, Color bottomRight, Color bottomLeft)

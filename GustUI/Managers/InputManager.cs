@@ -93,9 +93,12 @@ public sealed partial class InputManager
 
     public void ClearFocus() => SetFocus(null);
 
-    public static bool IsModifierHeld(KeyboardModifiers modifier)
+    public static bool IsModifierHeld(KeyboardModifiers modifier) =>
+        IsModifierHeld(StaticResources.InputManager?.CurrentKeyboardState ?? Keyboard.GetState(), modifier);
+
+    /// <summary>Whether <paramref name="modifier"/> is down in the keyboard state <paramref name="keys"/>.</summary>
+    public static bool IsModifierHeld(KeyboardState keys, KeyboardModifiers modifier)
     {
-        var keys = StaticResources.InputManager?.CurrentKeyboardState ?? Keyboard.GetState();
         return modifier switch
         {
             KeyboardModifiers.Control => keys.IsKeyDown(Keys.LeftControl) || keys.IsKeyDown(Keys.RightControl),

@@ -140,7 +140,8 @@ public sealed class ChannelModuleGraph
         }
     }
 
-    internal void NoteOn(int key, float pitch, float velocity)
+    /// <summary>Starts a note now: <paramref name="key"/> names it for its <see cref="NoteOff"/>, velocity is 0..1.</summary>
+    public void NoteOn(int key, float pitch, float velocity)
     {
         held.Add(key);
         context.LastNote = pitch;
@@ -148,7 +149,8 @@ public sealed class ChannelModuleGraph
             if (d.Device.BypassReason is null) d.Graph.NoteOn(key, pitch, velocity);
     }
 
-    internal void NoteOff(int key)
+    /// <summary>Releases the note started under <paramref name="key"/>; it rings out as its devices let it.</summary>
+    public void NoteOff(int key)
     {
         held.Remove(key);
         foreach (var d in devices) d.Graph.NoteOff(key);
@@ -157,6 +159,13 @@ public sealed class ChannelModuleGraph
     internal void AllNotesOff()
     {
         foreach (var key in held.ToList()) NoteOff(key);
+    }
+
+    /// <summary>Moves the held note <paramref name="key"/> to <paramref name="pitch"/> at once: the pitch wheel.</summary>
+    public void Retune(int key, float pitch)
+    {
+        if (!held.Contains(key)) return;
+        foreach (var d in devices) d.Graph.Retune(key, pitch);
     }
 
     internal void Reset()
@@ -187,6 +196,28 @@ public sealed class ChannelModuleGraph
         foreach (var d in devices)
             if (d.Graph.ByModule.ContainsKey(moduleId)) return d.Graph.Voices;
         return [];
+    }
+
+    /// <summary>A control component's value as the audio uses it now.</summary>
+    internal bool TryGetControlValue(Guid controlId, out float value)
+    {
+        value = 0;
+        if (FindNode(controlId) is not { Type.Role: ModuleRole.Control } node) return false;
+        value = node.Ctl[0];
+        return true;
+    }
+
+    /// <summary>The stage (1 attack … 4 release, 0 idle) and progress of an envelope on its newest sounding voice.</summary>
+    internal bool TryGetEnvelopeStage(Guid moduleId, out int stageIndex, out float stageProgress01)
+    {
+        stageIndex = 0;
+        stageProgress01 = 0;
+        if (FindNode(moduleId) is not { Voices: { } kernels }) return false;
+        var voice = VoicesOf(moduleId).Where(v => v.Active).MaxBy(v => v.Order);
+        if (voice is null || kernels[voice.Index] is not AdsrKernel env) return true;
+        stageIndex = env.Stage;
+        stageProgress01 = Math.Clamp(env.Progress, 0, 1);
+        return true;
     }
 
     /// <summary>

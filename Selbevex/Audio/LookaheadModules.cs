@@ -34,10 +34,11 @@ public static class LookaheadModules
     }
 }
 
-/// <summary>A device card's look-ahead line, and whether it warns.</summary>
+/// <summary>A device card's look-ahead line, whether it warns, and what it means at more length.</summary>
 /// <param name="Text">The line, e.g. "5 ms look-ahead, hidden".</param>
 /// <param name="Warning">True when the channel's delay is not made up for, so it plays late.</param>
-public sealed record LookaheadCardLine(string Text, bool Warning)
+/// <param name="Tooltip">The line explained.</param>
+public sealed record LookaheadCardLine(string Text, bool Warning, string Tooltip)
 {
     /// <summary>
     /// The line for a device that declares a look-ahead, with what the engine reports for its channel (null while it
@@ -48,9 +49,12 @@ public sealed record LookaheadCardLine(string Text, bool Warning)
         int frames = LookaheadModules.LatencyFrames(device, definitions, sampleRate);
         if (frames <= 0) return null;
         var ms = frames * 1000.0 / Math.Max(1, sampleRate);
-        if (channel is null) return new LookaheadCardLine($"{ms:0.#} ms look-ahead", false);
+        var what = $"This device reads {ms:0.#} ms ahead of its input, so what passes through it comes out that much later.";
+        if (channel is null) return new LookaheadCardLine($"{ms:0.#} ms look-ahead", false, what);
         return channel.Compensated
-            ? new LookaheadCardLine($"{ms:0.#} ms look-ahead, hidden", false)
-            : new LookaheadCardLine($"{ms:0.#} ms look-ahead, plays late: {channel.Reason}", true);
+            ? new LookaheadCardLine($"{ms:0.#} ms look-ahead, hidden", false,
+                what + $" The channel is started early to make up for it ({channel.Reason}), so it plays on time.")
+            : new LookaheadCardLine($"{ms:0.#} ms look-ahead, plays late: {channel.Reason}", true,
+                what + $" Nothing makes up for it ({channel.Reason}), so the channel plays late by that much.");
     }
 }

@@ -151,6 +151,7 @@ public static partial class ModuleRegistry
         var definition = new ModuleDefinition
         {
             Name = name, Category = device.Category, MaxVoices = device.MaxVoices, Components = components, Wires = wires,
+            Description = device.Description,
             Origin = origin is null ? null : SongSerializer.CloneValue(origin),
         };
         Reidentify(definition.Components, definition.Wires, device.Id, definition.Id);

@@ -473,9 +473,7 @@ public sealed partial class NaiveSongRenderer
     public bool TryGetLiveControlValue(Guid channelId, Guid controlId, out float value)
     {
         value = 0;
-        if (ChannelOf(channelId)?.Graph.FindNode(controlId) is not { Type.Role: ModuleRole.Control } node) return false;
-        value = node.Ctl[0];
-        return true;
+        return ChannelOf(channelId) is { } channel && channel.Graph.TryGetControlValue(controlId, out value);
     }
 
     /// <summary>An output port's value now (a control's, an envelope's, an LFO's), or an input's as the audio reads it.</summary>
@@ -516,12 +514,7 @@ public sealed partial class NaiveSongRenderer
     {
         stageIndex = 0;
         stageProgress01 = 0;
-        if (ChannelOf(channelId) is not { } channel || channel.Graph.FindNode(moduleInstanceId) is not { Voices: { } kernels }) return false;
-        var voice = channel.Graph.VoicesOf(moduleInstanceId).Where(v => v.Active).MaxBy(v => v.Order);
-        if (voice is null || kernels[voice.Index] is not AdsrKernel env) return true;
-        stageIndex = env.Stage;
-        stageProgress01 = Math.Clamp(env.Progress, 0, 1);
-        return true;
+        return ChannelOf(channelId) is { } channel && channel.Graph.TryGetEnvelopeStage(moduleInstanceId, out stageIndex, out stageProgress01);
     }
 
     /// <summary>A meter's reading (see <see cref="ModuleDescriptor.Meters"/>) as the audio measured it last.</summary>

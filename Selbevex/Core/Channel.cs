@@ -105,7 +105,8 @@ public sealed class SampleClipSource
     public int FadeOutTicks { get; set; }
     /// <summary>Null follows the song's time-stretch setting.</summary>
     public bool? PitchCorrection { get; set; }
-    public bool? PreserveFormants { get; set; }
+    /// <summary>Whether a voice keeps its formants when its pitch moves, rather than following the pitch.</summary>
+    public bool PreserveFormants { get; set; }
     public string? Algorithm { get; set; }
     public long? IntroStart { get; set; }
     /// <summary>The region as fractions 0..1 of the entry, kept beside the frames so the region survives a change of the entry's rate.</summary>

@@ -34,6 +34,8 @@ public sealed class ChainDevice
     public bool PanelFaceEdited { get; set; }
     /// <summary>The picture the device gives its channel's row; null for the catalogue's own.</summary>
     public Guid? ChannelArtAssetId { get; set; }
+    /// <summary>What the module is, in its maker's words; null when none was written.</summary>
+    public string? Description { get; set; }
     /// <summary>Which editor the device's patterns open in.</summary>
     public PatternEditorKind PatternEditor { get; set; }
     public List<ModuleInstance> Components { get; set; } = [];
@@ -94,6 +96,8 @@ public sealed class ModuleDefinition
     public string Category { get; set; } = "";
     public int MaxVoices { get; set; } = 8;
     public Guid? ChannelArtAssetId { get; set; }
+    /// <summary>What the module is, in its maker's words; null when none was written.</summary>
+    public string? Description { get; set; }
     public List<ModuleInstance> Components { get; set; } = [];
     public List<Wire> Wires { get; set; } = [];
     /// <summary>The files the module carries, which its components play.</summary>

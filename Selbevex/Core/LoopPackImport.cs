@@ -16,7 +16,7 @@ public static class LoopPackImport
     {
         Name = manifest.Group(group)?.Name is { Length: > 0 } name ? name : LoopPackGroup.NameFor(group),
         ParentId = parentId,
-        Pack = new PackBinding { PackId = manifest.Id, Group = group, Locked = true },
+        Pack = new PackBinding { PackId = manifest.Id, Group = group, Locked = true, Version = manifest.Version },
     };
 
     /// <summary>
@@ -55,7 +55,7 @@ public static class LoopPackImport
             instrument.IsMaster = false;
             instrument.Position = ++position;
             instrument.Clips = [];
-            instrument.Pack = new PackBinding { PackId = manifest.Id, Group = loop.Group, SourceChannelId = loop.ChannelId };
+            instrument.Pack = new PackBinding { PackId = manifest.Id, Group = loop.Group, SourceChannelId = loop.ChannelId, Version = manifest.Version };
         }
 
         var lengthBars = Math.Max(1, (int)Math.Ceiling((loop.Bars > 0 ? loop.Bars : source.LengthBars) - 1e-9));

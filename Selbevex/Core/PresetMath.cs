@@ -72,11 +72,11 @@ public static class PresetRestructure
     /// <summary>
     /// Replaces the device's sub-devices with fresh copies of the preset's. A sub-device built from a definition
     /// that neither the song nor the module has is kept bypassed, and its name added to <paramref name="missing"/>.
-    /// A preset without sub-devices leaves the device's own.
+    /// A preset without sub-devices leaves the device's own. Returns whether the sub-devices were replaced.
     /// </summary>
-    public static void Apply(ChainDevice device, Preset preset, IEnumerable<ModuleDefinition>? definitions, List<string>? missing = null)
+    public static bool Apply(ChainDevice device, Preset preset, IEnumerable<ModuleDefinition>? definitions, List<string>? missing = null)
     {
-        if (preset.Devices.Count == 0) return;
+        if (preset.Devices.Count == 0) return false;
         var known = new HashSet<Guid>((definitions ?? []).Select(d => d.Id));
         device.SubDevices.Clear();
         foreach (var recipe in preset.Devices)
@@ -90,5 +90,6 @@ public static class PresetRestructure
             }
             device.SubDevices.Add(sub);
         }
+        return true;
     }
 }

@@ -32,21 +32,27 @@ public sealed class InstalledLoopPacks
     public InstalledLoopPack? Find(Guid id) => Index.Find(p => p.Id == id);
 
     /// <summary>The contents of the installed pack <paramref name="id"/> (its newest version), or null when it is not installed or will not read.</summary>
-    public LoopPackContents? Open(Guid id)
+    public LoopPackContents? Open(Guid id) => Find(id) is { } pack ? Open(id, pack.Version) : null;
+
+    /// <summary>
+    /// The contents of version <paramref name="version"/> of the installed pack <paramref name="id"/>: its newest, or an
+    /// older one whose file was kept. Null when that version is not here or will not read.
+    /// </summary>
+    public LoopPackContents? Open(Guid id, int version)
     {
         var pack = Find(id);
-        if (pack == null) return null;
-        if (opened.TryGetValue((id, pack.Version), out var contents)) return contents;
+        if (pack == null || (version != pack.Version && !pack.KeptVersions.Contains(version))) return null;
+        if (opened.TryGetValue((id, version), out var contents)) return contents;
         try
         {
-            contents = LoopPackFile.Read(File.ReadAllBytes(FileFor(id, pack.Version)));
+            contents = LoopPackFile.Read(File.ReadAllBytes(FileFor(id, version)));
         }
         catch (Exception ex)
         {
-            Console.WriteLine($"[loop-packs] \"{pack.Name}\" did not open: {ex.Message}");
+            Console.WriteLine($"[loop-packs] \"{pack.Name}\" v{version} did not open: {ex.Message}");
             return null;
         }
-        opened[(id, pack.Version)] = contents;
+        opened[(id, version)] = contents;
         return contents;
     }
 

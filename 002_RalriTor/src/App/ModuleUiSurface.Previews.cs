@@ -5,6 +5,7 @@ using GustUI.Elements;
 using GustUI.Traits;
 using GustUI.TraitValues;
 using Microsoft.Xna.Framework;
+using Selbevex.Audio;
 using Selbevex.Core;
 
 namespace RalriTor;

@@ -199,7 +199,7 @@ namespace RalriTor
             try
             {
                 var entry = InstalledContentPacks.Current.InstallZip(
-                    fileName, bytes, replaceExisting: null);
+                    fileName, bytes, source: null);
                 StatusBar.ShowTransient(
                     $"Installed content pack \"{entry.Manifest.Name}\" "
                     + $"({entry.Manifest.Items.Count}"

@@ -21,7 +21,7 @@ namespace RalriTor
         private const float Pad = 10f;
         private const float RemoveWidth = 78f;
 
-        internal static Element Build(WindowElement window, float width, System.Action onHeightChanged)
+        internal static Element Build(WindowElement window, float width, System.Action onHeightChanged = null)
         {
             var stack = new VerticalStackElement { Spacing = 8 };
             stack.Set<SizeTrait>(new TVVector(width, 0), nameof(Build));
@@ -119,7 +119,7 @@ namespace RalriTor
                     }
                     StatusBar.ShowTransient(message);
                     refresh?.Invoke();
-                }, negative: true);
+                }, destructive: true);
 
         /// <summary>True when the song that's open right now uses this module — so the row says so before
         /// you delete it.</summary>

@@ -68,6 +68,6 @@ public static class SongLoadPolicy
     /// </summary>
     public static bool CanCancel(SongLoadStage stage)
     {
-        return stage != SongLoadStage.Building && stage != SongLoadStage.Idle;
+        return stage != SongLoadStage.Building && stage != SongLoadStage.None;
     }
 }

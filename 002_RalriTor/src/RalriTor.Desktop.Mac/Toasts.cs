@@ -650,5 +650,5 @@ public static class Toasts
     }
 
     // Full alpha, so whatever is behind the corner doesn't show through the pop-up.
-    private static Color Opaque(Color colour) => new(colour.R, colour.G, colour.B, 255);
+    private static Color Opaque(Color colour) => new(colour.R, colour.G, colour.B, (byte)255);
 }

@@ -9,15 +9,15 @@ public static class EditorCoexistence
 {
     public static bool IsPatternEditor(StudioEditor editor)
     {
-        return editor == StudioEditor.StepEditor
-            || editor == StudioEditor.GridEditor
-            || editor == StudioEditor.ClipRoll;
+        return editor == StudioEditor.PianoRoll
+            || editor == StudioEditor.WavePicker
+            || editor == StudioEditor.DrumLanes;
     }
 
     public static bool IsModulePanel(StudioEditor editor)
     {
-        return editor == StudioEditor.NodeParams
-            || editor == StudioEditor.Reaper;
+        return editor == StudioEditor.ModuleEditor
+            || editor == StudioEditor.ModulePanel;
     }
 
     // False only between a pattern editor and a module panel, either way round.

@@ -71,8 +71,10 @@ public class TextFieldElement : Element
 
     public Action<string> OnTextChanged { get; set; }
     public Action<string> OnSubmit { get; set; }
-    public Action OnCancel { get; set; }
-    public Action OnBlur { get; set; }
+    /// <summary>Escape pressed: handed the text as it stands.</summary>
+    public Action<string> OnCancel { get; set; }
+    /// <summary>The field lost the keyboard: handed the text as it stands.</summary>
+    public Action<string> OnBlur { get; set; }
 
     public string Text
     {
@@ -108,7 +110,7 @@ public class TextFieldElement : Element
         if (!focused)
         {
             allSelected = false;
-            OnBlur?.Invoke();
+            OnBlur?.Invoke(text);
         }
     }
 
@@ -166,7 +168,7 @@ public class TextFieldElement : Element
                 OnSubmit?.Invoke(text);
                 return true;
             case Keys.Escape:
-                OnCancel?.Invoke();
+                OnCancel?.Invoke(text);
                 StaticResources.InputManager?.ClearFocus();
                 return true;
             case Keys.A when ctrl:

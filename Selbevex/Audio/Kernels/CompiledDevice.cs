@@ -312,6 +312,15 @@ internal sealed class CompiledDevice
         }
     }
 
+    /// <summary>Moves the held voices of <paramref name="key"/>, and those of the user modules inside, to <paramref name="pitch"/> at once.</summary>
+    public void Retune(int key, float pitch)
+    {
+        var target = pitch + (voiceSettings?.Params.GetValueOrDefault("transpose") ?? 0);
+        foreach (var voice in voices)
+            if (voice.Active && voice.Gate && voice.Key == key) voice.Pitch = voice.TargetPitch = target;
+        foreach (var inner in Inner) inner.Retune(key, pitch);
+    }
+
     public void Reset()
     {
         foreach (var voice in voices) { voice.Active = false; voice.Gate = false; }

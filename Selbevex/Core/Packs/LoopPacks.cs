@@ -95,6 +95,8 @@ public sealed class PackBinding
     public bool Locked { get; set; }
     /// <summary>The pack song channel an instrument channel was copied from; empty for a group channel.</summary>
     public Guid SourceChannelId { get; set; }
+    /// <summary>The version of the pack the channel was placed from (<see cref="LoopPackManifest.Version"/>); 0 when not known.</summary>
+    public int Version { get; set; }
 
     public PackBinding Copy() => (PackBinding)MemberwiseClone();
 }

@@ -32,7 +32,7 @@ public sealed class ModulePublishListing
 
 /// <summary>A bundle built for publishing, with its checks; <see cref="Error"/> says why there is no bundle.</summary>
 public sealed record ModulePublishBuild(byte[]? Bundle, ModuleBundleContent? Content, ModuleBundle.Failure? Error,
-    List<ModuleCheck> Checks, List<ModulePublishEmbed> Embeds);
+    IReadOnlyList<ModuleCheck> Checks, List<ModulePublishEmbed> Embeds);
 
 /// <summary>The store's rules for a module before it is published: what blocks it, and what is worth a warning.</summary>
 public static class ModulePublish

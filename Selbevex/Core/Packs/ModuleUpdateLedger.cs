@@ -21,7 +21,8 @@ public sealed class ModuleUpdateLedger
         if (IsNew(flc, version)) Known[flc] = version;
     }
 
-    public string ToJson() => JsonSerializer.Serialize(Known);
+    /// <summary>The ledger as the preference keeps it: JSON of product codes to versions.</summary>
+    public string Format() => JsonSerializer.Serialize(Known);
 
     /// <summary>The ledger a preference holds; an empty ledger for no text or text that is not one.</summary>
     public static ModuleUpdateLedger Parse(string? json)

@@ -266,7 +266,7 @@ public sealed class SealedBundleVersion
 {
     public int N { get; set; }
     public List<ModuleDefinition> Definitions { get; set; } = [];
-    public List<Preset> Presets { get; set; } = [];
+    public IReadOnlyList<Preset> Presets { get; set; } = [];
     public List<BundleImage> Images { get; set; } = [];
     /// <summary>The box art's PNG bytes; null for none.</summary>
     public byte[]? Art { get; set; }

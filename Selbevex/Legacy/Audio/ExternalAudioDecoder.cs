@@ -12,6 +12,8 @@ public sealed class DecodedAudio
     public required short[] Right { get; init; }
     public required int SampleRate { get; init; }
     public int FrameCount => Left.Length;
+    /// <summary>How long the audio plays, in seconds.</summary>
+    public double DurationSeconds => SampleRate > 0 ? (double)Left.Length / SampleRate : 0;
 }
 
 /// <summary>

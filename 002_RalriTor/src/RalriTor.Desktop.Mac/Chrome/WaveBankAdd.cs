@@ -59,7 +59,7 @@ static class WaveBankAdd
 
         // resetBank: false - the bank already exists, and adding one must not empty it.
         var imported = ExternalWaveImport.Import(song, history, service, item, audio, channelType,
-                                                 resetBank: false, recordHistory: true);
+                                                 nativeRate: false, detectTempo: true);
         if (imported?.Entry == null)
         {
             Toasts.Keep("Couldn't add that one.", ToastKind.Problem);

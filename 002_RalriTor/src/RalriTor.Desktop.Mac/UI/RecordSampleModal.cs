@@ -551,8 +551,8 @@ internal sealed class RecordSampleModal
 
             var audio = new WaveAudio { Left = pcm, Right = pcm, SampleRate = rate };
             ExternalWaveImport.Imported imported = ExternalWaveImport.Import(
-                _song, _history, RecordingWaveSource.Service, item, audio, reuseBankItemId: null,
-                allowAutoAuthoring: false, select: true);
+                _song, _history, RecordingWaveSource.Service, item, audio, channelType: null,
+                detectTempo: false);
 
             if (imported?.Entry == null)
             {

@@ -130,8 +130,8 @@ public static partial class ControlCommandExecutor
         var listingKey = cmd.Body.TryGetProperty("module", out var mv) ? mv.GetString() ?? "" : "";
 
         var published = PublishedModuleRegistry.All().FirstOrDefault(
-            p => string.Equals(p.Listing?.Name, listingKey, StringComparison.OrdinalIgnoreCase)
-                 || string.Equals(p.Id.ToString(), listingKey, StringComparison.OrdinalIgnoreCase));
+            p => string.Equals(p.Name, listingKey, StringComparison.OrdinalIgnoreCase)
+                 || string.Equals(p.ModuleId.ToString(), listingKey, StringComparison.OrdinalIgnoreCase));
 
         if (published == null || string.IsNullOrEmpty(published.ProductCode))
         {
@@ -187,7 +187,7 @@ public static partial class ControlCommandExecutor
                 return;
             }
 
-            var put = PackLicensing.Central.PutListingAssetAsync("module", published.ModuleId!.Value, properties);
+            var put = PackLicensing.Central.PutListingAssetAsync("module", published.ModuleId, properties);
 
             put.ContinueWith(putTask =>
             {

@@ -5,7 +5,7 @@ using RalriTor.Theory;
 using GustUI;
 using GustUI.Elements;
 using Microsoft.Xna.Framework;
-using Rect = GustUI.Elements.Rect;
+using Rect = GustUI.TraitValues.RectangleF;
 
 namespace RalriTor;
 

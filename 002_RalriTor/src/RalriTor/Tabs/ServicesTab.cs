@@ -40,7 +40,7 @@ internal static class ServicesTab
 
     /// <summary>The page the Services activity shows: a tab strip of service groups pinned above
     /// the scroll, plus a row per service in the selected group.</summary>
-    internal static Element Build(WindowElement window, float width, Action onHeightChanged)
+    internal static Element Build(WindowElement window, float width, Action onHeightChanged = null)
     {
         var page = new ServicesPage { Spacing = RowGap };
         page.Set(new SizeTrait(width, 0f));

@@ -1580,7 +1580,7 @@ internal static class PackStoreView
     }
 
     // Fully opaque versions of the theme's colours, so the page does not show what is behind it.
-    private static Color Opaque(Color colour) => new(colour.R, colour.G, colour.B, 255);
+    private static Color Opaque(Color colour) => new(colour.R, colour.G, colour.B, (byte)255);
 
     private static Element Spacer(int height)
         => new FilledRectangleElement(0, 0, (int)ContentWidth, height,

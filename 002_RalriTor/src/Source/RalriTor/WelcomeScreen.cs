@@ -703,7 +703,7 @@ namespace RalriTor
                 Key = "template/" + template.ProductId + (template.IsDemo ? "/demo" : ""),
                 Title = template.Name,
                 Subtitle = template.Summary,
-                Kind = template.IsDemo ? CardGrid.CardKind.Demo : CardGrid.CardKind.Product,
+                Kind = template.IsDemo ? CardGrid.CardKind.Demo : CardGrid.CardKind.Template,
                 ProductId = template.ProductId,
                 OnClick = () => game.RequestNewFromTemplate(template)
             }), Layout);
@@ -749,18 +749,18 @@ namespace RalriTor
 
             Element grid = CardGrid.Build(DemoLibraryService.Bundled.Select(demo =>
             {
-                bool dim = WelcomeSignIn.DimDemo(DemoNeedsSignIn(demo.Name), state);
+                bool dim = WelcomeSignIn.DimDemo(DemoNeedsSignIn(demo.Key), state);
 
                 return new CardGrid.CardSpec
                 {
                     Key = "demo/" + demo.Name,
-                    Title = demo.Title,
-                    Subtitle = demo.Subtitle,
+                    Title = demo.Name,
+                    Subtitle = demo.Description,
                     Kind = CardGrid.CardKind.Demo,
-                    ProductId = demo.ProductId,
+                    ProductId = demo.ArtProductId,
                     Opacity = dim ? 0.5f : 1,
                     Note = dim ? "Needs an selbevex central account — sign in to play this demo's sounds" : null,
-                    OnClick = () => game.RequestOpenDemo(demo.Name)
+                    OnClick = () => game.RequestOpenDemo(demo.Key)
                 };
             }), Layout);
 

@@ -1315,7 +1315,7 @@ namespace RalriTor
                     ModuleUiLibrary.Delete(PresetMath.ResolveTargetTypeId(device));
                     Revert();
                     StatusBar.ShowTransient("Deleted the custom panel for " + typeName);
-                }, dangerous: true);
+                }, destructive: true);
         }
 
         private void DeleteSelected()

@@ -30,7 +30,7 @@ jobs.Add(new PackJob{ProductId=product.Id,Name=product.Name,State=state});
 }
 return jobs;
 }
-public static async Task Run(IReadOnlyList<PackJob> jobs,Action? changed,CancellationToken cancellationToken=default)
+public static async Task Run(IReadOnlyList<PackJob> jobs,Action? changed=null,CancellationToken cancellationToken=default)
 {
 var central=PackLicensing.Central;
 if(central is null)return;

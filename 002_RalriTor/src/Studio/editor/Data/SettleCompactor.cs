@@ -37,7 +37,7 @@ internal static class SettleCompactor
 				|| RalriTor.Audio.AudioCapture.IsCapturing || RalriTor.Audio.LoopPreview.IsLooping || PreviewPlayback.AnyPlaying || MidiInput.SecondsSinceAnyActivity < SettleCompaction.InputQuiet.TotalSeconds,
 			sinceInput,
 			// The bounce renderer's reset count.
-			resetTotal: RalriTor.Audio.SongAudioBridge.BounceRendererStatus.Resets,
+			resetTotal: RalriTor.Audio.SongAudioBridge.BounceRendererStatus.releases,
 			// The managed allocation total.
 			managedAllocated: GC.GetTotalAllocatedBytes(false));
 		if (rule.Tick(ref frame) is { } reason)

@@ -47,35 +47,35 @@ internal static class PublishContentPackModal
             + " · " + (zip.Length / 1_048_576.0).ToString("0.0", CultureInfo.InvariantCulture) + " MB zipped"
             + (string.IsNullOrWhiteSpace(manifest.Licence) ? "" : " · " + manifest.Licence)
             + (string.IsNullOrWhiteSpace(manifest.Art) ? "" : " · cover included");
-        body.AddChild(Text(what, () => DimText, 0), what: "what");
+        body.AddChild(Text(what, () => DimText, 0), name: "what");
 
-        body.AddChild(Text("Name", () => DimText, 26), what: "nameLabel");
+        body.AddChild(Text("Name", () => DimText, 26), name: "nameLabel");
         TextFieldElement name = Field(manifest.Name, 80, 44);
-        body.AddChild(name, what: "name");
+        body.AddChild(name, name: "name");
 
-        body.AddChild(Text("Description", () => DimText, 82), what: "descriptionLabel");
+        body.AddChild(Text("Description", () => DimText, 82), name: "descriptionLabel");
         TextFieldElement description = Field(manifest.Description, 4000, 100);
-        body.AddChild(description, what: "description");
+        body.AddChild(description, name: "description");
 
-        body.AddChild(Text("Price in sigma (0 = free)", () => DimText, 138), what: "priceLabel");
+        body.AddChild(Text("Price in sigma (0 = free)", () => DimText, 138), name: "priceLabel");
         TextFieldElement price = Field("0", 12, 156);
         price.Set<SizeTrait>(new TVVector(120, 30), "Show");
-        body.AddChild(price, what: "price");
+        body.AddChild(price, name: "price");
 
-        body.AddChild(Text("What changed (if this pack is already in the store)", () => DimText, 194), what: "changelogLabel");
+        body.AddChild(Text("What changed (if this pack is already in the store)", () => DimText, 194), name: "changelogLabel");
         TextFieldElement changelog = Field("", 2000, 212);
-        body.AddChild(changelog, what: "changelog");
+        body.AddChild(changelog, name: "changelog");
 
         TextElement status = Text("", () => DimText, 256, wrap: true);
         status.Set<SizeTrait>(new TVVector(512, 44), "Show");
-        body.AddChild(status, what: "status");
+        body.AddChild(status, name: "status");
 
         bool busy = false;
         BasicButtonElement publish = new(
-            text: "Publish", textColour: Color.White,
+            text: "Publish", textColor: Color.White,
             fill: new TVSmartFill { States = StaticResources.Theme.PositiveButtonStates },
-            size: new TVVector(0, 0), style: ModalButtons.Footer,
-            leftForwardEvent: new(click =>
+            position: new TVVector(0, 0), size: ModalButtons.Footer,
+            onClick: new(click =>
             {
                 if (busy) return;
                 string packName = (name.Text ?? "").Trim();
@@ -88,10 +88,10 @@ internal static class PublishContentPackModal
             }));
         publish.Set<FontTrait>(StaticResources.Theme.UiFontSecondary, "Show");
         BasicButtonElement cancel = new(
-            text: "Cancel", textColour: () => StaticResources.Theme.BodyText,
+            text: "Cancel", textColor: () => StaticResources.Theme.BodyText,
             fill: new TVSmartFill { States = StaticResources.Theme.NeutralButtonStates },
-            size: new TVVector(0, 0), style: ModalButtons.Footer,
-            leftForwardEvent: new(_ => Close()));
+            position: new TVVector(0, 0), size: ModalButtons.Footer,
+            onClick: new(_ => Close()));
         cancel.Set<FontTrait>(StaticResources.Theme.UiFontSecondary, "Show");
 
         Close();
@@ -100,7 +100,7 @@ internal static class PublishContentPackModal
             new List<BasicButtonElement> { publish, cancel },
             null, new TVVector(560, 436));
         live.OnCloseRequested = Close;
-        window.AddChild(live, what: "publish-contentpack");
+        window.AddChild(live, name: "publish-contentpack");
         StaticResources.InputManager?.SetFocus(name);
     }
 

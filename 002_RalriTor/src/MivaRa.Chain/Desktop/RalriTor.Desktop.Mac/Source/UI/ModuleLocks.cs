@@ -33,7 +33,7 @@ internal static class ModuleLocks
         var decision = ModuleGate.For(entry);
         if (decision.CanUse) return true;
         ModuleAboutModal.ShowFor(
-            StaticResources.RootWindow!, entry, reasonKey: decision.Reason);
+            StaticResources.RootWindow!, entry, refusalReasonKey: decision.Reason);
         return false;
     }
 
@@ -47,14 +47,14 @@ internal static class ModuleLocks
         ModuleAboutModal.ShowFor(
             StaticResources.RootWindow!,
             entry,
-            reasonKey: decision.CanUse ? "embed-not-allowed" : decision.Reason);
+            refusalReasonKey: decision.CanUse ? "embed-not-allowed" : decision.Reason);
         return false;
     }
 
 
     /// <summary>Opens the about window for the device with the given reason.</summary>
     internal static void Refuse(ChainDevice device, string reasonKey) =>
-        ModuleAboutModal.ShowFor(StaticResources.RootWindow!, device, reasonKey: reasonKey);
+        ModuleAboutModal.ShowFor(StaticResources.RootWindow!, device, refusalReasonKey: reasonKey);
 
     /// <summary>Walks the channel's chain for a device by id.</summary>
     internal static ChainDevice? Device(Guid channelId, Guid deviceId)
