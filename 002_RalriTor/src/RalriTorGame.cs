@@ -80,6 +80,7 @@ public partial class RalriTorGame : Game
         StartControlPlane();
 
         ContentHttp = new HttpClient(new LocalContentHandler()) { BaseAddress = new Uri("http://content.ralritor/") };
+        ServiceHost.ApplyFirstRunDefaults();
         ServiceHost.EnsureStarted(ContentHttp);
         CursorLibrary.EnsureLoaded(ContentHttp);
         ChangelogService.EnsureLoaded(ContentHttp);

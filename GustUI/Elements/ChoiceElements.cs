@@ -36,6 +36,7 @@ public class CategoryListElement : Element
             drawn.Set<SizeTrait>(new TVVector(IconSize, IconSize));
             AddChild(drawn, "icon-" + this.items[i].Label);
         }
+        DrawnLabel.Sync(this, new List<DrawnLabel>(), this.items.Select((item, i) => (item.Label, new RectangleF(0, i * rowHeight, width, rowHeight))).ToList());
         ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(args =>
         {
             int index = (int)(args.RelativeMousePosition.Y / rowHeight);
@@ -94,6 +95,14 @@ public class TextTabsElement : Element
             SelectedIndex = index;
             OnSelectionChanged?.Invoke(index);
         }));
+        var tabs = new List<(string, RectangleF)>();
+        float x = 0;
+        for (int i = 0; i < this.labels.Count; i++)
+        {
+            tabs.Add((this.labels[i], new RectangleF(x, 0, TabWidth(i), GetSize().Y)));
+            x += TabWidth(i) + Gap;
+        }
+        DrawnLabel.Sync(this, new List<DrawnLabel>(), tabs);
     }
 
     public int SelectedIndex { get; set; }

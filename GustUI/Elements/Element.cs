@@ -118,11 +118,12 @@ public class Element
     public virtual void AddChild(Element element, string name = null)
     {
         if (element == null) return;
-        element.Parent?.children.Remove(element);
+        if (element.Parent?.children.Remove(element) == true) element.Parent.Children.Changed();
         element.Parent = this;
         element.IsKilled = false;
         if (name != null) element.ElementName = name;
         children.Add(element);
+        Children.Changed();
         ChildrenChanged();
     }
 
@@ -130,6 +131,7 @@ public class Element
     {
         if (child != null && children.Remove(child))
         {
+            Children.Changed();
             child.Parent = null;
             child.Detached();
             ChildrenChanged();
@@ -144,6 +146,7 @@ public class Element
             child.Detached();
         }
         children.Clear();
+        Children.Changed();
         ChildrenChanged();
     }
 
@@ -155,6 +158,7 @@ public class Element
         if (parent != null)
         {
             parent.children.Remove(this);
+            parent.Children.Changed();
             Parent = null;
             parent.ChildrenChanged();
         }
@@ -303,7 +307,7 @@ public class Element
     /// <summary>Once a frame, before drawing.</summary>
     public virtual void Update(Element parent = null)
     {
-        foreach (var child in children.ToArray())
+        foreach (var child in Children.Items)
             if (!child.IsKilled && ReferenceEquals(child.Parent, this))
                 child.Update(this);
     }
@@ -366,7 +370,15 @@ public sealed class ElementChildren
         this.list = list;
     }
 
-    public IReadOnlyList<Element> Items => list;
+    private Element[] snapshot;
+
+    /// <summary>
+    /// The children as they stand: a copy, kept until the next change, so a loop over it may add,
+    /// remove or kill children.
+    /// </summary>
+    public IReadOnlyList<Element> Items => snapshot ??= list.ToArray();
+
+    internal void Changed() => snapshot = null;
 
     public int Count => list.Count;
 

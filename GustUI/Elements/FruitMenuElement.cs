@@ -16,6 +16,7 @@ public class FruitMenuElement : Element
     private const int MenuWidth = 280;
     private FruitPopupMenu open;
     private MenuItemModel openSection;
+    private readonly List<DrawnLabel> labels = new();
 
     public FruitMenuElement()
     {
@@ -88,6 +89,10 @@ public class FruitMenuElement : Element
             var section = SectionAt(input.MousePosition.X);
             if (section != null && !ReferenceEquals(section, openSection)) Open(section);
         }
+        var headings = new List<(string, RectangleF)>();
+        foreach (var section in Sections ?? new List<MenuItemModel>())
+            headings.Add((UIFont.WithoutIcons(section.CurrentText).Trim(), new RectangleF(HeadingX(section) - Bounds.X, 0, HeadingWidth(section), Bounds.Height)));
+        DrawnLabel.Sync(this, labels, headings);
         base.Update(parent);
     }
 

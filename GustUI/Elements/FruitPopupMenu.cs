@@ -32,6 +32,7 @@ public class FruitPopupMenu : Element, IScrollable
     private MenuItemModel childRow;
     private float scroll;
     private bool settled;
+    private readonly List<DrawnLabel> labels = new();
 
     public FruitPopupMenu(IEnumerable<MenuItemModel> items, int width, Element anchor = null, bool useSearch = false, string searchPrompt = null)
     {
@@ -269,6 +270,14 @@ public class FruitPopupMenu : Element, IScrollable
             else if (row != null && child != null) CloseSubmenu();
         }
         if (Searching) scroll = 0;
+        var rows = new List<(string, RectangleF)>();
+        float top = Top - scroll;
+        foreach (var r in VisibleRows())
+        {
+            if (!r.IsSeparator) rows.Add((UIFont.WithoutIcons(r.CurrentText).Trim(), new RectangleF(IconWidth, top, width - IconWidth - Pad, RowHeight)));
+            top += r.IsSeparator ? SeparatorHeight : RowHeight;
+        }
+        DrawnLabel.Sync(this, labels, rows);
         base.Update(parent);
     }
 

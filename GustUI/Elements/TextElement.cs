@@ -12,7 +12,8 @@ namespace GustUI.Elements;
 /// </summary>
 public class TextElement : Element
 {
-    public bool WordWrap { get; set; }
+    /// <summary>Whether the text wraps to the box's width; on unless a caller turns it off.</summary>
+    public bool WordWrap { get; set; } = true;
 
     /// <summary>The text shown.</summary>
     public string Text

@@ -148,7 +148,13 @@ public sealed class DrawManager : IFontStashRenderer2
         return new Rectangle(x, y, Math.Max(0, r - x), Math.Max(0, b - y));
     }
 
-    private Color Fade(Color c) => opacity.Count == 0 ? c : c * opacity.Peek();
+    // The batch blends premultiplied; a colour whose channels exceed its alpha can only be meant
+    // straight (a faint white wash, say), so it is premultiplied here.
+    private Color Fade(Color c)
+    {
+        if (c.R > c.A || c.G > c.A || c.B > c.A) c = Color.FromNonPremultiplied(c.R, c.G, c.B, c.A);
+        return opacity.Count == 0 ? c : c * opacity.Peek();
+    }
 
     // ---- the batch ----
 

@@ -45,8 +45,8 @@ public sealed class SequencerBlockVm
     /// <summary>For a ghost, the row its clips come from; -1 otherwise.</summary>
     public int GhostSourceRow { get; set; } = -1;
 
-    /// <summary>For a ghost, the tick it starts at.</summary>
-    public int GhostStartTick { get; set; }
+    /// <summary>For a ghost, the tick it starts at; -1 otherwise, when the block starts at <see cref="Bar"/>.</summary>
+    public int GhostStartTick { get; set; } = -1;
 
     /// <summary>For a ghost, how many ticks it covers.</summary>
     public int GhostLengthTicks { get; set; }
