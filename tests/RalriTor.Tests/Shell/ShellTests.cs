@@ -81,21 +81,47 @@ public sealed class ShellTests
     public void PreferencesKeepTheThemeScaleAndReopenChoiceAndRefuseABadPort()
     {
         int portBefore = UserPreferences.ControlApiPort;
+        bool reopenBefore = UserPreferences.ReopenLastSong;
+        string theme = UserPreferences.ThemeMode == "light" ? "dark" : "light";
         var modal = PreferencesModal.GetPreferences(studio.Window, studio.Game);
         studio.Window.AddChild(modal, "Preferences");
         studio.Frames(2);
+        using var http = Http();
+        void ClickText(string text)
+        {
+            var posted = studio.Await(http.PostAsync("click", new StringContent("{\"text\":\"" + text + "\"}", Encoding.UTF8, "application/json")));
+            Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+            studio.Frames(3);
+        }
 
         // General: reopen the last song.
-        var reopen = StudioFixture.Find(modal, "reopenLastSongRow");
-        var toggle = (ToggleSwitchElement)reopen.Children.Get("toggle");
-        bool reopenBefore = UserPreferences.ReopenLastSong;
+        var toggle = (ToggleSwitchElement)StudioFixture.Find(modal, "reopenLastSongRow").Children.Get("toggle");
         toggle.Value = !reopenBefore;
-        toggle.OnValueChanged?.Invoke(!reopenBefore);
+
+        // Appearance: the theme from its menu, and a scale of its own instead of the system's.
+        ClickText("Appearance");
+        Click((BasicButtonElement)StudioFixture.Find(modal, "themeRow").Children.Get("dropdown"));
+        studio.Frames(2);
+        ClickText(theme == "light" ? "Light" : "Dark");
+        var dpi = StudioFixture.Find(modal, "dpiRow");
+        var system = (ToggleSwitchElement)dpi.Children.Get("toggle");
+        system.Value = false;
+        var slider = (SliderElement)dpi.Children.Get("slider");
+        slider.Value = 1f;
+
+        // Advanced: a port out of range is not taken.
+        ClickText("Advanced");
+        var field = (TextFieldElement)StudioFixture.Find(modal, "controlApiPortRow").Children.Get("field");
+        field.Text = "70000";
+        field.OnTextChanged?.Invoke("70000");
 
         Click(Button(modal, "Okay"));
         studio.Frames(2);
-        Assert.Equal(!reopenBefore, UserPreferences.ReopenLastSong);
-        Assert.Equal((!reopenBefore) ? "1" : "0", DesktopStore.Get("selbevex.prefs.reopenLastSong"));
+        string Stored(string key) => File.ReadAllText(Path.Combine(studio.DataRoot, "store", "selbevex.prefs." + key + ".txt"));
+        Assert.Equal(!reopenBefore ? "1" : "0", Stored("reopenLastSong"));
+        Assert.Equal(theme, Stored("themeMode"));
+        Assert.NotNull(UserPreferences.DpiScaleOverride);
+        Assert.Equal(UserPreferences.DpiScaleOverride!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), Stored("dpiScale"));
         Assert.Equal(portBefore, UserPreferences.ControlApiPort);
     }
 
