@@ -1,5 +1,6 @@
 // Stand-in for: selbevex central's online song storage and song sharing. The account's songs are a folder
-// ("songs") under the stand-in's state folder; a shared song is kept in its "Shared" folder with its audio.
+// ("songs", then the account's id) under the stand-in's state folder; a shared song is kept in its "Shared"
+// folder with its audio.
 // See SelbevexCentralService.cs.
 namespace Selbevex.Services.Providers.SelbevexCentral;
 
@@ -16,7 +17,7 @@ public sealed partial class SelbevexCentralService : ISongStorage, IPublishTarge
 
     public Task<StorageListing> ListAsync(string path, CancellationToken cancellationToken = default)
     {
-        if (Load().Account is null) return Task.FromResult(new StorageListing { Error = "Sign in to selbevex central to see your songs." });
+        if (Me is null) return Task.FromResult(new StorageListing { Error = "Sign in to selbevex central to see your songs." });
         var folder = SongPath(path);
         if (!Directory.Exists(folder))
             return Task.FromResult(string.IsNullOrEmpty(path) || string.Equals(path.Trim('/'), "Demos", StringComparison.OrdinalIgnoreCase)
@@ -89,12 +90,12 @@ public sealed partial class SelbevexCentralService : ISongStorage, IPublishTarge
     }
 
     public Task<bool> ExistsAsync(string path, CancellationToken cancellationToken = default)
-        => Task.FromResult(Load().Account is not null && File.Exists(SongPath(path)));
+        => Task.FromResult(Me is not null && File.Exists(SongPath(path)));
 
     /// <summary>The file or folder a "/"-separated song path names, kept inside the songs folder.</summary>
     private string SongPath(string? path)
     {
-        var root = Path.GetFullPath(PathIn("songs"));
+        var root = Path.GetFullPath(Path.Combine(PathIn("songs"), RequireAccount().Id));
         Directory.CreateDirectory(root);
         var full = Path.GetFullPath(Path.Combine(root, (path ?? "").Replace('\\', '/').TrimStart('/')));
         if (full != root && !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal))
@@ -117,7 +118,7 @@ public sealed partial class SelbevexCentralService : ISongStorage, IPublishTarge
     public async Task<PublishResult> PublishAsync(PublishRequest request, IProgress<int>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        if (Load().Account is null) return new PublishResult { Success = false, Message = "Sign in to selbevex central to share a song." };
+        if (Me is null) return new PublishResult { Success = false, Message = "Sign in to selbevex central to share a song." };
         if (request?.RenderedAudio is not { Length: > 0 } audio)
             return new PublishResult { Success = false, Message = "Nothing was rendered, so there is nothing to share." };
         var stem = FileStem(request.SongName);

@@ -13,16 +13,16 @@ public sealed partial class SelbevexCentralService : IPackStore
 {
     // ---- packs: the catalogue and licences -----------------------------------------------------------
 
-    /// <summary>The store's packs: the loop packs this account published (nothing else is stood in for).</summary>
+    /// <summary>The store's packs: the loop packs every account published (nothing else is stood in for).</summary>
     public Task<IReadOnlyList<PackProduct>> GetProductsAsync(CancellationToken cancellationToken)
     {
-        var account = Load().Account;
-        IReadOnlyList<PackProduct> products = Load().LoopPacks.Select(pack => new PackProduct
+        var state = Load();
+        IReadOnlyList<PackProduct> products = state.LoopPacks.Select(pack => new PackProduct
         {
             Id = pack.ProductId,
             Name = pack.Name,
             FourLetterCode = pack.Flc,
-            CreatorName = account?.Name ?? "",
+            CreatorName = NameOf(state, pack.OwnerId),
             Pitch = pack.Description,
             Price = PriceLabel(pack.Price),
             Licensed = false,
@@ -76,7 +76,7 @@ public sealed partial class SelbevexCentralService : IPackStore
 
     // ---- studio loop packs --------------------------------------------------------------------------
 
-    /// <summary>The studio loop packs in the store: the ones this account published.</summary>
+    /// <summary>The studio loop packs in the store: the ones every account published.</summary>
     public Task<IReadOnlyList<LoopPackProduct>> GetLoopPacksAsync(CancellationToken cancellationToken = default)
         => Task.FromResult<IReadOnlyList<LoopPackProduct>>(Load().LoopPacks.Select(p => new LoopPackProduct
         {
@@ -107,7 +107,7 @@ public sealed partial class SelbevexCentralService : IPackStore
     public Task<LoopPackOutcome> UploadLoopPackAsync(byte[] ezlp, string fileName, decimal price, byte[]? toc, byte[]? checksum,
         string name, string description, CancellationToken cancellationToken = default)
     {
-        if (Load().Account is null) return Task.FromResult(new LoopPackOutcome(false, null, false, "Sign in to selbevex central first."));
+        if (Me is not { } me) return Task.FromResult(new LoopPackOutcome(false, null, false, "Sign in to selbevex central first."));
         LoopPackContents contents;
         try
         {
@@ -123,9 +123,11 @@ public sealed partial class SelbevexCentralService : IPackStore
         {
             // A studio pack's product is the pack itself: its id is the pack's own, as installs know it by.
             var pack = s.LoopPacks.Find(p => p.ProductId == manifest.Id && manifest.Id != Guid.Empty);
+            if (pack is not null && pack.OwnerId != me.Id)
+                return null;
             if (pack is null)
             {
-                pack = new StoredLoopPack { Flc = NewFlc(s, name), ProductId = manifest.Id != Guid.Empty ? manifest.Id : Guid.NewGuid() };
+                pack = new StoredLoopPack { Flc = NewFlc(s, name), ProductId = manifest.Id != Guid.Empty ? manifest.Id : Guid.NewGuid(), OwnerId = me.Id };
                 s.LoopPacks.Add(pack);
             }
             pack.Name = string.IsNullOrWhiteSpace(name) ? manifest.Name : name.Trim();
@@ -138,6 +140,7 @@ public sealed partial class SelbevexCentralService : IPackStore
             pack.Version++;
             return pack;
         });
+        if (stored is null) return Task.FromResult(new LoopPackOutcome(false, null, false, "Another account published that loop pack."));
         File.WriteAllBytes(PathIn("looppacks", stored.Flc + ".ezlp"), ezlp);
         if (dual)
         {
@@ -152,8 +155,8 @@ public sealed partial class SelbevexCentralService : IPackStore
     /// <summary>The content packs this account published, drafts included.</summary>
     public Task<IReadOnlyList<ContentPackProduct>> GetMyContentPacksAsync(CancellationToken cancellationToken = default)
     {
-        RequireAccount();
-        return Task.FromResult<IReadOnlyList<ContentPackProduct>>(Load().ContentPacks.Select(p => new ContentPackProduct
+        var me = RequireAccount().Id;
+        return Task.FromResult<IReadOnlyList<ContentPackProduct>>(Load().ContentPacks.Where(p => p.OwnerId == me).Select(p => new ContentPackProduct
         {
             Flc = p.Flc,
             PackId = p.PackId,
@@ -170,7 +173,7 @@ public sealed partial class SelbevexCentralService : IPackStore
     public Task<ContentPackOutcome> UploadContentPackAsync(byte[] zip, string fileName, decimal price, string? changelog, string? flc,
         string name, string description, CancellationToken cancellationToken = default)
     {
-        if (Load().Account is null) return Task.FromResult(new ContentPackOutcome(false, null, "Sign in to selbevex central first."));
+        if (Me is not { } me) return Task.FromResult(new ContentPackOutcome(false, null, "Sign in to selbevex central first."));
         ContentPackManifest? manifest;
         try
         {
@@ -181,7 +184,7 @@ public sealed partial class SelbevexCentralService : IPackStore
             return Task.FromResult(new ContentPackOutcome(false, null, "That is not a content pack: " + Describe(e)));
         }
         var itemIds = manifest?.Items.Select(i => i.Id.ToString()).ToList() ?? [];
-        StoredContentPack? existing = flc is null ? null : Load().ContentPacks.Find(p => SameFlc(p.Flc, flc));
+        StoredContentPack? existing = flc is null ? null : Load().ContentPacks.Find(p => SameFlc(p.Flc, flc) && p.OwnerId == me.Id);
         if (flc is not null && existing is null)
             return Task.FromResult(new ContentPackOutcome(false, flc, "You have no content pack " + flc + " to add a version to."));
         var dropped = existing?.ItemIds.Except(itemIds).Count() ?? 0;
@@ -190,7 +193,7 @@ public sealed partial class SelbevexCentralService : IPackStore
             var pack = existing is null ? null : s.ContentPacks.Find(p => SameFlc(p.Flc, existing.Flc));
             if (pack is null)
             {
-                pack = new StoredContentPack { Flc = NewFlc(s, name), PackId = manifest?.Id ?? Guid.Empty };
+                pack = new StoredContentPack { Flc = NewFlc(s, name), PackId = manifest?.Id ?? Guid.Empty, OwnerId = me.Id };
                 s.ContentPacks.Add(pack);
             }
             pack.Name = string.IsNullOrWhiteSpace(name) ? manifest?.Name ?? fileName : name.Trim();
@@ -210,10 +213,10 @@ public sealed partial class SelbevexCentralService : IPackStore
     public Task<ContentPackOutcome> UpdateContentPackAsync(string flc, string name, string description, decimal price,
         CancellationToken cancellationToken = default)
     {
-        RequireAccount();
+        var me = RequireAccount().Id;
         bool found = Update(s =>
         {
-            var pack = s.ContentPacks.Find(p => SameFlc(p.Flc, flc));
+            var pack = s.ContentPacks.Find(p => SameFlc(p.Flc, flc) && p.OwnerId == me);
             if (pack is null) return false;
             if (!string.IsNullOrWhiteSpace(name)) pack.Name = name.Trim();
             pack.Description = description ?? "";
@@ -227,10 +230,10 @@ public sealed partial class SelbevexCentralService : IPackStore
     /// <summary>Lists a content pack in the store.</summary>
     public Task<ContentPackOutcome> PublishContentPackAsync(string flc, CancellationToken cancellationToken = default)
     {
-        if (Load().Account is null) return Task.FromResult(new ContentPackOutcome(false, flc, "Sign in to selbevex central first."));
+        if (Me is not { } me) return Task.FromResult(new ContentPackOutcome(false, flc, "Sign in to selbevex central first."));
         var pack = Update(s =>
         {
-            var found = s.ContentPacks.Find(p => SameFlc(p.Flc, flc));
+            var found = s.ContentPacks.Find(p => SameFlc(p.Flc, flc) && p.OwnerId == me.Id);
             if (found is not null) found.Published = true;
             return found;
         });
@@ -261,7 +264,7 @@ public sealed partial class SelbevexCentralService : IPackStore
 
     /// <summary>One of this account's preset packs, drafts included; null when it has none by that code.</summary>
     public Task<PresetPackProduct?> GetPresetPackAsync(string flc, CancellationToken cancellationToken = default)
-        => Task.FromResult(Load().PresetPacks.Find(p => SameFlc(p.Flc, flc)) is { } pack ? ToProduct(pack) : null);
+        => Task.FromResult(Load().PresetPacks.Find(p => SameFlc(p.Flc, flc) && p.OwnerId == Me?.Id) is { } pack ? ToProduct(pack) : null);
 
     /// <summary>
     /// Uploads a preset pack (a module bundle of presets): a new draft, or a new version of <paramref name="flc"/>
@@ -270,7 +273,7 @@ public sealed partial class SelbevexCentralService : IPackStore
     public Task<PublishOutcome> UploadPresetPackAsync(byte[] bundle, string fileName, decimal price, string? changelog,
         string? flc = null, CancellationToken cancellationToken = default)
     {
-        if (Load().Account is null) return Task.FromResult(new PublishOutcome(false, flc, "Sign in to selbevex central first."));
+        if (Me is not { } me) return Task.FromResult(new PublishOutcome(false, flc, "Sign in to selbevex central first."));
         ModuleBundleContent content;
         try
         {
@@ -281,7 +284,7 @@ public sealed partial class SelbevexCentralService : IPackStore
             return Task.FromResult(new PublishOutcome(false, flc, "That is not a preset pack: " + Describe(e)));
         }
         var target = content.Manifest.TargetTypeId ?? "";
-        var existing = flc is null ? null : Load().PresetPacks.Find(p => SameFlc(p.Flc, flc));
+        var existing = flc is null ? null : Load().PresetPacks.Find(p => SameFlc(p.Flc, flc) && p.OwnerId == me.Id);
         if (flc is not null && existing is null)
             return Task.FromResult(new PublishOutcome(false, flc, "You have no preset pack " + flc + " to add a version to."));
         if (existing is not null && !string.Equals(existing.TargetTypeId, target, StringComparison.Ordinal))
@@ -292,7 +295,7 @@ public sealed partial class SelbevexCentralService : IPackStore
             if (pack is null)
             {
                 var name = string.IsNullOrWhiteSpace(content.Manifest.Name) ? Path.GetFileNameWithoutExtension(fileName) : content.Manifest.Name;
-                pack = new StoredPresetPack { Flc = NewFlc(s, name), Name = name, Price = Math.Max(0, price) };
+                pack = new StoredPresetPack { Flc = NewFlc(s, name), Name = name, Price = Math.Max(0, price), OwnerId = me.Id };
                 s.PresetPacks.Add(pack);
             }
             else if (price > 0) pack.Price = price;
@@ -311,19 +314,19 @@ public sealed partial class SelbevexCentralService : IPackStore
     /// <summary>Stores a preset pack's preview audio.</summary>
     public Task<PublishOutcome> UploadPresetPackPreviewAsync(string flc, byte[] audio, string fileName, string mime,
         CancellationToken cancellationToken = default)
-        => Task.FromResult(StoreExtra(s => s.PresetPacks.Exists(p => SameFlc(p.Flc, flc)), flc, "preset pack", "previews", audio, fileName));
+        => Task.FromResult(StoreExtra(s => s.PresetPacks.Exists(p => SameFlc(p.Flc, flc) && p.OwnerId == Me?.Id), flc, "preset pack", "previews", audio, fileName));
 
     /// <summary>Stores a preset pack's art.</summary>
     public Task<PublishOutcome> SetPresetPackArtAsync(string flc, byte[] art, string fileName, CancellationToken cancellationToken = default)
-        => Task.FromResult(StoreExtra(s => s.PresetPacks.Exists(p => SameFlc(p.Flc, flc)), flc, "preset pack", "art", art, fileName));
+        => Task.FromResult(StoreExtra(s => s.PresetPacks.Exists(p => SameFlc(p.Flc, flc) && p.OwnerId == Me?.Id), flc, "preset pack", "art", art, fileName));
 
     /// <summary>Lists a preset pack in the store.</summary>
     public Task<PublishOutcome> PublishPresetPackAsync(string flc, CancellationToken cancellationToken = default)
     {
-        if (Load().Account is null) return Task.FromResult(new PublishOutcome(false, flc, "Sign in to selbevex central first."));
+        if (Me is not { } me) return Task.FromResult(new PublishOutcome(false, flc, "Sign in to selbevex central first."));
         bool found = Update(s =>
         {
-            var pack = s.PresetPacks.Find(p => SameFlc(p.Flc, flc));
+            var pack = s.PresetPacks.Find(p => SameFlc(p.Flc, flc) && p.OwnerId == me.Id);
             if (pack is not null) pack.Published = true;
             return pack is not null;
         });
@@ -334,7 +337,7 @@ public sealed partial class SelbevexCentralService : IPackStore
     {
         Flc = pack.Flc,
         Name = pack.Name,
-        AuthorName = Load().Account?.Name ?? "",
+        AuthorName = NameOf(Load(), pack.OwnerId),
         Description = pack.Description,
         TargetTypeId = pack.TargetTypeId,
         TargetName = pack.TargetName,
@@ -350,8 +353,8 @@ public sealed partial class SelbevexCentralService : IPackStore
     /// <summary>The modules this account published, listed or not.</summary>
     public Task<IReadOnlyList<ModuleProduct>> GetMyModulesAsync(CancellationToken cancellationToken = default)
     {
-        RequireAccount();
-        return Task.FromResult<IReadOnlyList<ModuleProduct>>(Load().Modules.Select(m => new ModuleProduct
+        var me = RequireAccount().Id;
+        return Task.FromResult<IReadOnlyList<ModuleProduct>>(Load().Modules.Where(m => m.OwnerId == me).Select(m => new ModuleProduct
         {
             Flc = m.Flc,
             ModuleId = m.ModuleId.ToString("N"),
@@ -368,7 +371,7 @@ public sealed partial class SelbevexCentralService : IPackStore
     public Task<ModuleProduct> CreateModuleAsync(byte[] bundle, string fileName, byte[]? art, string payloadJson,
         CancellationToken cancellationToken = default)
     {
-        var account = Load().Account ?? throw new ModuleStoreRefusedException("Sign in to selbevex central first.");
+        var account = Me ?? throw new ModuleStoreRefusedException("Sign in to selbevex central first.");
         var manifest = ReadBundle(bundle).Manifest;
         if (Load().Modules.Find(m => m.ModuleId == manifest.ModuleId && manifest.ModuleId != Guid.Empty) is { } already)
             throw new ModuleStoreRefusedException("This module is on the store already, as " + already.Flc + ". Publish a new version of it instead.");
@@ -383,6 +386,7 @@ public sealed partial class SelbevexCentralService : IPackStore
                 Category = manifest.Category,
                 MaxVoices = manifest.MaxVoices,
                 Version = 1,
+                OwnerId = account.Id,
             };
             ApplyListing(module, payloadJson);
             module.Flc = NewFlc(s, module.Name);
@@ -402,8 +406,8 @@ public sealed partial class SelbevexCentralService : IPackStore
     public Task<VersionOutcome> UploadVersionAsync(string flc, byte[] bundle, string fileName, string? changelog, bool checkOnly,
         CancellationToken cancellationToken = default)
     {
-        RequireAccount();
-        var module = Load().Modules.Find(m => SameFlc(m.Flc, flc))
+        var me = RequireAccount().Id;
+        var module = Load().Modules.Find(m => SameFlc(m.Flc, flc) && m.OwnerId == me)
                      ?? throw new ModuleStoreRefusedException("You have no module " + flc + " on the store.");
         var manifest = ReadBundle(bundle).Manifest;
         if (manifest.ModuleId != module.ModuleId && manifest.ModuleId != Guid.Empty)
@@ -438,28 +442,28 @@ public sealed partial class SelbevexCentralService : IPackStore
     /// <summary>Changes a module's listing (JSON: name, description, category, price).</summary>
     public Task UpdateModuleAsync(string flc, string payloadJson, CancellationToken cancellationToken = default)
     {
-        RequireAccount();
-        Update(s => ApplyListing(FindModule(s, flc), payloadJson));
+        var me = RequireAccount().Id;
+        Update(s => ApplyListing(FindModule(s, flc, me), payloadJson));
         return Task.CompletedTask;
     }
 
     /// <summary>Shows or hides a module in the store.</summary>
     public Task SetModuleListedAsync(string flc, bool listed, CancellationToken cancellationToken = default)
     {
-        RequireAccount();
-        Update(s => FindModule(s, flc).Listed = listed);
+        var me = RequireAccount().Id;
+        Update(s => FindModule(s, flc, me).Listed = listed);
         return Task.CompletedTask;
     }
 
     /// <summary>Puts fields of a listing (name, description) for the module with the id.</summary>
     public Task PutListingAssetAsync(string kind, Guid moduleId, JsonObject properties, CancellationToken cancellationToken = default)
     {
-        RequireAccount();
+        var me = RequireAccount().Id;
         if (!string.Equals(kind, "module", StringComparison.OrdinalIgnoreCase))
             throw new ModuleStoreRefusedException("selbevex central has no listings of kind \"" + kind + "\".");
         Update(s =>
         {
-            var module = s.Modules.Find(m => m.ModuleId == moduleId)
+            var module = s.Modules.Find(m => m.ModuleId == moduleId && m.OwnerId == me)
                          ?? throw new ModuleStoreRefusedException("You have no module with the id " + moduleId + " on the store.");
             ApplyListing(module, properties.ToJsonString());
         });
@@ -468,11 +472,11 @@ public sealed partial class SelbevexCentralService : IPackStore
 
     /// <summary>Stores a module's art.</summary>
     public Task UploadArtAsync(string flc, byte[] art, string fileName, CancellationToken cancellationToken = default)
-        => ThrowUnlessOk(StoreExtra(s => s.Modules.Exists(m => SameFlc(m.Flc, flc)), flc, "module", "art", art, fileName));
+        => ThrowUnlessOk(StoreExtra(s => s.Modules.Exists(m => SameFlc(m.Flc, flc) && m.OwnerId == Me?.Id), flc, "module", "art", art, fileName));
 
     /// <summary>Stores a module's preview audio.</summary>
     public Task UploadPreviewAsync(string flc, byte[] audio, string fileName, string mime, CancellationToken cancellationToken = default)
-        => ThrowUnlessOk(StoreExtra(s => s.Modules.Exists(m => SameFlc(m.Flc, flc)), flc, "module", "previews", audio, fileName));
+        => ThrowUnlessOk(StoreExtra(s => s.Modules.Exists(m => SameFlc(m.Flc, flc) && m.OwnerId == Me?.Id), flc, "module", "previews", audio, fileName));
 
     /// <summary>A product's preview, decoded; null (with the reason in LastError) when it has none.</summary>
     public async Task<WaveAudio?> GetModulePreviewAsync(string flc, string? demoUrl, CancellationToken cancellationToken = default)
@@ -494,79 +498,153 @@ public sealed partial class SelbevexCentralService : IPackStore
         return new WaveAudio { Left = decoded.Left, Right = decoded.Right, SampleRate = decoded.SampleRate };
     }
 
-    /// <summary>Downloads a module's package: refused, as nothing is licensed here.</summary>
+    /// <summary>
+    /// Downloads a product's package, sealed to the account key. A free content pack is handed over, as the store
+    /// gives a free item to whoever claims it; anything else is refused, as nothing is licensed here.
+    /// </summary>
     public Task<byte[]> DownloadModuleAsync(string flc, int version, CancellationToken cancellationToken = default)
-        => throw new ModuleStoreRefusedException("You hold no licence for " + flc + ". " + NoPurchases);
+    {
+        var me = RequireAccount();
+        var state = Load();
+        var pack = state.ContentPacks.Find(p => p.Published && SameFlc(p.Flc, flc));
+        if (pack is null || pack.Price > 0) throw new ModuleStoreRefusedException("You hold no licence for " + flc + ". " + NoPurchases);
+        var zip = File.ReadAllBytes(PathIn("contentpacks", pack.Flc, "v" + pack.Version + ".zip"));
+        var header = new SealedHeader
+        {
+            ProductId = pack.PackId, Flc = pack.Flc, ModuleId = pack.PackId, Name = pack.Name, AuthorName = NameOf(state, pack.OwnerId),
+            IsContentPack = true, BundleSha256 = Convert.ToHexString(SHA256.HashData(zip)),
+            Versions = [new SealedHeaderVersion { N = pack.Version, Changelog = pack.Changelog, PublishedAt = DateTimeOffset.UtcNow }],
+        };
+        return Task.FromResult(Seal(state, header, zip, Convert.FromBase64String(me.Key)));
+    }
 
-    /// <summary>The store's catalogue: this account's listed modules, and its published preset and content packs.</summary>
+    /// <summary>The store's catalogue: every account's listed modules, and their published preset and content packs.</summary>
     public Task<IReadOnlyList<ModuleProductInfo>> GetModuleCatalogueAsync(bool forceRefresh = false, CancellationToken cancellationToken = default)
     {
         var state = Load();
-        var author = new ModuleAuthor(state.Account?.Name ?? "");
-        ModuleProductInfo Row(string flc, string name, decimal price, int version, ModuleProductDetails product,
+        ModuleProductInfo Row(string owner, string flc, string name, decimal price, int version, ModuleProductDetails product,
             bool isContentPack = false, PresetPackFacts? presetPack = null) => new()
         {
-            Flc = flc, Name = name, Author = author, Price = price, Versions = new ModuleVersions(version), Product = product,
-            IsContentPack = isContentPack, PresetPack = presetPack, Rating = new ModuleRatingRow(flc, 0, 0),
+            Flc = flc, Name = name, Author = new ModuleAuthor(NameOf(state, owner)), Price = price, Versions = new ModuleVersions(version),
+            Product = product, IsContentPack = isContentPack, PresetPack = presetPack, Rating = RatingOf(state, flc),
         };
         var rows = new List<ModuleProductInfo>();
-        rows.AddRange(state.Modules.Where(m => m.Listed).Select(m => Row(m.Flc, m.Name, m.Price, m.Version,
+        rows.AddRange(state.Modules.Where(m => m.Listed).Select(m => Row(m.OwnerId, m.Flc, m.Name, m.Price, m.Version,
             new ModuleProductDetails { Id = m.ModuleId, ModuleId = m.ModuleId, Kind = m.Kind, ProductKind = "module", Description = m.Description })));
-        rows.AddRange(state.PresetPacks.Where(p => p.Published).Select(p => Row(p.Flc, p.Name, p.Price, p.Version,
+        rows.AddRange(state.PresetPacks.Where(p => p.Published).Select(p => Row(p.OwnerId, p.Flc, p.Name, p.Price, p.Version,
             new ModuleProductDetails { ProductKind = "preset-pack", Description = p.Description },
             isContentPack: true, presetPack: new PresetPackFacts(p.PresetCount, p.TargetTypeId))));
-        rows.AddRange(state.ContentPacks.Where(p => p.Published).Select(p => Row(p.Flc, p.Name, p.Price, p.Version,
+        rows.AddRange(state.ContentPacks.Where(p => p.Published).Select(p => Row(p.OwnerId, p.Flc, p.Name, p.Price, p.Version,
             new ModuleProductDetails { Id = p.PackId, ProductKind = "content-pack", Description = p.Description }, isContentPack: true)));
         return Task.FromResult<IReadOnlyList<ModuleProductInfo>>(rows);
     }
 
     /// <summary>The account's module licences: none, as nothing can be bought here; the refusal when nobody is signed in.</summary>
     public Task<ModuleEntitlements> GetModuleEntitlementsAsync(bool forceRefresh = false, CancellationToken cancellationToken = default)
-        => Task.FromResult(Load().Account is null
+        => Task.FromResult(Me is null
             ? new ModuleEntitlements { Error = new ServiceAuthException("not signed in to selbevex central.").Message }
             : new ModuleEntitlements());
 
-    /// <summary>Every product's ratings, by product code. Nobody else is here to rate, so every product has none.</summary>
+    /// <summary>Every product's ratings, by product code, from the reviews that stand.</summary>
     public Task<IReadOnlyDictionary<string, ModuleRatingRow>> GetModuleRatingsAsync(bool forceRefresh = false, CancellationToken cancellationToken = default)
     {
         var state = Load();
         var codes = state.Modules.Select(m => m.Flc).Concat(state.PresetPacks.Select(p => p.Flc)).Concat(state.ContentPacks.Select(p => p.Flc));
-        IReadOnlyDictionary<string, ModuleRatingRow> ratings = codes.ToDictionary(flc => flc, flc => new ModuleRatingRow(flc, 0, 0), StringComparer.OrdinalIgnoreCase);
+        IReadOnlyDictionary<string, ModuleRatingRow> ratings = codes.ToDictionary(flc => flc, flc => RatingOf(state, flc), StringComparer.OrdinalIgnoreCase);
         return Task.FromResult(ratings);
     }
 
     // ---- reviews ------------------------------------------------------------------------------------
 
-    /// <summary>A product's reviews and whether the viewer may write one. Every product here is the viewer's own, and their own work is not theirs to review.</summary>
+    /// <summary>A product's reviews, newest first, and whether the viewer may write one: anyone signed in may, but not of their own work.</summary>
     public Task<ProductReviewPage> GetReviewsAsync(string flc, int take, CancellationToken cancellationToken = default)
     {
-        var signedIn = Load().Account is not null;
+        var state = Load();
+        var me = Me;
+        var reviews = state.Reviews.Where(r => SameFlc(r.Flc, flc)).OrderByDescending(r => r.CreatedOn).ToList();
+        var mine = me is null ? null : reviews.Find(r => r.UserId == me.Id);
+        var why = me is null ? null : WhyNoReview(state, flc, me.Id);
         return Task.FromResult(new ProductReviewPage
         {
-            Rating = new ModuleRatingRow(flc, 0, 0),
-            Reviews = [],
-            Viewer = signedIn ? new ReviewViewer(false, false, WhyNoReview(flc)) : null,
+            Rating = RatingOf(state, flc),
+            Reviews = reviews.Take(Math.Max(0, take)).Select(r => r.ToReview(NameOf(state, r.UserId))).ToList(),
+            Viewer = me is null ? null : new ReviewViewer(why is null, mine is not null, why),
+            Mine = mine?.ToReview(me!.Name),
         });
     }
 
-    /// <summary>Posts a review: refused for the reason the review page gives.</summary>
+    /// <summary>Posts the viewer's review of a product, or replaces the one they wrote.</summary>
     public Task<ProductReviewOutcome> SaveReviewAsync(string flc, int rating, string title, string body, int? version,
         CancellationToken cancellationToken = default)
-        => Task.FromResult(new ProductReviewOutcome(false, Load().Account is null ? "Sign in to selbevex central first." : WhyNoReview(flc)));
-
-    /// <summary>Takes the viewer's review down: they have none here.</summary>
-    public Task<ProductReviewOutcome> DeleteReviewAsync(string flc, CancellationToken cancellationToken = default)
-        => Task.FromResult(new ProductReviewOutcome(false, "You have no review of " + flc + " to take down."));
-
-    private string WhyNoReview(string flc) => OwnsListing(flc)
-        ? "This is your own work, so it isn't yours to review."
-        : "selbevex central knows no product " + flc + ".";
-
-    private bool OwnsListing(string flc)
     {
-        var state = Load();
-        return state.Modules.Exists(m => SameFlc(m.Flc, flc)) || state.PresetPacks.Exists(p => SameFlc(p.Flc, flc))
-               || state.ContentPacks.Exists(p => SameFlc(p.Flc, flc)) || state.LoopPacks.Exists(p => SameFlc(p.Flc, flc));
+        if (Me is not { } me) return Task.FromResult(new ProductReviewOutcome(false, "Sign in to selbevex central first."));
+        if (WhyNoReview(Load(), flc, me.Id) is { } why) return Task.FromResult(new ProductReviewOutcome(false, why));
+        if (rating is < 1 or > 5) return Task.FromResult(new ProductReviewOutcome(false, "A rating is one to five stars."));
+        Update(s =>
+        {
+            var review = s.Reviews.Find(r => SameFlc(r.Flc, flc) && r.UserId == me.Id);
+            if (review is null) s.Reviews.Add(review = new StoredReview { Flc = flc.Trim().ToUpperInvariant(), UserId = me.Id, CreatedOn = DateTime.UtcNow });
+            review.Rating = rating;
+            review.Title = (title ?? "").Trim();
+            review.Body = (body ?? "").Trim();
+            review.Version = version;
+        });
+        return Task.FromResult(new ProductReviewOutcome(true, null));
+    }
+
+    /// <summary>Takes the viewer's review of a product down.</summary>
+    public Task<ProductReviewOutcome> DeleteReviewAsync(string flc, CancellationToken cancellationToken = default)
+    {
+        if (Me is not { } me) return Task.FromResult(new ProductReviewOutcome(false, "Sign in to selbevex central first."));
+        bool removed = Update(s => s.Reviews.RemoveAll(r => SameFlc(r.Flc, flc) && r.UserId == me.Id) > 0);
+        return Task.FromResult(new ProductReviewOutcome(removed, removed ? null : "You have no review of " + flc + " to take down."));
+    }
+
+    /// <summary>Why the account may not review the product; null when it may.</summary>
+    private static string? WhyNoReview(CentralState state, string flc, string accountId) => OwnerOf(state, flc) switch
+    {
+        null => "selbevex central knows no product " + flc + ".",
+        var owner when owner == accountId => "This is your own work, so it isn't yours to review.",
+        _ => null,
+    };
+
+    /// <summary>The account that published the product; null when there is no such product.</summary>
+    private static string? OwnerOf(CentralState state, string flc)
+        => state.Modules.Find(m => SameFlc(m.Flc, flc))?.OwnerId ?? state.PresetPacks.Find(p => SameFlc(p.Flc, flc))?.OwnerId
+           ?? state.ContentPacks.Find(p => SameFlc(p.Flc, flc))?.OwnerId ?? state.LoopPacks.Find(p => SameFlc(p.Flc, flc))?.OwnerId;
+
+    /// <summary>A product's rating: the average of the stars of its reviews, and how many there are.</summary>
+    private static ModuleRatingRow RatingOf(CentralState state, string flc)
+    {
+        var stars = state.Reviews.Where(r => SameFlc(r.Flc, flc)).Select(r => r.Rating).ToList();
+        return new ModuleRatingRow(flc, stars.Count == 0 ? 0 : stars.Average(), stars.Count);
+    }
+
+    private static string NameOf(CentralState state, string accountId) => state.Accounts.Find(a => a.Id == accountId)?.Name ?? "";
+
+    /// <summary>
+    /// A sealed package (see <see cref="SealedPackage"/>): the bundle sealed with AES-256-GCM under the account key,
+    /// the header as associated data, and everything signed with the stand-in's signing key.
+    /// </summary>
+    private static byte[] Seal(CentralState state, SealedHeader header, byte[] bundle, byte[] key)
+    {
+        var headerBytes = JsonSerializer.SerializeToUtf8Bytes(header);
+        var nonce = RandomNumberGenerator.GetBytes(SealedPackage.NonceLength);
+        var sealedBundle = new byte[bundle.Length];
+        var tag = new byte[SealedPackage.TagLength];
+        using (var aes = new AesGcm(key, SealedPackage.TagLength)) aes.Encrypt(nonce, bundle, sealedBundle, tag, headerBytes);
+        using var package = new MemoryStream();
+        package.Write(SealedPackage.Magic);
+        package.WriteByte(SealedPackage.FormatVersion);
+        package.Write(BitConverter.GetBytes((uint)headerBytes.Length));
+        package.Write(headerBytes);
+        package.Write(nonce);
+        package.Write(tag);
+        package.Write(BitConverter.GetBytes((uint)sealedBundle.Length));
+        package.Write(sealedBundle);
+        using var signer = SigningKey(state);
+        package.Write(signer.SignData(package.ToArray(), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+        return package.ToArray();
     }
 
     // ---- helpers ------------------------------------------------------------------------------------
@@ -583,8 +661,8 @@ public sealed partial class SelbevexCentralService : IPackStore
         }
     }
 
-    private static StoredModule FindModule(CentralState s, string flc)
-        => s.Modules.Find(m => SameFlc(m.Flc, flc)) ?? throw new ModuleStoreRefusedException("You have no module " + flc + " on the store.");
+    private static StoredModule FindModule(CentralState s, string flc, string ownerId)
+        => s.Modules.Find(m => SameFlc(m.Flc, flc) && m.OwnerId == ownerId) ?? throw new ModuleStoreRefusedException("You have no module " + flc + " on the store.");
 
     /// <summary>Takes a listing's fields from JSON (name, description, category, price), leaving out what it doesn't give.</summary>
     private static void ApplyListing(StoredModule module, string? json)
@@ -611,7 +689,7 @@ public sealed partial class SelbevexCentralService : IPackStore
     /// <summary>Stores art or a preview of one of this account's products, named by its code.</summary>
     private PublishOutcome StoreExtra(Func<CentralState, bool> owns, string flc, string what, string folder, byte[] bytes, string fileName)
     {
-        if (Load().Account is null) return new PublishOutcome(false, flc, "Sign in to selbevex central first.");
+        if (Me is null) return new PublishOutcome(false, flc, "Sign in to selbevex central first.");
         if (!owns(Load())) return new PublishOutcome(false, flc, "You have no " + what + " " + flc + ".");
         if (bytes is not { Length: > 0 }) return new PublishOutcome(false, flc, "There is nothing to upload.");
         var extension = Path.GetExtension(fileName);
@@ -652,6 +730,8 @@ public sealed partial class SelbevexCentralService : IPackStore
     private sealed class StoredModule
     {
         public string Flc { get; set; } = "";
+        /// <summary>The account that published it.</summary>
+        public string OwnerId { get; set; } = "";
         public Guid ModuleId { get; set; }
         public string Name { get; set; } = "";
         public string Kind { get; set; } = "";
@@ -666,6 +746,8 @@ public sealed partial class SelbevexCentralService : IPackStore
     private sealed class StoredPresetPack
     {
         public string Flc { get; set; } = "";
+        /// <summary>The account that published it.</summary>
+        public string OwnerId { get; set; } = "";
         public string Name { get; set; } = "";
         public string Description { get; set; } = "";
         public string TargetTypeId { get; set; } = "";
@@ -680,6 +762,8 @@ public sealed partial class SelbevexCentralService : IPackStore
     private sealed class StoredContentPack
     {
         public string Flc { get; set; } = "";
+        /// <summary>The account that published it.</summary>
+        public string OwnerId { get; set; } = "";
         public Guid PackId { get; set; }
         public string Name { get; set; } = "";
         public string Description { get; set; } = "";
@@ -690,9 +774,27 @@ public sealed partial class SelbevexCentralService : IPackStore
         public bool Published { get; set; }
     }
 
+    private sealed class StoredReview
+    {
+        public string Flc { get; set; } = "";
+        public string UserId { get; set; } = "";
+        public int Rating { get; set; }
+        public string Title { get; set; } = "";
+        public string Body { get; set; } = "";
+        public DateTime CreatedOn { get; set; }
+        public int? Version { get; set; }
+
+        public ProductReview ToReview(string userName) => new()
+        {
+            UserId = UserId, UserName = userName, Rating = Rating, Title = Title, Body = Body, CreatedOn = CreatedOn, VersionReviewed = Version,
+        };
+    }
+
     private sealed class StoredLoopPack
     {
         public string Flc { get; set; } = "";
+        /// <summary>The account that published it.</summary>
+        public string OwnerId { get; set; } = "";
         public Guid ProductId { get; set; }
         public string Name { get; set; } = "";
         public string Description { get; set; } = "";

@@ -1,9 +1,11 @@
 // Stand-in for: selbevex central, the online service (account sign-in, store, purchases, licences, beta
 // access, publishing, buddies, reviews, cloud songs). The real service is not rebuilt. This stand-in runs in
-// process and keeps its state in a folder under the program's data root (the service cache root the program
-// passes in, "selbevex-central-standin"). It signs in a name typed on this computer, answers every purchase
-// as unpaid and every licence or beta-access check as refused, stores what is published locally and lists
-// it back. Nothing here touches the network.
+// process and keeps its state in one folder that every program on this computer shares
+// ("selbevex-central-standin" under the user's local application data, or the folder SELBEVEX_CENTRAL_STATE
+// names), holding every account that signed in there; which account a program is signed in as is kept in
+// that program's own secrets. It signs in a name typed on this computer, answers every purchase as unpaid
+// and every licence or beta-access check as refused, and lists what every account published, reviews and
+// buddies back to the others. Nothing here touches the network.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -11,18 +13,28 @@ using System.Text.Json;
 namespace Selbevex.Services.Providers.SelbevexCentral;
 
 /// <summary>
-/// selbevex central as the program sees it, stood in for on this computer: an account signed in by name,
-/// a store that holds only what this account published and licenses nothing, cloud songs in a local folder,
-/// and buddies with nobody else on them.
+/// selbevex central as the program sees it, stood in for on this computer: accounts signed in by name,
+/// a store that holds what they published and licenses nothing, reviews, buddies and their messages, and
+/// cloud songs in a local folder.
 /// </summary>
 public sealed partial class SelbevexCentralService : ServiceBase
 {
     public const string ServiceId = "selbevex-central";
 
-    /// <summary>The folder under the cache root that the stand-in keeps its state in.</summary>
+    /// <summary>The folder, under the user's local application data, that the stand-in keeps its state in.</summary>
     public const string StateFolderName = "selbevex-central-standin";
 
+    /// <summary>The environment variable that points the stand-in's state at another folder.</summary>
+    public const string StateVariable = "SELBEVEX_CENTRAL_STATE";
+
     private const string StateFile = "central.json";
+    private const string LockFile = "central.lock";
+
+    /// <summary>The secret the signed-in account's id is kept under, in this program's own secrets.</summary>
+    private const string AccountSecret = "account";
+
+    /// <summary>The secret the account key for sealed packages is kept under, as the program's module key store reads it.</summary>
+    private const string ModuleKeySecret = "moduleKey";
 
     /// <summary>Said wherever the real service would have been asked for money or a licence.</summary>
     internal const string NoPurchases =
@@ -33,6 +45,9 @@ public sealed partial class SelbevexCentralService : ServiceBase
     private readonly object gate = new();
     private readonly TypedNameSignIn signIn;
     private CentralState? state;
+    private (DateTime Written, long Length) stateStamp;
+    private string? signedInId;
+    private bool signedInRead;
 
     public SelbevexCentralService()
     {
@@ -56,7 +71,7 @@ public sealed partial class SelbevexCentralService : ServiceBase
     {
         get
         {
-            var account = Load().Account;
+            var account = Me;
             if (account is null || State != ServiceConnectionState.Connected) return null;
             return new ServiceAccount
             {
@@ -69,7 +84,7 @@ public sealed partial class SelbevexCentralService : ServiceBase
     }
 
     /// <summary>Whether an account is signed in, connected or not.</summary>
-    public bool HasSignIn => Load().Account is not null;
+    public bool HasSignIn => Me is not null;
 
     public override Task ConnectAsync(CancellationToken cancellationToken = default)
     {
@@ -86,8 +101,9 @@ public sealed partial class SelbevexCentralService : ServiceBase
 
     public override Task SignOutAsync(CancellationToken cancellationToken = default)
     {
-        Update(s => s.Account = null);
+        if (Me is { } me) Update(s => Find(s, me.Id).Pid = 0);
         HostEnvironment?.Secrets.ClearService(Id);
+        signedInId = null;
         LastError = null;
         State = ServiceConnectionState.SignedOut;
         return Task.CompletedTask;
@@ -98,7 +114,7 @@ public sealed partial class SelbevexCentralService : ServiceBase
     /// <summary>Asks whether the account may run betas. The stand-in always refuses (false), and remembers when it was asked.</summary>
     public Task<bool?> CheckBetaAccessAsync(CancellationToken cancellationToken = default)
     {
-        Update(s => s.BetaCheckedUtc = DateTime.UtcNow);
+        if (Me is { } me) Update(s => Find(s, me.Id).BetaCheckedUtc = DateTime.UtcNow);
         return Task.FromResult<bool?>(false);
     }
 
@@ -107,7 +123,7 @@ public sealed partial class SelbevexCentralService : ServiceBase
         => await CheckBetaAccessAsync(cancellationToken).ConfigureAwait(false) == true;
 
     /// <summary>The answer of the last beta-access check and when it was given.</summary>
-    public (bool Allowed, DateTime? CheckedUtc) CachedBetaAccess() => (false, Load().BetaCheckedUtc);
+    public (bool Allowed, DateTime? CheckedUtc) CachedBetaAccess() => (false, Me?.BetaCheckedUtc);
 
     // ---- what a store item hands the wave browser --------------------------------------------------
 
@@ -124,47 +140,38 @@ public sealed partial class SelbevexCentralService : ServiceBase
     // ---- sign-in ------------------------------------------------------------------------------------
 
     /// <summary>
-    /// Signing in by a name typed on this computer. The name is taken once it has stayed the same between
-    /// two polls, so it isn't cut off while it is still being typed.
+    /// Signing in by a name typed on this computer. The name is taken once the person confirms it in the
+    /// dialog's field (Enter), so it isn't cut off while it is still being typed.
     /// </summary>
     private sealed class TypedNameSignIn(SelbevexCentralService owner) : IServiceAuthenticator
     {
-        private string? lastSeen;
-
         public string SignInLabel => "Sign in to selbevex central";
 
-        public string? BlockedReason => owner.StateFolder() is null
+        public string? BlockedReason => StateFolder() is null
             ? "selbevex central's stand-in has no folder to keep an account in."
             : null;
 
         public Task<SignInSession> BeginSignInAsync(CancellationToken cancellationToken = default)
         {
             if (BlockedReason is { } blocked) throw new InvalidOperationException(blocked);
-            lastSeen = null;
             owner.LastError = null;
             owner.State = ServiceConnectionState.SigningIn;
             return Task.FromResult(new SignInSession
             {
                 Instructions = "selbevex central can't be reached from this build, so it is stood in for on this computer. "
-                               + "Type the name to sign in as; it is taken once you stop typing.",
+                               + "Type the name to sign in as and press Enter.",
                 NeedsPastedValue = true,
                 PasteLabel = "Your name",
                 PollInterval = TimeSpan.FromSeconds(1.5),
                 Timeout = TimeSpan.FromMinutes(10),
-                OnDisposed = () => lastSeen = null,
             });
         }
 
         public Task<SignInStatus> PollAsync(SignInSession session, CancellationToken cancellationToken = default)
         {
             var typed = (session.PastedValue ?? "").Trim();
-            if (typed.Length == 0) return Task.FromResult(SignInStatus.Waiting("Type your name."));
+            if (typed.Length == 0) return Task.FromResult(SignInStatus.Waiting("Type your name and press Enter."));
             if (CheckName(typed) is { } wrong) return Task.FromResult(SignInStatus.Waiting(wrong));
-            if (!string.Equals(typed, lastSeen, StringComparison.Ordinal))
-            {
-                lastSeen = typed;
-                return Task.FromResult(SignInStatus.Waiting("Signing in as " + typed + "…"));
-            }
             owner.SignInAs(typed);
             return Task.FromResult(SignInStatus.Succeeded("Signed in as " + typed + "."));
         }
@@ -184,16 +191,65 @@ public sealed partial class SelbevexCentralService : ServiceBase
     private void SignInAs(string name)
     {
         var id = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(name.ToLowerInvariant())).AsSpan(0, 16)).ToString();
-        Update(s => s.Account = new StoredAccount { Id = id, Name = name, SignedInUtc = DateTime.UtcNow });
+        var (key, signing) = Update(s =>
+        {
+            var account = s.Accounts.Find(a => a.Id == id);
+            if (account is null) s.Accounts.Add(account = new StoredAccount { Id = id, Key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) });
+            account.Name = name;
+            account.SignedInUtc = DateTime.UtcNow;
+            account.Pid = Environment.ProcessId;
+            if (s.SigningKey.Length == 0)
+            {
+                using var made = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+                s.SigningKey = Convert.ToBase64String(made.ExportPkcs8PrivateKey());
+            }
+            using var signer = SigningKey(s);
+            return (account.Key, Convert.ToBase64String(signer.ExportSubjectPublicKeyInfo()));
+        });
+        HostEnvironment?.Secrets.Set(Id, AccountSecret, id);
+        // The account key sealed packages are opened with, handed over as the real service's sign-in does.
+        HostEnvironment?.Secrets.Set(Id, ModuleKeySecret,
+            JsonSerializer.Serialize(new { key, keyVersion = 1, signingPublicKey = signing }));
+        signedInId = id;
+        signedInRead = true;
         LastError = null;
         State = ServiceConnectionState.Connected;
     }
 
     // ---- state on disk ------------------------------------------------------------------------------
 
-    /// <summary>The folder the stand-in keeps its state in; null before the program has handed one over.</summary>
-    internal string? StateFolder()
-        => HostEnvironment?.CacheRoot is { Length: > 0 } root ? Path.Combine(root, StateFolderName) : null;
+    /// <summary>
+    /// The folder the stand-in keeps its state in, shared by every program on this computer: the one
+    /// <see cref="StateVariable"/> names, else the user's local application data's; null when there is neither.
+    /// </summary>
+    internal static string? StateFolder()
+        => Environment.GetEnvironmentVariable(StateVariable) is { Length: > 0 } named ? named
+            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create) is { Length: > 0 } local
+                ? Path.Combine(local, StateFolderName) : null;
+
+    /// <summary>The account this program is signed in as; null when it is signed in as none.</summary>
+    private StoredAccount? Me
+    {
+        get
+        {
+            if (!signedInRead && HostEnvironment is { } host)
+            {
+                signedInId = host.Secrets.Get(Id, AccountSecret);
+                signedInRead = true;
+            }
+            return string.IsNullOrEmpty(signedInId) ? null : Load().Accounts.Find(a => a.Id == signedInId);
+        }
+    }
+
+    private static StoredAccount Find(CentralState s, string id)
+        => s.Accounts.Find(a => a.Id == id) ?? throw new ServiceAuthException("selbevex central has no such account any more.");
+
+    private static ECDsa SigningKey(CentralState s)
+    {
+        var key = ECDsa.Create();
+        key.ImportPkcs8PrivateKey(Convert.FromBase64String(s.SigningKey), out _);
+        return key;
+    }
 
     /// <summary>A path under the state folder, its folder made; throws when there is no state folder.</summary>
     internal string PathIn(params string[] parts)
@@ -204,43 +260,64 @@ public sealed partial class SelbevexCentralService : ServiceBase
         return path;
     }
 
-    /// <summary>The stored state, read once.</summary>
+    /// <summary>The stored state, read again whenever another program has written it since.</summary>
     private CentralState Load()
     {
         lock (gate)
         {
-            if (state is not null) return state;
             var folder = StateFolder();
-            if (folder is null) return new CentralState();
-            var file = Path.Combine(folder, StateFile);
+            if (folder is null) return state ??= new CentralState();
+            var file = new FileInfo(Path.Combine(folder, StateFile));
+            var stamp = file.Exists ? (file.LastWriteTimeUtc, file.Length) : default;
+            if (state is not null && stamp == stateStamp) return state;
             try
             {
-                state = File.Exists(file) ? JsonSerializer.Deserialize<CentralState>(File.ReadAllText(file), Json) ?? new() : new();
+                state = file.Exists ? JsonSerializer.Deserialize<CentralState>(File.ReadAllText(file.FullName), Json) ?? new() : new();
             }
             catch (JsonException e)
             {
                 HostEnvironment?.Log("[central] stored state unreadable, starting afresh: " + e.Message);
                 state = new CentralState();
             }
+            stateStamp = stamp;
             return state;
         }
     }
 
-    /// <summary>Changes the state and writes it back.</summary>
+    /// <summary>Changes the state and writes it back, holding the state's lock file so no other program writes between.</summary>
     private T Update<T>(Func<CentralState, T> change)
     {
         lock (gate)
         {
+            if (StateFolder() is null) return change(Load());
+            using var held = HoldLock();
+            state = null;
             var current = Load();
             var result = change(current);
-            if (StateFolder() is not null)
-            {
-                var file = PathIn(StateFile);
-                var temporary = file + ".tmp";
-                File.WriteAllText(temporary, JsonSerializer.Serialize(current, Json));
-                File.Move(temporary, file, overwrite: true);
-            }
+            var file = PathIn(StateFile);
+            var temporary = file + "." + Environment.ProcessId + ".tmp";
+            File.WriteAllText(temporary, JsonSerializer.Serialize(current, Json));
+            File.Move(temporary, file, overwrite: true);
+            var written = new FileInfo(file);
+            stateStamp = (written.LastWriteTimeUtc, written.Length);
             return result;
+        }
+    }
+
+    /// <summary>The state's lock file, opened for this program alone; waits while another program holds it.</summary>
+    private FileStream HoldLock()
+    {
+        var path = PathIn(LockFile);
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException) when (attempt < 500)
+            {
+                Thread.Sleep(10);
+            }
         }
     }
 
@@ -248,13 +325,18 @@ public sealed partial class SelbevexCentralService : ServiceBase
 
     /// <summary>The signed-in account; throws the refusal the store gives when nobody is.</summary>
     private StoredAccount RequireAccount()
-        => Load().Account ?? throw new ServiceAuthException("not signed in to selbevex central.");
+        => Me ?? throw new ServiceAuthException("not signed in to selbevex central.");
 
     /// <summary>The stand-in's stored state.</summary>
     private sealed class CentralState
     {
-        public StoredAccount? Account { get; set; }
-        public DateTime? BetaCheckedUtc { get; set; }
+        public List<StoredAccount> Accounts { get; set; } = [];
+        /// <summary>The key sealed packages are signed with (PKCS#8, base64), made on the first sign-in.</summary>
+        public string SigningKey { get; set; } = "";
+        public List<StoredBuddyLink> BuddyLinks { get; set; } = [];
+        public List<StoredMessage> Messages { get; set; } = [];
+        public long LastSeq { get; set; }
+        public List<StoredReview> Reviews { get; set; } = [];
         public List<StoredModule> Modules { get; set; } = [];
         public List<StoredPresetPack> PresetPacks { get; set; } = [];
         public List<StoredContentPack> ContentPacks { get; set; } = [];
@@ -266,5 +348,10 @@ public sealed partial class SelbevexCentralService : ServiceBase
         public string Id { get; set; } = "";
         public string Name { get; set; } = "";
         public DateTime SignedInUtc { get; set; }
+        /// <summary>The account key sealed packages are opened with (32 bytes, base64).</summary>
+        public string Key { get; set; } = "";
+        public DateTime? BetaCheckedUtc { get; set; }
+        /// <summary>The process of the program last signed in as it; 0 when it signed out.</summary>
+        public int Pid { get; set; }
     }
 }

@@ -200,7 +200,7 @@ internal static class ServiceSignInDialog
             field.Set<PositionTrait>(new TVVector(Pad, y));
             field.Set<SizeTrait>(new TVVector(width, 30f));
             field.FitText();
-            field.OnTextChanged = text => session.PastedValue = text;
+            // Handed over when confirmed (Enter), so a value still being typed isn't taken.
             field.OnSubmit = text => session.PastedValue = text;
             body.AddChild(field, "paste");
             y += 38f;

@@ -29,6 +29,22 @@ public static partial class ControlCommandExecutor
         if (body.TryGetProperty("pulse", out var pl) && pl.ValueKind == JsonValueKind.True)
             BuddyHost.Live.PulseSoon();
 
+        // Ask an account by name to be a buddy, as "+buddy" on its profile on selbevex central does.
+        string requestError = null;
+        if (body.TryGetProperty("request", out var rq) && rq.ValueKind == JsonValueKind.String)
+        {
+            try
+            {
+                (ModuleStoreClient.Central ?? throw new InvalidOperationException("selbevex central isn't turned on."))
+                    .RequestBuddyAsync(rq.GetString() ?? "").GetAwaiter().GetResult();
+                BuddyHost.Live.PulseSoon();
+            }
+            catch (Exception e) when (e is InvalidOperationException or Selbevex.Services.ServiceAuthException)
+            {
+                requestError = e.Message;
+            }
+        }
+
         // Open the buddy list popup, optionally on a named buddy's chat.
         if (body.TryGetProperty("open", out var op) && (op.ValueKind == JsonValueKind.True || op.ValueKind == JsonValueKind.False))
         {
@@ -58,6 +74,7 @@ public static partial class ControlCommandExecutor
             ["conversation"] = pact.OpenConversation,
             ["buddies"] = new JsonArray(pact.Buddies.Select(b => (JsonNode)new JsonObject { ["id"] = b.Id, ["name"] = b.Name, ["where"] = b.Where.Describe(), ["unread"] = b.Unread }).ToArray()),
             ["requests"] = pact.Incoming.Count,
+            ["requestError"] = requestError,
         };
         Complete(cmd, ControlResult.Json(reply.ToJsonString(), 200));
     }
