@@ -252,6 +252,8 @@ public sealed class InstalledModules
         var entry = InstalledModuleEntry.FromHeader(header, DateTimeOffset.UtcNow, package.LongLength);
         if (header.IsContentPack)
         {
+            // The installs of content packs are made on first use, and making them hooks up their installer.
+            _ = InstalledContentPacks.Current;
             var installer = ContentPackInstaller
                 ?? throw new InvalidOperationException("Content packs cannot be installed here.");
             installer(header.Name + ".zip", sealedPackage.Bundle, header.Flc);
