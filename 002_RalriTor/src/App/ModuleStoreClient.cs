@@ -133,6 +133,8 @@ public static class ModuleStoreClient
         try
         {
             progress?.Report(0f);
+            // The package is sealed to the account signed in now, whose key the sign-in stored.
+            await RefreshKeyAsync(cancellationToken).ConfigureAwait(true);
             byte[] package = await central.DownloadModuleAsync(flc, version, cancellationToken).ConfigureAwait(true);
             progress?.Report(0.5f);
             var entry = await InstalledModules.Current.InstallAsync(package).ConfigureAwait(true);
