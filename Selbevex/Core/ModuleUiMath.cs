@@ -16,11 +16,10 @@ public static class ModuleUiMath
     {
         var (w, h) = kind switch
         {
-            UiElementKind.Knob => (64f, 80f),
+            UiElementKind.Knob or UiElementKind.Value => (64f, 80f),
             UiElementKind.Slider or UiElementKind.Fader => (40f, 140f),
             UiElementKind.Toggle or UiElementKind.Switch => (64f, 48f),
             UiElementKind.Selector => (120f, 48f),
-            UiElementKind.Value => (80f, 44f),
             UiElementKind.Label or UiElementKind.SampleName or UiElementKind.SampleNameDisplay
                 or UiElementKind.PackItemName => (140f, 24f),
             UiElementKind.PageButton or UiElementKind.GroupToggle => (90f, 24f),

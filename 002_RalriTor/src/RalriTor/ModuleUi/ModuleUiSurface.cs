@@ -147,7 +147,7 @@ namespace RalriTor
                     TooltipElement.Attach(knob, Hint(spec, unit + " (drag up/down, double-click to type a value)"));
                 }
                 entry.Read = binding.Read;
-                entry.ApplyValue = v => knob.Value = Normalize(v, binding.Desc);
+                entry.ApplyValue = v => { knob.Value = Normalize(v, binding.Desc); valueLabel?.ElementTrait<TextTrait>().Set(new TVText(binding.Format(v))); };
 
                 if (Interactive) AttachTypedEntry(knob, valueLabel, binding, entry);
 
