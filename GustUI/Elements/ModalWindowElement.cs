@@ -58,6 +58,7 @@ public class ModalWindowElement : Element, IScrollable
         public Action<ModalWindowElement> OnRehosted;
         public int Scope;
         public float Scroll;
+        public Vector2? Natural;
         public bool ToolbarWanted;
         public List<MenuItemModel> Menu;
         public readonly ToolbarElement Toolbar = new() { ElementName = "toolbar", IsChrome = true };
@@ -345,11 +346,8 @@ public class ModalWindowElement : Element, IScrollable
         flash = 1f;
     }
 
-    /// <summary>
-    /// Asks the window to close: its <see cref="OnCloseRequested"/> if set (which closes it by calling
-    /// here again), else it closes, telling every tab's owner.
-    /// </summary>
-    public void Close()
+    /// <summary>The close button and Escape: the window's <see cref="OnCloseRequested"/> if set (which may call <see cref="Close"/>), else it closes.</summary>
+    private void RequestClose()
     {
         if (OnCloseRequested != null && !closeRequested)
         {
@@ -358,6 +356,12 @@ public class ModalWindowElement : Element, IScrollable
             finally { closeRequested = false; }
             return;
         }
+        Close();
+    }
+
+    /// <summary>Closes the window, telling every tab's owner.</summary>
+    public void Close()
+    {
         if (closing) return;
         closing = true;
         foreach (var tab in tabs.ToArray())
@@ -378,7 +382,7 @@ public class ModalWindowElement : Element, IScrollable
     private void CloseOwnTab()
     {
         if (tabs.Count > 1 && OnOwnTabCloseRequested != null) OnOwnTabCloseRequested();
-        else Close();
+        else RequestClose();
     }
 
     // ---- tabs ----
@@ -600,6 +604,13 @@ public class ModalWindowElement : Element, IScrollable
         var tab = tabs[active];
         if (tab.Content != null)
         {
+            // A hosted view fills the viewport; content that lays itself out larger keeps that size and scrolls.
+            if (Tabable && tab.Content is not StackElement)
+            {
+                tab.Natural ??= tab.Content.GetSize().AsXna;
+                var fill = Vector2.Max(tab.Natural.Value, viewport);
+                if (tab.Content.GetSize().AsXna != fill) tab.Content.Set<SizeTrait>(new TVVector(fill));
+            }
             var cs = tab.Content.GetSize();
             tab.Scroll = Math.Clamp(tab.Scroll, 0, Math.Max(0, cs.Y - viewport.Y));
             // Narrow content is centred, unless it lays itself out past its own size, as a canvas does.
