@@ -102,8 +102,10 @@ public class TextElement : Element
 
     public override TVVector GetSize()
     {
-        if (HasTrait<SizeTrait>()) return base.GetSize();
-        return new TVVector(CalculatedSize());
+        if (!HasTrait<SizeTrait>()) return new TVVector(CalculatedSize());
+        var size = base.GetSize();
+        // Given a width and no height, wrapped text takes the height of its lines.
+        return WordWrap && size.X > 0 && size.Y <= 0 ? new TVVector(size.X, CalculatedSize().Y) : size;
     }
 
     public override void Draw()
