@@ -17,7 +17,7 @@ public static class VirtualListWindow
 /// <summary>
 /// A scrolling list of any length that only builds the rows in view. Rows come from a maker, are
 /// filled by a binder for the item they show, and are handed to a parker when they scroll out,
-/// to be reused. Rows (or cells, with more than one column) start at <see cref="HeaderHeight"/>;
+/// to be reused until the list is laid out, counted or cleared again. Rows (or cells, with more than one column) start at <see cref="HeaderHeight"/>;
 /// other children added to the list sit above or below them, placed by their own positions.
 /// </summary>
 public class VirtualListElement : VerticalScrollElement
@@ -123,6 +123,8 @@ public class VirtualListElement : VerticalScrollElement
     {
         foreach (var (index, row) in realised.ToList()) Park(index, row);
         realised.Clear();
+        // A new listing builds its rows afresh: a row's maker may capture what it was made for.
+        spare.Clear();
     }
 
     private void Park(int index, Element row)
