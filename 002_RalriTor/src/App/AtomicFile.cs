@@ -27,8 +27,10 @@ public static class AtomicFile
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            await using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920,
-                             FileOptions.Asynchronous | (flushToDisk ? FileOptions.WriteThrough : FileOptions.None)))
+            var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920,
+                FileOptions.Asynchronous | (flushToDisk ? FileOptions.WriteThrough : FileOptions.None));
+            // Not back to the caller's context: a caller on the game thread waits for this whole write.
+            await using (stream.ConfigureAwait(false))
             {
                 await stream.WriteAsync(bytes, cancellationToken).ConfigureAwait(false);
                 if (flushToDisk) stream.Flush(flushToDisk: true);
