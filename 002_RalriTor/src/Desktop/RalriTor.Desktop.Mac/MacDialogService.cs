@@ -79,21 +79,21 @@ internal static class MacNativeDialogs
     private static string Escape(string value) => (value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
 }
 
-// The desktop host's dialogs; null means the user cancelled.
+// The desktop host's dialogs (macOS's own, else zenity's); null means the user cancelled.
 internal static class NativeDialogs
 {
     public static string OpenFile(string accept)
     {
-        return MacNativeDialogs.OpenFile(accept);
+        return OperatingSystem.IsMacOS() ? MacNativeDialogs.OpenFile(accept) : ZenityDialogs.OpenFile(accept);
     }
 
     public static string SaveFile(string suggestedFileName)
     {
-        return MacNativeDialogs.SaveFile(suggestedFileName);
+        return OperatingSystem.IsMacOS() ? MacNativeDialogs.SaveFile(suggestedFileName) : ZenityDialogs.SaveFile(suggestedFileName);
     }
 
     public static string PickFolder(string startAt)
     {
-        return MacNativeDialogs.PickFolder(startAt);
+        return OperatingSystem.IsMacOS() ? MacNativeDialogs.PickFolder(startAt) : ZenityDialogs.PickFolder(startAt);
     }
 }
