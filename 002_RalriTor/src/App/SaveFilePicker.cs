@@ -12,14 +12,21 @@ public static class SaveFilePicker
     /// <summary>Sets the answer for the next save dialog; null or empty drops a queued answer.</summary>
     public static void Queue(string? path) => queuedPath = string.IsNullOrEmpty(path) ? null : path;
 
+    /// <summary>Takes the queued answer for the next save dialog; null when none is queued.</summary>
+    public static string? TakeQueued()
+    {
+        string? path = queuedPath;
+        queuedPath = null;
+        return path;
+    }
+
     /// <summary>
     /// Asks where to save <paramref name="bytes"/>, suggesting <paramref name="suggestedFileName"/>, and
     /// writes them there. <paramref name="description"/> names what is saved, for the log and errors.
     /// </summary>
     public static SaveOutcome Save(string suggestedFileName, byte[] bytes, string description)
     {
-        string? path = queuedPath;
-        queuedPath = null;
+        string? path = TakeQueued();
         try
         {
             path ??= NativeDialogs.SaveFile(suggestedFileName);
