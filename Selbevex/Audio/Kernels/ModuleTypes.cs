@@ -68,13 +68,13 @@ internal static class ModuleTypes
         new() { Id = id, Name = name, Direction = PortDirection.Output, Kind = PortKind.Modulation, Rate = PortRate.Control, Min = min, Max = max };
 
     private static PortDescriptor Knob(string id, string name, float min, float max, float def) =>
-        new() { Id = id, Name = name, Min = min, Max = max, Default = def };
+        new() { Id = id, Name = name, Min = min, Max = max, Default = def, Rate = PortRate.Scalar };
 
     private static PortDescriptor Toggle(string id, string name, bool on) =>
-        new() { Id = id, Name = name, Min = 0, Max = 1, Default = on ? 1 : 0, Kind = PortKind.Switch, Choices = ["Off", "On"] };
+        new() { Id = id, Name = name, Min = 0, Max = 1, Default = on ? 1 : 0, Kind = PortKind.Switch, Choices = ["Off", "On"], Rate = PortRate.Scalar };
 
     private static PortDescriptor Pick(string id, string name, string[] choices, int def = 0) =>
-        new() { Id = id, Name = name, Min = 0, Max = choices.Length - 1, Default = def, Kind = PortKind.Choice, Choices = choices };
+        new() { Id = id, Name = name, Min = 0, Max = choices.Length - 1, Default = def, Kind = PortKind.Choice, Choices = choices, Rate = PortRate.Scalar };
 
     private static MeterDescriptor Reduction(string id = "gr", string name = "Gain reduction") =>
         new() { Id = id, Name = name, Kind = MeterKind.Reduction, FloorDb = -24 };

@@ -321,7 +321,7 @@ public partial class ModuleEditorView : IViewMenuContext
         {
             foreach (PortDescriptor port in md.Ports)
             {
-                (port.Direction == PortDirection.Input ? metrics.Inputs : metrics.Outputs).Add(port);
+                (port.Direction != PortDirection.Output ? metrics.Inputs : metrics.Outputs).Add(port);
             }
         }
         metrics.HasFileRow = module.ModuleTypeId is "content.item" or "content.embedded" or "script.lua";
