@@ -1,0 +1,81 @@
+using GustUI.Elements;
+using GustUI.Traits;
+using RalriTor;
+using RalriTor.Data;
+using RalriTor.Tests.Shell;
+using Selbevex.Audio;
+using Selbevex.Core;
+using Xunit;
+
+namespace RalriTor.Tests.Modules;
+
+/// <summary>A device's modules in the running program: the module editor's nodes and the device's panel.</summary>
+[Collection("studio")]
+public sealed class ModuleEditingTests
+{
+    private readonly StudioFixture studio;
+
+    public ModuleEditingTests(StudioFixture studio) => this.studio = studio;
+
+    /// <summary>A song with one channel holding a Bifrost, open in the program.</summary>
+    private (Song Song, Channel Channel, ChainDevice Device) SongWithBifrost()
+    {
+        var channel = new Channel { Name = "Synth" };
+        var device = InstrumentCatalog.All.First(e => e.Name == "Bifrost").BuildDevice();
+        channel.Chain.Add(device);
+        var song = new Song { Name = "modules", Bpm = 120, LengthBars = 4, Channels = { new Channel { IsMaster = true, Name = "Master", Position = -1 }, channel } };
+        SongRepository.SwitchToSong(song);
+        studio.Frames(2);
+        return (song, channel, device);
+    }
+
+    private static IEnumerable<Element> All(Element root)
+    {
+        yield return root;
+        foreach (var child in root.Children.Items)
+            foreach (var e in All(child)) yield return e;
+    }
+
+    [Fact]
+    public void AParameterIsSetInlineOnItsNodeAndTheSliderKeepsItsDrag()
+    {
+        var (_, channel, device) = SongWithBifrost();
+        studio.Game.OpenModuleEditor(channel.Id, device.Id);
+        studio.Frames(3);
+        var slider = (SliderElement)StudioFixture.Find(studio.Window, "slider-level");
+        Assert.NotNull(slider);
+
+        slider.Value = 0.2f;
+        studio.Frames(2);
+        slider.Value = 0.1f;
+        studio.Frames(2);
+
+        Assert.False(slider.IsKilled, "the dragged slider stays while it is dragged");
+        Assert.Contains(device.Components, c => c.Params.TryGetValue("level", out var v) && Math.Abs(v - 0.1f) < 0.01f);
+        studio.Game.CloseModuleEditor();
+    }
+
+    [Fact]
+    public void APanelDialPlacedFromThePaletteIsDialSizedAndItsReadoutFollowsItsValue()
+    {
+        var (song, channel, device) = SongWithBifrost();
+        var level = ModuleUiBinding.Ports(song, device).First(p => p.Group == "Osc 1" && p.Label == "Level");
+        var spec = ModuleUiMath.NewSpec(level.SuggestedKind, 20, 20);
+        spec.ComponentSlot = level.ComponentSlot;
+        spec.ParamId = level.ParamId;
+        spec.Label = level.Label;
+        ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Bifrost UI", TargetTypeId = PresetMath.ResolveTargetTypeId(device), Elements = { spec } });
+        studio.Game.OpenModuleUi(channel.Id, device.Id);
+        studio.Frames(3);
+        var box = StudioFixture.Find(studio.Window, "knob-" + spec.Id);
+        Assert.True(StudioFixture.Find(box, "knob").GetSize().AsXna.X >= 32, "the dial is drawn at a dial's size");
+
+        var osc = ModuleUiMath.ResolveComponent(device, level.ComponentSlot)!;
+        SongRepository.GetOrCreateHistory(song).Do(new SetModuleParamEdit(channel.Id, osc.Id, "level", osc.Params.GetValueOrDefault("level"), 0.25f, device.Id));
+        studio.Frames(2);
+
+        var readout = All(box).OfType<TextElement>().Single(t => t.ElementName == "value");
+        Assert.Equal("+25%", readout.FindTrait<TextTrait>().Value().Text);
+        studio.Game.CloseModulePanel();
+    }
+}
