@@ -248,7 +248,7 @@ public static class LuaComponent
             ports.Add(new PortDescriptor
             {
                 Id = id, Name = t.Get("name").Type == DataType.String ? t.Get("name").String : id,
-                Min = (float)Num("min", 0), Max = (float)Num("max", 1), Default = (float)Num("default", 0),
+                Min = (float)Num("min", 0), Max = (float)Num("max", 1), Default = (float)Num("default", 0), Rate = PortRate.Scalar,
             });
         }
         ports.Add(new PortDescriptor { Id = "content", Name = "File", Kind = PortKind.Content, Direction = PortDirection.InControl, Formats = runtime.Accepts });
