@@ -90,6 +90,8 @@ public sealed class ModulePanelView
             DeviceProvider = () => device,
             Definitions = () => song?.ModuleDefinitions,
             WaveBankProvider = () => SongRepository.Renderer?.GraphServices.WaveBank,
+            OpenTableDesigner = (osc, accent) => TableDesignerModal.Open(GustUI.Resources.StaticResources.RootWindow, osc, accent,
+                (component, before, after, what) => history.Do(new SetComponentParamsEdit(channel.Id, component.Id, before, after, what, device.Id))),
         };
         surface.Build(new Vector2(Margin, Margin), new Vector2(area.X - Margin * 2, area.Y - Margin * 2));
     }

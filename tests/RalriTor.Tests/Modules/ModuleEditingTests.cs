@@ -78,4 +78,24 @@ public sealed class ModuleEditingTests
         Assert.Equal("+25%", readout.FindTrait<TextTrait>().Value().Text);
         studio.Game.CloseModulePanel();
     }
+
+    [Fact]
+    public void APanelsTableDesignerCardOpensTheTableDesigner()
+    {
+        var (_, channel, device) = SongWithBifrost();
+        var osc = device.Components.First(c => c.ModuleTypeId == "osc.wave");
+        var spec = ModuleUiMath.NewSpec(UiElementKind.TableDesigner, 20, 20);
+        spec.ComponentSlot = PresetMath.ComponentSlots(device.Components)[osc.Id];
+        ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Bifrost UI", TargetTypeId = PresetMath.ResolveTargetTypeId(device), Elements = { spec } });
+        studio.Game.OpenModuleUi(channel.Id, device.Id);
+        studio.Frames(3);
+
+        var card = StudioFixture.Find(studio.Window, "table-designer-" + spec.Id);
+        card.FindTrait<OnMouseRelease>().Fire(new GustUI.TraitValues.ClickEventArgs { Element = card });
+        studio.Frames(2);
+
+        Assert.NotNull(StudioFixture.Find(studio.Window, "tableDesigner"));
+        TableDesignerModal.Close();
+        studio.Game.CloseModulePanel();
+    }
 }
