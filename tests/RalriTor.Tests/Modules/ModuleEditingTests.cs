@@ -56,6 +56,19 @@ public sealed class ModuleEditingTests
     }
 
     [Fact]
+    public void ALuaComponentsScriptControlIsSetInlineOnItsNode()
+    {
+        var (_, channel, device) = SongWithBifrost();
+        device.Components.Add(new ModuleInstance { ModuleTypeId = "script.lua", EditorX = 40, EditorY = 900,
+            LuaSource = "return { controls = { p1 = { name = \"Gain\", default = 1, min = 0, max = 2 } }, process = function(ctx) end }" });
+        studio.Game.OpenModuleEditor(channel.Id, device.Id);
+        studio.Frames(3);
+
+        Assert.IsType<SliderElement>(StudioFixture.Find(studio.Window, "slider-p1"));
+        studio.Game.CloseModuleEditor();
+    }
+
+    [Fact]
     public void APanelDialPlacedFromThePaletteIsDialSizedAndItsReadoutFollowsItsValue()
     {
         var (song, channel, device) = SongWithBifrost();
