@@ -24,7 +24,7 @@ public partial class RalriTorGame
 
     public string SelectionForControl() => LiveSequencer?.SelectionForControl() ?? "";
 
-    public string RunClipboardOpForControl(string op) => LiveSequencer?.RunClipboardOpForControl(op) ?? NoSong;
+    public string RunClipboardOpForControl(string op) => LiveSequencer == null ? NoSong : LiveSequencer.RunClipboardOpForControl(op);
 
     public string AskMixedGlueForControl(string clips) => LiveSequencer == null ? NoSong : LiveSequencer.AskMixedGlueForControl(clips);
 
@@ -35,7 +35,7 @@ public partial class RalriTorGame
         => LiveSequencer == null ? Task.FromResult<(string, string)>((NoSong, null)) : LiveSequencer.CuesToPadsForControlAsync(clip);
 
     public string SelectLanePointsForControl(int row, int lane, double fromBeats, double toBeats)
-        => LiveSequencer?.SelectLanePointsForControl(row, lane, fromBeats, toBeats) ?? NoSong;
+        => LiveSequencer == null ? NoSong : LiveSequencer.SelectLanePointsForControl(row, lane, fromBeats, toBeats);
 
     public string RunAutomationClipboardOpForControl(string op, int row, int lane, double atBeats)
         => LiveSequencer == null ? NoSong : LiveSequencer.RunAutomationClipboardOpForControl(op, row, lane, atBeats);

@@ -57,6 +57,7 @@ public partial class RalriTorGame
     private void UpdateViews(GameTime gameTime)
     {
         LiveSequencer?.Update(gameTime);
+        LiveSequencer?.TickAutomationRecording();
         pianoRoll?.Update(gameTime);
         drumLanes?.Update(gameTime);
         moduleEditor?.Update(gameTime);

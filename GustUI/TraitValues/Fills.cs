@@ -47,10 +47,10 @@ public class TVFillRoundedColor : TVFill
     public TVFillRoundedColor(Color colour, float radius, Color? borderColor = null, int borderSize = 0)
         : this(() => colour, radius, borderColor is Color b ? () => b : null, borderSize) { }
 
-    public TVFillRoundedColor(Color colour, float radius, Func<Color> borderColor, int borderSize = 0)
+    public TVFillRoundedColor(Color colour, float radius, Func<Color> borderColor, int borderSize = 1)
         : this(() => colour, radius, borderColor, borderSize) { }
 
-    public TVFillRoundedColor(Func<Color> colour, float radius, Func<Color> borderColor = null, int outlineSize = 0)
+    public TVFillRoundedColor(Func<Color> colour, float radius, Func<Color> borderColor = null, int outlineSize = 1)
     {
         this.colour = colour ?? (() => Color.Transparent);
         border = borderColor;

@@ -56,7 +56,7 @@ public static class ParamText
     /// <summary>The value at a 0..1 travel along the input's law.</summary>
     public static float FromNormalized(ModuleInstance component, PortDescriptor desc, float normalized)
     {
-        var (_, curve) = UnitOf(component.ModuleTypeId, desc);
+        var (_, curve) = UnitOf(component?.ModuleTypeId, desc);
         var value = ControlCurves.Map(normalized, desc.Min, desc.Max, curve);
         return desc.Kind is PortKind.Choice or PortKind.Enum or PortKind.Switch ? MathF.Round(value) : value;
     }
@@ -72,8 +72,8 @@ public static class ParamText
         if ((scale?.Choices ?? desc.Choices) is { Length: > 0 } choices)
             return choices[Math.Clamp((int)MathF.Round(value - (scale?.Min ?? desc.Min)), 0, choices.Length - 1)];
         if (desc.Kind == PortKind.Switch) return value >= 0.5f ? "On" : "Off";
-        var unit = scale?.Unit ?? UnitOf(component.ModuleTypeId, desc).Unit;
-        if (component.ModuleTypeId == "osc.sample" && desc.Id == "root") return ValueUnits.NoteName((int)MathF.Round(value));
+        var unit = scale?.Unit ?? UnitOf(component?.ModuleTypeId, desc).Unit;
+        if (component?.ModuleTypeId == "osc.sample" && desc.Id == "root") return ValueUnits.NoteName((int)MathF.Round(value));
         return ValueUnits.Format(unit, value);
     }
 
@@ -93,7 +93,7 @@ public static class ParamText
             var i = Array.FindIndex(choices, c => string.Equals(c, t, StringComparison.OrdinalIgnoreCase));
             if (i >= 0) { value = min + i; return true; }
         }
-        var unit = scale?.Unit ?? UnitOf(component.ModuleTypeId, desc).Unit;
+        var unit = scale?.Unit ?? UnitOf(component?.ModuleTypeId, desc).Unit;
         var lower = t.ToLowerInvariant().Replace(" ", "");
         double factor = 1;
         string[] suffixes = ["khz", "hz", "ms", "s", "db", "%", "st", "°", "x", "×"];

@@ -108,6 +108,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         var viewItems = new List<MenuItemModel>
         {
             new MenuItemModel { Text = "Toggle stack", Icon = UIFont.Icon(UIFont.Symbol.DockBottom), Action = _ => ToggleStackFromMenu() },
+            new MenuItemModel { Text = "Toggle mixer strips", Icon = UIFont.Icon(UIFont.Symbol.Volume), Action = _ => ToggleMixerStrip() },
             new MenuItemModel { Text = "Show wave bank", Icon = UIFont.Icon(UIFont.Symbol.MusicInfo), Action = _ => ShowWaveBank() },
             new MenuItemModel { Text = "Toggle pattern explorer", Icon = UIFont.Icon(UIFont.Symbol.ViewAll), Action = _ => patternExplorer?.Toggle() },
             new MenuItemModel { Text = "Toggle clip editor", Icon = UIFont.Icon(UIFont.Symbol.Edit), Action = _ => clipEditor?.Toggle() },
@@ -215,7 +216,8 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private int ComputeRowHeight(Vector2 winSize)
     {
         if (winSize.Y <= 0) { viewportHeight = DefaultRowHeight; return DefaultRowHeight; }
-        float chrome = TimelineTop + 34 + (HorizontalScrollbarNeeded ? VScrollbarWidth : 0);
+        float chrome = TimelineTop + 34 + (HorizontalScrollbarNeeded ? VScrollbarWidth : 0)
+            + (mixerStrip != null ? mixerStrip.Layout(System.Math.Max(winSize.X, GutterWidth + 200)).Y + 6 : 0);
         viewportHeight = System.Math.Max(0, winSize.Y - chrome);
         float space = Selbevex.Core.SequencerListMath.RowFitSpace(viewportHeight);
 

@@ -54,7 +54,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private const int ToolbarButtonSize = 26;
     private const int ToolbarButtonStep = 30;
     private const int CostStripHeight = 14;
-    private const bool ShowMixerStrip = false;
+    private static bool ShowMixerStrip;
     internal static Guid? SelectedLaneId;
     internal static bool GlobalMiniRoll;
     private int rowHeight;

@@ -176,9 +176,11 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         }
 
         SyncRowControls();
+        BuildAddChannelRow();
         BuildOverlayCurves();
         BuildLaneBands();
         BuildStackPanel();
+        BuildMixerStrip();
     }
 
     void BuildAddChannelRow()
@@ -197,6 +199,28 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
             () => GustUI.Resources.StaticResources.Theme.SurfaceHeader,
             "Add a channel to this song",
             args => OpenAddChannelMenu(new Vector2(args.MouseState.X, args.MouseState.Y)));
+    }
+
+    /// <summary>The mixer strips under the timeline, while the View menu shows them.</summary>
+    void BuildMixerStrip()
+    {
+        stripPanel?.Kill();
+        stripPanel = null;
+        mixerStrip = null;
+        if (!ShowMixerStrip || model.Song == null)
+        {
+            return;
+        }
+        stripPanel = new GustUI.Elements.FilledRectangleElement(0, 0, 100, 100, new TVFillSolidColor(Color.Transparent));
+        modalBody.AddChild(stripPanel, "mixer-strip");
+        mixerStrip = new MixerStripView(stripPanel, model, editHistory, fontMain, fontSmall, OpenModuleEditorForChannel);
+    }
+
+    void ToggleMixerStrip()
+    {
+        ShowMixerStrip = !ShowMixerStrip;
+        BuildMixerStrip();
+        ApplyRowLayoutLive();
     }
 
     void AddPackTemplateChannel(LoopPackManifest manifest, string group)

@@ -1,6 +1,6 @@
 namespace Selbevex.Core;
 
-/// <summary>Adds a channel: after its folder's last row when it sits in one, else at the end.</summary>
+/// <summary>Adds a channel: after its folder's last row (the master's when it names none).</summary>
 public sealed class AddChannelEdit(Channel channel, string description = "add channel") : IEdit
 {
     public Channel Channel { get; } = channel;
@@ -10,6 +10,7 @@ public sealed class AddChannelEdit(Channel channel, string description = "add ch
     {
         if (song.Channels.Exists(c => c.Id == Channel.Id)) throw new InvalidOperationException("the channel is already in the song");
         var at = song.Channels.Count;
+        if (Channel.ParentId is null && !Channel.IsMaster) Channel.ParentId = ChannelTreeMath.Master(song.Channels)?.Id; // new channels hang under the master
         if (Channel.ParentId is { } parentId && song.Channels.Find(c => c.Id == parentId) is { } parent)
             at = ChannelRows.SubtreeEnd(song.Channels, parent);
         song.Channels.Insert(at, Channel);

@@ -52,6 +52,7 @@ namespace RalriTor
                 stripeSize.Set(new TVVector(stripeSize.Value().X, RowBandHeight(r)));
             }
             PositionLaneRows();
+            addChannelRow?.ElementTrait<PositionTrait>().Set(new TVVector(0, RowScreenTop(model.ChannelCount)));
             foreach (var oc in overlayCurves)
             {
                 int r = RowOfChannel(oc.ChannelId);
@@ -107,8 +108,10 @@ namespace RalriTor
                 for (int r = 0; r < model.ChannelCount; r++)
                     if (model.Song.Channels[r].IsMaster) rowControls[r].PeakPair = peakPair;
             SyncRowControls();
+            BuildAddChannelRow();
             BuildOverlayCurves();
             BuildLaneBands();
+            BuildMixerStrip();
             ApplyRowLayoutLive();
 
             viewDirty = true;
