@@ -209,7 +209,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
             "Loop the section the playhead is in (it becomes the selection); with keyboard jamming off");
     }
 
-    private int TimelineTop => (int)modal.ContentTop;
+    private int TimelineTop => (int)(modal.GetSize().Y - modal.ContentViewportSize.Y); // the window's chrome above and below the body
 
     private bool HorizontalScrollbarNeeded => scrollbar is null || scrollbar.IsNeeded;
 
