@@ -230,7 +230,7 @@ public sealed class MakeSampleClipUniqueEdit(Guid channelId, Guid clipId, Guid n
 /// <summary>Adds a pattern to the song, when it is not there yet, and a clip that plays it.</summary>
 public sealed class AddPatternClipEdit(Guid channelId, Pattern pattern, LoopClip clip) : IEdit
 {
-    private bool addedPattern;
+    private bool addedPattern, addedFolder;
 
     public Guid ChannelId { get; } = channelId;
     public Pattern Pattern { get; } = pattern;
@@ -243,12 +243,20 @@ public sealed class AddPatternClipEdit(Guid channelId, Pattern pattern, LoopClip
         addedPattern = !song.Patterns.Exists(p => p.Id == Pattern.Id);
         if (addedPattern) song.Patterns.Add(Pattern);
         channel.Clips.Add(Clip);
+        if (!addedPattern) return;
+        addedFolder = channel.PatternFolders.Count == 0; // a new pattern goes into the channel's first bank tab
+        if (addedFolder) channel.PatternFolders.Add(new PatternFolder { Name = "Default" });
+        channel.PatternFolders[0].PatternIds.Add(Pattern.Id);
     }
 
     public void Undo(Song song)
     {
-        EditTargets.Channel(song, ChannelId).Clips.Remove(Clip);
-        if (addedPattern) song.Patterns.Remove(Pattern);
+        var channel = EditTargets.Channel(song, ChannelId);
+        channel.Clips.Remove(Clip);
+        if (!addedPattern) return;
+        song.Patterns.Remove(Pattern);
+        channel.PatternFolders[0].PatternIds.Remove(Pattern.Id);
+        if (addedFolder) channel.PatternFolders.RemoveAt(0);
     }
 }
 

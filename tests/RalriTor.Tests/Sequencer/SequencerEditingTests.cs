@@ -156,11 +156,16 @@ public sealed class SequencerEditingTests
     }
 
     [Fact]
-    public void TheControlApiAnswersASuccessfulClipboardOpAsOk()
+    public void AnEmptyPatternInsertedThroughTheControlApiAnswersOkAndShowsInTheChannelsBank()
     {
         NewSong();
         AddFromPlusRow("Blank Channel");
         Assert.Contains("\"ok\":true", Post("action", "{\"name\":\"select_area\",\"startBar\":0,\"endBar\":2,\"firstRow\":1,\"lastRow\":1}"));
-        Assert.Contains("\"ok\":true", Post("action", "{\"name\":\"clipboard\",\"op\":\"insert_bars\"}"));
+        Assert.Contains("\"ok\":true", Post("action", "{\"name\":\"clipboard\",\"op\":\"insert_pattern\"}"));
+        var clip = Assert.Single(Channels[1].Clips);
+        Assert.Equal([clip.PatternId!.Value], Channels[1].PatternFolders[0].PatternIds);
+
+        studio.Game.MenuUndo();
+        Assert.Empty(Channels[1].PatternFolders);
     }
 }
