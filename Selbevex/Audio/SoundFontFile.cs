@@ -74,6 +74,9 @@ public static class ContentModules
     /// <summary>Whether an installed pack still has an item, without reading it.</summary>
     public static Func<Guid, Guid, bool>? InstalledProbe { get; set; }
 
+    /// <summary>An installed pack's manifest, for the items that name others in their pack (an SFZ's samples); the host installs it.</summary>
+    public static Func<Guid, ContentPackManifest?>? InstalledManifest { get; set; }
+
     /// <summary>SoundFonts parsed from content items, by item id.</summary>
     public static ConcurrentDictionary<Guid, SoundFontFile> LoadedFonts { get; } = new();
 

@@ -13,7 +13,7 @@ public static class WaveBankPruning
     public const int SlotsPicked = 32;
 
     /// <summary>The module types that pick waves by their slot in the bank.</summary>
-    private static readonly HashSet<string> SlotPickers = new(StringComparer.Ordinal) { "drum.capacitor" };
+    internal static readonly HashSet<string> SlotPickers = new(StringComparer.Ordinal) { "drum.capacitor" };
 
     /// <summary>What pruning would do: the waves it removes, their bytes, and how many unused waves it keeps for slot pickers.</summary>
     public sealed record Report(IReadOnlyList<WaveBankEntry> Removable, long Bytes, int KeptForSlots);

@@ -1,3 +1,5 @@
+using Selbevex.Audio;
+
 namespace Selbevex.Core;
 
 /// <summary>
@@ -75,6 +77,30 @@ public static class LoopPackImport
             pattern.LoopId = loop.Id;
         }
         var clip = new LoopClip { Bar = Math.Max(0, bar), LengthBars = lengthBars, PatternId = source.Id };
-        return new ImportPackLoopEdit(instrument.Id, clip, pattern, newFolder, newInstrument, "place \"" + loop.Name + "\"");
+        return new ImportPackLoopEdit(instrument.Id, clip, pattern, newFolder, newInstrument, "place \"" + loop.Name + "\"",
+            newInstrument is null ? [] : Resources(song, packSong, sourceChannel));
+    }
+
+    /// <summary>
+    /// What the pack instrument's chain reads from its song that <paramref name="song"/> lacks: the SoundFonts its
+    /// players name, the module definitions its devices were built from, and, for a module picking waves by slot,
+    /// the pack song's waves in their order.
+    /// </summary>
+    private static List<IEdit> Resources(Song song, Song packSong, Channel channel)
+    {
+        var devices = SongModules.Walk(channel.Chain).ToList();
+        var components = devices.SelectMany(d => d.Components).Concat(channel.Modules).ToList();
+        var edits = new List<IEdit>();
+        foreach (var font in packSong.SoundFonts)
+            if (components.Exists(m => m.SoundFontId == font.Id) && !song.SoundFonts.Exists(f => f.Id == font.Id))
+                edits.Add(new AddSoundFontEntryEdit(SongSerializer.CloneValue(font)));
+        foreach (var definition in packSong.ModuleDefinitions)
+            if (devices.Exists(d => d.SourceDefinitionId == definition.Id) && !song.ModuleDefinitions.Exists(d => d.Id == definition.Id))
+                edits.Add(new AddModuleDefinitionEdit(SongSerializer.CloneValue(definition)));
+        if (components.Exists(m => WaveBankPruning.SlotPickers.Contains(m.ModuleTypeId)))
+            foreach (var wave in packSong.WaveBank.Entries.Take(WaveBankPruning.SlotsPicked))
+                if (!song.WaveBank.Entries.Exists(e => e.Id == wave.Id))
+                    edits.Add(new AddWaveBankEntryEdit(SongSerializer.CloneValue(wave)));
+        return edits;
     }
 }

@@ -12,7 +12,7 @@ public static class SongModules
     /// <summary>True for a channel built as a module: its chain holds a device made of components, which the module builder opens.</summary>
     public static bool IsModuleChannel(this Channel channel) => channel.Chain.Exists(d => d.Components.Count > 0);
 
-    private static IEnumerable<ChainDevice> Walk(IEnumerable<ChainDevice> chain)
+    internal static IEnumerable<ChainDevice> Walk(IEnumerable<ChainDevice> chain)
     {
         foreach (var device in chain)
         {

@@ -77,7 +77,8 @@ public static class VitalBankConverter
         {
             Name = Text(root, "preset_name") is { Length: > 0 } name ? name : bankName,
             Author = Text(root, "author") is { Length: > 0 } who ? who : author,
-            Category = Text(root, "preset_style"),
+            // Imports are filed under an "Imported" top folder of their own, the bank's, by style within it.
+            Category = "Imported " + bankName + (Text(root, "preset_style") is { Length: > 0 } style ? "/" + style : ""),
             TargetTypeId = PresetMath.ResolveTargetTypeId(device),
             Values = PresetMath.CaptureValues(device),
             ImportNotes = notes,

@@ -52,7 +52,7 @@ namespace RalriTor
         // The dialog remembers who opened it, so CloseSaveDialogFor only
         // closes it for that owner.
         public static void OpenSaveDialog(WindowElement window, Song song, ChainDevice device,
-            System.Action onSaved = null, object owner = null)
+            System.Action onSaved = null, object owner = null, string category = "")
         {
             Close();
 
@@ -77,7 +77,7 @@ namespace RalriTor
             {
                 name = string.IsNullOrWhiteSpace(name) ? field.Text : name.Trim();
                 if (string.IsNullOrWhiteSpace(name)) return;
-                var saved = SavePreset(song, device, name, codeField.Text, "");
+                var saved = SavePreset(song, device, name, codeField.Text, category);
                 StatusBar.ShowTransient(saved.IsTfx
                     ? "Saved trigger FX \"" + name + "\" as " + saved.Code
                     : "Saved preset \"" + name + "\"");

@@ -150,7 +150,7 @@ internal static class ModuleTypes
         Add("gen.soundfont", "SoundFont player", "Instruments", ModuleRole.NoteConsumer, () => new SoundFontKernel(),
         [
             Knob("bank", "Bank", 0, 128, 0), Knob("preset", "Preset", 0, 127, 0), Knob("gain", "Gain", 0, 4, 1),
-            new PortDescriptor { Id = "content", Name = "SoundFont", Kind = PortKind.Content, Direction = PortDirection.InControl, Formats = ["sf2"] },
+            new PortDescriptor { Id = "content", Name = "SoundFont", Kind = PortKind.Content, Direction = PortDirection.InControl, Formats = ["sf2", "sfz"] },
             AudioOut(),
         ], primary: ["preset"]);
         var pads = new List<PortDescriptor>();

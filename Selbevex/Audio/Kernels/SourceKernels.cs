@@ -415,31 +415,35 @@ internal sealed class CapacitorKernel : Kernel
     public override void Reset() => hits.Clear();
 }
 
-/// <summary>gen.soundfont: the component's SoundFont, played by its own synthesizer on the chosen preset.</summary>
+/// <summary>gen.soundfont: the component's SoundFont, played by its own synthesizer on the chosen preset; an SFZ item plays through <see cref="SfzPlayer"/>.</summary>
 internal sealed class SoundFontKernel : Kernel
 {
     private MeltySynth.Synthesizer? synth;
+    private SfzPlayer? sfz;
     private Guid? loadedFont;
     private readonly Dictionary<int, int> keys = [];
     private (int Bank, int Preset) program = (-1, -1);
     private readonly float[] bufferL = new float[KernelContext.Block], bufferR = new float[KernelContext.Block];
     private int notesHeld;
 
-    public override bool Busy => synth is not null && (notesHeld > 0 || synth.ActiveVoiceCount > 0);
+    public override bool Busy => notesHeld > 0 || synth?.ActiveVoiceCount > 0 || sfz?.Sounding == true;
 
     public override void NoteOn(int key, float pitch, float velocity)
     {
-        if (Synth() is not { } s) return;
+        var s = Synth();
+        if (s is null && sfz is null) return;
         var midi = Math.Clamp((int)MathF.Round(pitch), 0, 127);
         keys[key] = midi;
-        s.NoteOn(0, midi, Math.Clamp((int)MathF.Round(velocity * 127), 1, 127));
+        s?.NoteOn(0, midi, Math.Clamp((int)MathF.Round(velocity * 127), 1, 127));
+        sfz?.NoteOn(midi, velocity);
         notesHeld++;
     }
 
     public override void NoteOff(int key)
     {
-        if (synth is null || !keys.Remove(key, out var midi)) return;
-        synth.NoteOff(0, midi);
+        if (synth is null && sfz is null || !keys.Remove(key, out var midi)) return;
+        synth?.NoteOff(0, midi);
+        sfz?.NoteOff(midi);
         notesHeld = Math.Max(0, notesHeld - 1);
     }
 
@@ -447,15 +451,22 @@ internal sealed class SoundFontKernel : Kernel
     {
         Array.Clear(Node.OutL, 0, frames);
         Array.Clear(Node.OutR, 0, frames);
-        if (Synth() is not { } s) return;
+        var s = Synth();
+        if (s is null && sfz is null) return;
         var wanted = ((int)P("bank"), (int)P("preset"));
-        if (wanted != program)
+        if (s is not null && wanted != program)
         {
             program = wanted;
             s.ProcessMidiMessage(0, 0xB0, 0x00, Math.Clamp(wanted.Item1, 0, 127));
             s.ProcessMidiMessage(0, 0xC0, Math.Clamp(wanted.Item2, 0, 127), 0);
         }
-        s.Render(bufferL.AsSpan(0, frames), bufferR.AsSpan(0, frames));
+        if (s is not null) s.Render(bufferL.AsSpan(0, frames), bufferR.AsSpan(0, frames));
+        else
+        {
+            Array.Clear(bufferL, 0, frames);
+            Array.Clear(bufferR, 0, frames);
+            sfz!.Render(bufferL.AsSpan(0, frames), bufferR.AsSpan(0, frames));
+        }
         var gain = Instance.Params.TryGetValue("gain", out var g) ? g : 1;
         for (var i = 0; i < frames; i++) { Node.OutL[i] = bufferL[i] * gain; Node.OutR[i] = bufferR[i] * gain; }
     }
@@ -463,13 +474,17 @@ internal sealed class SoundFontKernel : Kernel
     private MeltySynth.Synthesizer? Synth()
     {
         var id = Instance.SoundFontId ?? Node.ContentFrom?.ContentItemId;
-        if (synth is not null && id == loadedFont) return synth;
+        if ((synth is not null || sfz is not null) && id == loadedFont) return synth;
         loadedFont = id;
         synth = null;
+        sfz = null;
         program = (-1, -1);
-        if (id is not { } font || Font(font) is not { } parsed) return null;
-        synth = new MeltySynth.Synthesizer(parsed.Font, (int)Rate);
-        return synth;
+        if (id is not { } font) return null;
+        if (Font(font) is { } parsed) return synth = new MeltySynth.Synthesizer(parsed.Font, (int)Rate);
+        if (Node.ContentFrom is { } content && content.ContentItemId == font
+            && SfzFile.FromContent(Context.Services?.Content, content.ContentPackId, font) is { } file)
+            sfz = new SfzPlayer(file, Rate);
+        return null;
     }
 
     /// <summary>The font: the song's, a module's own, or a content item's.</summary>
@@ -494,6 +509,7 @@ internal sealed class SoundFontKernel : Kernel
     public override void Reset()
     {
         synth?.Reset();
+        sfz?.Reset();
         notesHeld = 0;
         program = (-1, -1);
     }

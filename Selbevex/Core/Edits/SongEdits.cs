@@ -436,12 +436,23 @@ public sealed class SetDefinitionParamEdit(Guid definitionId, Guid innerComponen
         other is SetDefinitionParamEdit o && o.DefinitionId == DefinitionId && o.InnerComponentId == InnerComponentId && o.ParamId == ParamId;
 }
 
+/// <summary>Makes a song the source of a new loop pack.</summary>
+public sealed class StartPackSourceEdit(PackSource source) : IEdit
+{
+    public PackSource Source { get; } = source;
+    public string Description => "start a loop pack";
+
+    public void Do(Song song) => song.PackSource = Source;
+
+    public void Undo(Song song) => song.PackSource = null;
+}
+
 /// <summary>
 /// Places a loop of a loop pack: the pack's group folder and instrument channel where the song lacks them, the loop's
 /// pattern, and the clip that plays it on <see cref="ClipChannelId"/>.
 /// </summary>
 public sealed class ImportPackLoopEdit(Guid clipChannelId, LoopClip clip, Pattern? pattern, Channel? folder, Channel? instrument,
-    string description = "place pack loop") : IEdit
+    string description = "place pack loop", IReadOnlyList<IEdit>? resources = null) : IEdit
 {
     private readonly List<IEdit> steps = [];
 
@@ -453,10 +464,13 @@ public sealed class ImportPackLoopEdit(Guid clipChannelId, LoopClip clip, Patter
     /// <summary>The instrument channel the placement adds; null when the song has it.</summary>
     public Channel? Instrument { get; } = instrument;
     public string Description { get; } = description;
+    /// <summary>What the added instrument reads from its song that the song lacks (SoundFonts, waves, module definitions).</summary>
+    public IReadOnlyList<IEdit> Resources { get; } = resources ?? [];
 
     public void Do(Song song)
     {
         steps.Clear();
+        steps.AddRange(Resources);
         if (Folder is not null) steps.Add(new AddChannelEdit(Folder));
         if (Instrument is not null) steps.Add(new AddChannelEdit(Instrument));
         steps.Add(Pattern is not null ? new AddPatternClipEdit(ClipChannelId, Pattern, Clip) : new AddClipEdit(ClipChannelId, Clip));

@@ -68,16 +68,16 @@ public static class LoopPackBuild
     }
 
     /// <summary>
-    /// The edit that adds a pack group channel of <paramref name="type"/> to a pack source song: a folder bound to the
-    /// pack, for the author's channels to go in. Null, with <paramref name="error"/>, when the song is no pack source,
-    /// the type is not a group type, or the song has that group already.
+    /// The edit that adds a pack group channel of <paramref name="type"/> to a song: a folder bound to the pack, for
+    /// the author's channels to go in. The first group makes the song a pack source, named as the song is. Null, with
+    /// <paramref name="error"/>, when the type is not a group type, or the song has that group already.
     /// </summary>
     public static IEdit? AddGroupEdit(Song song, string type, out string error)
     {
         ArgumentNullException.ThrowIfNull(song);
         error = "";
-        var source = song.PackSource;
-        if (source is null) { error = "This song is not a loop pack source."; return null; }
+        var started = song.PackSource is null ? new PackSource { Name = song.Name, Author = song.Author } : null;
+        var source = song.PackSource ?? started!;
         var wanted = (type ?? "").Trim().ToLowerInvariant();
         if (!LoopPackGroup.IsKnownType(wanted)) { error = $"\"{type}\" is not a group type; one of {string.Join(", ", LoopPackGroup.Types)}."; return null; }
         if (GroupsOf(song).Exists(g => string.Equals(g.Pack!.Group, wanted, StringComparison.OrdinalIgnoreCase)))
@@ -88,7 +88,8 @@ public static class LoopPackBuild
             Position = song.Channels.Count == 0 ? 0 : song.Channels.Max(c => c.Position) + 1,
             Pack = new PackBinding { PackId = source.PackId, Group = wanted },
         };
-        return new AddChannelEdit(folder, "add a " + wanted + " pack group");
+        var add = new AddChannelEdit(folder, "add a " + wanted + " pack group");
+        return started is null ? add : new CompositeEdit(add.Description, [new StartPackSourceEdit(started), add]);
     }
 
     /// <summary>Every pattern the group channels' members play, group by group, each once, where it first plays.</summary>

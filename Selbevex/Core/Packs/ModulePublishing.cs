@@ -28,6 +28,8 @@ public sealed class ModulePublishListing
     public decimal Price { get; init; }
     public ModulePermissions? Permissions { get; init; }
     public string? Changelog { get; init; }
+    /// <summary>A pack of presets for a module: it is listed under its module, so it has no category of its own.</summary>
+    public bool IsPresetPack { get; init; }
 }
 
 /// <summary>A bundle built for publishing, with its checks; <see cref="Error"/> says why there is no bundle.</summary>
@@ -154,7 +156,7 @@ public static class ModulePublish
         else if (name.Length > MaxNameLength) refusals.Add($"The name is {name.Length} characters; keep it to {MaxNameLength}.");
         if ((listing.Description ?? "").Length > MaxDescriptionLength)
             refusals.Add($"The description is {listing.Description!.Length} characters; keep it to {MaxDescriptionLength}.");
-        if (string.IsNullOrWhiteSpace(listing.Category)) refusals.Add("Pick a category.");
+        if (!listing.IsPresetPack && string.IsNullOrWhiteSpace(listing.Category)) refusals.Add("Pick a category.");
         if (listing.Price < 0) refusals.Add("The price cannot be below 0.");
         else if (listing.Price > MaxPrice) refusals.Add($"The price is capped at {MaxPrice.ToString("0", CultureInfo.InvariantCulture)}.");
         else if (decimal.Round(listing.Price, 2) != listing.Price) refusals.Add("The price has at most two decimals.");

@@ -78,7 +78,7 @@ internal static class PublishModuleModal
         public ModulePublishListing Listing => new()
         {
             Name = Name, Description = Description, Category = Category,
-            Price = Price, Permissions = Permissions, Changelog = Changelog,
+            Price = Price, Permissions = Permissions, Changelog = Changelog, IsPresetPack = Mode == Mode.PresetPack,
         };
     }
 

@@ -214,14 +214,8 @@ public static class PresetBrowserModal
         ToolbarGap("preset-up-gap");
         ToolbarButton(Symbol.NewContactCard, "preset-save",
             "Save preset — save this device's settings in the open folder",
-            () => PromptModal.AskText(window, "Save preset",
-                "Name for the preset in this folder",
-                ModuleRegistry.DeviceDisplayName(device, song?.ModuleDefinitions) + " preset", "Save", typed =>
-                {
-                    if (live != state)
-                        return;
-                    SaveHere(state, typed);
-                }));
+            () => DevicePresets.OpenSaveDialog(window, song, device,
+                () => { if (live == state) Refresh(state); }, state, SaveCategory(state)));
         ToolbarButton(Symbol.FolderAdd, "preset-new-folder",
             "New Folder — create a folder inside the open folder",
             () => AskNewFolder(state));
@@ -1174,21 +1168,10 @@ public static class PresetBrowserModal
             });
     }
 
-    static void SaveHere(Live state, string typed)
-    {
-        string name = (typed ?? "").Trim();
-        if (name.Length == 0)
-        {
-            StatusBar.ShowTransient("Give the preset a name first");
-            return;
-        }
-        string category = state.Path.Length == 0
-            || string.Equals(state.Path, "Unsorted", StringComparison.OrdinalIgnoreCase)
-            ? "" : state.Path;
-        DevicePresets.SavePreset(state.Song, state.Device, name, "", category);
-        StatusBar.ShowTransient($"Saved \"{name}\"" + (category.Length == 0 ? "" : " in " + category));
-        Refresh(state);
-    }
+    // The open folder, where the toolbar's Save files a preset.
+    static string SaveCategory(Live state) => state.Path.Length == 0
+        || string.Equals(state.Path, "Unsorted", StringComparison.OrdinalIgnoreCase)
+        ? "" : state.Path;
 
     // Publishing a pack: the selected presets go to the publish dialog,
     // keyed to the device they are for.
@@ -1229,6 +1212,7 @@ public static class PresetBrowserModal
     public static void Close()
     {
         CloseRowMenu();
+        DevicePresets.CloseSaveDialogFor(live);
         if (live != null)
             RemoveShortcuts(live);
         if (live?.Modal != null)

@@ -39,6 +39,7 @@ public sealed class InstalledContentPacks
             BrowserStore.Get, BrowserStore.Set);
         ContentModules.InstalledLoader = packs.LoadItem;
         ContentModules.InstalledProbe = packs.HasItem;
+        ContentModules.InstalledManifest = id => packs.Find(id)?.Manifest;
         InstalledModules.ContentPackInstaller = (fileName, zip, flc) =>
         {
             var installed = packs.InstallZip(fileName, zip, flc);
