@@ -152,8 +152,9 @@ public static class ModuleBundle
             var content = new ModuleBundleContent
             {
                 Manifest = manifest,
+                // A preset pack carries presets for its target module, no module of its own.
                 Definition = PackJson.Read<ModuleDefinition>(zip, ModuleEntry)
-                    ?? throw new InvalidDataException("That bundle has no module in it."),
+                    ?? (manifest.Kind == PresetPackExport.Kind ? new ModuleDefinition() : throw new InvalidDataException("That bundle has no module in it.")),
                 Nested = PackJson.Read<List<ModuleDefinition>>(zip, NestedEntry) ?? [],
                 Presets = PackJson.Read<List<Preset>>(zip, PresetsEntry) ?? [],
                 Layout = PackJson.Read<ModuleUiLayout>(zip, LayoutEntry),

@@ -148,6 +148,8 @@ public sealed class PresetsAndPacksTests
         PublishModuleModal.Close();
 
         Assert.False(refused);
+        var bundle = PresetPackExport.Write([preset], new PresetPackExport.Target(preset.TargetTypeId, "EQ", "", 0, false), "Air", "", null).Bytes!;
+        Assert.Single(ModuleBundle.Read(bundle).Presets);  // the store reads a pack that carries no module
     }
 
     [Fact]
