@@ -303,10 +303,12 @@ public class ModalWindowElement : Element, IScrollable
         return false;
     }
 
-    /// <summary>Brings <paramref name="modal"/> to the front and shows it.</summary>
+    /// <summary>Brings <paramref name="modal"/> to the front and shows it, back on the root window when it was taken off.</summary>
     public static void Reveal(ModalWindowElement modal)
     {
         if (modal == null) return;
+        // A window taken out of the tree without being closed (a new song clears the stage) goes back on the root window.
+        if (modal.Parent == null && !modal.closing) StaticResources.RootWindow?.AddChild(modal, modal.ElementName);
         modal.Visible = true;
         modal.BringToTop(null);
     }
