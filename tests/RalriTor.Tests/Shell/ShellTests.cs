@@ -21,7 +21,7 @@ public sealed class ShellTests
 
     private HttpClient Http() => new() { BaseAddress = new Uri($"http://127.0.0.1:{studio.Port}/") };
 
-    private static BasicButtonElement Button(Element root, string text)
+    internal static BasicButtonElement Button(Element root, string text)
     {
         if (root is BasicButtonElement button && button.Text == text) return button;
         foreach (var child in root.Children.Items)

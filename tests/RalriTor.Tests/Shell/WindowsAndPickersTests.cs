@@ -16,13 +16,7 @@ public sealed class WindowsAndPickersTests
 
     public WindowsAndPickersTests(StudioFixture studio) => this.studio = studio;
 
-    private static BasicButtonElement Button(Element root, string text)
-    {
-        if (root is BasicButtonElement button && button.Text == text) return button;
-        foreach (var child in root.Children.Items)
-            if (Button(child, text) is { } hit) return hit;
-        return null;
-    }
+    private static BasicButtonElement Button(Element root, string text) => ShellTests.Button(root, text);
 
     private static void Release(Element element)
         => element.FindTrait<OnMouseRelease>().Fire(new ClickEventArgs { Element = element });
