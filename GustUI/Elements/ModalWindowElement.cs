@@ -606,10 +606,10 @@ public class ModalWindowElement : Element, IScrollable
         var tab = tabs[active];
         if (tab.Content != null)
         {
-            // A hosted view fills the viewport; content that lays itself out larger keeps that size and scrolls.
+            // A hosted view fills the viewport; in a scrolling body, content made larger keeps that size and scrolls.
             if (Tabable && tab.Content is not StackElement)
             {
-                tab.Natural ??= tab.Content.GetSize().AsXna;
+                tab.Natural ??= ScrollableContent ? tab.Content.GetSize().AsXna : Vector2.Zero;
                 var fill = Vector2.Max(tab.Natural.Value, viewport);
                 if (tab.Content.GetSize().AsXna != fill) tab.Content.Set<SizeTrait>(new TVVector(fill));
             }
