@@ -233,11 +233,24 @@ public partial class RalriTorGame : Game
 
     public void ToggleFullScreen() => SetFullScreen(!graphics.IsFullScreen);
 
-    /// <summary>Quits the program the way closing its window does.</summary>
-    public void RequestExit() => Exit();
+    private bool exitAnswered;
+
+    /// <summary>Quits the program the way closing its window does: unsaved changes are asked about first.</summary>
+    public void RequestExit() => UnsavedChangesModal.Guard(window, "quit", () => MenuSaveProject(false), () =>
+    {
+        exitAnswered = true;
+        Exit();
+    });
 
     protected override void OnExiting(object sender, ExitingEventArgs args)
     {
+        // Closing the window asks the same question as quitting; it stays open until it is answered.
+        if (!exitAnswered && SongRepository.IsSongDirty && window != null)
+        {
+            args.Cancel = true;
+            if (!window.Children.Items.Any(e => e.ElementName == "unsavedChanges")) RequestExit();
+            return;
+        }
         CloseAllViews();
         SongAudioBridge.Shutdown();
         UsageTelemetry.Shutdown();

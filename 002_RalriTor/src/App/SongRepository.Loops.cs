@@ -238,17 +238,17 @@ public static partial class SongRepository
     }
 
     /// <summary>
-    /// The bytes of a file that ships with the program (a demo song), from its content folder, reporting
+    /// The bytes of a file that ships with the program (a demo song), from its data folder, reporting
     /// the bytes read so far and the total through <paramref name="onBytes"/>.
     /// </summary>
     public static async Task<byte[]> FetchContentAsync(string resource, Action<long, long>? onBytes = null,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(resource)) throw new ArgumentException("No content was named.", nameof(resource));
-        string root = Path.Combine(AppContext.BaseDirectory, "Content");
+        string root = LocalContentHandler.FindContentRoot(AppContext.BaseDirectory);
         string path = Path.GetFullPath(Path.Combine(root, resource.Replace('\\', '/').TrimStart('/')));
         if (!path.StartsWith(Path.GetFullPath(root), StringComparison.Ordinal))
-            throw new ArgumentException("Content lies outside the content folder: " + resource, nameof(resource));
+            throw new ArgumentException("Content lies outside the data folder: " + resource, nameof(resource));
         if (!File.Exists(path)) throw new FileNotFoundException("This build does not ship " + resource + ".", path);
 
         await using var stream = File.OpenRead(path);

@@ -48,6 +48,19 @@ internal static class UnsavedChangesModal
         });
     }
 
+    // The same, for a save that finishes later (File › Save answers a task): the move
+    // waits for the song to be written, and stays put when it was not saved.
+    internal static void Guard(WindowElement window, string what, Func<Task<bool>> save, Action proceed)
+    {
+        Task<bool> saving = null;
+        Guard(window, what, () => { saving = save?.Invoke(); }, () =>
+        {
+            if (saving == null) { proceed?.Invoke(); return; }
+            saving.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion && t.Result) proceed?.Invoke(); },
+                TaskScheduler.FromCurrentSynchronizationContext());
+        });
+    }
+
     internal static void Show(WindowElement window, string what, Action<Choice> onChosen)
     {
         if (window == null) { onChosen?.Invoke(Choice.Cancel); return; }

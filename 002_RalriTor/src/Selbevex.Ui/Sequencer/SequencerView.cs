@@ -67,6 +67,7 @@ namespace RalriTor
             if (gutterPanel == null || bodyPanel == null || model == null) return;
             CancelPendingPanelOpen();
             model.Refresh();
+            modal.Title = "Sequencer - " + model.Title;
             BuildSharedValues();
             BuildBlockIndex();
 
