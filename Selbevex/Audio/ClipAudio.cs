@@ -39,7 +39,7 @@ public static class ClipAudioRender
                 if (clip.Sample is not { } sample || !readBank(sample.EntryId, out var left, out var right, out var rate) || left.Length == 0) continue;
                 var content = (int)Math.Max(1, Math.Round((sample.RegionTicks > 0 ? sample.RegionTicks : clip.EffectiveLengthTicks) * framesPerTick));
                 var from = (int)Math.Clamp(sample.RegionStart, 0, left.Length);
-                var to = (int)Math.Clamp(sample.RegionEnd < 0 ? left.Length : sample.RegionEnd, from, left.Length);
+                var to = (int)Math.Clamp(SampleClipMath.EndFrame(sample.RegionEnd, left.Length), from, left.Length);
                 if (to - from < 2) continue;
                 var sl = left[from..to].Select(v => v / 32768f).ToArray();
                 var sr = right[from..to].Select(v => v / 32768f).ToArray();

@@ -347,7 +347,7 @@ public sealed class SampleClipCache
         if (source(key) is not { } audio || audio.L.Length == 0) return null;
         var frames = audio.L.Length;
         var start = (int)Math.Clamp(key.RegionStart, 0, frames);
-        var end = (int)Math.Clamp(key.RegionEnd < 0 ? frames : key.RegionEnd, start, frames);
+        var end = (int)Math.Clamp(SampleClipMath.EndFrame(key.RegionEnd, frames), start, frames);
         if (end - start < 2) return null;
         var l = audio.L[start..end];
         var r = audio.R[start..end];

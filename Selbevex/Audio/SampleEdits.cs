@@ -158,13 +158,13 @@ public static class SampleClipAudioEditor
         if (edited is null) return null;
         var name = string.IsNullOrWhiteSpace(sourceName) ? "sample" : sourceName;
         var edits = new List<IEdit> { new ReplaceWaveBankEntryAudioEdit(sample.EntryId, Interleave(edited), edited.SampleRate, $"{Words(op)} ({name})") };
-        var end = sample.RegionEnd < 0 ? shown.Frames : sample.RegionEnd;
+        var end = SampleClipMath.EndFrame(sample.RegionEnd, shown.Frames);
         var pasteFrames = pasted?.Frames ?? 0;
         var start = SampleEditOps.MapFrame(op, sample.RegionStart, from, to, pasteFrames);
         var stop = SampleEditOps.MapFrame(op, end, from, to, pasteFrames);
         if (stop <= start) (start, stop) = (0, edited.Frames);
         if (start != sample.RegionStart || stop != end)
-            edits.Add(new SetLoopRegionEdit(channelId, clip.Id, start, stop >= edited.Frames ? -1 : stop));
+            edits.Add(new SetLoopRegionEdit(channelId, clip.Id, start, stop >= edited.Frames ? 0 : stop));
         return new CompositeEdit(Words(op), edits);
     }
 

@@ -92,9 +92,9 @@ public sealed class LoopClip
 public sealed class SampleClipSource
 {
     public Guid EntryId { get; set; }
-    /// <summary>The region, in frames of the entry; an end of -1 is the entry's end.</summary>
+    /// <summary>The region, in frames of the entry; an end of 0 is the entry's end.</summary>
     public long RegionStart { get; set; }
-    public long RegionEnd { get; set; } = -1;
+    public long RegionEnd { get; set; }
     /// <summary>How many ticks the region lasts at the song's tempo.</summary>
     public double RegionTicks { get; set; }
     public float GainDb { get; set; }

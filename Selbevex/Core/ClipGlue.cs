@@ -87,7 +87,7 @@ public static class ClipGlue
     {
         EntryId = entryId,
         RegionStart = 0,
-        RegionEnd = -1,
+        RegionEnd = 0,
         RegionTicks = framesPerTick > 0 ? frames / framesPerTick : 0,
     };
 

@@ -17,10 +17,12 @@ public static class SampleClipMath
 
     public static long ResolvedRegionEnd(SampleClipSource sample, long frames)
     {
-        var end = sample.RegionEndFraction is { } f ? (long)Math.Round(f * frames)
-            : sample.RegionEnd < 0 ? frames : sample.RegionEnd;
+        var end = sample.RegionEndFraction is { } f ? (long)Math.Round(f * frames) : EndFrame(sample.RegionEnd, frames);
         return Math.Clamp(end, Math.Min(frames, ResolvedRegionStart(sample, frames) + 1), frames);
     }
+
+    /// <summary>A stored region end in frames: 0 (or less) means the entry's end, as the drops and the clip editor write it.</summary>
+    public static long EndFrame(long regionEnd, long frames) => regionEnd <= 0 ? frames : regionEnd;
 
     /// <summary>Frames the region spans.</summary>
     public static long RegionFrames(SampleClipSource sample, long frames) =>

@@ -289,7 +289,7 @@ public static partial class SongRepository
         Track(sample);
         if (!PeaksCache.Has(id) && BankPcm(sample.EntryId) is { } pcm)
         {
-            long end = sample.RegionEnd < 0 ? pcm.Left.Length : Math.Min(sample.RegionEnd, pcm.Left.Length);
+            long end = Math.Min(SampleClipMath.EndFrame(sample.RegionEnd, pcm.Left.Length), pcm.Left.Length);
             long start = Math.Clamp(sample.RegionStart, 0, end);
             var (left, right) = sample.Reverse ? Reversed(pcm, start, end) : pcm;
             PeaksCache.Submit(id, left, right, sample.Reverse ? 0 : start, end - start);
