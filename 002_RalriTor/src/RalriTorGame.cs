@@ -92,12 +92,28 @@ public partial class RalriTorGame : Game
         MidiInput.DesktopOpen = device => Stubs.Devices.MidiFileInput.Open(device, MidiInput.Receive);
         MidiInput.DesktopClose = Stubs.Devices.MidiFileInput.Close;
         MidiInput.Start();
+        UseCaptureStandIn();
         _ = BetaAccessGate.EvaluateAsync(window);
 
         ShowSequencer();
         if (!OpenStartSong()) ShowWelcome();
         StartCurtain.BeginIfRequested(this, window);
         if (UserPreferences.FullScreen) SetFullScreen(true);
+    }
+
+    /// <summary>
+    /// Audio input: no capture device is here, so while a setting names a WAV file the stand-in delivers it
+    /// (stubs/Devices) through the capture hooks; without the setting the device's own hooks stay.
+    /// </summary>
+    internal static void UseCaptureStandIn()
+    {
+        if (!Stubs.Devices.WavFileCapture.Named) return;
+        AudioCapture.DesktopStart = Stubs.Devices.WavFileCapture.Start;
+        AudioCapture.DesktopStop = Stubs.Devices.WavFileCapture.Stop;
+        AudioCapture.DesktopDrain = Stubs.Devices.WavFileCapture.Drain;
+        AudioCapture.DesktopSampleRate = Stubs.Devices.WavFileCapture.SampleRate;
+        AudioCapture.DesktopStatus = Stubs.Devices.WavFileCapture.Status;
+        AudioCapture.DesktopClock = Stubs.Devices.WavFileCapture.Clock;
     }
 
     /// <summary>Starts the control server for a port given on the command line, else as Preferences › Advanced says.</summary>
