@@ -289,15 +289,15 @@ public static class FlacEncoder
     }
 }
 
-/// <summary>Ogg Vorbis export. This build carries no Vorbis encoder, and says so.</summary>
+/// <summary>Ogg Vorbis export: ffmpeg's libvorbis encoder, title and artist in its Vorbis comment.</summary>
 public static class OggEncoder
 {
     public static byte[] EncodeStereo16(short[] left, short[] right, int sampleRate, string? title = null, string? artist = null,
         IProgress<float>? progress = null) =>
-        throw new NotSupportedException("This build has no Ogg Vorbis encoder (no managed one is available to it); export as FLAC or WAV.");
+        FfmpegEncoder.EncodeStereo16(left, right, sampleRate, "ogg", "libvorbis", null, title, artist, progress);
 }
 
-/// <summary>MP3 export. This build carries no MP3 encoder, and says so.</summary>
+/// <summary>MP3 export: ffmpeg's libmp3lame encoder at a constant bitrate, title and artist in an ID3v2.3 tag.</summary>
 public static class Mp3Encoder
 {
     /// <summary>The bitrates an MP3 export offers, in kbps.</summary>
@@ -305,5 +305,46 @@ public static class Mp3Encoder
 
     public static byte[] EncodeStereo16(short[] left, short[] right, int sampleRate, string? title = null, string? artist = null,
         int bitrateKbps = 192, IProgress<float>? progress = null) =>
-        throw new NotSupportedException("This build has no MP3 encoder (no managed one is available to it); export as FLAC or WAV.");
+        FfmpegEncoder.EncodeStereo16(left, right, sampleRate, "mp3", "libmp3lame", bitrateKbps, title, artist, progress);
+}
+
+/// <summary>
+/// Encodes 16-bit stereo through the system's ffmpeg (FFMpegCore drives it): the frames go in as a WAV file, the
+/// encoded file comes back, both in a scratch folder removed after. Without ffmpeg there is no encoder, and it says so.
+/// </summary>
+internal static class FfmpegEncoder
+{
+    public static byte[] EncodeStereo16(short[] left, short[] right, int sampleRate, string format, string codec, int? bitrateKbps,
+        string? title, string? artist, IProgress<float>? progress)
+    {
+        var seconds = Math.Min(left.Length, right.Length) / (double)Math.Max(1, sampleRate);
+        var scratch = Directory.CreateTempSubdirectory("ralritor-encode-").FullName;
+        try
+        {
+            var input = Path.Combine(scratch, "in.wav");
+            var output = Path.Combine(scratch, "out." + format);
+            File.WriteAllBytes(input, WavEncoder.EncodeStereo16(left, right, sampleRate));
+            FFMpegCore.FFMpegArguments.FromFileInput(input)
+                .OutputToFile(output, true, options =>
+                {
+                    options.WithCustomArgument("-c:a " + codec);
+                    if (bitrateKbps is { } kbps) options.WithAudioBitrate(kbps);
+                    if (format == "mp3") options.WithId3v2Version(3);
+                    if (!string.IsNullOrWhiteSpace(title)) options.WithMetadata("title", title);
+                    if (!string.IsNullOrWhiteSpace(artist)) options.WithMetadata("artist", artist);
+                })
+                .NotifyOnPercentageProgress(percent => progress?.Report((float)Math.Clamp(percent / 100, 0, 1)), TimeSpan.FromSeconds(seconds))
+                .ProcessSynchronously();
+            progress?.Report(1);
+            return File.ReadAllBytes(output);
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            throw new NotSupportedException($"This build encodes {format} through ffmpeg, which could not be started ({ex.Message}); export as FLAC or WAV.", ex);
+        }
+        finally
+        {
+            Directory.Delete(scratch, true);
+        }
+    }
 }

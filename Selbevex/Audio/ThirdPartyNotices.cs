@@ -40,6 +40,11 @@ public static class ThirdPartyNotices
         Mit,
         "Upstream: https://github.com/naudio/NLayer",
 
+        Heading("FFMpegCore"),
+        "FFMpegCore 6.0.0 and Instances 3.1.0, which run ffmpeg for the Ogg Vorbis and MP3 export. MIT License. Copyright (c) Malte Rosenbjerg, Vlad Jerca, Max Bagryantsev; Instances: Copyright (c) Rosenbjerg Softworks. ffmpeg itself is the system's own (Debian's package), with its libvorbis and libmp3lame encoders.",
+        Mit,
+        "Upstream: https://github.com/rosenbjerg/FFMpegCore",
+
         Heading("MeltySynth"),
         "MeltySynth 2.4.1, the SoundFont synthesizer behind the SoundFont Player. MIT License. C# Synth: Copyright (C) 2014 Alex Veltsistas. TinySoundFont: Copyright (C) 2017, 2018 Bernhard Schelling, based on SFZero, Copyright (C) 2012 Steve Folta. MeltySynth: Copyright (C) 2021 Nobuaki Tanaka.",
         Mit,
