@@ -15,6 +15,9 @@ public static partial class SongRepository
     private static readonly object loopGate = new();
     private static int loopsNeeded, loopsDecoded, loopsFailed, loopDecodeGeneration;
 
+    /// <summary>The legacy pack of no product that ships in the data folder: the loops of a song's plain channels.</summary>
+    public const string ShippedLoopPack = "packs/sample-loops.ez3pack";
+
     /// <summary>The channel types of the legacy packs this computer has, each with its packs and loops.</summary>
     public static IReadOnlyList<LegacyChannelType> ChannelTypes => channelTypes;
 
@@ -82,20 +85,22 @@ public static partial class SongRepository
     /// </summary>
     public static async Task EnsurePackAsync(Guid productId, CancellationToken cancellationToken = default, IProgress<int>? progress = null)
     {
-        if (productId == Guid.Empty) return;
         lock (loopGate)
             if (packBytesByProduct.ContainsKey(productId)) { progress?.Report(100); return; }
 
         var central = PackLicensing.Central;
-        if (central == null)
+        if (central == null && productId != Guid.Empty)
         {
             Console.WriteLine($"[packs] pack {productId} is not here and selbevex central is not connected");
             return;
         }
-        byte[]? bytes = await central.DownloadPackAsync(productId, progress, cancellationToken).ConfigureAwait(true);
+        // The loops of no product (a song's plain channels) ship with the program; a product's pack comes from central.
+        byte[]? bytes = productId == Guid.Empty
+            ? await FetchContentAsync(ShippedLoopPack, cancellationToken: cancellationToken).ConfigureAwait(true)
+            : await central!.DownloadPackAsync(productId, progress, cancellationToken).ConfigureAwait(true);
         if (bytes == null || bytes.Length == 0)
         {
-            Console.WriteLine($"[packs] pack {productId} is unavailable: {central.LastError ?? "no bytes"}");
+            Console.WriteLine($"[packs] pack {productId} is unavailable: {central?.LastError ?? "no bytes"}");
             return;
         }
         IReadOnlyList<LegacyChannelType> types;
