@@ -13,11 +13,15 @@ public sealed partial class SelbevexCentralService : IPackStore
 {
     // ---- packs: the catalogue and licences -----------------------------------------------------------
 
-    /// <summary>The store's packs: the loop packs every account published (nothing else is stood in for).</summary>
+    /// <summary>The legacy product central sells to a signed-in account beside what accounts publish: the one whose demo ships.</summary>
+    private static readonly PackProduct[] LegacyProducts =
+        [new() { Id = new("0ff733a5-10ba-4542-a28d-d598edb7078c"), Name = "selbevex 2.0", FourLetterCode = "SBTW", CreatorName = "selbevex" }];
+
+    /// <summary>The store's packs: the legacy product (signed in) and the loop packs every account published (nothing else is stood in for).</summary>
     public Task<IReadOnlyList<PackProduct>> GetProductsAsync(CancellationToken cancellationToken)
     {
         var state = Load();
-        IReadOnlyList<PackProduct> products = state.LoopPacks.Select(pack => new PackProduct
+        IReadOnlyList<PackProduct> products = (Me is null ? Array.Empty<PackProduct>() : LegacyProducts).Concat(state.LoopPacks.Select(pack => new PackProduct
         {
             Id = pack.ProductId,
             Name = pack.Name,
@@ -26,7 +30,7 @@ public sealed partial class SelbevexCentralService : IPackStore
             Pitch = pack.Description,
             Price = PriceLabel(pack.Price),
             Licensed = false,
-        }).ToList();
+        })).ToList();
         return Task.FromResult(products);
     }
 

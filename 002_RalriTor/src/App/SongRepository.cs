@@ -58,6 +58,9 @@ public static partial class SongRepository
     /// <summary>Marks a change the edit history does not hold (settings, a conversion) as unsaved.</summary>
     public static void MarkSongDirty() => saveState.MarkDirty();
 
+    /// <summary>Lets the open song's unsaved changes go, as Discard says: nothing asks about them again.</summary>
+    public static void DiscardChanges() => saveState.MarkSaved(StampSave(), Song);
+
     /// <summary>The edit history of <paramref name="song"/>, made the first time it is asked for.</summary>
     public static EditHistory GetOrCreateHistory(Song song)
     {

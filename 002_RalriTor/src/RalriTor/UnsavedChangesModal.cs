@@ -42,7 +42,7 @@ internal static class UnsavedChangesModal
             switch (chosen)
             {
                 case Choice.Save: save?.Invoke(); proceed(); break;
-                case Choice.Discard: proceed(); break;
+                case Choice.Discard: SongRepository.DiscardChanges(); proceed(); break;
                 // Cancel proceeds nowhere: the song is where it was.
             }
         });

@@ -1,0 +1,77 @@
+using GustUI.Elements;
+using GustUI.TraitValues;
+using RalriTor;
+using RalriTor.Data;
+using RalriTor.Tests.Shell;
+using Selbevex.Services.Providers.SelbevexCentral;
+using Xunit;
+
+namespace RalriTor.Tests.Songs;
+
+/// <summary>The song jobs that were left: the sample demo's loops, the pack question signed in, Discard on close.</summary>
+[Collection("studio")]
+public sealed class SongJobsFollowUpTests : IDisposable
+{
+    private readonly StudioFixture studio;
+    private readonly SelbevexCentralService central;
+
+    public SongJobsFollowUpTests(StudioFixture studio)
+    {
+        this.studio = studio;
+        Environment.SetEnvironmentVariable(SelbevexCentralService.StateVariable,
+            Directory.CreateTempSubdirectory("ralritor-central-").FullName);
+        central = ModuleStoreClient.Central!;
+        ServiceHost.Registry.SetEnabled(central.Id, true);
+        SynchronizationContext.SetSynchronizationContext(null);
+        GameThreadSyncContext.InstallIfMissing();
+    }
+
+    public void Dispose()
+    {
+        studio.Await(central.SignOutAsync().ContinueWith(_ => 0));
+        SongRepository.DiscardChanges();
+    }
+
+    [Fact]
+    public void TheSampleDemoDecodesEveryLoopItPlays()
+    {
+        SongRepository.DiscardChanges();
+        studio.Game.MenuOpenDemo("sample");
+        studio.FramesUntil(() => SongRepository.Song?.Name == "Sample song" && SongRepository.LoopsNeeded > 0 && SongRepository.DecodeFinished);
+        Assert.Equal((2, 0), (SongRepository.LoopsDecoded, SongRepository.LoopsFailed));
+    }
+
+    [Fact]
+    public void SignedInTheQuestionNamesThePackNobodyHas()
+    {
+        SongRepository.DiscardChanges();
+        var session = studio.Await(central.Authenticator.BeginSignInAsync());
+        session.PastedValue = "Pack Test";
+        Assert.True(studio.Await(central.Authenticator.PollAsync(session)).Success);
+        string path = Path.Combine(Directory.CreateTempSubdirectory("ralritor-eez-").FullName, "old.eez");
+        File.WriteAllText(path, "{\"Name\":\"Old\",\"Channels\":[{\"Name\":\"Drums\",\"Format\":\"NOPE_Drums\"}]}");
+
+        studio.Game.OpenSongFile(path);
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "missingPacks") != null);
+        var question = StudioFixture.Find(studio.Window, "missingPacks");
+        Assert.NotNull(StudioFixture.Find(question, "pack-NOPE"));
+        question.Kill();
+    }
+
+    [Fact]
+    public void DiscardOnCloseLeavesNothingToAskAbout()
+    {
+        SongRepository.DiscardChanges();
+        studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Discarded" });
+        studio.Frames(2);
+        SongRepository.MarkSongDirty();
+        UnsavedChangesModal.Guard(studio.Window, "close", () => studio.Game.MenuSaveProject(false), studio.Game.CloseSequencer);
+        studio.Frames(2);
+        static BasicButtonElement Labelled(Element root) => root is BasicButtonElement { Text: "Discard" } b ? b
+            : root.Children.Items.Select(Labelled).FirstOrDefault(hit => hit != null);
+        var discard = Labelled(StudioFixture.Find(studio.Window, "unsavedChanges"));
+        discard.FindTrait<GustUI.Traits.OnMouseRelease>().Fire(new ClickEventArgs { Element = discard });
+        studio.Frames(2);
+        Assert.False(SongRepository.IsSongDirty);
+    }
+}
