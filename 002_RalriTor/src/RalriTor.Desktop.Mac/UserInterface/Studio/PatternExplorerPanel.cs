@@ -1298,17 +1298,29 @@ public class PatternExplorerPanel
     private static readonly Microsoft.Xna.Framework.Color ColumnBorder = new Microsoft.Xna.Framework.Color(40, 40, 52);
     private void AddRecordButton(float width)
     {
-        var button = new FilledRectangleElement((int)MathF.Max(8, width - TrickTileWidth - 12),
+        AddBankButton(width - TrickTileWidth - 12, UIFont.Symbol.Microphone, "Record a sample...",
+            "Record from an input into this song's wave bank", () => RecordSampleModal.Show(window), "recordSample");
+        AddBankButton(width - 2 * TrickTileWidth - 18, UIFont.Symbol.Plus, "Add a sample...",
+            "Pick a sample from the sample sources into this song's wave bank", () =>
+            {
+                if (model.Song is not null) AddSampleModal.Show(window, model, model.Song, history, fontMain, fontSmall,
+                    GroupFilterFor(selectedChannel?.Invoke()), null);
+            }, "addSample");
+    }
+
+    private void AddBankButton(float x, UIFont.Symbol symbol, string text, string tooltip, Action onClick, string name)
+    {
+        var button = new FilledRectangleElement((int)MathF.Max(8, x),
             2, TrickTileWidth, 20, ButtonFill, 0, null) { SwallowsPointer = true };
-        button.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ => RecordSampleModal.Show(window)));
-        var glyph = MakeText(UIFont.Icon(UIFont.Symbol.Microphone), IconFont, new TVColor(() => RowText), 16);
+        button.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ => onClick()));
+        var glyph = MakeText(UIFont.Icon(symbol), IconFont, new TVColor(() => RowText), 16);
         glyph.ElementTrait<PositionTrait>().Set(new TVVector(8, 3));
         button.AddChild(glyph, "glyph");
-        var label = MakeText("Record a sample...", fontSmall, new TVColor(() => RowText), 104);
+        var label = MakeText(text, fontSmall, new TVColor(() => RowText), 104);
         label.ElementTrait<PositionTrait>().Set(new TVVector(28, 3));
         button.AddChild(label, "label");
-        TooltipElement.Attach(button, "Record from an input into this song's wave bank");
-        body!.AddChild(button, "recordSample");
+        TooltipElement.Attach(button, tooltip);
+        body!.AddChild(button, name);
     }
 
     private void AddRemoveButton(Element tile, Guid entryId)
