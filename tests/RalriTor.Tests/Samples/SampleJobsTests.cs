@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using GustUI.Elements;
 using GustUI.Elements.InputElements;
+using GustUI.TraitValues;
 using RalriTor.Data;
 using RalriTor.Tests.Audio;
 using RalriTor.Tests.Shell;
