@@ -11,7 +11,7 @@ using Xunit;
 
 namespace RalriTor.Tests.Samples;
 
-/// <summary>The sample jobs in the running program: the wave bank's "Add sample" pop-up over the samples folder.</summary>
+/// <summary>The sample jobs in the running program: the wave bank's "Add sample" pop-up over the samples folder, and the clip editor's chop and melody on a clip whose region ends at 0.</summary>
 [Collection("studio")]
 public sealed class SampleJobsTests : IDisposable
 {
@@ -75,6 +75,85 @@ public sealed class SampleJobsTests : IDisposable
             Assert.InRange(left.Length, 40000, 48000);
             Assert.InRange(SampleClipTests.Pitch(left, 4000), hz - 6, hz + 6);
         }
+    }
+
+    /// <summary>Opens, in the program, a song whose one sample clip plays <paramref name="left"/> (one bar at 120 BPM), its region ending at 0 as a drop writes it; and opens the clip editor on it.</summary>
+    private void OpenLoop(string name, short[] left)
+    {
+        var pcm = new byte[left.Length * 4];
+        for (var i = 0; i < left.Length; i++)
+        {
+            BitConverter.TryWriteBytes(pcm.AsSpan(i * 4), left[i]);
+            BitConverter.TryWriteBytes(pcm.AsSpan(i * 4 + 2), left[i]);
+        }
+        var song = SampleClipTests.ToneSong();
+        song.Name = name;
+        song.WaveBank.Entries[0].Pcm = pcm;
+        var path = Path.Combine(folder, name + ".ezproj");
+        File.WriteAllText(path, SongSerializer.Serialize(song));
+        studio.Game.OpenSongBytes(name + ".ezproj", File.ReadAllBytes(path), path, null);
+        var clip = song.Channels[1].Clips[0].Id.ToString();
+        studio.FramesUntil(() => studio.Game.ClipEditorForControl("edit", clip, out _) != null);
+        studio.FramesUntil(() => Editor("state") is { ValueKind: System.Text.Json.JsonValueKind.Object } state && !state.GetProperty("loading").GetBoolean());
+    }
+
+    /// <summary>Runs a clip editor op the way the control API does; the editor's state.</summary>
+    private System.Text.Json.JsonElement Editor(string op, string clip = "")
+    {
+        var state = studio.Game.ClipEditorForControl(op, clip, out var error);
+        Assert.Null(error);
+        return System.Text.Json.JsonDocument.Parse(state).RootElement.GetProperty("sample");
+    }
+
+    private System.Text.Json.JsonElement EditorWhen(string part, string flag)
+    {
+        System.Text.Json.JsonElement state = default;
+        studio.FramesUntil(() => (state = Editor("state").GetProperty(part)).GetProperty(flag).GetBoolean(), 3000);
+        return state;
+    }
+
+    [Fact]
+    public void ChopFindsTheHitsOfADrumLoopAndMakesAKitThatPlaysThem()
+    {
+        var loop = new short[88200];
+        for (var beat = 0; beat < 4; beat++)
+            for (var i = 0; i < 3000; i++)
+                loop[beat * 22050 + i] = (short)((i % 7 - 3) * 6000 * Math.Exp(-i / 800.0));
+        OpenLoop("drums", loop);
+
+        Editor("chop");
+        var chop = EditorWhen("chop", "grouped");
+        var markers = chop.GetProperty("markers").EnumerateArray().Select(m => m.GetInt64()).ToList();
+        Assert.Equal(3, markers.Count);
+        Assert.All(markers.Zip(new[] { 22050, 44100, 66150 }), m => Assert.InRange(m.First, m.Second - 400, m.Second + 400));
+
+        Editor("chop_make");
+        var song = SongRepository.Song;
+        studio.FramesUntil(() => song.Channels.Any(c => c.Name.EndsWith(" kit")), 3000);
+        var kit = song.Channels.First(c => c.Name.EndsWith(" kit"));
+        Assert.Equal(4, kit.Clips.Select(c => song.Patterns.First(p => p.Id == c.PatternId)).Single().Notes.Count);
+    }
+
+    [Fact]
+    public void MelodyReadsTheNotesOfASineSequenceAndMakesAChannelThatPlaysThem()
+    {
+        var hz = new[] { 440.0, 523.25, 659.25, 880.0 };
+        var loop = new short[88200];
+        for (var n = 0; n < 4; n++)
+            for (var i = 0; i < 19845; i++)
+                loop[n * 22050 + i] = (short)(12000 * Math.Sin(2 * Math.PI * hz[n] * i / 44100) * Math.Min(1, Math.Min(i, 19845 - i) / 220.0));
+        OpenLoop("melody", loop);
+
+        Editor("melody");
+        var melody = EditorWhen("melody", "detected");
+        Assert.Equal(new[] { 69, 72, 76, 81 }, melody.GetProperty("notes").EnumerateArray().Select(n => n.GetProperty("midi").GetInt32()));
+
+        Editor("melody_make");
+        var song = SongRepository.Song;
+        studio.FramesUntil(() => song.Channels.Any(c => c.Name.EndsWith(" melody")), 3000);
+        var made = song.Channels.First(c => c.Name.EndsWith(" melody"));
+        var notes = song.Patterns.First(p => p.Id == made.Clips.Single().PatternId).Notes;
+        Assert.Equal(new[] { 69, 72, 76, 81 }, notes.OrderBy(n => n.StartBeats).Select(n => (int)n.Pitch));
     }
 
     public void Dispose() => Directory.Delete(folder, true);
