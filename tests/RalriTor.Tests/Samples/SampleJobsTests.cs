@@ -18,7 +18,15 @@ public sealed class SampleJobsTests : IDisposable
     private readonly StudioFixture studio;
     private readonly string folder = Directory.CreateTempSubdirectory("ralritor-samples-").FullName;
 
-    public SampleJobsTests(StudioFixture studio) => this.studio = studio;
+    private readonly SynchronizationContext outer = SynchronizationContext.Current;
+
+    /// <summary>The awaits of the pop-up and the chop resume on the game thread, as Program.Prepare has them outside a test runner.</summary>
+    public SampleJobsTests(StudioFixture studio)
+    {
+        this.studio = studio;
+        SynchronizationContext.SetSynchronizationContext(null);
+        GameThreadSyncContext.InstallIfMissing();
+    }
 
     /// <summary>A second of a sine tone, written by ffmpeg in the format the name's extension asks for.</summary>
     private void Tone(string name, int hz)
@@ -156,5 +164,11 @@ public sealed class SampleJobsTests : IDisposable
         Assert.Equal(new[] { 69, 72, 76, 81 }, notes.OrderBy(n => n.StartBeats).Select(n => (int)n.Pitch));
     }
 
-    public void Dispose() => Directory.Delete(folder, true);
+    public void Dispose()
+    {
+        studio.Game.ClipEditorForControl("close", "", out _);
+        studio.Frames(2);
+        SynchronizationContext.SetSynchronizationContext(outer);
+        Directory.Delete(folder, true);
+    }
 }
