@@ -18,15 +18,7 @@ public sealed class SampleJobsTests : IDisposable
     private readonly StudioFixture studio;
     private readonly string folder = Directory.CreateTempSubdirectory("ralritor-samples-").FullName;
 
-    private readonly SynchronizationContext outer = SynchronizationContext.Current;
-
-    /// <summary>The awaits of the pop-up and the chop resume on the game thread, as Program.Prepare has them outside a test runner.</summary>
-    public SampleJobsTests(StudioFixture studio)
-    {
-        this.studio = studio;
-        SynchronizationContext.SetSynchronizationContext(null);
-        GameThreadSyncContext.InstallIfMissing();
-    }
+    public SampleJobsTests(StudioFixture studio) => this.studio = studio;
 
     /// <summary>A second of a sine tone, written by ffmpeg in the format the name's extension asks for.</summary>
     private void Tone(string name, int hz)
@@ -168,7 +160,6 @@ public sealed class SampleJobsTests : IDisposable
     {
         studio.Game.ClipEditorForControl("close", "", out _);
         studio.Frames(2);
-        SynchronizationContext.SetSynchronizationContext(outer);
         Directory.Delete(folder, true);
     }
 }
