@@ -236,6 +236,14 @@ namespace RalriTor
             controls.Vu = new VuMeterElement();
             controls.Root.AddChild(controls.Vu, "row-vu");
 
+            // The channel's live voice readout — "Voices used/available": red while the used count is
+            // over the available voices, so notes are being cut off. Made before the toggles, which sit over its right end.
+            controls.VoicesText = host.MakeText("", host.fontSmall, host.toggleOffText,
+                Math.Max(24, host.GutterWidth - host.RowContentLeft(r) - 8));
+            controls.VoicesText.WordWrap = false;
+            controls.Root.AddChild(controls.VoicesText, "row-voices");
+            TooltipElement.Attach(controls.VoicesText, "Notes trying to play on this channel, against the voices it has. Red means notes are being cut off — raise Voices on the Stack card.");
+
             // The "show automation lanes" toggle: expands this channel's overlay curve set into
             // editable rows below it
             if (host.model.Song != null)
@@ -285,14 +293,6 @@ namespace RalriTor
                 Math.Max(24, host.GutterWidth - host.RowContentLeft(r) - 8));
             controls.CostText.WordWrap = false;
             controls.Root.AddChild(controls.CostText, "row-cost");
-
-            // The channel's live voice readout — "Voices used/available": red while the used count is
-            // over the available voices, so notes are being cut off.
-            controls.VoicesText = host.MakeText("", host.fontSmall, host.toggleOffText,
-                Math.Max(24, host.GutterWidth - host.RowContentLeft(r) - 8));
-            controls.VoicesText.WordWrap = false;
-            controls.Root.AddChild(controls.VoicesText, "row-voices");
-            TooltipElement.Attach(controls.VoicesText, "Notes trying to play on this channel, against the voices it has. Red means notes are being cut off — raise Voices on the Stack card.");
 
             // Row resize bar at the bottom edge of the strip
             controls.ResizeBar = new FilledRectangleElement(0, 0,

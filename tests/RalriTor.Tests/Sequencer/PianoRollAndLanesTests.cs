@@ -1,0 +1,51 @@
+using System.Net.Http;
+using System.Text;
+using RalriTor;
+using RalriTor.Data;
+using RalriTor.Tests.Shell;
+using Xunit;
+
+namespace RalriTor.Tests.Sequencer;
+
+/// <summary>The lanes under a channel in the running program, on a song made in it.</summary>
+[Collection("studio")]
+public sealed class PianoRollAndLanesTests
+{
+    private readonly StudioFixture studio;
+
+    public PianoRollAndLanesTests(StudioFixture studio) => this.studio = studio;
+
+    private void Press(string body)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{studio.Port}/") };
+        var posted = studio.Await(http.PostAsync("click", new StringContent(body, Encoding.UTF8, "application/json")));
+        Assert.Contains("\"ok\":true", studio.Await(posted.Content.ReadAsStringAsync()));
+        studio.Frames(2);
+    }
+
+    [Fact]
+    public void AChannelRowsTriggerFxToggleTakesItsClickAndAddsALaneThatUndoes()
+    {
+        studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Untitled" });
+        studio.Frames(2);
+        if (StudioFixture.Find(studio.Window, "unsavedChanges") != null) Press("{\"text\":\"Discard\"}");
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "add-channel-row") != null && SongRepository.Song!.Channels.Count == 1);
+        Press("{\"name\":\"add-channel-row\"}");
+        Press("{\"text\":\"Blank Channel\"}");
+        studio.FramesUntil(() => StudioFixture.Find(StudioFixture.Find(studio.Window, "row-root-1"), "row-tfx") != null);
+        studio.Frames(3);
+        var channel = SongRepository.Song!.Channels[1];
+
+        // The toggle's middle, not a sliver beside the voices readout.
+        var toggle = StudioFixture.Find(StudioFixture.Find(studio.Window, "row-root-1"), "row-tfx").GetActualXnaPosition();
+        Press($"{{\"x\":{toggle.X + 8},\"y\":{toggle.Y + 8}}}");
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "sequencer-add-tfx-popup") != null);
+        Press("{\"text\":\"Add PreTFX\"}");
+        studio.FramesUntil(() => channel.TfxLanes.Count == 1);
+
+        studio.Game.MenuUndo();
+        Assert.Empty(channel.TfxLanes);
+        studio.Game.MenuRedo();
+        Assert.Single(channel.TfxLanes);
+    }
+}
