@@ -43,9 +43,13 @@ public sealed class PianoRollAndLanesTests
         Press("{\"text\":\"Add PreTFX\"}");
         studio.FramesUntil(() => channel.TfxLanes.Count == 1);
 
+        var lane = channel.TfxLanes[0];
         studio.Game.MenuUndo();
         Assert.Empty(channel.TfxLanes);
+        studio.Frames(2);
+        Assert.Null(StudioFixture.Find(studio.Window, "tfxgutter-" + lane.Id));
         studio.Game.MenuRedo();
-        Assert.Single(channel.TfxLanes);
+        studio.Frames(2);
+        Assert.NotNull(StudioFixture.Find(studio.Window, "tfxgutter-" + lane.Id));
     }
 }

@@ -256,7 +256,7 @@ namespace RalriTor
                 viewDirty = true;
                 return;
             }
-            if (edit is AddAutomationLaneEdit || edit is RemoveAutomationLaneEdit)
+            if (edit is AddAutomationLaneEdit || edit is RemoveAutomationLaneEdit || edit is AddTfxLaneEdit or AddTfxSlotEdit or RemoveTfxSlotEdit)
             {
                 // Rows change height, only a rebuild gets the gutter and the lane
                 // strip the same rowTop instead of two layouts that drift apart.
