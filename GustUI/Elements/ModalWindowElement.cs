@@ -765,7 +765,9 @@ public class ModalWindowElement : Element, IScrollable
             Close();
             return;
         }
-        if (input != null && IsActive && input.WasPressed(Keys.Escape) && !input.IsTyping && Closeable && !FruitPopupMenu.AnyOpen)
+        // A hosted view's own shortcut that took the key (the piano roll's Escape closes the piano roll) leaves the window open.
+        if (input != null && IsActive && input.WasPressed(Keys.Escape) && !input.IsTyping && Closeable && !FruitPopupMenu.AnyOpen
+            && !(Tabable && input.ShortcutRanInScope > 0))
         {
             CloseActive();
             return;

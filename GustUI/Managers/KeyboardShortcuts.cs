@@ -100,6 +100,9 @@ public sealed partial class InputManager
     /// <summary>The scope new hooks join: the one opened or raised last, 0 when none is open.</summary>
     public int ActiveHookScope => scopes.Count > 0 ? scopes[^1] : 0;
 
+    /// <summary>The hook scope of the shortcut that ran this frame; null when none did.</summary>
+    public int? ShortcutRanInScope { get; private set; }
+
     /// <summary>Opens a new hook scope and makes it the active one; returns its id.</summary>
     public int PushHookScope()
     {
@@ -128,6 +131,7 @@ public sealed partial class InputManager
     /// </summary>
     private void DeliverHooks()
     {
+        ShortcutRanInScope = null;
         if (IsTyping || hooks.Count == 0) return;
         int active = ActiveHookScope;
         for (int i = hooks.Count - 1; i >= 0; i--)
@@ -136,6 +140,7 @@ public sealed partial class InputManager
             if (hook.Scope != 0 && hook.Scope != active) continue;
             if (hook.Shortcut != null && hook.Shortcut.IsTriggered(this))
             {
+                ShortcutRanInScope = hook.Scope;
                 hook.Action?.Invoke();
                 return;
             }

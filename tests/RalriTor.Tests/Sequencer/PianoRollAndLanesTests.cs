@@ -15,10 +15,10 @@ public sealed class PianoRollAndLanesTests
 
     public PianoRollAndLanesTests(StudioFixture studio) => this.studio = studio;
 
-    private void Press(string body)
+    private void Press(string body, string path = "click")
     {
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{studio.Port}/") };
-        var posted = studio.Await(http.PostAsync("click", new StringContent(body, Encoding.UTF8, "application/json")));
+        var posted = studio.Await(http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json")));
         Assert.Contains("\"ok\":true", studio.Await(posted.Content.ReadAsStringAsync()));
         studio.Frames(2);
     }
@@ -51,5 +51,29 @@ public sealed class PianoRollAndLanesTests
         studio.Game.MenuRedo();
         studio.Frames(2);
         Assert.NotNull(StudioFixture.Find(studio.Window, "tfxgutter-" + lane.Id));
+    }
+
+    [Fact]
+    public void EscapeInThePianoRollClosesItAndLeavesTheSongOpen()
+    {
+        studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Untitled" });
+        studio.Frames(2);
+        if (StudioFixture.Find(studio.Window, "unsavedChanges") != null) Press("{\"text\":\"Discard\"}");
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "add-channel-row") != null && SongRepository.Song!.Channels.Count == 1);
+        Press("{\"name\":\"add-channel-row\"}");
+        Press("{\"text\":\"Blank Channel\"}");
+        studio.FramesUntil(() => SongRepository.Song!.Channels.Count == 2);
+        Press("{\"name\":\"select_area\",\"startBar\":0,\"endBar\":2,\"firstRow\":1,\"lastRow\":1}", "action");
+        Press("{\"name\":\"clipboard\",\"op\":\"insert_pattern\"}", "action");
+        var channel = SongRepository.Song!.Channels[1];
+        studio.Game.OpenPatternEditor(Assert.Single(channel.Clips).PatternId!.Value, channel.Id);
+        studio.FramesUntil(() => studio.Game.PatternEditorOpen);
+        studio.Frames(3);
+
+        Press("{\"keys\":[\"Escape\"]}", "key");
+        studio.FramesUntil(() => !studio.Game.PatternEditorOpen);
+        studio.Frames(5);
+        Assert.NotNull(studio.Game.LiveSequencer);
+        Assert.Null(StudioFixture.Find(studio.Window, "unsavedChanges"));
     }
 }
