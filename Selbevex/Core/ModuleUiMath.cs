@@ -20,14 +20,14 @@ public static class ModuleUiMath
             UiElementKind.Slider or UiElementKind.Fader => (40f, 140f),
             UiElementKind.Toggle or UiElementKind.Switch => (64f, 48f),
             UiElementKind.Selector => (120f, 48f),
-            UiElementKind.Label or UiElementKind.SampleName or UiElementKind.SampleNameDisplay
+            UiElementKind.Label or UiElementKind.SampleName
                 or UiElementKind.PackItemName => (140f, 24f),
-            UiElementKind.PageButton or UiElementKind.GroupToggle => (90f, 24f),
+            UiElementKind.GroupToggle => (90f, 24f),
             UiElementKind.Panel => (220f, 140f),
             UiElementKind.Image => (120f, 120f),
             UiElementKind.XYPad => (160f, 160f),
             UiElementKind.Meter => (16f, 120f),
-            UiElementKind.SamplePicker or UiElementKind.SampleSlotPicker or UiElementKind.PackPicker => (200f, 32f),
+            UiElementKind.SamplePicker or UiElementKind.PackPicker => (200f, 32f),
             UiElementKind.ModMatrixList => (240f, 140f),
             _ => (240f, 120f),
         };
