@@ -256,7 +256,7 @@ namespace RalriTor
             {
                 Refresh(binding.Read());
                 entry.Read = binding.Read;
-                entry.ApplyValue = Refresh;
+                entry.ApplyValue = v => { Refresh(v); valueLabel?.ElementTrait<TextTrait>().Set(new TVText(binding.Format(v))); };
                 entry.ApplyLive = _ => { };
             }
             else Refresh(0f);
