@@ -35,6 +35,8 @@ public sealed partial class InputManager
     private readonly Queue<char> typed = new();
 
     private Element lastClickTarget;
+    private string lastClickName;
+    private Vector2 lastClickPoint;
     private double lastClickAt = double.NegativeInfinity;
     private int clickCount;
     private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
@@ -307,9 +309,13 @@ public sealed partial class InputManager
             var pressTarget = OwnerWith<OnMousePress>(hit);
 
             double now = clock.Elapsed.TotalSeconds;
-            clickCount = ReferenceEquals(hit, lastClickTarget) && now - lastClickAt <= MultiClickSeconds ? clickCount + 1 : 1;
+            // A control that its first click rebuilt counts as the same one when the new one has its name and place.
+            bool same = ReferenceEquals(hit, lastClickTarget) || lastClickTarget == null && lastClickName != null
+                && hit?.ElementName == lastClickName && Vector2.Distance(MousePosition, lastClickPoint) <= 4f;
+            clickCount = same && now - lastClickAt <= MultiClickSeconds ? clickCount + 1 : 1;
             lastClickAt = now;
             lastClickTarget = hit;
+            (lastClickName, lastClickPoint) = (hit?.ElementName, MousePosition);
 
             if (Focused != null && (hit == null || !hit.IsInside(Focused))) ClearFocus();
             if (hit is TextFieldElement field) SetFocus(field);

@@ -1,3 +1,4 @@
+using System.Text;
 using GustUI.Elements;
 using GustUI.Traits;
 using RalriTor;
@@ -17,21 +18,26 @@ public sealed class ModulePanelsAndUpgradesTests
 
     public ModulePanelsAndUpgradesTests(StudioFixture studio) => this.studio = studio;
 
-    /// <summary>A song with one Bifrost channel whose panel holds <paramref name="specs"/>, the panel open.</summary>
-    private (Song Song, Channel Channel, ChainDevice Device) PanelWith(Func<ChainDevice, UiElementSpec[]> specs)
+    /// <summary>A song with one Bifrost channel, open in the program.</summary>
+    private (Channel Channel, ChainDevice Device) SongWithBifrost()
     {
         var channel = new Channel { Name = "Synth" };
         var device = InstrumentCatalog.All.First(e => e.Name == "Bifrost").BuildDevice();
         channel.Chain.Add(device);
-        var song = new Song { Name = "panels", Bpm = 120, LengthBars = 4, Channels = { new Channel { IsMaster = true, Name = "Master", Position = -1 }, channel } };
-        SongRepository.SwitchToSong(song);
+        SongRepository.SwitchToSong(new Song { Name = "panels", Bpm = 120, LengthBars = 4, Channels = { new Channel { IsMaster = true, Name = "Master", Position = -1 }, channel } });
         studio.Frames(2);
+        return (channel, device);
+    }
+
+    /// <summary>A song with one Bifrost channel whose panel holds <paramref name="specs"/>, the panel open.</summary>
+    private void PanelWith(Func<ChainDevice, UiElementSpec[]> specs)
+    {
+        var (channel, device) = SongWithBifrost();
         var layout = new ModuleUiLayout { Name = "Bifrost UI", TargetTypeId = PresetMath.ResolveTargetTypeId(device) };
         layout.Elements.AddRange(specs(device));
         ModuleUiLibrary.Save(layout);
         studio.Game.OpenModuleUi(channel.Id, device.Id);
         studio.Frames(3);
-        return (song, channel, device);
     }
 
     private static UiElementSpec Spec(UiElementKind kind, float x, float y, Action<UiElementSpec>? set = null)
@@ -103,5 +109,25 @@ public sealed class ModulePanelsAndUpgradesTests
 
         Assert.Equal("Triangle", StudioFixture.Find(selector, "value").FindTrait<TextTrait>().Value().Text);
         studio.Game.CloseModulePanel();
+    }
+
+    [Fact]
+    public void ADoubleClickOnANodesSliderOpensItsTypedEntry()
+    {
+        var (channel, device) = SongWithBifrost();
+        studio.Game.OpenModuleEditor(channel.Id, device.Id);
+        studio.Frames(3);
+        var slider = StudioFixture.Find(studio.Window, "slider-decay");
+        var at = slider.GetActualXnaPosition() + slider.GetSize().AsXna / 2;
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{studio.Port}/") };
+        var click = "{\"x\":" + (int)at.X + ",\"y\":" + (int)at.Y + "}";
+
+        for (int i = 0; i < 2; i++)
+            studio.Await(http.PostAsync("click", new StringContent(click, Encoding.UTF8, "application/json")));
+        studio.Frames(2);
+
+        Assert.NotNull(StudioFixture.Find(studio.Window, "inline-value-entry"));
+        InlineValueEntry.Close();
+        studio.Game.CloseModuleEditor();
     }
 }
