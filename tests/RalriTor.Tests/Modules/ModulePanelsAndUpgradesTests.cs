@@ -122,9 +122,13 @@ public sealed class ModulePanelsAndUpgradesTests
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{studio.Port}/") };
         var click = "{\"x\":" + (int)at.X + ",\"y\":" + (int)at.Y + "}";
 
+        var input = GustUI.Resources.StaticResources.InputManager;
+        double window = input.MultiClickSeconds;
+        input.MultiClickSeconds = 10; // the two clicks are one double click however slow the machine runs the frames
         for (int i = 0; i < 2; i++)
             studio.Await(http.PostAsync("click", new StringContent(click, Encoding.UTF8, "application/json")));
         studio.Frames(2);
+        input.MultiClickSeconds = window;
 
         Assert.NotNull(StudioFixture.Find(studio.Window, "inline-value-entry"));
         InlineValueEntry.Close();
