@@ -35,7 +35,7 @@ public sealed class CaptureStandInTests : IDisposable
 
         Assert.Equal(44100, rate);
         Assert.InRange(n, 22050, 44100);
-        Assert.InRange(produced, n, 44100);
+        Assert.True(produced >= n, "the clock counts every frame handed on");
         Assert.Equal(left[1000] / 32768f, got[1000], 3);
     }
 

@@ -50,8 +50,9 @@ public sealed class SampleJobsTests : IDisposable
         ServiceHost.SetSetting(LocalFolderService.ServiceId, LocalFolderService.FolderSetting, folder);
         var local = (LocalFolderService)ServiceHost.Registry.Find(LocalFolderService.ServiceId);
         studio.Await(local.ConnectAsync().ContinueWith(_ => true));
+        SongRepository.DiscardChanges();
         studio.Game.MenuNewProject();
-        studio.Frames(3);
+        studio.FramesUntil(() => Button(studio.Window, "Create") != null);
         Release(Button(studio.Window, "Create"));
         studio.Frames(3);
         var song = SongRepository.Song;
