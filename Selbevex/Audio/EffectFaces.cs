@@ -39,8 +39,8 @@ public readonly record struct ReverbDecayShape(float PredelaySeconds, float Rt60
 /// <summary>The trigger effects that work on the samples a channel plays (its sample lane) rather than on its sound.</summary>
 public static class TfxSampleEffects
 {
-    /// <summary>The reverser plays a stretch of the sample backwards; the tape stop slows the sample down to a halt.</summary>
-    private static readonly HashSet<string> OnSamples = new(StringComparer.Ordinal) { "fx.reverser", "fx.tapestop" };
+    /// <summary>The tape stop slows the sample down to a halt. The reverser reads rendered audio, as an NRT lane gives it.</summary>
+    private static readonly HashSet<string> OnSamples = new(StringComparer.Ordinal) { "fx.tapestop" };
 
     /// <summary>True when an effect of this module type belongs on a sample lane.</summary>
     public static bool IsSampleEffect(string? moduleTypeId) => moduleTypeId is not null && OnSamples.Contains(moduleTypeId);

@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Text;
 using RalriTor;
 using RalriTor.Data;
 using RalriTor.Tests.Shell;
@@ -15,21 +13,12 @@ public sealed class PianoRollAndLanesTests
 
     public PianoRollAndLanesTests(StudioFixture studio) => this.studio = studio;
 
-    private void Press(string body, string path = "click")
-    {
-        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{studio.Port}/") };
-        var posted = studio.Await(http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json")));
-        Assert.Contains("\"ok\":true", studio.Await(posted.Content.ReadAsStringAsync()));
-        studio.Frames(2);
-    }
+    private void Press(string body, string path = "click") => studio.Press(body, path);
 
     [Fact]
     public void AChannelRowsTriggerFxToggleTakesItsClickAndAddsALaneThatUndoes()
     {
-        studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Untitled" });
-        studio.Frames(2);
-        if (StudioFixture.Find(studio.Window, "unsavedChanges") != null) Press("{\"text\":\"Discard\"}");
-        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "add-channel-row") != null && SongRepository.Song!.Channels.Count == 1);
+        studio.NewSong();
         Press("{\"name\":\"add-channel-row\"}");
         Press("{\"text\":\"Blank Channel\"}");
         studio.FramesUntil(() => StudioFixture.Find(StudioFixture.Find(studio.Window, "row-root-1"), "row-tfx") != null);
@@ -56,10 +45,7 @@ public sealed class PianoRollAndLanesTests
     [Fact]
     public void EscapeInThePianoRollClosesItAndLeavesTheSongOpen()
     {
-        studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Untitled" });
-        studio.Frames(2);
-        if (StudioFixture.Find(studio.Window, "unsavedChanges") != null) Press("{\"text\":\"Discard\"}");
-        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "add-channel-row") != null && SongRepository.Song!.Channels.Count == 1);
+        studio.NewSong();
         Press("{\"name\":\"add-channel-row\"}");
         Press("{\"text\":\"Blank Channel\"}");
         studio.FramesUntil(() => SongRepository.Song!.Channels.Count == 2);

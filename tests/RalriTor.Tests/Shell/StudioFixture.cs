@@ -81,6 +81,24 @@ public sealed class StudioFixture : IDisposable
         Game.Dispose();
         try { Directory.Delete(DataRoot, true); } catch (IOException) { }
     }
+
+    /// <summary>Posts a control request (a click unless <paramref name="path"/> says otherwise), which must answer ok, and runs two frames.</summary>
+    public void Press(string body, string path = "click")
+    {
+        using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
+        var posted = Await(http.PostAsync(path, new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json")));
+        Assert.Contains("\"ok\":true", Await(posted.Content.ReadAsStringAsync()));
+        Frames(2);
+    }
+
+    /// <summary>A new empty song, as welcome › New project › Create makes it; an unsaved one before it is discarded.</summary>
+    public void NewSong()
+    {
+        Game.NewFromTemplate(new SongTemplates.Template { Name = "Untitled" });
+        Frames(2);
+        if (Find(Window, "unsavedChanges") != null) Press("{\"text\":\"Discard\"}");
+        FramesUntil(() => Find(Window, "add-channel-row") != null && SongRepository.Song!.Channels.Count == 1);
+    }
 }
 
 [CollectionDefinition("studio")]
