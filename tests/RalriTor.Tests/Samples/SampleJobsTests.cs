@@ -52,6 +52,7 @@ public sealed class SampleJobsTests : IDisposable
         studio.Await(local.ConnectAsync().ContinueWith(_ => true));
         studio.Game.MenuNewProject();
         studio.Frames(3);
+        if (StudioFixture.Find(studio.Window, "unsavedChanges") != null) studio.Press("{\"text\":\"Discard\"}");
         Release(Button(studio.Window, "Create"));
         studio.Frames(3);
         var song = SongRepository.Song;
