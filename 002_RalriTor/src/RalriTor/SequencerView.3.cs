@@ -665,7 +665,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
             playing = true;
 
             if (model.HasAudio)
-                SongAudioBridge.RequestPlay(pausedAtBars, respectLoop: true);
+                SongAudioBridge.RequestPlay(pausedAtBars, countIn: true, respectLoop: true);
         }
 
         ((Trait<TVText>)playButtonLabel.ElementTrait<TextTrait>()).Set(playing ? pauseText : playText);
