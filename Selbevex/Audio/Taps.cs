@@ -27,7 +27,8 @@ public static class TapAddresses
 /// </summary>
 public static class AudioTaps
 {
-    private const int RingSize = 16384;
+    // Longer than the render-ahead pump runs ahead of the speakers (its ring holds 33075 frames), so the heard frame is still held.
+    private const int RingSize = 65536;
     private static long wantedUntil;
     private static readonly Dictionary<(Guid Channel, Guid Module, string Ports), Ring> rings = [];
     private static readonly object gate = new();
