@@ -25,10 +25,7 @@ public sealed class CentralAccountsTests : IDisposable
     public CentralAccountsTests(StudioFixture studio)
     {
         this.studio = studio;
-        Environment.SetEnvironmentVariable(SelbevexCentralService.StateVariable,
-            Directory.CreateTempSubdirectory("ralritor-central-").FullName);
-        central = ModuleStoreClient.Central!;
-        ServiceHost.Registry.SetEnabled(central.Id, true);
+        central = studio.OwnCentralState();
     }
 
     public void Dispose() => studio.Await(central.SignOutAsync().ContinueWith(_ => 0));

@@ -66,6 +66,16 @@ public sealed class StudioFixture : IDisposable
         return null;
     }
 
+    /// <summary>Points selbevex central's stand-in at a state folder of the test's own and switches it on.</summary>
+    public Selbevex.Services.Providers.SelbevexCentral.SelbevexCentralService OwnCentralState()
+    {
+        Environment.SetEnvironmentVariable(Selbevex.Services.Providers.SelbevexCentral.SelbevexCentralService.StateVariable,
+            Directory.CreateTempSubdirectory("ralritor-central-").FullName);
+        var central = ModuleStoreClient.Central!;
+        ServiceHost.Registry.SetEnabled(central.Id, true);
+        return central;
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -18,10 +18,7 @@ public sealed class SongJobsFollowUpTests : IDisposable
     public SongJobsFollowUpTests(StudioFixture studio)
     {
         this.studio = studio;
-        Environment.SetEnvironmentVariable(SelbevexCentralService.StateVariable,
-            Directory.CreateTempSubdirectory("ralritor-central-").FullName);
-        central = ModuleStoreClient.Central!;
-        ServiceHost.Registry.SetEnabled(central.Id, true);
+        central = studio.OwnCentralState();
         SynchronizationContext.SetSynchronizationContext(null);
         GameThreadSyncContext.InstallIfMissing();
     }
