@@ -45,6 +45,9 @@ public sealed class SampleJobsTests : IDisposable
     [Fact]
     public void AddSampleTakesAWavAnOggAndAnMp3FromTheSamplesFolderIntoTheBank()
     {
+        // The program's awaits come back to the thread that runs the frames, as they do in the program.
+        SynchronizationContext.SetSynchronizationContext(null);
+        GameThreadSyncContext.InstallIfMissing();
         var tones = new[] { ("a.wav", 440), ("b.ogg", 660), ("c.mp3", 880) };
         foreach (var (name, hz) in tones) Tone(name, hz);
         ServiceHost.SetSetting(LocalFolderService.ServiceId, LocalFolderService.FolderSetting, folder);
