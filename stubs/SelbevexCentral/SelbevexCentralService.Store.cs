@@ -390,6 +390,7 @@ public sealed partial class SelbevexCentralService : IPackStore
                 Category = manifest.Category,
                 MaxVoices = manifest.MaxVoices,
                 Version = 1,
+                Versions = [new() { N = 1, PublishedAt = DateTimeOffset.UtcNow }],
                 OwnerId = account.Id,
             };
             ApplyListing(module, payloadJson);
@@ -438,6 +439,7 @@ public sealed partial class SelbevexCentralService : IPackStore
             stored.Version = version;
             stored.Kind = manifest.Kind;
             stored.MaxVoices = manifest.MaxVoices;
+            stored.Versions.Add(new SealedHeaderVersion { N = version, Changelog = changelog ?? "", Compatible = outcome.CompatibleWithPrevious, PublishedAt = DateTimeOffset.UtcNow });
         });
         File.WriteAllBytes(PathIn("modules", module.Flc, "v" + version + ModuleBundle.Extension), bundle);
         return Task.FromResult(outcome);
@@ -503,13 +505,17 @@ public sealed partial class SelbevexCentralService : IPackStore
     }
 
     /// <summary>
-    /// Downloads a product's package, sealed to the account key. A free content pack is handed over, as the store
-    /// gives a free item to whoever claims it; anything else is refused, as nothing is licensed here.
+    /// Downloads a product's package, sealed to the account key. A free content pack or listed module is handed over,
+    /// as the store gives a free item to whoever claims it: a module with every version it published (the header
+    /// lists each one's changelog, compatibility and permissions; the bundle holds each one's content). Anything
+    /// else is refused, as nothing is licensed here.
     /// </summary>
     public Task<byte[]> DownloadModuleAsync(string flc, int version, CancellationToken cancellationToken = default)
     {
         var me = RequireAccount();
         var state = Load();
+        if (state.Modules.Find(m => m.Listed && m.Price <= 0 && SameFlc(m.Flc, flc)) is { } module)
+            return Task.FromResult(SealModule(state, module, Convert.FromBase64String(me.Key)));
         var pack = state.ContentPacks.Find(p => p.Published && SameFlc(p.Flc, flc));
         if (pack is null || pack.Price > 0) throw new ModuleStoreRefusedException("You hold no licence for " + flc + ". " + NoPurchases);
         var zip = File.ReadAllBytes(PathIn("contentpacks", pack.Flc, "v" + pack.Version + ".zip"));
@@ -520,6 +526,52 @@ public sealed partial class SelbevexCentralService : IPackStore
             Versions = [new SealedHeaderVersion { N = pack.Version, Changelog = pack.Changelog, PublishedAt = DateTimeOffset.UtcNow }],
         };
         return Task.FromResult(Seal(state, header, zip, Convert.FromBase64String(me.Key)));
+    }
+
+    /// <summary>The JSON a sealed bundle's index is written in: as the program's pack files are (enums by name, nulls left out).</summary>
+    private static readonly JsonSerializerOptions BundleJson = new()
+    {
+        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
+        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },
+        PropertyNameCaseInsensitive = true,
+    };
+
+    /// <summary>A module's package: each stored version's bundle as one version of the sealed bundle, its images as assets.</summary>
+    private byte[] SealModule(CentralState state, StoredModule module, byte[] key)
+    {
+        var published = new List<SealedHeaderVersion>();
+        var versions = new List<SealedBundleVersion>();
+        var assets = new Dictionary<string, byte[]>();
+        for (int n = 1; n <= module.Version; n++)
+        {
+            var content = ReadBundle(File.ReadAllBytes(PathIn("modules", module.Flc, "v" + n + ModuleBundle.Extension)));
+            var header = module.Versions.Find(v => v.N == n) ?? new SealedHeaderVersion { N = n };
+            header.Permissions = content.Manifest.Permissions;
+            published.Add(header);
+            var images = content.Images.Select(i => new BundleImage { Id = i.Id, Name = i.Name, Sha256 = Convert.ToHexString(SHA256.HashData(i.Bytes)).ToLowerInvariant() }).ToList();
+            foreach (var (image, bytes) in images.Zip(content.Images.Select(i => i.Bytes))) assets[image.Sha256] = bytes;
+            versions.Add(new SealedBundleVersion
+            {
+                N = n, Definitions = [content.Definition, .. content.Nested], Presets = content.Presets, Art = content.Art, Layout = content.Layout,
+                Images = images,
+                ManifestJson = JsonSerializer.Serialize(content.Manifest, BundleJson),
+            });
+        }
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            using (var index = zip.CreateEntry(SealedBundle.IndexEntry).Open())
+                JsonSerializer.Serialize(index, new { versions[^1].ManifestJson, Versions = versions }, BundleJson);
+            foreach (var (sha, bytes) in assets)
+                using (var asset = zip.CreateEntry(SealedBundle.AssetFolder + sha).Open()) asset.Write(bytes);
+        }
+        var bundle = buffer.ToArray();
+        return Seal(state, new SealedHeader
+        {
+            ProductId = module.ModuleId, Flc = module.Flc, ModuleId = module.ModuleId, Name = module.Name, AuthorName = NameOf(state, module.OwnerId),
+            Category = module.Category, Kind = Enum.TryParse<ChainDeviceKind>(module.Kind, true, out var kind) ? kind : default,
+            BundleSha256 = Convert.ToHexString(SHA256.HashData(bundle)), Versions = published,
+        }, bundle, key);
     }
 
     /// <summary>The store's catalogue: every account's listed modules, and their published preset and content packs.</summary>
@@ -744,6 +796,8 @@ public sealed partial class SelbevexCentralService : IPackStore
         public int MaxVoices { get; set; }
         public decimal Price { get; set; }
         public int Version { get; set; }
+        /// <summary>The versions as published: each one's changelog, compatibility and date.</summary>
+        public List<SealedHeaderVersion> Versions { get; set; } = [];
         public bool Listed { get; set; }
     }
 
