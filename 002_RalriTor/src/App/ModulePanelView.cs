@@ -1,6 +1,9 @@
 using GustUI.Elements;
 using GustUI.Extensions;
+using GustUI.Models;
+using GustUI.Resources;
 using GustUI.TraitValues;
+using GustUI.Traits;
 using Microsoft.Xna.Framework;
 using RalriTor.Data;
 using Selbevex.Audio;
@@ -92,8 +95,64 @@ public sealed class ModulePanelView
             WaveBankProvider = () => SongRepository.Renderer?.GraphServices.WaveBank,
             OpenTableDesigner = (osc, accent) => TableDesignerModal.Open(GustUI.Resources.StaticResources.RootWindow, osc, accent,
                 (component, before, after, what) => history.Do(new SetComponentParamsEdit(channel.Id, component.Id, before, after, what, device.Id))),
+            SampleSlotName = slot => song.WaveBank?.Entries.ElementAtOrDefault(slot)?.Name,
+            SampleSlotSpan = SlotSpan,
+            AttachedSampleName = spec => SampleHolder(spec) is { } holder ? holder.LuaFile?.Name ?? "No sample" : null,
+            OnPickSample = PickSample,
         };
         surface.Build(new Vector2(Margin, Margin), new Vector2(area.X - Margin * 2, area.Y - Margin * 2));
+    }
+
+    /// <summary>The wave bank slots a sample-picking control spreads over; null for anything else.</summary>
+    private (float Start, float End)? SlotSpan(UiElementSpec spec) =>
+        ModuleUiMath.ResolveComponent(device, spec.ComponentSlot) is { } component
+            ? SampleSlotMath.SlotSpan(component, device.Components, device.Wires) : null;
+
+    /// <summary>The component a picker bound to no parameter points at, when it plays a sample of its own.</summary>
+    private ModuleInstance SampleHolder(UiElementSpec spec) =>
+        string.IsNullOrEmpty(spec.ParamId) && ModuleUiMath.ResolveComponent(device, spec.ComponentSlot) is { } component
+        && ModuleRegistry.Find(component, song.ModuleDefinitions)?.FindPort("content")?.Formats?.Contains("wav") == true
+            ? component : null;
+
+    /// <summary>
+    /// A sample picker's click: the wave bank's samples at the pointer. A control with a slot range is set to the
+    /// chosen slot; a component that plays its own sample gets a copy of it, so it stays with the sound.
+    /// </summary>
+    private void PickSample(UiElementSpec spec)
+    {
+        var span = SlotSpan(spec);
+        var holder = SampleHolder(spec);
+        var binding = ModuleUiBinding.Binder(song, channel, device, history)(spec);
+        var items = new List<MenuItemModel>();
+        var entries = song.WaveBank?.Entries ?? [];
+        for (int slot = 0; slot < entries.Count; slot++)
+        {
+            var entry = entries[slot];
+            float at = slot;
+            if (span is { } s && binding != null && at >= s.Start && at < s.End)
+                items.Add(new MenuItemModel { Text = entry.Name, Action = _ =>
+                {
+                    binding.Write(binding.Desc.Min + (at - s.Start + 0.5f) / (s.End - s.Start) * (binding.Desc.Max - binding.Desc.Min));
+                    binding.Commit?.Invoke();
+                    Rebuild();
+                } });
+            else if (holder != null && WaveBankWav.For(entry) is { } wav)
+                items.Add(new MenuItemModel { Text = entry.Name, Action = _ =>
+                {
+                    history.Do(new SetLuaSourceEdit(channel.Id, device.Id, holder.Id, holder.LuaSource, holder.LuaSource, holder.LuaFile,
+                        new LuaComponentFile { Name = entry.Name, Format = "wav", Data = wav }, "choose the sample"));
+                    Rebuild();
+                } });
+        }
+        if (items.Count == 0)
+        {
+            StatusBar.ShowTransient("The wave bank has no sample to pick: add one on its tab first");
+            return;
+        }
+        var mouse = StaticResources.InputManager.CurrentMouseState;
+        var menu = new FruitPopupMenu(items, 240);
+        menu.ElementTrait<PositionTrait>().Set(new TVVector(mouse.X, mouse.Y + 14)); // below the pointer, clear of the press's release
+        StaticResources.RootWindow.AddChild(menu, "sample-pick-menu");
     }
 
     /// <summary>Each frame: rebuilds when the window was resized, pulls values in and follows the engine.</summary>

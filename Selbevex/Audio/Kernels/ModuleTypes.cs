@@ -109,7 +109,7 @@ internal static class ModuleTypes
             Toggle("loop", "Loop", false), Knob("semitones", "Semitones", -48, 48, 0),
             new PortDescriptor { Id = "content", Name = "Sample", Kind = PortKind.Content, Direction = PortDirection.InControl, Formats = ["wav", "flac", "ogg", "mp3"] },
             AudioOut(),
-        ], primary: ["level", "root"]);
+        ], editor: UiElementKind.SamplePicker, primary: ["level", "root"]);
         Add("osc.noise", "Noise", "Sources", ModuleRole.Voice, () => new NoiseKernel(),
             [Toggle("on", "On", true), Knob("level", "Level", 0, 1, 0.5f), Knob("color", "Colour", -1, 1, 0), AudioOut()]);
         Add("env.adsr", "Envelope", "Modulation", ModuleRole.Voice, () => new AdsrKernel(),

@@ -67,6 +67,33 @@ public sealed class ModulePanelsAndUpgradesTests
     }
 
     [Fact]
+    public void TheSamplePlayersPickerCopiesInTheWaveBankSampleChosen()
+    {
+        UiElementSpec picker = null!;
+        ModuleInstance player = null!;
+        PanelWith(device =>
+        {
+            player = device.Components.First(c => c.ModuleTypeId == "osc.sample");
+            // As the designer's "Component editors" entry places it: the player's own editor, bound by its slot alone.
+            picker = Spec(ModuleRegistry.Find(player, null)!.EditorKind!.Value, 20, 20,
+                s => s.ComponentSlot = PresetMath.ComponentSlots(device.Components)[player.Id]);
+            return [picker];
+        });
+        var chime = new WaveBankEntry { Name = "chime", Pcm = Enumerable.Range(0, 4410 * 4).Select(i => (byte)(i % 8 * 30)).ToArray() };
+        SongRepository.Song!.WaveBank.Entries.Add(chime);
+        var box = StudioFixture.Find(StudioFixture.Find(studio.Window, "samplepicker-" + picker.Id), "box");
+
+        box.FindTrait<OnMousePress>().Fire(new GustUI.TraitValues.ClickEventArgs { Element = box });
+        studio.Frames(2);
+        studio.Press("{\"text\":\"chime\"}");
+
+        Assert.Equal(WaveBankWav.For(chime), player.LuaFile!.Data);
+        var caption = StudioFixture.Find(StudioFixture.Find(studio.Window, "samplepicker-" + picker.Id), "caption");
+        Assert.Equal("chime", caption.FindTrait<TextTrait>().Value().Text);
+        studio.Game.CloseModulePanel();
+    }
+
+    [Fact]
     public void APageButtonShowsAndHidesItsGroup()
     {
         UiElementSpec wave = null!, button = null!;
