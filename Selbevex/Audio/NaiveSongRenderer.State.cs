@@ -36,6 +36,7 @@ public sealed partial class NaiveSongRenderer
         public bool SoloAudible;
         public List<SendState> Sends = [];
         public List<AutomationLane> Lanes = [];
+        public List<TfxState> Tfx = [];
         public long Cursor;
         public int NextNote;
         public bool PlayedCached;
@@ -114,11 +115,9 @@ public sealed partial class NaiveSongRenderer
             .Select(c => (c.EffectiveStartTick + c.EffectiveLengthTicks + LoopClip.TicksPerBar - 1) / LoopClip.TicksPerBar)
             .DefaultIfEmpty(0).Max();
         st.LengthBars = Math.Max(song.LengthBars, clipEnd);
-        var services = GraphServices;
         foreach (var channel in song.Channels)
         {
-            var graph = new ChannelModuleGraph(channel, SampleRate, barFrames, song.ModuleDefinitions, services) { BeatsPerBar = st.BeatsPerBar };
-            graph.Context.Bpm = Math.Max(1, song.Bpm);
+            var graph = NewGraph(channel, barFrames, st.BeatsPerBar);
             st.Channels.Add(new ChannelState
             {
                 Channel = channel,
@@ -127,6 +126,7 @@ public sealed partial class NaiveSongRenderer
                 DeviceStamp = System.Text.Json.JsonSerializer.Serialize(new { channel.Chain, channel.Wires, song.Bpm, song.BeatsPerBar, song.BeatUnit }),
                 IsMaster = channel.IsMaster,
                 Lanes = channel.AutomationLanes.ToList(),
+                Tfx = CompileTfx(channel, barFrames, st.BeatsPerBar),
                 Latency = graph.Latency,
             });
         }

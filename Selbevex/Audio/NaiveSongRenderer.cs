@@ -382,18 +382,23 @@ public sealed partial class NaiveSongRenderer
             if (loopEnd > loopStart) m = (int)Math.Min(m, loopEnd - cursor);
             if (!ringingOut && channel.NextNote < channel.Index.Notes.Count)
                 m = (int)Math.Min(m, channel.Index.Notes[channel.NextNote].Frame - cursor);
-            m = Math.Max(1, m);
+            m = Math.Max(1, UntilTfxEdge(channel, cursor, m));
             if (!ringingOut) AddClipAudio(channel, cursor, done, m, st);
             Automate(channel, cursor, st);
+            ApplyTfx(channel, cursor, done, m, true, st);
             context.SongQuarters = cursor / (double)st.BarFrames * SongTiming.QuarterNotesPerBar(Song);
             channel.Graph.Process(channel.InL, channel.InR, channel.OutL, channel.OutR, done, m, streamFrame + done);
+            ApplyTfx(channel, cursor, done, m, false, st);
             channel.Cursor += m;
             done += m;
         }
     }
 
-    /// <summary>Sets this block's automated values: every lane of the channel read at the cursor.</summary>
-    private static void Automate(ChannelState channel, long cursor, State st)
+    /// <summary>
+    /// Sets this block's automated values: every lane of the channel read at the cursor; inside a trick region its shape
+    /// swings the lane's value (the parameter's own when the lane has no points) by its depth of the parameter's range.
+    /// </summary>
+    private void Automate(ChannelState channel, long cursor, State st)
     {
         // Set afresh each block, so a lane that went away (or a mode that stopped reading) lets its parameter go.
         var overrides = channel.Graph.Context.Overrides;
@@ -402,13 +407,29 @@ public sealed partial class NaiveSongRenderer
         var beats = cursor / (double)st.BarFrames * st.BeatsPerBar;
         foreach (var lane in channel.Lanes)
         {
-            if (lane.Points.Count == 0) continue;
-            var value = AutomationCurve.ValueAt(lane.Points, beats);
+            var trick = TrickLaneMath.IndexAt(lane.TrickRegions, beats);
+            var port = trick >= 0 ? LanePort(channel.Channel, lane) : null;
+            if (lane.Points.Count == 0 && port is null) continue;
+            var value = lane.Points.Count > 0 ? AutomationCurve.ValueAt(lane.Points, beats) : port!.Value.Resting;
+            if (port is ({ } desc, _))
+                value = Math.Clamp(value + TrickPhase.Sample(lane.TrickRegions[trick], beats) * (desc.Max - desc.Min) / 2, desc.Min, desc.Max);
             if (lane.ParamId == "send.level" && channel.Sends.FirstOrDefault(s => s.Id == lane.ModuleInstanceId) is { } send)
                 send.Automated = value;
             else if (lane.ModuleInstanceId is { } module)
                 overrides[(module, lane.ParamId)] = value;
         }
+    }
+
+    /// <summary>The parameter a lane drives, with its resting value: a send's level, a device's mix or a component's port.</summary>
+    private (PortDescriptor Desc, float Resting)? LanePort(Channel channel, AutomationLane lane)
+    {
+        if (lane.ParamId == ModuleRegistry.SendLevelPort.Id)
+            return channel.Sends.Find(s => s.Id == lane.ModuleInstanceId) is { } send ? (ModuleRegistry.SendLevelPort, send.Level) : null;
+        if (DeviceMixLane.IsMixLane(lane))
+            return channel.Chain.Find(d => d.Id == lane.ModuleInstanceId) is { } device ? (ModuleRegistry.DeviceMixPort, device.Mix) : null;
+        var component = channel.Chain.SelectMany(d => d.Components).FirstOrDefault(c => c.Id == lane.ModuleInstanceId);
+        if (ModuleRegistry.Find(component, Song.ModuleDefinitions)?.FindPort(lane.ParamId) is not { } port) return null;
+        return (port, component!.Params.TryGetValue(lane.ParamId, out var stored) ? stored : port.Default);
     }
 
     private void KeepMasterInput(float[] l, float[] r, int n)
