@@ -107,19 +107,29 @@ public sealed partial class NaiveSongRenderer
             Channel = channel.Channel, Graph = NewGraph(channel.Channel, st.BarFrames, st.BeatsPerBar), Index = channel.Index,
             DeviceStamp = channel.DeviceStamp, Lanes = channel.Lanes,
         };
-        // Before the song's start it reads silence.
+        // Before the song's start it reads silence; a note struck before the stretch and still held sounds in it.
         var silent = (int)Math.Clamp(-source, 0, frames);
-        Seek(dry, source + silent);
+        var from = source + silent;
+        var held = new Dictionary<int, long>();
+        foreach (var e in channel.Index.Notes.TakeWhile(e => e.Frame < from))
+            if (e.On) held[e.Key] = e.Frame; else held.Remove(e.Key);
+        Seek(dry, held.Count > 0 ? held.Values.Min() : from);
         var window = TfxSampleEffects.Rearranges(tfx.Slot.ModuleTypeId) ? frames : 0;
         float[] dryL = new float[window + frames], dryR = new float[window + frames], wetL = new float[window + frames], wetR = new float[window + frames];
-        for (var at = silent; at < frames; at += Chunk)
+        for (var at = dry.Cursor; at < source + frames;)
         {
-            var n = Math.Min(Chunk, frames - at);
+            var n = (int)Math.Min(Chunk, (at < from ? from : source + frames) - at);
             Array.Clear(dry.InL, 0, n);
             Array.Clear(dry.InR, 0, n);
             RenderChannel(dry, n, st);
-            Array.Copy(dry.OutL, 0, dryL, at, n);
-            Array.Copy(dry.OutR, 0, dryR, at, n);
+            // Looped back at the song's end: past it the stretch reads silence.
+            if (dry.Cursor != at + n) break;
+            if (at >= from)
+            {
+                Array.Copy(dry.OutL, 0, dryL, at - source, n);
+                Array.Copy(dry.OutR, 0, dryR, at - source, n);
+            }
+            at += n;
         }
         tfx.Effect.Reset();
         tfx.Effect.Process(dryL, dryR, wetL, wetR, 0, window + frames, 0);

@@ -74,4 +74,17 @@ public class TriggerFxAndTricksTests
         Assert.True(Peak(pcm.Left, 4.2, 5) > 3 * Peak(pcm.Left, 7, 7.8));
         Assert.InRange(Peak(pcm.Left, 4.2, 5), 12000, 16000);
     }
+
+    [Fact]
+    public async Task AnNrtRegionHearsTheNoteStruckBeforeIt()
+    {
+        var pattern = new Pattern { LengthBars = 4, Notes = [new Note { Pitch = 60, LengthBeats = 16 }] };
+        var synth = new Channel { Name = "Synth", Chain = [FactoryDevices.Find("Basic synth")!.Create()], Clips = [new LoopClip { Bar = 0, LengthBars = 4, PatternId = pattern.Id }] };
+        var song = new Song { Bpm = 120, LengthBars = 4, Patterns = [pattern], Channels = [new Channel { Name = "Master", IsMaster = true }, synth] };
+        Lane(synth, TfxPlacement.NrtTfx, "fx.gain", 8, 4);
+
+        var pcm = await SongRender.ToPcmAsync(song);
+
+        Assert.InRange(Peak(pcm.Left, 9, 11) / (double)Peak(pcm.Left, 5, 7), 0.9, 1.1);
+    }
 }
