@@ -89,8 +89,8 @@ public static class ChannelPitchRangeMath
 public static class TrickPhase
 {
     /// <summary>
-    /// -1..1 times the region's depth at <paramref name="beats"/>: its shape (sine, triangle, ramp up, ramp down,
-    /// square, by its type) at its rate from its phase, the depth ramping from start to end.
+    /// -1..1 times the region's depth at <paramref name="beats"/>: its shape (the trick table's: sine, triangle, ramp up,
+    /// ramp down, square, steps, stutter, by its type; none for 0) at its rate from its phase, the depth ramping from start to end.
     /// </summary>
     public static float Sample(TrickRegion region, double beats)
     {
@@ -99,13 +99,16 @@ public static class TrickPhase
         var depth = region.DepthStart + (region.DepthEnd - region.DepthStart) * (float)along;
         var cycles = (beats - region.StartBeats) * TrickLaneMath.EffectiveSpeed(region.Speed) / PatternBeats.PerBar;
         var phase = ((cycles + region.Pos) % 1 + 1) % 1;
-        var value = (region.Type % 5) switch
+        var value = region.Type switch
         {
-            1 => phase < 0.5 ? 4 * phase - 1 : 3 - 4 * phase,
-            2 => 2 * phase - 1,
-            3 => 1 - 2 * phase,
-            4 => phase < 0.5 ? 1 : -1,
-            _ => Math.Sin(2 * Math.PI * phase),
+            1 => Math.Sin(2 * Math.PI * phase),
+            2 => phase < 0.5 ? 4 * phase - 1 : 3 - 4 * phase,
+            3 => 2 * phase - 1,
+            4 => 1 - 2 * phase,
+            5 => phase < 0.5 ? 1 : -1,
+            6 => new Random((int)Math.Floor(cycles + region.Pos)).NextDouble() * 2 - 1,
+            7 => phase * 4 % 1 < 0.5 ? 1 : -1,
+            _ => 0,
         };
         return (float)value * depth;
     }

@@ -32,7 +32,7 @@ public class TriggerFxAndTricksTests
         channel.AutomationLanes.Add(new AutomationLane
         {
             ModuleInstanceId = gain.Components[0].Id, ParamId = "gain",
-            TrickRegions = [new TrickRegion { StartBeats = 4, EndBeats = 6, Type = 4, Speed = 2, DepthStart = 0.1f, DepthEnd = 0.1f }],
+            TrickRegions = [new TrickRegion { StartBeats = 4, EndBeats = 6, Type = 5, Speed = 2, DepthStart = 0.1f, DepthEnd = 0.1f }],
         });
 
         var pcm = await SongRender.ToPcmAsync(song);
