@@ -252,11 +252,16 @@ public partial class RalriTorGame : Game
     private bool exitAnswered;
 
     /// <summary>Quits the program the way closing its window does: unsaved changes are asked about first.</summary>
-    public void RequestExit() => UnsavedChangesModal.Guard(window, "quit", () => MenuSaveProject(false), () =>
+    public void RequestExit()
     {
-        exitAnswered = true;
-        Exit();
-    });
+        // One question at a time: a second quit while it is up leaves it be.
+        if (window?.Children.Items.Any(e => e.ElementName == "unsavedChanges") == true) return;
+        UnsavedChangesModal.Guard(window, "quit", () => MenuSaveProject(false), () =>
+        {
+            exitAnswered = true;
+            Exit();
+        });
+    }
 
     protected override void OnExiting(object sender, ExitingEventArgs args)
     {
@@ -264,7 +269,7 @@ public partial class RalriTorGame : Game
         if (!exitAnswered && SongRepository.IsSongDirty && window != null)
         {
             args.Cancel = true;
-            if (!window.Children.Items.Any(e => e.ElementName == "unsavedChanges")) RequestExit();
+            RequestExit();
             return;
         }
         CloseAllViews();

@@ -258,6 +258,16 @@ public sealed partial class InputManager
         return null;
     }
 
+    /// <summary>When nothing on the hit's own line takes a right-click: a sibling drawn beneath it that does
+    /// (a cell's menu surface lying under its knob).</summary>
+    private Element RightClickBeneath(Element hit)
+    {
+        var siblings = hit?.Parent?.ChildrenInDrawOrder();
+        for (int i = (siblings?.IndexOf(hit) ?? 0) - 1; i >= 0; i--)
+            if (siblings[i].Visible && siblings[i].HasTrait<OnRightClickTrait>() && siblings[i].Contains(MousePosition)) return siblings[i];
+        return null;
+    }
+
     private ClickEventArgs Args(Element element, int clicks = 1) => new()
     {
         Element = element,
@@ -356,7 +366,7 @@ public sealed partial class InputManager
             rightPressed = hit;
             rightRelease = OwnerWith<OnRightMouseRelease>(hit);
             rightHeld = OwnerWith<OnRightMouseHeldDown>(hit);
-            rightClick = OwnerWith<OnRightClickTrait>(hit);
+            rightClick = OwnerWith<OnRightClickTrait>(hit) ?? RightClickBeneath(hit);
             var pressTarget = OwnerWith<OnRightMousePress>(hit);
             pressTarget?.FindTrait<OnRightMousePress>()?.Fire(Args(pressTarget));
         }

@@ -419,7 +419,7 @@ public partial class ModuleEditorView : IViewMenuContext
     /// forgiving, but never the WHOLE node — a node-wide zone would swallow every interior slider/dial press.</summary>
     private PortDot DotAt(Vector2 screen)
     {
-        foreach (var dot in dots)
+        foreach (var dot in Enumerable.Reverse(dots)) // the node built last is drawn on top
         {
             Vector2 pos = dot.Element.GetActualXnaPosition();
             if (screen.X >= pos.X - 5 && screen.X <= pos.X + PortDotSize + 5

@@ -69,6 +69,27 @@ public sealed class ModuleEditingTests
     }
 
     [Fact]
+    public void AWireDroppedOnANodeLyingOverAnotherGoesToThePortDrawnOnTop()
+    {
+        var (_, channel, device) = SongWithBifrost();
+        var noise = device.Components.First(c => c.Name == "Noise");
+        var output = device.Components.First(c => c.Name == "Output");
+        (noise.EditorX, noise.EditorY) = (60, 300);
+        foreach (var lying in device.Components.Where(c => c.Name is "Filter" or "Output")) (lying.EditorX, lying.EditorY) = (420, 300);
+        studio.Game.OpenModuleEditor(channel.Id, device.Id);
+        studio.Frames(3);
+        var from = StudioFixture.Find(studio.Window, $"dot-{noise.Id}-{ChainMath.AudioOut}-False").GetActualXnaPosition();
+        var onto = StudioFixture.Find(studio.Window, $"dot-{output.Id}-{ChainMath.AudioIn}-True").GetActualXnaPosition();
+        studio.Press($"{{\"x\":{from.X + 4},\"y\":{from.Y + 4}}}", "mousedown");
+        studio.Press($"{{\"x\":{(from.X + onto.X) / 2},\"y\":{onto.Y + 4}}}", "mousemove");
+        studio.Press($"{{\"x\":{onto.X + 4},\"y\":{onto.Y + 4}}}", "mousemove");
+        studio.Press($"{{\"x\":{onto.X + 4},\"y\":{onto.Y + 4}}}", "mouseup");
+
+        studio.FramesUntil(() => device.Wires.Any(w => w.FromModuleId == noise.Id && w.ToModuleId == output.Id && w.ToPortId == ChainMath.AudioIn));
+        studio.Game.CloseModuleEditor();
+    }
+
+    [Fact]
     public void APanelDialPlacedFromThePaletteIsDialSizedAndItsReadoutFollowsItsValue()
     {
         var (song, channel, device) = SongWithBifrost();

@@ -119,13 +119,19 @@ public sealed class SequencerEditingTests
     }
 
     [Fact]
-    public void TheStackOpensOnAChannelWithAnEffect()
+    public void TheStackOpensOnAChannelWithAnEffectAndAKnobsRightClickAddsItsLane()
     {
         NewSong();
         Assert.Contains(Channels[0].Chain, d => d.Kind == ChainDeviceKind.Effect);
         Click("name", "toggle-stack");
         studio.FramesUntil(() => StudioFixture.Find(studio.Window, "stack-modal") != null);
         studio.Frames(5);
+        static GustUI.Elements.Element Knob(GustUI.Elements.Element e) => e.ElementName?.StartsWith("knob-") == true ? e : e.Children.Items.Select(Knob).FirstOrDefault(k => k != null);
+        var knob = Knob(StudioFixture.Find(studio.Window, "stack-modal")).Bounds;
+        Assert.Contains("\"ok\":true", Post("click", $"{{\"x\":{knob.X + knob.Width / 2},\"y\":{knob.Y + knob.Height / 2},\"right\":true}}"));
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "stack-lane-menu") != null);
+        Click("text", "Add automation lane");
+        studio.FramesUntil(() => Channels[0].AutomationLanes.Count == 1);
         Click("name", "toggle-stack");
         studio.FramesUntil(() => StudioFixture.Find(studio.Window, "stack-modal") == null);
     }
@@ -167,5 +173,21 @@ public sealed class SequencerEditingTests
 
         studio.Game.MenuUndo();
         Assert.Empty(Channels[1].PatternFolders);
+    }
+
+    [Fact]
+    public void AHexColourTypedInThePickerIsKeptExactly()
+    {
+        string? kept = null;
+        ColourPicker.Open(studio.Window, "#101010", hex => kept = hex);
+        studio.Frames(2);
+        var hex = StudioFixture.Find(studio.Window, "hex").Bounds;
+        studio.Press($"{{\"x\":{hex.X + 20},\"y\":{hex.Y + hex.Height / 2}}}");
+        studio.Press("{\"keys\":[\"ctrl+A\"]}", "key");
+        studio.Press("{\"text\":\"#20C040\"}", "key");
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "hex") is GustUI.Elements.InputElements.TextFieldElement { Text: "#20C040" });
+        Click("text", "OK");
+        studio.FramesUntil(() => kept != null);
+        Assert.Equal("#20C040", kept, ignoreCase: true);
     }
 }

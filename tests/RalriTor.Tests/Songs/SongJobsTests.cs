@@ -61,13 +61,15 @@ public sealed class SongJobsTests
     }
 
     [Fact]
-    public void QuittingWithUnsavedChangesAsksAndCancelStays()
+    public void QuittingWithUnsavedChangesAsksOnceAndCancelStays()
     {
         OnGameThread();
         var song = OpenChangedSong();
         studio.Game.RequestExit();
         studio.Frames(2);
-        Assert.NotNull(StudioFixture.Find(studio.Window, "unsavedChanges"));
+        studio.Game.RequestExit(); // quitting again while asked
+        studio.Frames(2);
+        Assert.Single(studio.Window.Children.Items, e => e.ElementName == "unsavedChanges");
         Answer("unsavedChanges", "Cancel");
         Assert.Null(StudioFixture.Find(studio.Window, "unsavedChanges"));
         Assert.Same(song, SongRepository.Song);

@@ -169,6 +169,9 @@ internal static class ColourPicker
 
         brightness.OnValueChanged = v =>
         {
+            if (state.Syncing)
+                return;
+
             var (h, s, _) = ToHsv(state.Current);
 
             state.Current = FromHsv(h, s, v);
