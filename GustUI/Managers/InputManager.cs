@@ -318,7 +318,11 @@ public sealed partial class InputManager
             (lastClickName, lastClickPoint) = (hit?.ElementName, MousePosition);
 
             if (Focused != null && (hit == null || !hit.IsInside(Focused))) ClearFocus();
-            if (hit is TextFieldElement field) SetFocus(field);
+            if (hit is TextFieldElement field)
+            {
+                SetFocus(field);
+                field.PlaceCaret(MousePosition);
+            }
             pressTarget?.FindTrait<OnMousePress>()?.Fire(Args(pressTarget, clickCount));
             if (clickCount == 2)
             {

@@ -285,7 +285,7 @@ internal sealed class LuaKernel : Kernel
 
     public override void Process(int frames)
     {
-        if (!ReferenceEquals(source, Instance.LuaSource))
+        if (runtime is null || !ReferenceEquals(source, Instance.LuaSource))
         {
             source = Instance.LuaSource;
             runtime?.Dispose();

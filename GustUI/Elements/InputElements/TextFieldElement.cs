@@ -7,15 +7,16 @@ using Microsoft.Xna.Framework.Input;
 namespace GustUI.Elements.InputElements;
 
 /// <summary>
-/// A one-line text box. A press focuses it; typing, Backspace, Delete, the arrows, Home and End
-/// edit it; Enter submits and Escape cancels. The whole text can be selected so the next
-/// character replaces it.
+/// A one-line text box, or one of several lines when <see cref="Multiline"/>. A press focuses it; typing,
+/// Backspace, Delete, the arrows, Home and End edit it; Enter submits (a new line when multiline) and Escape
+/// cancels. The whole text can be selected so the next character replaces it.
 /// </summary>
 public class TextFieldElement : Element
 {
     private string text = "";
     private int caret;
     private bool allSelected;
+    private Vector2 origin;
     private readonly System.Diagnostics.Stopwatch blink = System.Diagnostics.Stopwatch.StartNew();
 
     public TextFieldElement()
@@ -118,6 +119,34 @@ public class TextFieldElement : Element
 
     private void Changed() => OnTextChanged?.Invoke(text);
 
+    /// <summary>Where the line holding <paramref name="at"/> starts and ends; the whole text on a one-line field.</summary>
+    private int LineStart(int at) => Multiline && at > 0 ? text.LastIndexOf('\n', at - 1) + 1 : 0;
+
+    private int LineEnd(int at) => Multiline && text.IndexOf('\n', at) is >= 0 and var end ? end : text.Length;
+
+    /// <summary>The caret's place a line up (-1) or down (+1), in its column where that line is long enough.</summary>
+    private int LineMove(int by)
+    {
+        int start = LineStart(caret);
+        if (by < 0 ? start == 0 : LineEnd(caret) == text.Length) return caret;
+        int other = by < 0 ? LineStart(start - 1) : LineEnd(caret) + 1;
+        return Math.Min(other + caret - start, LineEnd(other));
+    }
+
+    /// <summary>A press on a multiline field puts the caret at the character nearest <paramref name="point"/>.</summary>
+    internal void PlaceCaret(Vector2 point)
+    {
+        if (!Multiline) return;
+        var font = Font ?? StaticResources.Theme.UiFontSecondary;
+        int start = 0;
+        for (int row = (int)((point.Y - origin.Y) / StaticResources.FontManager.LineHeight(font)); row > 0 && text.IndexOf('\n', start) is >= 0 and var end; row--)
+            start = end + 1;
+        float Width(int end) => StaticResources.FontManager.Measure(font, text[start..end]).X;
+        allSelected = false;
+        caret = start;
+        while (caret < LineEnd(start) && (Width(caret) + Width(caret + 1)) / 2 < point.X - origin.X) caret++;
+    }
+
     /// <summary>Puts <paramref name="c"/> at the caret, or in place of the selection.</summary>
     public void Type(char c)
     {
@@ -158,11 +187,18 @@ public class TextFieldElement : Element
                 return true;
             case Keys.Home:
                 allSelected = false;
-                caret = 0;
+                caret = LineStart(caret);
                 return true;
             case Keys.End:
                 allSelected = false;
-                caret = text.Length;
+                caret = LineEnd(caret);
+                return true;
+            case Keys.Up or Keys.Down when Multiline:
+                allSelected = false;
+                caret = LineMove(key == Keys.Up ? -1 : 1);
+                return true;
+            case Keys.Enter when Multiline:
+                Type('\n');
                 return true;
             case Keys.Enter:
                 OnSubmit?.Invoke(text);
@@ -177,7 +213,7 @@ public class TextFieldElement : Element
             case Keys.V when ctrl:
                 var pasted = Managers.ClipboardBridge.ReadText();
                 if (!string.IsNullOrEmpty(pasted))
-                    foreach (char c in pasted.Replace("\r", "").Replace("\n", " ")) Type(c);
+                    foreach (char c in pasted.Replace("\r", "").Replace("\n", Multiline ? "\n" : " ")) Type(c);
                 return true;
             case Keys.C when ctrl:
                 Managers.ClipboardBridge.SetText(text);
@@ -214,12 +250,15 @@ public class TextFieldElement : Element
         {
             const float pad = 6f;
             float lineHeight = StaticResources.FontManager.LineHeight(font);
-            float y = MathF.Round(b.Y + (b.Height - lineHeight) / 2f);
+            int row = Multiline ? text.AsSpan(0, caret).Count('\n') : 0;
+            // A multiline field's text starts at its top, scrolled up as far as keeps the caret's line in view.
+            float y = MathF.Round(Multiline ? inner.Y + pad / 2 - Math.Max(0, (row + 1) * lineHeight - inner.Height + pad) : b.Y + (b.Height - lineHeight) / 2f);
             draw.PushClip(new RectangleF(inner.X + 2, inner.Y, inner.Width - 4, inner.Height));
-            string before = text[..Math.Min(caret, text.Length)];
+            string before = text[LineStart(caret)..Math.Min(caret, text.Length)];
             float caretX = StaticResources.FontManager.Measure(font, before).X;
             float shift = Math.Max(0, caretX - (inner.Width - pad * 2 - 2));
             float x = inner.X + pad - shift;
+            origin = new Vector2(x, y);
             if (text.Length == 0 && !focused && !string.IsNullOrEmpty(Placeholder))
             {
                 draw.DrawText(sprite, Placeholder, new Vector2(MathF.Round(x), y), StaticResources.Theme.SecondaryText);
@@ -228,13 +267,13 @@ public class TextFieldElement : Element
             {
                 if (allSelected)
                 {
-                    float w = StaticResources.FontManager.Measure(font, text).X;
-                    draw.DrawFilledRectangle(new RectangleF(x, y, w, lineHeight), StaticResources.Theme.AccentSelection * 0.45f);
+                    var size = StaticResources.FontManager.Measure(font, text);
+                    draw.DrawFilledRectangle(new RectangleF(x, y, size.X, Multiline ? size.Y : lineHeight), StaticResources.Theme.AccentSelection * 0.45f);
                 }
                 draw.DrawText(sprite, text, new Vector2(MathF.Round(x), y), ink);
             }
             if (focused && blink.Elapsed.TotalMilliseconds % 1000 < 550)
-                draw.DrawFilledRectangle(new RectangleF(x + caretX, y + 1, 1, lineHeight - 2), ink);
+                draw.DrawFilledRectangle(new RectangleF(x + caretX, y + row * lineHeight + 1, 1, lineHeight - 2), ink);
             draw.PopClip();
         }
         DrawChildren();

@@ -69,6 +69,41 @@ public sealed class ModuleEditingTests
     }
 
     [Fact]
+    public void ALuaComponentWithNoScriptYetPlaysAndRunsItsScriptOnceApplied()
+    {
+        var lua = new ModuleInstance { ModuleTypeId = "script.lua" };
+        var graph = new ChannelModuleGraph(new Channel { Chain = [new ChainDevice { Components = [lua] }] }, 44100, 88200, null);
+        short[] left = new short[64], right = new short[64];
+
+        graph.RenderSpan(0, 64, left, right);
+        lua.LuaSource = "local osc = dsp.oscillator(\"square\")\nreturn { process = function(ctx) osc:render(100, ctx.outputs[1]) end }";
+        graph.RenderSpan(64, 64, left, right);
+
+        Assert.True(left.Max() > 10000, "the applied script's square wave plays");
+    }
+
+    [Fact]
+    public void TheLuaEditorsSourceFieldTakesANewLineOnEnter()
+    {
+        var (_, channel, device) = SongWithBifrost();
+        var lua = new ModuleInstance { ModuleTypeId = "script.lua", EditorX = 40, EditorY = 900 };
+        device.Components.Add(lua);
+        studio.Game.OpenModuleEditor(channel.Id, device.Id);
+        studio.Frames(3);
+        var edit = StudioFixture.Find(studio.Window, "lua-edit-" + lua.Id);
+        edit.FindTrait<OnMouseRelease>().Fire(new GustUI.TraitValues.ClickEventArgs { Element = edit });
+        studio.Frames(2);
+        var source = (GustUI.Elements.InputElements.TextFieldElement)StudioFixture.Find(StudioFixture.Find(studio.Window, "luaComponent"), "source");
+
+        source.HandleKey(Microsoft.Xna.Framework.Input.Keys.Enter, false, false);
+        source.Type('x');
+
+        Assert.Equal(LuaComponent.DefaultSource + "\nx", source.Text);
+        LuaComponentModal.CloseIfOpen();
+        studio.Game.CloseModuleEditor();
+    }
+
+    [Fact]
     public void APanelDialPlacedFromThePaletteIsDialSizedAndItsReadoutFollowsItsValue()
     {
         var (song, channel, device) = SongWithBifrost();
