@@ -55,8 +55,8 @@ public static class SampleClipMath
     }
 
     /// <summary>
-    /// The ticks a dropped sample spans: its declared bars; else its length at its own tempo; else the whole bars
-    /// its frames cover at the song's tempo; else four bars.
+    /// The ticks a dropped sample spans: its declared bars; else its length at its own tempo; else its length at the
+    /// song's tempo (the drop rounds that up to whole bars for the clip); else four bars.
     /// </summary>
     public static int DropRegionTicks(long frames, int sampleRate, double songBpm, int beatsPerBar, double? declaredBars, double? sourceBpm)
     {
@@ -64,10 +64,8 @@ public static class SampleClipMath
         if (frames <= 0 || sampleRate <= 0) return (int)Math.Round(FallbackBars * LoopClip.TicksPerBar);
         var seconds = (double)frames / sampleRate;
         var perBar = Math.Max(1, beatsPerBar);
-        if (sourceBpm is > 0)
-            return Math.Max(1, (int)Math.Round(seconds * sourceBpm.Value / 60 / perBar * LoopClip.TicksPerBar));
-        var bars = seconds * Math.Max(1, songBpm) / 60 / perBar;
-        return Math.Max(1, (int)Math.Ceiling(bars - 1e-6)) * LoopClip.TicksPerBar;
+        var bpm = sourceBpm is > 0 ? sourceBpm.Value : Math.Max(1, songBpm);
+        return Math.Max(1, (int)Math.Round(seconds * bpm / 60 / perBar * LoopClip.TicksPerBar));
     }
 
     /// <summary>The gain 0..1 at <paramref name="t"/> (0..1) through a fade rising from silence.</summary>

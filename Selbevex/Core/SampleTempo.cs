@@ -45,6 +45,8 @@ public sealed record SampleTempoResult(double Bpm, double Bars, SampleTempoSourc
 public static partial class SampleTempo
 {
     private const int MaxHeadSeconds = 30;
+    /// <summary>A rise of energy under 1 dB (ln 10^0.1) is no onset one hears: a steady tone's frames differ by less.</summary>
+    private const double OnsetFloor = 0.2303;
 
     /// <summary>The tempo from what is stated: the source's tempo or bars, the file's tags, its name; none when nothing says.</summary>
     public static SampleTempoResult Resolve(SampleTempoQuery query)
@@ -92,7 +94,7 @@ public static partial class SampleTempo
     }
 
     /// <summary>
-    /// Hears the tempo: the onset strength (rises of energy in 10 ms frames) is autocorrelated over 60..200 BPM, the
+    /// Hears the tempo: the onset strength (rises of energy over 1 dB in 10 ms frames) is autocorrelated over 60..200 BPM, the
     /// song's tempo and its halves and doubles favoured; the length then fixes the bars, and the tempo is trimmed so a
     /// loop of whole bars fits exactly.
     /// </summary>
@@ -110,7 +112,7 @@ public static partial class SampleTempo
             energy[f] = Math.Log(1e-9 + sum);
         }
         var onset = new double[frames];
-        for (var f = 1; f < frames; f++) onset[f] = Math.Max(0, energy[f] - energy[f - 1]);
+        for (var f = 1; f < frames; f++) onset[f] = Math.Max(0, energy[f] - energy[f - 1] - OnsetFloor);
         var mean = onset.Average();
         for (var f = 0; f < frames; f++) onset[f] -= mean;
         (double Bpm, double Score) best = (0, double.NegativeInfinity);

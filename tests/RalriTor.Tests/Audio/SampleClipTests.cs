@@ -45,4 +45,18 @@ public class SampleClipTests
         Assert.InRange(Pitch(pcm.Left, 100000), 436, 444);
         Assert.Equal(pcm.Left[120000..121000], pcm.Right[120000..121000]);
     }
+
+    [Fact]
+    public void ASteadyToneHearsNoTempoWhileALoopOfClicksKeepsItsTwoBars()
+    {
+        static SampleTempoResult Heard(Func<int, double> wave)
+        {
+            var pcm = Enumerable.Range(0, 4 * 44100).Select(i => (short)(16000 * wave(i))).ToArray();
+            return SampleTempo.Detect(new SampleTempoInput(SampleTempo.MonoHead(pcm, pcm, pcm.Length, 44100), 44100, pcm.Length, 120));
+        }
+
+        Assert.False(Heard(i => Math.Sin(2 * Math.PI * 440 * i / 44100)).HasTempo);
+        var clicks = Heard(i => i % 22050 < 2000 ? Math.Exp(-(i % 22050) / 300.0) * Math.Sin(i / 7.0) : 0);
+        Assert.Equal((120.0, 2.0), (clicks.Bpm, clicks.Bars));
+    }
 }
