@@ -7,7 +7,7 @@ namespace Selbevex.Core;
 public static class TfxSlotFactory
 {
     /// <summary>The longest a trigger code is.</summary>
-    public const int MaxCodeLength = 6;
+    public const int MaxCodeLength = 4;
 
     /// <summary>Makes a preset a TFX under <paramref name="code"/>: filed under the module type of its effect, the code trimmed and upper-cased.</summary>
     public static void MarkAsTfx(Preset preset, string code)

@@ -473,7 +473,7 @@ internal sealed class SoundFontKernel : Kernel
 
     private MeltySynth.Synthesizer? Synth()
     {
-        var id = Instance.SoundFontId ?? Node.ContentFrom?.ContentItemId;
+        var id = Node.ContentFrom?.ContentItemId ?? Instance.SoundFontId;
         if ((synth is not null || sfz is not null) && id == loadedFont) return synth;
         loadedFont = id;
         synth = null;

@@ -53,7 +53,7 @@ public sealed class PresetsAndPacksTests
     }
 
     [Fact]
-    public void TheBrowsersSaveKeepsAShortCodeAsATriggerFx()
+    public void TheBrowsersSaveKeepsAShortCodeCutToTheDialogsLengthAsATriggerFx()
     {
         var song = new Song();
         var device = InstrumentCatalog.All.First(e => e.Name == "EQ").BuildDevice();
@@ -64,15 +64,15 @@ public sealed class PresetsAndPacksTests
         studio.Await(http.PostAsync("click", new StringContent("{\"name\":\"preset-save\"}", Encoding.UTF8, "application/json")));
         var dialog = StudioFixture.Find(studio.Window, "device-preset-save-dialog");
         ((TextFieldElement)StudioFixture.Find(dialog, "name")).Text = "Wide tilt";
-        ((TextFieldElement)StudioFixture.Find(dialog, "tfx-code")).Text = "wt";
+        ((TextFieldElement)StudioFixture.Find(dialog, "tfx-code")).Text = "wtilts";
         studio.Await(http.PostAsync("click", new StringContent("{\"name\":\"Save\"}", Encoding.UTF8, "application/json")));
         PresetBrowserModal.Close();
 
-        Assert.Contains(TfxSlotFactory.TfxPresets(PresetLibrary.AllPresets()), p => p.Code == "WT" && p.Name == "Wide tilt");
+        Assert.Contains(TfxSlotFactory.TfxPresets(PresetLibrary.AllPresets()), p => p.Code == "WTIL" && p.Name == "Wide tilt");  // the dialog promises 4 characters
     }
 
     [Fact]
-    public void AnSfzItemPlaysItsRegionsOverThePacksWavs()
+    public void AnSfzItemWiredIntoAPlayerWithAFontOfItsOwnPlaysItsRegionsOverThePacksWavs()
     {
         var sfz = "<group> volume=-3\n<region> sample=low.wav lokey=c3 hikey=b3 pitch_keycenter=c4\n"
             + "<region> sample=high.wav lokey=c4 hikey=c6 pitch_keycenter=a4 loop_mode=loop_continuous\n"
@@ -88,6 +88,7 @@ public sealed class PresetsAndPacksTests
         var item = ModuleRegistry.NewComponent("content.item");
         (item.ContentPackId, item.ContentItemId) = (written.Id, written.Items[0].Id);
         var player = ModuleRegistry.NewComponent("gen.soundfont");
+        player.SoundFontId = Guid.NewGuid();  // the font of a channel made by dropping an .sf2: the wired item wins
         var device = new ChainDevice { Name = "SFZ", Kind = ChainDeviceKind.Instrument, Components = [item, player] };
         device.Wires.Add(new Wire { FromModuleId = item.Id, FromPortId = "content", ToModuleId = player.Id, ToPortId = "content" });
         var song = new Song();
