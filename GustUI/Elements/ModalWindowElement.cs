@@ -502,28 +502,50 @@ public class ModalWindowElement : Element, IScrollable
     private float StripHeight => (HasMenu ? MenuHeight : 0) + (HasToolbar ? ToolbarHeight : 0);
 
     /// <summary>
-    /// The part of the parent a window that fills the available space takes: below any menu bar,
-    /// and clear of docked windows when it keeps their room.
+    /// The part of the parent a docked window takes, or a window that fills the available space: below any menu bar,
+    /// and clear of docked windows when it keeps their room. Top and bottom windows span the width, left and right
+    /// ones the height between them; each takes the size it asks, all shrunk alike where they would leave the
+    /// left and right ones less than the height they ask, or a filling window that keeps their room less than its minimum size.
     /// </summary>
     private RectangleF AvailableArea()
     {
         var size = Parent?.GetSize() ?? StaticResources.RootWindow?.GetSize() ?? new TVVector(1280, 800);
-        float left = 0, top = 0, right = size.X, bottom = size.Y;
+        float left = 0, top = 0, right = size.X, bottom = size.Y, tall = 0, wide = 0;
+        var keep = FillsAvailableSpace ? MinSize ?? Vector2.Zero : Vector2.Zero;
+        var docks = new List<(ModalWindowElement Window, Vector2 Asked, bool Across)>();
         foreach (var sibling in Parent?.Children.Items ?? Array.Empty<Element>())
         {
-            if (ReferenceEquals(sibling, this) || !sibling.Visible) continue;
+            if (ReferenceEquals(sibling, this) && FillsAvailableSpace || !sibling.Visible) continue;
             if (sibling is FruitMenuElement bar) top = Math.Max(top, bar.GetRelativePosition().Y + bar.GetSize().Y);
-            if (!KeepsDockRoom || sibling is not ModalWindowElement { DockedSide: not DockSide.None } docked) continue;
-            var extent = docked.GetSize();
-            switch (docked.DockedSide)
-            {
-                case DockSide.Left: left = Math.Max(left, extent.X); break;
-                case DockSide.Right: right = Math.Min(right, size.X - extent.X); break;
-                case DockSide.Top: top = Math.Max(top, extent.Y); break;
-                case DockSide.Bottom: bottom = Math.Min(bottom, size.Y - extent.Y); break;
-            }
+            if (sibling is ModalWindowElement { DockedSide: not DockSide.None } docked)
+                docks.Add((docked, docked.AskedSize(), docked.DockedSide is DockSide.Top or DockSide.Bottom));
+            else if (sibling is ModalWindowElement { FillsAvailableSpace: true, KeepsDockRoom: true } filler) keep = filler.MinSize ?? keep;
         }
-        return new RectangleF(left, top, Math.Max(100, right - left), Math.Max(100, bottom - top));
+        if (FillsAvailableSpace && !KeepsDockRoom) return new RectangleF(left, top, right, bottom - top);
+        foreach (var (_, asked, across) in docks)
+            if (across) tall += asked.Y;
+            else (wide, keep.Y) = (wide + asked.X, Math.Max(keep.Y, asked.Y));
+        float fy = Math.Clamp((bottom - top - keep.Y) / Math.Max(1, tall), 0, 1), fx = Math.Clamp((right - keep.X) / Math.Max(1, wide), 0, 1);
+        foreach (var (window, asked, across) in docks.OrderBy(d => !d.Across))
+        {
+            float w = across ? right - left : MathF.Floor(Math.Min(asked.X * fx, right - left));
+            float h = across ? MathF.Floor(Math.Min(asked.Y * fy, bottom - top)) : bottom - top;
+            var side = window.DockedSide;
+            if (ReferenceEquals(window, this)) return new RectangleF(side == DockSide.Right ? right - w : left, side == DockSide.Bottom ? bottom - h : top, w, h);
+            if (side == DockSide.Left) left += w;
+            else if (side == DockSide.Right) right -= w;
+            else if (side == DockSide.Top) top += h;
+            else bottom -= h;
+        }
+        return new RectangleF(left, top, right - left, bottom - top);
+    }
+
+    /// <summary>The size the window asks for: as given, or fitted to its content.</summary>
+    private Vector2 AskedSize()
+    {
+        var contentSize = Content?.GetSize() ?? new TVVector(0, 0);
+        float chrome = TitleHeight + StripHeight + (HasFooter ? FooterHeight : Inner) + BottomInset;
+        return new Vector2(requestedSize.X > 0 ? requestedSize.X : contentSize.X + Inner * 2, requestedSize.Y > 0 ? requestedSize.Y : contentSize.Y + chrome + Inner);
     }
 
     /// <summary>The window's size: as asked, or fitted to its content, and never larger than its parent.</summary>
@@ -531,19 +553,14 @@ public class ModalWindowElement : Element, IScrollable
     {
         var available = Parent?.GetSize() ?? StaticResources.RootWindow?.GetSize() ?? new TVVector(1280, 800);
         if (IsFullScreen) return available;
-        if (FillsAvailableSpace)
+        if (FillsAvailableSpace || DockedSide != DockSide.None)
         {
             var area = AvailableArea();
             return new TVVector(area.Width, area.Height);
         }
-        var contentSize = Content?.GetSize() ?? new TVVector(0, 0);
-        float chrome = TitleHeight + StripHeight + (HasFooter ? FooterHeight : Inner) + BottomInset;
-        float w = requestedSize.X > 0 ? requestedSize.X : contentSize.X + Inner * 2;
-        float h = requestedSize.Y > 0 ? requestedSize.Y : contentSize.Y + chrome + Inner;
-        if (DockedSide is DockSide.Left or DockSide.Right) h = available.Y;
-        if (DockedSide is DockSide.Top or DockSide.Bottom) w = available.X;
-        w = Math.Min(w, Math.Max(100, available.X - (DockedSide == DockSide.None ? Margin * 2 : 0)));
-        h = Math.Min(h, Math.Max(100, available.Y - (DockedSide == DockSide.None ? Margin * 2 : 0)));
+        var asked = AskedSize();
+        float w = Math.Min(asked.X, Math.Max(100, available.X - Margin * 2));
+        float h = Math.Min(asked.Y, Math.Max(100, available.Y - Margin * 2));
         if (MinSize is Vector2 min) { w = Math.Max(w, Math.Min(min.X, available.X)); h = Math.Max(h, Math.Min(min.Y, available.Y)); }
         return new TVVector(w, h);
     }
@@ -551,20 +568,13 @@ public class ModalWindowElement : Element, IScrollable
     public override TVVector GetRelativePosition()
     {
         if (IsFullScreen) return new TVVector(0, 0);
-        if (FillsAvailableSpace)
+        if (FillsAvailableSpace || DockedSide != DockSide.None)
         {
             var area = AvailableArea();
             return new TVVector(area.X, area.Y);
         }
         var available = Parent?.GetSize() ?? new TVVector(0, 0);
         var size = GetSize();
-        switch (DockedSide)
-        {
-            case DockSide.Left: return new TVVector(0, 0);
-            case DockSide.Top: return new TVVector(0, 0);
-            case DockSide.Right: return new TVVector(available.X - size.X, 0);
-            case DockSide.Bottom: return new TVVector(0, available.Y - size.Y);
-        }
         if (AutoCenter || location == null)
             return new TVVector(MathF.Round((available.X - size.X) / 2f), MathF.Round((available.Y - size.Y) / 2f));
         return location;

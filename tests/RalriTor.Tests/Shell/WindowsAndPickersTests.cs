@@ -71,6 +71,31 @@ public sealed class WindowsAndPickersTests
     }
 
     [Fact]
+    public void DockedWindowsLeaveTheSequencerItsRoomAndDoNotOverlap()
+    {
+        void View(string item)
+        {
+            studio.Press("{\"text\":\"View\"}");
+            studio.Press("{\"text\":\"" + item + "\"}");
+        }
+        studio.NewSong();
+        View("Toggle stack");
+        View("Show wave bank");
+        View("Toggle clip editor");
+        var windows = studio.Window.Children.Items.OfType<ModalWindowElement>().ToDictionary(m => m.ElementName, m => m.Bounds);
+        View("Toggle clip editor");
+        View("Toggle pattern explorer");
+        View("Toggle stack");
+
+        Assert.Equal(new Microsoft.Xna.Framework.Vector2(1440, 900), studio.Window.GetSize().AsXna);
+        Assert.Equal(["clip-editor", "pattern-explorer", "sequencer-modal", "stack-modal"], windows.Keys.Order());
+        Assert.True(windows["sequencer-modal"].Width >= 400 && windows["sequencer-modal"].Height >= 260);
+        Assert.True(windows["clip-editor"].Height >= SampleClipEditorPanel.PanelHeight);
+        foreach (var (name, bounds) in windows)
+            Assert.DoesNotContain(windows, other => other.Key != name && other.Value.Intersect(bounds) is { Width: > 0, Height: > 0 });
+    }
+
+    [Fact]
     public void TheConversionReportListsAWrappedNoteAboveTheNext()
     {
         var song = new Song
