@@ -20,6 +20,7 @@ public partial class RalriTorGame
     {
         about?.Kill();
         about = AboutModal.GetAbout(window, Content, this, welcome: true);
+        about.OnCloseRequested = RequestCloseAbout;
         window.AddChild(about, "about");
     }
 
@@ -34,10 +35,12 @@ public partial class RalriTorGame
     /// <summary>Builds the welcome screen again from the start, its intro included.</summary>
     public void RestartWelcome() => ShowWelcome();
 
+    /// <summary>Closes the About or welcome window; with the sequencer closed, it comes back as at the start.</summary>
     public void RequestCloseAbout()
     {
         about?.Kill();
         about = null;
+        if (LiveSequencer == null) ShowSequencer();
     }
 
     /// <summary>The welcome's New button: leaves the welcome for a new song.</summary>

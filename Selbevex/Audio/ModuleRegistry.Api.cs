@@ -242,7 +242,8 @@ public static partial class ModuleRegistry
 
     /// <summary>
     /// Every settable input of the components: their controls' values and their types' inputs, less the ones a wire
-    /// sets. A user module's exposed inner inputs count as its own.
+    /// sets. A user module's exposed inner inputs count as its own. A choice control's value spans its display range;
+    /// a knob's is the 0..1 position its scale reads (<see cref="ParamText.HoldsPosition"/>).
     /// </summary>
     public static IEnumerable<ExposedParam> ExposedParamPorts(IReadOnlyList<ModuleInstance> components, IReadOnlyList<Wire> wires,
         IReadOnlyList<ModuleDefinition>? definitions)
@@ -256,7 +257,7 @@ public static partial class ModuleRegistry
             {
                 if (port.Direction != PortDirection.InControl || port.Kind == PortKind.Content) continue;
                 if (wires.Any(w => w.ToModuleId == component.Id && string.Equals(w.ToPortId, port.Id, StringComparison.Ordinal))) continue;
-                var desc = isControl && component.DisplayMax > component.DisplayMin
+                var desc = isControl && component.DisplayMax > component.DisplayMin && !ParamText.HoldsPosition(component)
                     ? new PortDescriptor
                     {
                         Id = port.Id, Name = port.Name, Min = component.DisplayMin, Max = component.DisplayMax, Default = port.Default,

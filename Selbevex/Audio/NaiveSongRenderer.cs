@@ -512,12 +512,12 @@ public sealed partial class NaiveSongRenderer
         return true;
     }
 
-    /// <summary>A parameter's value as the audio plays it now, automation and wires included.</summary>
+    /// <summary>A parameter's value as the audio plays it now, automation and wires included; a control's as it stores it.</summary>
     public bool TryGetLiveParamValue(Guid channelId, Guid moduleInstanceId, string paramId, out float value)
     {
         value = 0;
         if (ChannelOf(channelId)?.Graph.FindNode(moduleInstanceId) is not { } node) return false;
-        value = paramId == "value" && node.Type.Role == ModuleRole.Control ? node.Ctl[0] : node.Param(paramId);
+        value = node.Param(paramId);
         return true;
     }
 

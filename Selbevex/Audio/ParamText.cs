@@ -69,6 +69,7 @@ public static class ParamText
 
     public static string Format(ModuleInstance component, PortDescriptor desc, float value, ValueScale? scale = null)
     {
+        if (scale is not null && HoldsPosition(component)) value = ControlCurves.Map(value, scale.Min, scale.Max, scale.Curve);
         if ((scale?.Choices ?? desc.Choices) is { Length: > 0 } choices)
             return choices[Math.Clamp((int)MathF.Round(value - (scale?.Min ?? desc.Min)), 0, choices.Length - 1)];
         if (desc.Kind == PortKind.Switch) return value >= 0.5f ? "On" : "Off";
@@ -91,7 +92,7 @@ public static class ParamText
         if ((scale?.Choices ?? desc.Choices) is { Length: > 0 } choices)
         {
             var i = Array.FindIndex(choices, c => string.Equals(c, t, StringComparison.OrdinalIgnoreCase));
-            if (i >= 0) { value = min + i; return true; }
+            if (i >= 0) { value = Stored(component, scale, min + i); return true; }
         }
         var unit = scale?.Unit ?? UnitOf(component?.ModuleTypeId, desc).Unit;
         var lower = t.ToLowerInvariant().Replace(" ", "");
@@ -115,9 +116,21 @@ public static class ParamText
                 break;
         }
         if (unit == ValueUnit.Milliseconds && suffix is "s") number *= 1000;
-        value = (float)Math.Clamp(number, Math.Min(min, max), Math.Max(min, max));
+        value = Stored(component, scale, (float)Math.Clamp(number, Math.Min(min, max), Math.Max(min, max)));
         return true;
     }
+
+    /// <summary>
+    /// Whether a control stores its value as a 0..1 position that its display range and law turn into the plain value
+    /// (a knob, dial, slider or pad), rather than the plain value itself (a choice, selector or toggle).
+    /// </summary>
+    internal static bool HoldsPosition(ModuleInstance? component) =>
+        component is { ModuleTypeId: not ("ctl.choice" or "ctl.selector" or "ctl.toggle") } && component.DisplayMax > component.DisplayMin
+        && ModuleTypes.Find(component.ModuleTypeId)?.Role == ModuleRole.Control;
+
+    /// <summary>A plain value as the input stores it: a control's position along the scale, else the value itself.</summary>
+    private static float Stored(ModuleInstance? component, ValueScale? scale, float plain) =>
+        scale is not null && HoldsPosition(component) ? ControlCurves.Unmap(plain, scale.Min, scale.Max, scale.Curve) : plain;
 
     /// <summary>The unit and law of a type's input: a built-in effect's control as declared, else by what the input is.</summary>
     internal static (ValueUnit Unit, ControlCurve Curve) UnitOf(string typeId, PortDescriptor port)

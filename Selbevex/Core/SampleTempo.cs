@@ -148,9 +148,11 @@ public static partial class SampleTempo
 
     private static double BarsAt(double seconds, double bpm) => seconds * bpm / 60 / 4;
 
+    /// <summary>How the onsets repeat at a lag; 0 where the sample holds the lag less than twice, as a few frame pairs are no tempo.</summary>
     private static double Correlation(double[] x, double lag)
     {
         var whole = (int)lag;
+        if (x.Length < 2 * lag) return 0;
         var frac = lag - whole;
         double sum = 0;
         for (var i = 0; i + whole + 1 < x.Length; i++) sum += x[i] * (x[i + whole] * (1 - frac) + x[i + whole + 1] * frac);

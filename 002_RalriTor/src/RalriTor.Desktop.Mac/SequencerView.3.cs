@@ -197,6 +197,8 @@ namespace RalriTor
             AddMarkerHooks();
             AddHook(new InputManager.KeyboardShortcut(Keys.K), ToggleMetronome, "Turn the metronome on or off");
             AddHook(new InputManager.KeyboardShortcut(Keys.R, InputManager.KeyboardModifiers.Control), ToggleRecord, "Record onto the armed channels, or punch out");
+            AddHook(new InputManager.KeyboardShortcut(Keys.S, InputManager.KeyboardModifiers.Control), SaveProjectFromMenu, "Save the project");
+            AddHook(new InputManager.KeyboardShortcut(Keys.S, InputManager.KeyboardModifiers.Control, InputManager.KeyboardModifiers.Shift), () => studioGame?.MenuSaveProject(true), "Save the project under a new name");
             AddHook(new InputManager.KeyboardShortcut(Keys.Z, InputManager.KeyboardModifiers.Control), UndoFromShortcut, "Undo the last edit");
             AddHook(new InputManager.KeyboardShortcut(Keys.Y, InputManager.KeyboardModifiers.Control), RedoFromShortcut, "Redo the last undone edit");
             AddHook(new InputManager.KeyboardShortcut(Keys.Z, InputManager.KeyboardModifiers.Control, InputManager.KeyboardModifiers.Shift), RedoFromShortcut, "Redo the last undone edit");

@@ -47,15 +47,16 @@ public class SampleClipTests
     }
 
     [Fact]
-    public void ASteadyToneHearsNoTempoWhileALoopOfClicksKeepsItsTwoBars()
+    public void ASteadyToneHearsNoTempoFadedOrNotWhileALoopOfClicksKeepsItsTwoBars()
     {
-        static SampleTempoResult Heard(Func<int, double> wave)
+        static SampleTempoResult Heard(Func<int, double> wave, int seconds = 4)
         {
-            var pcm = Enumerable.Range(0, 4 * 44100).Select(i => (short)(16000 * wave(i))).ToArray();
+            var pcm = Enumerable.Range(0, seconds * 44100).Select(i => (short)(16000 * wave(i))).ToArray();
             return SampleTempo.Detect(new SampleTempoInput(SampleTempo.MonoHead(pcm, pcm, pcm.Length, 44100), 44100, pcm.Length, 120));
         }
 
         Assert.False(Heard(i => Math.Sin(2 * Math.PI * 440 * i / 44100)).HasTempo);
+        Assert.False(Heard(i => Math.Min(1, Math.Min(i, 44100 - i) / 220.5) * Math.Sin(2 * Math.PI * 440 * i / 44100), 1).HasTempo);
         var clicks = Heard(i => i % 22050 < 2000 ? Math.Exp(-(i % 22050) / 300.0) * Math.Sin(i / 7.0) : 0);
         Assert.Equal((120.0, 2.0), (clicks.Bpm, clicks.Bars));
     }

@@ -56,7 +56,7 @@ public sealed class SongJobsFollowUpTests : IDisposable
     }
 
     [Fact]
-    public void DiscardOnCloseLeavesNothingToAskAbout()
+    public void DiscardOnCloseLeavesNothingToAskAboutAndClosingTheWelcomeThenBringsBackTheSequencer()
     {
         SongRepository.DiscardChanges();
         studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Discarded" });
@@ -70,5 +70,9 @@ public sealed class SongJobsFollowUpTests : IDisposable
         discard.FindTrait<GustUI.Traits.OnMouseRelease>().Fire(new ClickEventArgs { Element = discard });
         studio.Frames(2);
         Assert.False(SongRepository.IsSongDirty);
+        Assert.Null(studio.Game.LiveSequencer);
+
+        studio.Press("{\"keys\":[\"Escape\"]}", "key");
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "about") == null && studio.Game.LiveSequencer != null);
     }
 }

@@ -93,6 +93,17 @@ public sealed class SongJobsTests
     }
 
     [Fact]
+    public void CtrlSInTheSequencerSavesTheSong()
+    {
+        OnGameThread();
+        string path = Path.Combine(Directory.CreateTempSubdirectory("ralritor-save-").FullName, "keys.ezproj");
+        OpenChangedSong(path).Bpm = 141;
+        studio.Press("{\"keys\":[\"ctrl+S\"]}", "key");
+        studio.FramesUntil(() => File.Exists(path) && !SongRepository.IsSongDirty);
+        Assert.Equal(141, SongSerializer.Deserialize(File.ReadAllText(path))!.Bpm);
+    }
+
+    [Fact]
     public void AReaperProjectOpenedFromItsFileFindsTheAudioInASubfolder()
     {
         OnGameThread();
