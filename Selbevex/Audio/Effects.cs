@@ -128,7 +128,7 @@ public static class EffectTemplate
         {
             var component = new ModuleInstance
             {
-                ModuleTypeId = control.IsChoice || control.IsStepped ? ControlChoice : ControlKnob,
+                ModuleTypeId = control.IsChoice ? ControlChoice : ControlKnob,
                 Name = control.Name,
                 DisplayMin = control.Min,
                 DisplayMax = control.Max,

@@ -9,8 +9,11 @@ public static class ParamText
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    /// <summary>How a value reads: its unit, the law a 0..1 travel maps it by, its range and its choices.</summary>
-    public sealed record ValueScale(ValueUnit Unit, ControlCurve Curve, float Min, float Max, string[]? Choices = null);
+    /// <summary>
+    /// How a value reads: its unit, the law a 0..1 travel maps it by, its range, its choices, and how many evenly
+    /// spaced values a stepped control stops on (0 when it is continuous).
+    /// </summary>
+    public sealed record ValueScale(ValueUnit Unit, ControlCurve Curve, float Min, float Max, string[]? Choices = null, int Steps = 0);
 
     /// <summary>
     /// The scale a component's input reads in. A control reads in the unit of what it is wired to, over its own
@@ -28,7 +31,8 @@ public static class ParamText
                 var (unit, curve) = UnitOf(target.ModuleTypeId, port);
                 var min = component.DisplayMax > component.DisplayMin ? component.DisplayMin : port.Min;
                 var max = component.DisplayMax > component.DisplayMin ? component.DisplayMax : port.Max;
-                return new ValueScale(unit, component.DisplayMax > component.DisplayMin ? component.DisplayCurve : curve, min, max, port.Choices);
+                return new ValueScale(unit, component.DisplayMax > component.DisplayMin ? component.DisplayCurve : curve, min, max, port.Choices,
+                    Declared(target.ModuleTypeId, port.Id)?.Steps ?? 0);
             }
             return null;
         }
@@ -69,7 +73,7 @@ public static class ParamText
 
     public static string Format(ModuleInstance component, PortDescriptor desc, float value, ValueScale? scale = null)
     {
-        if (scale is not null && HoldsPosition(component)) value = ControlCurves.Map(value, scale.Min, scale.Max, scale.Curve);
+        if (scale is not null && HoldsPosition(component)) value = ControlCurves.Map(Snap(scale, value), scale.Min, scale.Max, scale.Curve);
         if ((scale?.Choices ?? desc.Choices) is { Length: > 0 } choices)
             return choices[Math.Clamp((int)MathF.Round(value - (scale?.Min ?? desc.Min)), 0, choices.Length - 1)];
         if (desc.Kind == PortKind.Switch) return value >= 0.5f ? "On" : "Off";
@@ -130,16 +134,20 @@ public static class ParamText
 
     /// <summary>A plain value as the input stores it: a control's position along the scale, else the value itself.</summary>
     private static float Stored(ModuleInstance? component, ValueScale? scale, float plain) =>
-        scale is not null && HoldsPosition(component) ? ControlCurves.Unmap(plain, scale.Min, scale.Max, scale.Curve) : plain;
+        scale is not null && HoldsPosition(component) ? Snap(scale, ControlCurves.Unmap(plain, scale.Min, scale.Max, scale.Curve)) : plain;
+
+    /// <summary>A position on the nearest of a stepped scale's steps.</summary>
+    private static float Snap(ValueScale scale, float position) =>
+        scale.Steps > 1 ? MathF.Round(Math.Clamp(position, 0, 1) * (scale.Steps - 1)) / (scale.Steps - 1) : position;
 
     /// <summary>The unit and law of a type's input: a built-in effect's control as declared, else by what the input is.</summary>
-    internal static (ValueUnit Unit, ControlCurve Curve) UnitOf(string typeId, PortDescriptor port)
-    {
-        foreach (var effect in BuiltInEffects.All.Concat(StockEffects.Declarations))
-            if (effect.PrimitiveTypeId == typeId && effect.Controls.FirstOrDefault(c => c.Port == port.Id) is { } control)
-                return (control.Unit, control.Curve);
-        return Guess(port.Id, port.Min, port.Max);
-    }
+    internal static (ValueUnit Unit, ControlCurve Curve) UnitOf(string typeId, PortDescriptor port) =>
+        Declared(typeId, port.Id) is { } control ? (control.Unit, control.Curve) : Guess(port.Id, port.Min, port.Max);
+
+    /// <summary>The built-in effect's control that sets this port of its primitive; null for any other input.</summary>
+    private static EffectControl? Declared(string typeId, string portId) =>
+        BuiltInEffects.All.Concat(StockEffects.Declarations).Where(e => e.PrimitiveTypeId == typeId)
+            .Select(e => e.Controls.FirstOrDefault(c => c.Port == portId)).FirstOrDefault(c => c is not null);
 
     private static (ValueUnit Unit, ControlCurve Curve) Guess(string id, float min, float max)
     {

@@ -58,8 +58,15 @@ public static partial class SongRepository
     /// <summary>Marks a change the edit history does not hold (settings, a conversion) as unsaved.</summary>
     public static void MarkSongDirty() => saveState.MarkDirty();
 
-    /// <summary>Lets the open song's unsaved changes go, as Discard says: nothing asks about them again.</summary>
-    public static void DiscardChanges() => saveState.MarkSaved(StampSave(), Song);
+    /// <summary>
+    /// Lets the open song's unsaved changes go, as Discard says: its edits since the last save are taken back,
+    /// and nothing asks about them again.
+    /// </summary>
+    public static void DiscardChanges()
+    {
+        saveState.Revert(CurrentHistory);
+        saveState.MarkSaved(StampSave(), Song);
+    }
 
     /// <summary>The edit history of <paramref name="song"/>, made the first time it is asked for.</summary>
     public static EditHistory GetOrCreateHistory(Song song)

@@ -56,12 +56,13 @@ public sealed class SongJobsFollowUpTests : IDisposable
     }
 
     [Fact]
-    public void DiscardOnCloseLeavesNothingToAskAboutAndClosingTheWelcomeThenBringsBackTheSequencer()
+    public void DiscardOnCloseLetsTheEditGoAndClosingTheWelcomeThenBringsBackTheSequencerWithoutIt()
     {
         SongRepository.DiscardChanges();
         studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Discarded" });
         studio.Frames(2);
-        SongRepository.MarkSongDirty();
+        int channels = SongRepository.Song.Channels.Count;
+        SongRepository.CurrentHistory.Do(new Selbevex.Core.AddChannelEdit(new Selbevex.Core.Channel { Name = "Dropped" }));
         UnsavedChangesModal.Guard(studio.Window, "close", () => studio.Game.MenuSaveProject(false), studio.Game.CloseSequencer);
         studio.Frames(2);
         static BasicButtonElement Labelled(Element root) => root is BasicButtonElement { Text: "Discard" } b ? b
@@ -74,5 +75,6 @@ public sealed class SongJobsFollowUpTests : IDisposable
 
         studio.Press("{\"keys\":[\"Escape\"]}", "key");
         studio.FramesUntil(() => StudioFixture.Find(studio.Window, "about") == null && studio.Game.LiveSequencer != null);
+        Assert.Equal(channels, SongRepository.Song.Channels.Count);
     }
 }

@@ -1213,7 +1213,7 @@ public class StackPanelView
             RegisterLive(spec, desc, v => slider.LiveValue = v);
             return;
         }
-        var knob = new KnobElement { DragRangePixels = 140, FaceColor = new Color(50, 50, 62) };
+        var knob = new KnobElement { DragRangePixels = 140, FaceColor = new Color(50, 50, 62), Steps = spec.Scale?.Steps ?? 0 };
         knob.PointerColor = laneTint ?? ControlAccent;
         knob.LiveColor = LiveAccent; // while live-driven
         if (laneTint != null) knob.RingColor = laneTint.Value;

@@ -62,6 +62,13 @@ public sealed class SongSaveState
         return !ReferenceEquals(edit, savedEdit) || CoalescesOf(edit) != savedEditCoalesces;
     }
 
+    /// <summary>Takes back the history's steps since the save, as far as the history holds them.</summary>
+    public void Revert(EditHistory? history)
+    {
+        while (history is not null && (!ReferenceEquals(history.NextUndo, savedEdit) || CoalescesOf(history.NextUndo) != savedEditCoalesces)
+            && history.Undo()) { }
+    }
+
     /// <summary>A value that changes whenever the dirty state could have changed.</summary>
     public object Marker(Song? song, EditHistory? history) =>
         (song, history?.NextUndo, history?.Revision ?? 0, outsideRevision, dirtyOutsideHistory);
