@@ -59,13 +59,14 @@ public static partial class SongRepository
     public static void MarkSongDirty() => saveState.MarkDirty();
 
     /// <summary>
-    /// Lets the open song's unsaved changes go, as Discard says: its edits since the last save are taken back,
-    /// and nothing asks about them again.
+    /// Lets the open song's unsaved changes go, as Discard says: the song goes back to its last save through the
+    /// history, and nothing asks about them again. When the history no longer holds the save, nothing is taken
+    /// back and the song stays unsaved.
     /// </summary>
     public static void DiscardChanges()
     {
-        saveState.Revert(CurrentHistory);
-        saveState.MarkSaved(StampSave(), Song);
+        if (saveState.Revert(CurrentHistory))
+            saveState.MarkSaved(StampSave(), Song);
     }
 
     /// <summary>The edit history of <paramref name="song"/>, made the first time it is asked for.</summary>

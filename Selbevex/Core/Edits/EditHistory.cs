@@ -62,6 +62,12 @@ public sealed class EditHistory(Song song)
     public bool CanUndo => undo.Count > 0;
     public bool CanRedo => redo.Count > 0;
 
+    /// <summary>Whether undoing reaches the state right after <paramref name="edit"/>; null, the song as it began, always is.</summary>
+    public bool CanUndoTo(IEdit? edit) => edit is null || undo.Exists(step => ReferenceEquals(step.Edit, edit));
+
+    /// <summary>Whether redoing reaches the state right after <paramref name="edit"/>.</summary>
+    public bool CanRedoTo(IEdit? edit) => redo.Exists(step => ReferenceEquals(step.Edit, edit));
+
     /// <summary>Counts every change the history makes to the song.</summary>
     public long Revision { get; private set; }
 

@@ -63,6 +63,41 @@ public sealed class SongJobsFollowUpTests : IDisposable
         studio.Frames(2);
         int channels = SongRepository.Song.Channels.Count;
         SongRepository.CurrentHistory.Do(new Selbevex.Core.AddChannelEdit(new Selbevex.Core.Channel { Name = "Dropped" }));
+        CloseAndDiscard();
+        Assert.False(SongRepository.IsSongDirty);
+        Assert.Null(studio.Game.LiveSequencer);
+
+        studio.Press("{\"keys\":[\"Escape\"]}", "key");
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "about") == null && studio.Game.LiveSequencer != null);
+        Assert.Equal(channels, SongRepository.Song.Channels.Count);
+    }
+
+    [Fact]
+    public void DiscardGoesBackToTheSaveThroughUndoOrRedoAndLeavesASaveTheHistoryLostUnsaved()
+    {
+        SongRepository.DiscardChanges();
+        studio.Game.NewFromTemplate(new SongTemplates.Template { Name = "Undone" });
+        studio.Frames(2);
+        var history = SongRepository.CurrentHistory;
+        history.Do(new Selbevex.Core.AddChannelEdit(new Selbevex.Core.Channel { Name = "One" }));
+        history.Do(new Selbevex.Core.AddChannelEdit(new Selbevex.Core.Channel { Name = "Two" }));
+        int saved = SongRepository.Song.Channels.Count;
+        Assert.True(studio.Await(SongRepository.SaveToFileAsync(Path.Combine(Directory.CreateTempSubdirectory("ralritor-undone-").FullName, "s.ezproj"))));
+
+        history.Undo();
+        CloseAndDiscard();
+        Assert.Equal((saved, false), (SongRepository.Song.Channels.Count, SongRepository.IsSongDirty));
+
+        history.Undo();
+        history.Do(new Selbevex.Core.AddChannelEdit(new Selbevex.Core.Channel { Name = "Three" }));
+        CloseAndDiscard();
+        Assert.Equal((saved, true), (SongRepository.Song.Channels.Count, SongRepository.IsSongDirty));
+        SongRepository.MarkSaved(SongRepository.StampSave(), null);
+    }
+
+    /// <summary>Asks to close the song as the sequencer's × does, and answers Discard.</summary>
+    private void CloseAndDiscard()
+    {
         UnsavedChangesModal.Guard(studio.Window, "close", () => studio.Game.MenuSaveProject(false), studio.Game.CloseSequencer);
         studio.Frames(2);
         static BasicButtonElement Labelled(Element root) => root is BasicButtonElement { Text: "Discard" } b ? b
@@ -70,11 +105,5 @@ public sealed class SongJobsFollowUpTests : IDisposable
         var discard = Labelled(StudioFixture.Find(studio.Window, "unsavedChanges"));
         discard.FindTrait<GustUI.Traits.OnMouseRelease>().Fire(new ClickEventArgs { Element = discard });
         studio.Frames(2);
-        Assert.False(SongRepository.IsSongDirty);
-        Assert.Null(studio.Game.LiveSequencer);
-
-        studio.Press("{\"keys\":[\"Escape\"]}", "key");
-        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "about") == null && studio.Game.LiveSequencer != null);
-        Assert.Equal(channels, SongRepository.Song.Channels.Count);
     }
 }

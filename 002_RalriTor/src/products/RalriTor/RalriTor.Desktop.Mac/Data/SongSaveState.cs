@@ -62,11 +62,22 @@ public sealed class SongSaveState
         return !ReferenceEquals(edit, savedEdit) || CoalescesOf(edit) != savedEditCoalesces;
     }
 
-    /// <summary>Takes back the history's steps since the save, as far as the history holds them.</summary>
-    public void Revert(EditHistory? history)
+    /// <summary>
+    /// Brings the song back to its last save, undoing or redoing through the history to the saved step;
+    /// false, with nothing taken back, when the history no longer holds the save's state.
+    /// </summary>
+    public bool Revert(EditHistory? history)
     {
-        while (history is not null && (!ReferenceEquals(history.NextUndo, savedEdit) || CoalescesOf(history.NextUndo) != savedEditCoalesces)
-            && history.Undo()) { }
+        if (history is null)
+            return true;
+        if (CoalescesOf(savedEdit) != savedEditCoalesces)
+            return false;
+
+        Func<bool>? step = history.CanUndoTo(savedEdit) ? history.Undo : history.CanRedoTo(savedEdit) ? history.Redo : null;
+
+        while (step is not null && !ReferenceEquals(history.NextUndo, savedEdit) && step()) { }
+
+        return ReferenceEquals(history.NextUndo, savedEdit);
     }
 
     /// <summary>A value that changes whenever the dirty state could have changed.</summary>
