@@ -220,6 +220,11 @@ public static class KiloheartsContainers
         List<ModuleInstance> heaps = KorbenModule.BandGains(device);
         for (int k = 0; k < filled.Count; k++)
         {
+            if (filled[k] >= lanes.Count || !lanes[filled[k]].Enabled)
+            {
+                continue;
+            }
+
             Lane lane = lanes[filled[k]];
             string where = $"band {filled[k] + 1}";
             KorbenModule.BandChainComponent(device, k)?.Chain.AddRange(ConvertLane(lane, bpm, conversion, where));

@@ -106,6 +106,14 @@ public class ReaperImportJobsTests
         var lane = result.Song.Channels.Single(c => c.Name == "FX").AutomationLanes.Single();
         Assert.Equal(chain[0].Components.Single(c => c.Name == "Cutoff").Id, lane.ModuleInstanceId);
         Assert.Equal([0f, 1f], lane.Points.Select(p => p.Value));
+
+        // A Multipass with no lanes is one pass-through band; one whose lanes are all off plays none of their effects.
+        var bare = KhsState(new Dictionary<string, object> { ["$type"] = "multipass" });
+        var off = KhsState(new Dictionary<string, object> { ["$type"] = "multipass", ["lanes"] = new object[] { new { enabled = "false", snapins = new { snapins = new[] { Snapin(new() { ["$type"] = "reverb" }) } } } } });
+        var song = Import(Project(Track("Bare", "<FXCHAIN\n" + Vst("VST3: kHs Multipass (Kilohearts)", bare) + ">\n") +
+            Track("Off", "<FXCHAIN\n" + Vst("VST3: kHs Multipass (Kilohearts)", off) + ">\n"))).Song;
+        Assert.Equal("Korben", song.Channels.Single(c => c.Name == "Bare").Chain.Single().Name);
+        Assert.Empty(KorbenModule.BandChainComponent(song.Channels.Single(c => c.Name == "Off").Chain.Single(), 0)!.Chain);
     }
 
     [Fact]
