@@ -170,11 +170,13 @@ public static class ReaperInstrumentKnowledge
         // ==== Pianos and keys. ====================================================
         new(["Pianoteq", "Ivory", "NeoPiano", "Keyscape Piano", "Noire", "The Grandeur",
             "Una Corda", "Addictive Keys", "Piano V", "Grand", "Alicia's Keys", "Maverick",
-            "Upright", "Piano"],
+            "Upright"],
             InstrumentRole.Piano, BankManager, Decisive: true, "a piano"),
         new(["Lounge Lizard", "Mark I", "Stage-73", "Stage 73", "Scarbee", "Wurli",
             "Rhodes", "Keyscape", "Electric Piano", "mda ePiano", "Clavinet", "Clav V"],
             InstrumentRole.Keys, Rhodine, Decisive: true, "an electric piano"),
+        new(["Piano"],
+            InstrumentRole.Piano, BankManager, Decisive: true, "a piano"),
         new(["B-3", "B3", "Organ", "VB3", "Blue3", "Vox Continental", "Farfisa", "Hammond"],
             InstrumentRole.Organ, BankManager, Decisive: true, "an organ"),
 
