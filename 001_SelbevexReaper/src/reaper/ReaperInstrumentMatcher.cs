@@ -378,7 +378,7 @@ public static class ReaperInstrumentMatcher
     public static InstrumentMatch? Match(
         InstalledInstruments installed, ReaperPluginPatch patch, string trackName,
         NoteProfile notes,
-        Func<InstalledInstrument, Selbevex.Core.Preset, bool>? playable = null)
+        Func<InstalledInstrument, Selbevex.Core.Preset?, bool>? playable = null)
     {
         ArgumentNullException.ThrowIfNull(installed);
         ArgumentNullException.ThrowIfNull(patch);
