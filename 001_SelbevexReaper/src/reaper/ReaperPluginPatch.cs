@@ -172,7 +172,8 @@ public sealed class ReaperPluginPatch
                     return;
                 nodes.Add(node);
             }
-            folder = FolderOf(string.Join("/", nodes));
+            // The nodes are folders only; FolderOf takes its last part as a file name, so one stands in for it.
+            folder = FolderOf(string.Join("/", nodes) + "/_");
             break;
         }
     }
