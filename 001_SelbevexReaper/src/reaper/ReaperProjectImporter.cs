@@ -319,7 +319,7 @@ public static class ReaperProjectImporter
                     Note(result, channel.Name, $"\"{block.ShortName}\" was left for a plug-in host, which this app does not have here.");
                     continue;
                 }
-                var before = instruments.Count + effects.Count;
+                int instrumentsBefore = instruments.Count, effectsBefore = effects.Count;
                 try
                 {
                     if (block.IsInstrument || ReaperInstruments.Converts(block)) Instrument(channel, node, block, instruments);
@@ -333,7 +333,7 @@ public static class ReaperProjectImporter
                     Note(result, channel.Name, $"Dropped \"{block.ShortName}\": its saved state could not be read ({ex.Message}).");
                 }
                 if (bypassed)
-                    foreach (var device in instruments.Concat(effects).Skip(before))
+                    foreach (var device in instruments.Skip(instrumentsBefore).Concat(effects.Skip(effectsBefore)))
                         device.BypassReason = "bypassed";
             }
             channel.Chain.InsertRange(0, instruments);

@@ -150,6 +150,12 @@ public class ReaperImportJobsTests
         Assert.Equal("Gain", chain[1].Name); // Phase Plant's output gain of 0.5 is 6 dB over its default
         Assert.Contains(result.Notes, n => n.Text.StartsWith("Replaced Phase Plant with Bifrost, converting \"Glass\""));
         Assert.Contains(result.Notes, n => !n.Lost && n.Text.Contains("plays the patch's own wavetable (2 frames)"));
+
+        // A bypassed Phase Plant after an effect is what stays silent, not the effect before it.
+        var filter = KhsState(new Dictionary<string, string> { ["$type"] = "filter" });
+        var pad = Import(Project(Track("Pad", "<FXCHAIN\n  BYPASS 0 0 0\n" + Vst("VST3: kHs Filter (Kilohearts)", filter) +
+            "  BYPASS 1 0 0\n" + Vst("VST3i: Phase Plant (Kilohearts)", state) + ">\n"))).Song.Channels.Single(c => c.Name == "Pad").Chain;
+        Assert.Equal(("bypassed", null), (pad[0].BypassReason, pad.Single(d => d.Name == "Filter").BypassReason));
     }
 
     [Fact]
