@@ -136,6 +136,12 @@ public sealed class InstalledLoopPacks
                 if (File.Exists(file))
                     index = JsonSerializer.Deserialize<List<InstalledLoopPack>>(File.ReadAllText(file)) ?? index;
             }
+            catch (Exception ex) when (ex is not JsonException)
+            {
+                Console.WriteLine("[loop-packs] the index did not read: " + ex.Message);
+                index = null;
+                return new List<InstalledLoopPack>();
+            }
             catch (Exception ex)
             {
                 Console.WriteLine("[loop-packs] the index did not read: " + ex.Message);
@@ -149,7 +155,8 @@ public sealed class InstalledLoopPacks
         Directory.CreateDirectory(folder);
         string file = Path.Combine(folder, IndexFile);
         string temp = file + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(Index));
+        if (index == null) throw new IOException("The loop pack index did not read, so it was not written.");
+        File.WriteAllText(temp, JsonSerializer.Serialize(index));
         File.Move(temp, file, overwrite: true);
     }
 }

@@ -135,6 +135,16 @@ public sealed class PresetsAndPacksTests
 
         var rendered = SongRender.ToPcmAsync(song).GetAwaiter().GetResult();
         Assert.Contains(rendered.Left.Take(4000), s => Math.Abs((int)s) > 1000);
+
+        // An installed-pack index that does not read is not written over by the next install.
+        var folder = Directory.CreateTempSubdirectory("loop-packs-").FullName;
+        byte[] PackFile() { using var file = new MemoryStream(); LoopPackFile.Write(file, pack); return file.ToArray(); }
+        var first = new InstalledLoopPacks(folder).Install("kit.ezlp", PackFile(), null);
+        pack.Manifest.Id = Guid.NewGuid();
+        var packs = new InstalledLoopPacks(folder);
+        using (new FileStream(Path.Combine(folder, "index.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => packs.Install("kit2.ezlp", PackFile(), null));
+        Assert.NotNull(new InstalledLoopPacks(folder).Find(first.Id));
     }
 
     [Fact]
