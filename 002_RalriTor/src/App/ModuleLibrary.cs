@@ -180,9 +180,16 @@ public static class ModuleLibrary
                 string? index = BrowserStore.Get(IndexKey);
                 foreach (var id in string.IsNullOrEmpty(index) ? [] : JsonSerializer.Deserialize<List<Guid>>(index) ?? [])
                 {
-                    string? json = BrowserStore.Get(EntryPrefix + id);
-                    if (!string.IsNullOrEmpty(json) && JsonSerializer.Deserialize<ModuleDefinition>(json, Json) is { } definition)
-                        library.Add(definition);
+                    try
+                    {
+                        string? json = BrowserStore.Get(EntryPrefix + id);
+                        if (!string.IsNullOrEmpty(json) && JsonSerializer.Deserialize<ModuleDefinition>(json, Json) is { } definition)
+                            library.Add(definition);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine($"[modules] library entry {id} read failed: " + ex.Message);
+                    }
                 }
             }
             catch (Exception ex)
