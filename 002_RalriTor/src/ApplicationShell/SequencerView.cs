@@ -226,8 +226,10 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         // from the pool; customTotal is their combined pixel count.
         int countOfType = 0;
         float customTotal = 0f;
+        RebuildRowTreeCache();
         for (int i = 0; i < model.ChannelCount; i++)
         {
+            if (RowIsHidden(i)) continue;
             var c = ChannelAt(i);
             System.Guid id = c?.Id ?? System.Guid.Empty;
             if (id != System.Guid.Empty && ChannelRowHeights.TryGetValue(id, out int custom))
