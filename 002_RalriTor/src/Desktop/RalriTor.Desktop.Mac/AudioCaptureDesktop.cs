@@ -121,7 +121,7 @@ internal static class AudioCaptureDesktop
             alDevice = openAl;
             openAl = null;
         }
-        thread?.Join(500); // never block the UI thread indefinitely on device teardown
+        if (thread != Thread.CurrentThread) thread?.Join(500); // never block the UI thread indefinitely on device teardown
         if (device is not null)
         {
             try { device.Stop(); } catch (Exception) { }
@@ -146,7 +146,12 @@ internal static class AudioCaptureDesktop
         while (running)
         {
             try { Pump(); }
-            catch (Exception e) { lastError = e.Message; break; }
+            catch (Exception e)
+            {
+                lock (sync) lastError = e.Message;
+                if (Volatile.Read(ref pollThread) == Thread.CurrentThread) Stop();
+                break;
+            }
             Thread.Sleep(PollIntervalMs);
         }
     }
