@@ -228,9 +228,11 @@ public sealed class BounceWorker : IDisposable
         aside.BankStretchSynchronous = true;
         aside.SampleClipCacheSynchronous = true;
 
-        foreach (var kv in loopPcm) aside.SetLoopPcm(kv.Key, kv.Value.L, kv.Value.R);
-
-        lock (rendererLock) renderer = aside;
+        lock (rendererLock)
+        {
+            foreach (var kv in loopPcm) aside.SetLoopPcm(kv.Key, kv.Value.L, kv.Value.R);
+            renderer = aside;
+        }
         RendererBuilds++;
 
         if (barFrames != 0 && aside.BarFrames != barFrames) Invalidate(0);
