@@ -131,6 +131,13 @@ namespace RalriTor
             if (!(comp.DisplayMax > comp.DisplayMin)) return value;
             return ControlCurves.Map(Math.Clamp(value, 0f, 1f), comp.DisplayMin, comp.DisplayMax, comp.DisplayCurve);
         }
+        private static float ReadShown(ModuleInstance comp, UiTarget t, float fallback)
+        {
+            float value;
+            if (comp == null || t == null || !comp.Params.TryGetValue(t.ParamId, out value)) return fallback;
+            if (!(comp.DisplayMax > comp.DisplayMin)) return value;
+            return ControlCurves.Map(Math.Clamp(value, 0f, 1f), comp.DisplayMin, comp.DisplayMax, comp.DisplayCurve);
+        }
         private static float ReadTargetOr(ChainDevice device, UiElementSpec spec, string role, float fallback)
         {
             if (device == null) return fallback;
@@ -172,10 +179,10 @@ namespace RalriTor
                 pad.YLabel = yComp == null ? "Y" : yTarget.ParamId + " " + Lettered(yDesc?.Name ?? yTarget.ParamId);
                 if (xComp != null && xDesc != null)
                     pad.X = TargetMath.Normalize(
-                        ReadTargetShown(device, spec, "x", ModuleUiSurface.Midpoint(xDesc)), xDesc, null);
+                        ReadShown(xComp, xTarget, ModuleUiSurface.Midpoint(xDesc)), xDesc, null);
                 if (yComp != null && yDesc != null)
                     pad.Y = TargetMath.Normalize(
-                        ReadTargetShown(device, spec, "y", ModuleUiSurface.Midpoint(yDesc)), yDesc, null);
+                        ReadShown(yComp, yTarget, ModuleUiSurface.Midpoint(yDesc)), yDesc, null);
                 pad.HandleShape = device == null ? null : HeightMapResolver.ResolveCurve(device, spec);
                 pad.Quantize = spec.Snap;
             };
