@@ -400,7 +400,11 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         int row = target.HoverRow;
         int indent = target.Depth * 8;
         int width = Math.Max(8, GutterWidth - indent);
-        int lineY = target.AsChild || target.SiblingIndex > SiblingRowIndexOf(row)
+        int hoverIndex = SiblingRowIndexOf(row);
+        var draggedChannel = ChannelAt(draggedRow);
+        if (draggedChannel is not null && draggedChannel.ParentId == target.ParentId && SiblingIndexOf(draggedChannel) < hoverIndex)
+            hoverIndex--;
+        int lineY = target.AsChild || target.SiblingIndex > hoverIndex
             ? rowTop[row] + RowHeightOf(row)
             : rowTop[row];
         rowDropIndicator.ElementTrait<PositionTrait>().Set(new TVVector(indent, Math.Max(0f, lineY - panY - 1f)));
