@@ -392,7 +392,7 @@ public partial class ModuleEditorView : IViewMenuContext
             label.AddTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ => OpenRenamePortDialog(custom)));
             TooltipElement.Attach(label,
                 "Custom port \"" + desc.Name + "\" (click to rename)");
-            FilledRectangleElement remove = new FilledRectangleElement(0, (int)rowY + 2, 12, 12,
+            FilledRectangleElement remove = new FilledRectangleElement(0, (int)rowY + 2, S(12), S(12),
                 new TVFillSolidColor(new Color(70, 44, 48)), 1, () => NodeBorder);
             remove.ElementName = (isInputBank ? "bank-in-x-" : "bank-out-x-") + desc.Id;
             TextElement glyph = MakeText("x", fontSmall,
@@ -400,7 +400,7 @@ public partial class ModuleEditorView : IViewMenuContext
             glyph.ElementTrait<PositionTrait>().Set(new(0, -2));
             glyph.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = GustUI.TraitValues.HorizontalAlignment.Center });
             remove.AddChild(glyph, "x");
-            remove.ElementTrait<PositionTrait>().Set(new(S(isInputBank ? 98 : 4), rowY + S(2)));
+            remove.ElementTrait<PositionTrait>().Set(new(S(isInputBank ? 84 : 98), rowY + S(2)));
             remove.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ =>
             {
                 GraphEdit(new RemoveCustomPortEdit(channel.Id, device.Id, custom.Id));
