@@ -1454,9 +1454,14 @@ public class PatternExplorerPanel
     private void WireStripScroll(int columnCount, float width, float tileWidth = 200)
     {
         float contentWidth = 8 + columnCount * (tileWidth + 8);
+        float maxScroll = MathF.Max(0, contentWidth - width);
+        if (stripScroll > maxScroll)
+        {
+            stripScroll = maxScroll;
+            lastSignature = ""; // rebuild next frame at the clamped offset
+        }
         body!.AddTrait<OnScrollWheelChanged>().Set(new TVEvent<ScrollEventArgs>(args =>
         {
-            float maxScroll = MathF.Max(0, contentWidth - width);
             stripScroll = Math.Clamp(stripScroll - args.ScrollWheelDelta / 120f * 90f, 0, maxScroll);
             lastSignature = ""; // rebuild next frame at the new offset
         }));
