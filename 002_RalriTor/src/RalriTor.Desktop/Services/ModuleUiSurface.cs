@@ -257,6 +257,8 @@ namespace RalriTor
                     bool synced = !LfoParams.IsSynced(lfo);
                     if (legacySync != null) legacySync.Scalar = synced ? 1 : 0;
                     float hz = LfoParams.ResolveRateHz(lfo);
+                    tick.Scalar = synced ? LfoParams.NearestSyncedTick(hz) : 0;
+                    WriteParam?.Invoke(spec.ComponentSlot, "tick", tick.Scalar);
                     if (legacyDivision != null) {
                         legacyDivision.Scalar = Math.Abs(hz - LfoParams.QuarterNoteHz) < 0.0005f ? 1 : 0;
                         rate.Scalar = hz;
@@ -276,8 +278,12 @@ namespace RalriTor
                             LfoParams.IsSynced(lfo) ? 1f : 0f);
                         WriteParam?.Invoke(spec.ComponentSlot, "rate", v);
                     };
+                    Action<float> setTick = v => {
+                        tick.Scalar = v;
+                        WriteParam?.Invoke(spec.ComponentSlot, "tick", v);
+                    };
                     return LfoParams.IsSynced(lfo)
-                        ? (rate.Scalar, 0.2f, LfoParams.TickMin, (float)LfoParams.TickMax, set)
+                        ? (Math.Max(LfoParams.TickMin, tick.Scalar), 0.2f, LfoParams.TickMin, (float)LfoParams.TickMax, setTick)
                         : (LfoParams.RateHz(lfo), 0.01f * LfoParams.RateHzMin,
                            LfoParams.RateHzMin, LfoParams.RateHzMax, set);
                     },
