@@ -274,7 +274,11 @@ namespace RalriTor
                     + string.Join("/", pack.Manifest.Formats), new TVColor(() => RowTextDim), 300);
                 meta.ElementTrait<PositionTrait>().Set(new TVVector(textX, 25f));
                 row.AddChild(meta, "meta");
-                row.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ => { shownPack = pack; Refill(); }));
+                row.ElementTrait<OnMouseRelease>().Set(new TVEvent<ClickEventArgs>(_ =>
+                {
+                    if (shownPack != pack) { itemScroll = 0; itemScrollbar!.ScrollPosition = 0; }
+                    shownPack = pack; Refill();
+                }));
                 TooltipElement.Attach(row, string.IsNullOrWhiteSpace(pack.Manifest.Author) ? pack.Manifest.Name : pack.Manifest.Name + " · " + pack.Manifest.Author);
                 packViewport!.AddChild(row, "pack-" + pack.Manifest.Id);
                 packRows.Add(row);
