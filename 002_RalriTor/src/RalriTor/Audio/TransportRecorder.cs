@@ -112,6 +112,11 @@ public static class TransportRecorder
         // Audio input is opened before the transport. Losing it is not fatal while a MIDI input
         // exists; only when there is no MIDI input either is there nothing to record into.
         audioOpen = await OpenInputAsync().ConfigureAwait(true);
+        if (State != RecorderState.Opening)
+        {
+            if (audioOpen) AudioCapture.Stop();
+            return false;
+        }
         if (!audioOpen)
         {
             if (MidiInput.Devices.Count == 0)
@@ -189,6 +194,7 @@ public static class TransportRecorder
         if (State != RecorderState.Idle || SongAudioBridge.IsPlaying || !SongAudioBridge.HasSong) return false;
         SetState(RecorderState.Opening);
         if (!await OpenInputAsync().ConfigureAwait(true)) { SetState(RecorderState.Idle); return false; }
+        if (State != RecorderState.Opening) { AudioCapture.Stop(); return false; }
         audioOpen = true;
         takes = new TakeRecorder((double)SongAudioBridge.EngineRate / inputRate) { MinStreamFrame = 0.0 };
         punchInSeconds = double.NaN;
