@@ -240,7 +240,9 @@ public partial class ModuleEditorView : IViewMenuContext
                 if (selfEdit || syncingControl) return;
                 // The value is mapped BEFORE the edit is made, so the command names it.
                 float mapped = ParamText.FromNormalized(module, desc, normalized);
+                selfEdit = true; // the knob stays while it is dragged; the drag's end rebuilds the node
                 GraphEdit(new ParamEditEdit(channel.Id, module.Id, desc.Id, module.GetCurrent(desc.Id), mapped));
+                selfEdit = false;
             };
             knob.OnDragCompleted = normalized =>
             {
