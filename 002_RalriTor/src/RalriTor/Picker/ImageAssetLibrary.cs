@@ -28,6 +28,9 @@ namespace RalriTor.Data
 
         static List<ImageAsset> cache;
 
+        /// <summary>Set when the stored index could not be read, so it is never overwritten with a partial list.</summary>
+        static bool indexUnreadable;
+
         static ImageAssetLibrary()
         {
             // When the package seeds change, their textures and any failed decodes are dropped.
@@ -59,7 +62,7 @@ namespace RalriTor.Data
                 }
                 Console.WriteLine($"[images] library loaded: {cache.Count} asset(s)");
             }
-            catch (Exception ex) { Console.WriteLine($"[images] library read failed: {ex.Message}"); }
+            catch (Exception ex) { indexUnreadable = true; Console.WriteLine($"[images] library read failed: {ex.Message}"); }
 
             return cache;
         }
@@ -153,7 +156,7 @@ namespace RalriTor.Data
                     index.Add(new IndexEntry { Id = a.Id, Name = a.Name });
                     BrowserStore.Set(EntryPrefix + a.Id, a.Data);
                 }
-                BrowserStore.Set(IndexKey, JsonSerializer.Serialize(index));
+                if (!indexUnreadable) BrowserStore.Set(IndexKey, JsonSerializer.Serialize(index));
             }
             catch (Exception ex) { Console.WriteLine($"[images] library write failed: {ex.Message}"); }
         }
