@@ -66,7 +66,7 @@ public static partial class ControlCommandExecutor
             && moveStopwatch.Elapsed.TotalSeconds < moveSeconds;
         if (gestureStep == 0 || holdingAfterMove)
         {
-            input.SetSyntheticMouseState(new MouseState(gestureX, gestureY, wheel, held, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            input.SetSyntheticMouseState(new MouseState(gestureX, gestureY, wheel, held, input.CurrentMouseState.MiddleButton, input.CurrentMouseState.RightButton, ButtonState.Released, ButtonState.Released));
             gestureStep++;
             return;
         }
