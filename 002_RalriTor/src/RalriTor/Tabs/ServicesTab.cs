@@ -410,7 +410,7 @@ internal static class ServicesTab
 
                 field.OnTextChanged = text =>
                 {
-                    if (masked) masked = false;      // first keystroke replaced the dots
+                    if (masked) { masked = false; text = text.Replace("•", ""); field.Text = text; }      // first keystroke drops the dots
                     WriteSetting(service, setting, text);
                 };
                 field.OnSubmit = submitted => ServiceHost.ReconnectLater(service.Id);
@@ -539,7 +539,8 @@ internal static class ServicesTab
 
         try
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            if (BrowserOpenUrl is not null) BrowserOpenUrl(url);
+            else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
