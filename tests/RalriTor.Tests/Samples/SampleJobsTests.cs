@@ -147,6 +147,9 @@ public sealed class SampleJobsTests : IDisposable
             for (var i = 0; i < 19845; i++)
                 loop[n * 22050 + i] = (short)(12000 * Math.Sin(2 * Math.PI * hz[n] * i / 44100) * Math.Min(1, Math.Min(i, 19845 - i) / 220.0));
         OpenLoop("melody", loop);
+        // Zoomed in to the sample's last frames, the editor still draws its overview strip.
+        Assert.NotNull(studio.Game.ClipEditorForControl("view", "", System.Text.Json.JsonDocument.Parse("{\"start\":88168,\"end\":88200}").RootElement, out _));
+        studio.Frames(2);
 
         Editor("melody");
         var melody = EditorWhen("melody", "detected");

@@ -196,7 +196,7 @@ public sealed class SampleOverviewStrip : Element
     private void DrawWindow(DrawManager manager, Theme theme, Microsoft.Xna.Framework.Vector2 pos, int left, int top, int width, int height)
     {
         var (x0, x1) = WindowX();
-        var winLeft = (int)Math.Clamp(Math.Floor(x0), 0, width - 1);
+        var winLeft = (int)Math.Clamp(Math.Floor(x0), 0, width - 2);
         var winRight = (int)Math.Clamp(Math.Ceiling(x1), winLeft + 2, width);
 
         var mouse = StaticResources.InputManager.CurrentMouseState;
