@@ -119,7 +119,9 @@ public sealed partial class SampleClipEditorPanel
             {
                 int index = (int)Long("index", -1);
                 long frame = Math.Clamp(Long("frame", 0), 0, wave.Frames);
-                ChangeCues("move cue", cues => { cues.RemoveAt(index); cues.Add(new SampleCue(frame, null)); });
+                if (index < 0 || index >= (Resolve(model.Song)?.Item2.Sample.Cues?.Count ?? 0))
+                { result = "no cue at that index"; goto case "state"; }
+                ChangeCues("move cue", cues => { var name = cues[index].Name; cues.RemoveAt(index); cues.Add(new SampleCue(frame, name)); });
                 goto case "state";
             }
             case "start_at_cue": StartClipAtCue((int)Long("index", 0)); goto case "state";
