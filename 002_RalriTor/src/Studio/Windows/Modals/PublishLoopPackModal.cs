@@ -178,6 +178,7 @@ namespace RalriTor
 
             refresh();
             Close();
+            liveDemoLine = demoLine; liveSource = source; liveClear = clear;
             live = new ModalWindowElement("Loop pack", left, new List<BasicButtonElement> { publish, export, close }, null, new TVVector(BodyWidth + 40f, leftColumnBottom + 96f), true, false, true, null, false, true) {
                 OnCloseRequested = () => { Apply(source, name, description, price); Close(); }
             };
