@@ -1125,6 +1125,7 @@ namespace RalriTor
         {
             importTarget = target;
             importPending = true;
+            themeImportPending = false;
             FilePicker.Open("image/*");
             StatusBar.ShowTransient("Pick a PNG or JPG (or drop one on the window)");
         }
