@@ -532,10 +532,12 @@ namespace RalriTor
             if (song is null || device?.Ref is null)
                 return;
 
+            var previous = device.Ref;
             device.Ref = device.Ref with { Version = version, PinPolicy = ModulePinPolicy.None };
             string? refusal;
             if (!Data.InstalledModules.Current.TryMaterialize(device, out refusal))
             {
+                device.Ref = previous;
                 SetStatus(status, refusal ?? "Could not upgrade.", BadText);
                 return;
             }
