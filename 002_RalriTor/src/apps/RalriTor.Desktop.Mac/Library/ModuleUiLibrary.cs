@@ -36,7 +36,15 @@ public static class ModuleUiLibrary
             foreach (var entry in entries)
             {
                 var json = BrowserStore.Get(EntryPrefix + entry.Id);
-                if (!string.IsNullOrEmpty(json)) cache.Add(SongSerializer.DeserializeUiLayout(json));
+                if (string.IsNullOrEmpty(json)) continue;
+                try
+                {
+                    cache.Add(SongSerializer.DeserializeUiLayout(json));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[module-ui] layout {entry.Id} read failed: {ex.Message}");
+                }
             }
             Console.WriteLine($"[module-ui] library loaded: {cache.Count} saved layout(s)");
         }
