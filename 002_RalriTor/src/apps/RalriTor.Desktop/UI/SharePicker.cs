@@ -251,9 +251,10 @@ internal static class SharePicker
         // The rendered file only exists for a target that wants one. A target that does not offer
         // the chosen format falls back to its own first.
         byte[] audio = null;
+        AudioFormat format = FormatFor(target);
         if (target.NeedsRenderedAudio)
         {
-            audio = await RenderAsync(song, FormatFor(target), status).ConfigureAwait(true);
+            audio = await RenderAsync(song, format, status).ConfigureAwait(true);
             if (audio is null) return;   // RenderAsync has already said why
         }
 
@@ -265,7 +266,7 @@ internal static class SharePicker
             Author = song.Author,
             Project = project,
             RenderedAudio = audio,
-            Format = FormatFor(target),
+            Format = format,
             // Whoever shares it has to send the song's credits with it; the destination publishes them.
             Attributions = SongCredits.Attributions(song)
         };
@@ -282,7 +283,7 @@ internal static class SharePicker
 
         if (result.Success)
             RalriTor.Data.UsageTelemetry.Feature("song.share", ("target", service.Id),
-                ("audio", target.NeedsRenderedAudio ? FormatFor(target).ToString() : "none"));
+                ("audio", target.NeedsRenderedAudio ? format.ToString() : "none"));
         SetStatus(status, result.Message, result.Success ? GoodText : BadText);
         StatusBar.ShowTransient(result.Message);
         if (result.Success && !string.IsNullOrEmpty(result.Url))
