@@ -49,10 +49,17 @@ public static class PresetLibrary
 
 			foreach (IndexEntry item in JsonSerializer.Deserialize<List<IndexEntry>>(index) ?? [])
 			{
-				string? json = BrowserStore.Get(EntryPrefix + item.Id);
-				if (!string.IsNullOrEmpty(json))
+				try
 				{
-					cache.Add(SongSerializer.DeserializePreset(json));
+					string? json = BrowserStore.Get(EntryPrefix + item.Id);
+					if (!string.IsNullOrEmpty(json))
+					{
+						cache.Add(SongSerializer.DeserializePreset(json));
+					}
+				}
+				catch (Exception e)
+				{
+					Console.WriteLine($"[presets] preset {item.Id} read failed: " + e.Message);
 				}
 			}
 
