@@ -48,7 +48,17 @@ public class GlowCurveElement : Element
     public bool FadeFillAcrossElement { get; set; } = true;
 
     /// <summary>The height, in the element's pixels, the fill runs down to; null for the bottom edge.</summary>
-    public float? Baseline { get; set; }
+    public float? Baseline
+    {
+        get => baseline;
+        set
+        {
+            baseline = value;
+            dirty = true;
+        }
+    }
+
+    private float? baseline;
 
     /// <summary>A dot drawn at this point (the element's pixels); null for none.</summary>
     public Vector2? LiveMarker { get; set; }
