@@ -102,7 +102,7 @@ public class TextFieldElement : Element
     {
         float height = GetSize().Y;
         var baseFont = Font ?? StaticResources.Theme.UiFontSecondary;
-        Font = new TVFont { Family = baseFont.Family, Size = Math.Clamp(MathF.Round(height * 0.5f), 10f, baseFont.Size), Border = 0 };
+        Font = new TVFont { Family = baseFont.Family, Size = Math.Clamp(MathF.Round(height * 0.5f), Math.Min(10f, baseFont.Size), baseFont.Size), Border = 0 };
     }
 
     internal void FocusChanged(bool focused)
