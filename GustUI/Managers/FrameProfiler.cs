@@ -40,7 +40,7 @@ public static class FrameProfiler
 
     internal static void DrawBegan()
     {
-        if (!Enabled) return;
+        if (!Enabled) { lastFrameStart = -1; return; }
         double now = clock.Elapsed.TotalMilliseconds;
         if (lastFrameStart >= 0)
         {
