@@ -99,7 +99,7 @@ public static class FlacEncoder
         frame.Write(0, 1);                       // fixed block size
         var sizeCode = size == BlockSize ? 12 : 7;
         frame.Write((ulong)sizeCode, 4);
-        var rateCode = rate switch { 44100 => 9, 48000 => 10, 96000 => 11, 22050 => 7, 32000 => 8, 88200 => 1, 176400 => 2, 192000 => 3, 8000 => 4, 16000 => 5, 24000 => 6, _ => 0 };
+        var rateCode = rate switch { 44100 => 9, 48000 => 10, 96000 => 11, 22050 => 6, 32000 => 8, 88200 => 1, 176400 => 2, 192000 => 3, 8000 => 4, 16000 => 5, 24000 => 7, _ => 0 };
         frame.Write((ulong)rateCode, 4);
         frame.Write(useMidSide ? 10UL : 1UL, 4);
         frame.Write(4, 3);                       // 16 bits a sample
