@@ -17,7 +17,7 @@ internal sealed class FilterKernel : Kernel
         var cutoff = P("cutoff");
         var q = P("resonance");
         var gain = P("gain");
-        var stages = Math.Clamp(Choice("slope") + 1, 1, 4);
+        var stages = type >= 4 ? 1 : Math.Clamp(Choice("slope") + 1, 1, 4);
         var mod = Mod("cutoff.mod");
         if (mod is not null) cutoff *= MathF.Pow(2, mod[0] * 5);
         if (set != (type, cutoff, q, gain, stages))
@@ -783,7 +783,7 @@ internal sealed class RingModKernel : Kernel
 
     private static float Carrier(double c, float bias, float rectify)
     {
-        var x = rectify > 0 ? c * (1 - rectify) + Math.Abs(c) * rectify : c * (1 + rectify) - Math.Abs(c) * rectify;
+        var x = rectify > 0 ? c * (1 - rectify) + Math.Abs(c) * rectify : c * (1 + rectify) + Math.Abs(c) * rectify;
         return (float)(x * (1 - bias) + bias);
     }
 }
