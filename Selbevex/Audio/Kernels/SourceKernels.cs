@@ -73,15 +73,16 @@ internal sealed class OscillatorKernel : Kernel
     {
         if (WavetableDesign.Read(Instance) is not { } recipe) return null;
         var key = WavetableGenerator.Key(recipe);
-        if (table is null || designedKey != key)
+        if (designedTable is null || designedKey != key)
         {
             designedKey = key;
-            table = WavetableGenerator.Generate(recipe);
+            designedTable = WavetableGenerator.Generate(recipe);
         }
-        return table;
+        return designedTable;
     }
 
     private string? designedKey;
+    private float[][]? designedTable;
 
     private static float Lookup(float[][] frames, float position, double phase)
     {
