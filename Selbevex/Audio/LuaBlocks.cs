@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text;
 using MoonSharp.Interpreter;
 using Selbevex.Audio.Kernels;
 using Selbevex.Core;
@@ -28,6 +29,8 @@ public sealed class LuaBlockRuntime : IDisposable
     private readonly Table context;
     private readonly int sampleRate;
     private int frames;
+    private byte[]? fileSource;
+    private string fileText = "";
 
     static LuaBlockRuntime() => UserData.RegisterType<LuaBuffer>();
 
@@ -94,6 +97,8 @@ public sealed class LuaBlockRuntime : IDisposable
                 context["bpm"] = bpm;
                 context["fileFormat"] = fileFormat ?? "";
                 context["fileBytes"] = file?.Length ?? 0;
+                if (!ReferenceEquals(file, fileSource)) { fileSource = file; fileText = file is null ? "" : Encoding.Latin1.GetString(file); }
+                context["fileData"] = fileText;
                 var controls = new Table(script);
                 context["controlOutputs"] = controls;
                 script.Call(process, context);
