@@ -153,9 +153,9 @@ public static class KorbenModule
     public static void ApplyPreset(ChainDevice device, KorbenPreset preset, Func<string, ChainDevice?> resolveStock)
     {
         if (device.Components.FirstOrDefault(c => c.ModuleTypeId == "fx.crossover") is { } crossover)
-            for (var i = 0; i < 4; i++)
+            for (var i = 0; i < Bands; i++)
             {
-                crossover.Params[$"split{i + 1}"] = i < preset.Splits.Count ? preset.Splits[i] : DefaultSplits()[i];
+                if (i < 4) crossover.Params[$"split{i + 1}"] = i < preset.Splits.Count ? preset.Splits[i] : DefaultSplits()[i];
                 crossover.Params[$"band{i + 1}"] = 1;
             }
         for (var band = 0; band <= Bands; band++)
