@@ -334,7 +334,7 @@ public sealed class SampleClipCache
             (Func<LapKey, (float[] L, float[] R, int Rate)?> Source, int Rate) job;
             lock (gate)
             {
-                if (queued.Count == 0) return;
+                if (queued.Count == 0) { worker = null; return; }
                 (key, job) = queued.First();
             }
             try { Build(key, job.Source, job.Rate, CancellationToken.None); }
