@@ -112,7 +112,7 @@ public static class ParamText
         switch (suffix)
         {
             case "khz": number *= 1000; break;
-            case "ms": number /= 1000; break;
+            case "ms": if (unit != ValueUnit.Milliseconds) number /= 1000; break;
             case "%": number /= 100; break;
             default:
                 if (suffix is null && unit == ValueUnit.Percent) number /= 100;
