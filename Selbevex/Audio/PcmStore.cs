@@ -204,18 +204,21 @@ public static class PcmPrefetcher
                 todo = wanted.Select(w => (w.Key, w.Value.Block)).ToList();
             }
             var asked = 0;
+            long passBytes = 0;
             foreach (var (clip, block) in todo)
             {
                 for (var b = block + 1; b <= block + 2 && b < clip.BlockCount; b++)
                 {
                     asked++;
                     if (DecodedBlockCache.Contains(clip, b)) continue;
-                    if (DecodedBlockCache.Full)
+                    if (DecodedBlockCache.Full && passBytes >= DecodedBlockCache.BudgetBytes * 9 / 10)
                     {
                         Interlocked.Increment(ref AudioMemoryCompression.Stats.budgetLimitedPasses);
                         goto done;
                     }
-                    DecodedBlockCache.Put(clip, b, clip.Decode(b));
+                    var decoded = clip.Decode(b);
+                    DecodedBlockCache.Put(clip, b, decoded);
+                    passBytes += decoded.Length * 2L;
                     Interlocked.Increment(ref AudioMemoryCompression.Stats.prefetched);
                 }
             }
