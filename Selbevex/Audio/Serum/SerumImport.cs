@@ -51,7 +51,7 @@ public static class SerumStateReader
             if ((state[i] & 0x0F) != 8 || (state[i] >> 4) > 7 || ((state[i] << 8) | state[i + 1]) % 31 != 0) continue;
             try
             {
-                var source = new MemoryStream(state, i, state.Length - i, false);
+                var source = new ByteAtATimeStream(state, i, state.Length - i);
                 using var zlib = new ZLibStream(source, CompressionMode.Decompress);
                 using var output = new MemoryStream();
                 zlib.CopyTo(output);
@@ -64,6 +64,16 @@ public static class SerumStateReader
             catch (InvalidDataException) { }
         }
         return false;
+    }
+
+    /// <summary>Hands out one byte per read, so the decompressor stops exactly at the end of its stream.</summary>
+    private sealed class ByteAtATimeStream(byte[] buffer, int index, int count) : MemoryStream(buffer, index, count, false)
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 1)]);
+
+        public override int ReadByte() => base.ReadByte();
     }
 }
 
