@@ -115,7 +115,8 @@ public sealed class SfzFile
         var folder = Path.GetDirectoryName(sfz.Path.Replace('\\', '/'))?.Replace('\\', '/') ?? "";
         var file = Parse(Encoding.UTF8.GetString(bytes), name =>
         {
-            var wanted = Path.GetFullPath(Path.Combine("/", folder, name)).TrimStart('/');
+            var root = Path.GetFullPath("/");
+            var wanted = Path.GetFullPath(Path.Combine(root, folder, name))[root.Length..].Replace('\\', '/');
             var found = manifest.Items.Find(i => string.Equals(i.Path.Replace('\\', '/'), wanted, StringComparison.OrdinalIgnoreCase))
                 ?? manifest.Items.Find(i => string.Equals(Path.GetFileName(i.Path), Path.GetFileName(name), StringComparison.OrdinalIgnoreCase));
             return found is null ? null : ComponentAudio.FromContent(content, pack, found.Id);
