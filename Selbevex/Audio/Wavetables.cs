@@ -167,7 +167,7 @@ public static class WavetableGenerator
 public static class WavetableDesign
 {
     private const string FamilyKey = "design.family";
-    private static readonly ConditionalWeakTable<string, float[][]> Previews = new();
+    private static readonly Dictionary<string, (string Key, float[][] Frames)> Previews = new();
 
     public static bool Has(ModuleInstance osc) => Read(osc) is not null;
 
@@ -194,8 +194,13 @@ public static class WavetableDesign
     /// <summary>The frames the recipe makes, kept for the next ask.</summary>
     public static float[][] PreviewFrames(WavetableRecipe recipe)
     {
-        var key = string.Intern(WavetableGenerator.Key(recipe));
-        return Previews.GetValue(key, _ => WavetableGenerator.Generate(recipe));
+        var key = WavetableGenerator.Key(recipe);
+        var family = recipe.FamilyId ?? "";
+        lock (Previews)
+            if (Previews.TryGetValue(family, out var last) && string.Equals(last.Key, key, StringComparison.Ordinal)) return last.Frames;
+        var frames = WavetableGenerator.Generate(recipe);
+        lock (Previews) Previews[family] = (key, frames);
+        return frames;
     }
 
     private static string ValueKey(int i) => "design.p" + i.ToString(CultureInfo.InvariantCulture);
