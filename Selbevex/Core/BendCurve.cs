@@ -44,7 +44,7 @@ public static class BendCurve
         var high = index + 2 < result.Count ? result[index + 2].Beats : Math.Max(0, lengthBeats);
         var a = result[index];
         var b = result[index + 1];
-        var shift = Math.Clamp(deltaBeats, low - a.Beats, high - b.Beats);
+        var shift = low - a.Beats > high - b.Beats ? 0 : Math.Clamp(deltaBeats, low - a.Beats, high - b.Beats);
         if (low - a.Beats > high - b.Beats) shift = 0;
         a.Beats += shift;
         b.Beats += shift;
