@@ -138,9 +138,8 @@ public sealed class EditHistory(Song song)
     {
         if (redo.Count == 0) return false;
         var step = redo[^1];
-        if (!TryApply(step.Edit)) return false;
+        if (!TryApply(new CompositeEdit(step.Edit.Description, [step.Edit, .. step.Amendments]))) return false;
         redo.RemoveAt(redo.Count - 1);
-        foreach (var amendment in step.Amendments) amendment.Do(Song);
         undo.Add(step);
         coalescingBroken = true;
         Revision++;
