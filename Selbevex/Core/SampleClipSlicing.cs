@@ -39,7 +39,7 @@ public static class SampleClipSlicing
         {
             var contentFrom = offset + (from - start) * ratio;
             var contentTo = offset + (tick - start) * ratio;
-            pieces.Add(new Piece(pieces.Count, map.FrameAt(contentFrom), map.FrameAt(contentTo), from, tick - from,
+            pieces.Add(new Piece(pieces.Count, map.FrameAt(contentFrom), map.EndFrameAt(contentTo), from, tick - from,
                 (int)Math.Round(contentFrom), name));
             from = tick;
             name = cueName;
@@ -95,6 +95,12 @@ public static class SampleClipSlicing
             if (content < introTicks) return introStart + (long)Math.Round(content / introTicks * introFrames);
             var pass = (content - introTicks) % regionTicks;
             return regionStart + (long)Math.Round(pass / regionTicks * regionFrames);
+        }
+
+        public long EndFrameAt(double content)
+        {
+            var frame = FrameAt(content);
+            return content > introTicks && frame == regionStart ? regionStart + regionFrames : frame;
         }
 
         public IEnumerable<double> ContentTicksOf(long frame, double from, double to)
