@@ -359,6 +359,12 @@ public sealed class InstalledModules
             {
                 if (File.Exists(file)) rows = JsonSerializer.Deserialize<List<Row>>(File.ReadAllText(file), Json) ?? rows;
             }
+            catch (Exception ex) when (ex is not JsonException)
+            {
+                Console.WriteLine("[modules] the installed list did not read: " + ex.Message);
+                rows = null;
+                return new List<Row>();
+            }
             catch (Exception ex)
             {
                 Console.WriteLine("[modules] the installed list did not read: " + ex.Message);
@@ -371,7 +377,8 @@ public sealed class InstalledModules
     {
         Directory.CreateDirectory(folder);
         string file = Path.Combine(folder, IndexFile);
-        File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(Rows, Json));
+        if (rows == null) throw new IOException("The installed module list did not read, so it was not written.");
+        File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(rows, Json));
         File.Move(file + ".tmp", file, overwrite: true);
     }
 }
