@@ -391,6 +391,9 @@ public sealed class InstalledContentPacks
 
     private List<InstalledContentPack> Index => index ??= ReadIndex();
 
+    /// <summary>Set when the stored index could not be read, so it is never overwritten with a partial list.</summary>
+    private bool indexUnreadable;
+
     private List<InstalledContentPack> ReadIndex()
     {
         try
@@ -403,13 +406,14 @@ public sealed class InstalledContentPacks
         catch (Exception ex)
         {
             Console.WriteLine($"[packs] installed index read failed: {ex.Message}");
+            indexUnreadable = true;
             return new List<InstalledContentPack>();
         }
     }
 
     private void PersistIndex()
     {
-        try { _writeSetting(IndexSettingKey, JsonSerializer.Serialize(Index, Json)); }
+        try { if (!indexUnreadable) _writeSetting(IndexSettingKey, JsonSerializer.Serialize(Index, Json)); }
         catch (Exception ex) { Console.WriteLine($"[packs] installed index write failed: {ex.Message}"); }
     }
 
