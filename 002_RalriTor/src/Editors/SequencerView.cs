@@ -183,6 +183,7 @@ namespace RalriTor
         private void BeginContentPackPick()
         {
             contentPackPickPending = true;
+            contentPackPublishPending = moduleBundlePickPending = false;
             FilePicker.Open(".zip");
             StatusBar.ShowTransient("Pick a .zip content pack");
         }
@@ -190,6 +191,7 @@ namespace RalriTor
         private void BeginContentPackPublishPick()
         {
             contentPackPublishPending = true;
+            contentPackPickPending = moduleBundlePickPending = false;
             FilePicker.Open(".zip");
             StatusBar.ShowTransient("Pick the .zip content pack to publish");
         }
@@ -217,6 +219,7 @@ namespace RalriTor
         private void BeginModuleBundlePick()
         {
             moduleBundlePickPending = true;
+            contentPackPickPending = contentPackPublishPending = false;
             FilePicker.Open(".ezmodsrc");
             StatusBar.ShowTransient("Pick a .ezmodsrc module bundle");
         }
