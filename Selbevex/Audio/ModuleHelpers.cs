@@ -114,7 +114,7 @@ public static class EffectPreview
             float dry = 0;
             foreach (var (hz, level) in TestPartials) dry += level * MathF.Sin(2 * MathF.PI * hz * t);
             var c = MathF.Sin(2 * MathF.PI * frequency * t);
-            var carrier = rectify >= 0 ? c * (1 - rectify) + MathF.Abs(c) * rectify : c * (1 + rectify) - MathF.Abs(c) * rectify;
+            var carrier = rectify >= 0 ? c * (1 - rectify) + MathF.Abs(c) * rectify : c * (1 + rectify) + MathF.Abs(c) * rectify;
             y[i] = dry * (carrier * (1 - bias) + bias) / 1.83f;
         }
         return y;
