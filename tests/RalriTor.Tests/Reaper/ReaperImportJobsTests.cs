@@ -106,6 +106,14 @@ public class ReaperImportJobsTests
         var lane = result.Song.Channels.Single(c => c.Name == "FX").AutomationLanes.Single();
         Assert.Equal(chain[0].Components.Single(c => c.Name == "Cutoff").Id, lane.ModuleInstanceId);
         Assert.Equal([0f, 1f], lane.Points.Select(p => p.Value));
+
+        // A Multipass with no lanes is one pass-through band; one whose lanes are all off plays none of their effects.
+        var bare = KhsState(new Dictionary<string, object> { ["$type"] = "multipass" });
+        var off = KhsState(new Dictionary<string, object> { ["$type"] = "multipass", ["lanes"] = new object[] { new { enabled = "false", snapins = new { snapins = new[] { Snapin(new() { ["$type"] = "reverb" }) } } } } });
+        var song = Import(Project(Track("Bare", "<FXCHAIN\n" + Vst("VST3: kHs Multipass (Kilohearts)", bare) + ">\n") +
+            Track("Off", "<FXCHAIN\n" + Vst("VST3: kHs Multipass (Kilohearts)", off) + ">\n"))).Song;
+        Assert.Equal("Korben", song.Channels.Single(c => c.Name == "Bare").Chain.Single().Name);
+        Assert.Empty(KorbenModule.BandChainComponent(song.Channels.Single(c => c.Name == "Off").Chain.Single(), 0)!.Chain);
     }
 
     [Fact]
@@ -142,6 +150,12 @@ public class ReaperImportJobsTests
         Assert.Equal("Gain", chain[1].Name); // Phase Plant's output gain of 0.5 is 6 dB over its default
         Assert.Contains(result.Notes, n => n.Text.StartsWith("Replaced Phase Plant with Bifrost, converting \"Glass\""));
         Assert.Contains(result.Notes, n => !n.Lost && n.Text.Contains("plays the patch's own wavetable (2 frames)"));
+
+        // A bypassed Phase Plant after an effect is what stays silent, not the effect before it.
+        var filter = KhsState(new Dictionary<string, string> { ["$type"] = "filter" });
+        var pad = Import(Project(Track("Pad", "<FXCHAIN\n  BYPASS 0 0 0\n" + Vst("VST3: kHs Filter (Kilohearts)", filter) +
+            "  BYPASS 1 0 0\n" + Vst("VST3i: Phase Plant (Kilohearts)", state) + ">\n"))).Song.Channels.Single(c => c.Name == "Pad").Chain;
+        Assert.Equal(("bypassed", null), (pad[0].BypassReason, pad.Single(d => d.Name == "Filter").BypassReason));
     }
 
     [Fact]
