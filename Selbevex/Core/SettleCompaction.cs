@@ -19,7 +19,7 @@ public sealed class SettleCompaction
     private TimeSpan lastAt = TimeSpan.MinValue;
 
     /// <summary>What the editor is doing this frame.</summary>
-    public readonly struct Frame(TimeSpan now, bool busy, bool engineBusy, bool userInputQuiet, TimeSpan sinceInput, long resetTotal,
+    public readonly struct Frame(TimeSpan now, bool busy, bool engineBusy, bool audioActive, TimeSpan sinceInput, long resetTotal,
         long managedAllocated)
     {
         public TimeSpan Now { get; } = now;
@@ -28,7 +28,7 @@ public sealed class SettleCompaction
         /// <summary>Animations or background renders are running.</summary>
         public bool EngineBusy { get; } = engineBusy;
         /// <summary>Audio is running (playback, recording, capture, previews) or MIDI was just played: no pause now.</summary>
-        public bool AudioActive { get; } = userInputQuiet;
+        public bool AudioActive { get; } = audioActive;
         public TimeSpan SinceInput { get; } = sinceInput;
         /// <summary>How many times bounce renderers have let go of their caches.</summary>
         public long ResetTotal { get; } = resetTotal;

@@ -33,7 +33,7 @@ internal static class SettleCompactor
 			engineBusy: StartCurtain.Active || WelcomeReveal.Active || !SongRepository.PatternRendersFinished
 				|| SongRepository.DeferredPatternFaceCount > 0 || SongRepository.PeaksCache.HasPendingWork,
 			// Playback, recording, capture, previews and recent MIDI activity.
-			userInputQuiet: RalriTor.Audio.SongAudioBridge.IsPlaying || RalriTor.Audio.TransportRecorder.IsRecording
+			audioActive: RalriTor.Audio.SongAudioBridge.IsPlaying || RalriTor.Audio.TransportRecorder.IsRecording
 				|| RalriTor.Audio.AudioCapture.IsCapturing || RalriTor.Audio.LoopPreview.IsLooping || PreviewPlayback.AnyPlaying || MidiInput.SecondsSinceAnyActivity < SettleCompaction.InputQuiet.TotalSeconds,
 			sinceInput,
 			// The bounce renderer's reset count.
