@@ -1216,8 +1216,8 @@ public static class KiloheartsBuiltIn
     {
         var declaration = BuiltInEffects.Resonator;
         var pitch = s.Number("pitch", 69);
-        var decayYears = s.Number("decay", 0.01);
-        var decay = decayYears * ResonatorRt60PerDecay; // decay units → seconds
+        var decayUnits = s.Number("decay", 0.01);
+        var decay = decayUnits * ResonatorRt60PerDecay; // decay units → seconds
         var intensity = s.Number("intensity", 0.5);
         var mix = s.Number("mix", 1);
 

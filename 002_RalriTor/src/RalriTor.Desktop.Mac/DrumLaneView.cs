@@ -716,12 +716,12 @@ public class DrumLaneView : IViewMenuContext
 
         var changes = new List<ChangeNotesEdit.Move>(dragFrom.Count);
         bool any = false;
-        int roweDelta = (int)Math.Round(rowsDelta);
+        int rowDelta = (int)Math.Round(rowsDelta);
         foreach (var item in dragFrom)
         {
             var note = FindNote(item.id);
             if (note == null) continue;
-            float newPitch = drums[Math.Clamp(item.row + roweDelta, 0, RowCount - 1)].pitch;
+            float newPitch = drums[Math.Clamp(item.row + rowDelta, 0, RowCount - 1)].pitch;
             double start = item.beats + beatsDelta;
             any |= Math.Abs(start - note.StartBeats) > 1e-9 || Math.Abs(newPitch - note.Pitch) > 1e-6;
             changes.Add(new ChangeNotesEdit.Move(item.id, note.Pitch, note.StartBeats, newPitch, start));

@@ -386,8 +386,8 @@ namespace RalriTor
                 // The pan slider starts right of the knob (or of the dot when it shares the knob's band)
                 // and stops short of the lanes buttons.
                 float panX = stackInKnobBand ? 6 + knobDim + 8 : (dotX + 8 + 6);
-                int rightSoloedge = VuLeftIn(width) - (controls.TfxButton != null ? 34 : LanesButtonSize) - 8;
-                float panW = Math.Clamp((float)PanSliderWidth, 20, Math.Max(20, rightSoloedge - panX));
+                int panRightEdge = VuLeftIn(width) - (controls.TfxButton != null ? 34 : LanesButtonSize) - 8;
+                float panW = Math.Clamp((float)PanSliderWidth, 20, Math.Max(20, panRightEdge - panX));
                 controls.Pan.ElementTrait<PositionTrait>().Set(new TVVector(panX, volRowY));
                 controls.Pan.ElementTrait<SizeTrait>().Set(new TVVector(panW, knobDim));
             }

@@ -1406,14 +1406,14 @@ public class PianoRollView : IViewMenuContext
                     double pointerBeats = BeatAt(relX) - note.StartBeats;
                     double contribution = pointerBeats - bendSegPressBeats;
                     // Vertical travel in rows, rounded to quarter semitones
-                    float semitonerContribution = (float)Math.Round((bendSegPressY - relY) / rowHeight * 4) / 4;
+                    float semitoneContribution = (float)Math.Round((bendSegPressY - relY) / rowHeight * 4) / 4;
 
                     // No bend yet: the first gesture seeds a two-
                     // vertex line from level zero, so the segment
                     // being dragged has somewhere to go
                     if (bendDragIndex < 0)
                     {
-                        if (Math.Abs(contribution) < 1e-9 && Math.Abs(semitonerContribution) < 1e-6)
+                        if (Math.Abs(contribution) < 1e-9 && Math.Abs(semitoneContribution) < 1e-6)
                         {
                             break;
                         }
@@ -1427,7 +1427,7 @@ public class PianoRollView : IViewMenuContext
 
                     if (bendSegFrom is not null && bendDragIndex + 1 < bendSegFrom.Count)
                     {
-                        List<BendVertex> slid = BendCurve.MoveSegment(bendSegFrom, bendDragIndex, contribution, semitonerContribution, note.LengthBeats);
+                        List<BendVertex> slid = BendCurve.MoveSegment(bendSegFrom, bendDragIndex, contribution, semitoneContribution, note.LengthBeats);
 
                         history.Do(new SetNoteBendEdit(pattern.Id, note.Id, note.Bend, slid));
 

@@ -17,9 +17,9 @@ public static partial class ControlCommandExecutor
         var body = cmd.Body;
         // Test seams: force demo on or off, plant a demo message shown as
         // if from a buddy, and fire a pulse once.
-        if (body.TryGetProperty("demo", out var didemo) &&
-            (didemo.ValueKind == JsonValueKind.True || didemo.ValueKind == JsonValueKind.False))
-            BuddyHost.SetDemo(didemo.GetBoolean());
+        if (body.TryGetProperty("demo", out var demo) &&
+            (demo.ValueKind == JsonValueKind.True || demo.ValueKind == JsonValueKind.False))
+            BuddyHost.SetDemo(demo.GetBoolean());
 
         if (body.TryGetProperty("say", out var says) && says.ValueKind == JsonValueKind.String)
             if (BuddyHost.Demo is { } d)
@@ -59,21 +59,21 @@ public static partial class ControlCommandExecutor
             else BuddiesModal.Close();
         }
 
-        var pact = BuddyHost.Live;
+        var live = BuddyHost.Live;
         var reply = new JsonObject
         {
             ["ok"] = true,
             ["demo"] = BuddyHost.Demo != null,
-            ["running"] = pact.Running,
-            ["pulsed"] = pact.HasPulsed,
-            ["refused"] = pact.Refused,
-            ["error"] = pact.LastError,
-            ["online"] = pact.OnlineCount,
-            ["unread"] = pact.UnreadTotal,
+            ["running"] = live.Running,
+            ["pulsed"] = live.HasPulsed,
+            ["refused"] = live.Refused,
+            ["error"] = live.LastError,
+            ["online"] = live.OnlineCount,
+            ["unread"] = live.UnreadTotal,
             ["open"] = BuddiesModal.IsOpen,
-            ["conversation"] = pact.OpenConversation,
-            ["buddies"] = new JsonArray(pact.Buddies.Select(b => (JsonNode)new JsonObject { ["id"] = b.Id, ["name"] = b.Name, ["where"] = b.Where.Describe(), ["unread"] = b.Unread }).ToArray()),
-            ["requests"] = pact.Incoming.Count,
+            ["conversation"] = live.OpenConversation,
+            ["buddies"] = new JsonArray(live.Buddies.Select(b => (JsonNode)new JsonObject { ["id"] = b.Id, ["name"] = b.Name, ["where"] = b.Where.Describe(), ["unread"] = b.Unread }).ToArray()),
+            ["requests"] = live.Incoming.Count,
             ["requestError"] = requestError,
         };
         Complete(cmd, ControlResult.Json(reply.ToJsonString(), 200));

@@ -277,16 +277,16 @@ namespace RalriTor.Data
         /// </summary>
         public static int Run(Action<string>? log = null)
         {
-            (string Name, Action Step)[] torun;
+            (string Name, Action Step)[] toRun;
             lock (gate)
             {
                 if (ran) return 0;
                 ran = true;
-                torun = steps.ToArray();
+                toRun = steps.ToArray();
             }
 
             var failures = 0;
-            foreach (var (name, step) in torun)
+            foreach (var (name, step) in toRun)
             {
                 try { step(); }
                 catch (Exception ex)
