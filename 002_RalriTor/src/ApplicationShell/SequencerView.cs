@@ -242,10 +242,10 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         return Selbevex.Core.StackMath.ComputeFlexRowHeight(space, countOfType, customTotal, DefaultRowHeight, MinRowHeight);
     }
 
-    /// T6: effective height for this row - custom override, or the zoomed row height.
+    /// Effective height for this row - custom override, or the zoomed row height.
     private int RowHeightOf(int row)
     {
-        if (RowIsHidden(row)) return 0; // T6: child of a collapsed channel band is hidden
+        if (RowIsHidden(row)) return 0; // a child of a collapsed channel band is hidden
         Guid id = ChannelAt(row)?.Id ?? Guid.Empty;
         return id != Guid.Empty && ChannelRowHeights.TryGetValue(id, out int h)
             ? h : (int)(rowHeight * rowZoom);
@@ -255,12 +255,12 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
     private int LaneRowHeightOf(Guid laneId, Guid channelId) =>
         LaneRowHeights.TryGetValue(laneId, out int h) ? h : Selbevex.Core.StackMath.ClampLaneRowHeight(ChannelRowHeightOf(channelId));
 
-    /// T6: channel height helper - custom override or the zoomed row height.
+    /// Channel height helper - custom override or the zoomed row height.
     private int ChannelRowHeightOf(Guid channelId) =>
         channelId != Guid.Empty && ChannelRowHeights.TryGetValue(channelId, out int h)
             ? h : (int)(rowHeight * rowZoom);
 
-    // T6 tree cache (rebuild from the tree whenever the layout is rebuilt; depth floors at 0).
+    // Tree cache (rebuild from the tree whenever the layout is rebuilt; depth floors at 0).
     private void RebuildRowTreeCache()
     {
         int n = model.ChannelCount;
@@ -281,7 +281,7 @@ public partial class SequencerView : IViewMenuContext, ISequencerBlockHost, ISeq
         gutterWidthFloor = DefaultGutterWidth + maxDepth * 8;
     }
 
-    /// T6 tree: hidden = the row's channel has a collapsed ancestor (O(depth)).
+    /// Hidden = the row's channel has a collapsed ancestor (O(depth)).
     private bool RowIsHidden(int row) =>
         rowHidden != null && row >= 0 && row < rowHidden.Length && rowHidden[row];
 

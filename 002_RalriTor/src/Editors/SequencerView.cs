@@ -666,7 +666,7 @@ namespace RalriTor
 
         // The same hold with a release grace: releasing the key keeps the drag snapping
         // until the pointer has moved out of the small release radius, so the grid
-        // becomes an arrangement tool rather than a key the gesture hangs on (GustUI#648).
+        // becomes an arrangement tool rather than a key the gesture hangs on.
         private bool FineHeld(Xna.Vector2 mouse)
         {
             if (IsShiftDown())
