@@ -221,7 +221,7 @@ public sealed partial class ModuleUiSurface
             }
             if (shaper)
             {
-                float share = Math.Clamp(MathF.Pow(10f, inDb / NotchLowHz), 0f, 1f);
+                float share = Math.Clamp(MathF.Pow(10f, inDb / 20f), 0f, 1f);
                 shownIn = share > shownIn ? share : shownIn + (share - shownIn) * SpectrumFall;
                 if (shownIn < 0.004f) { curve!.LiveMarker = null; return; }
                 float x = domainNow!(shownIn);

@@ -83,7 +83,7 @@ namespace RalriTor
             droppedFiles = new Queue<DroppedFileEventArgs>();
             toggleOffText = new TVColor(() => GU.Theme.SecondaryText);
             toggleOnText = new TVColor(Color.White);
-            onIconText = new TVColor(new Color(24, 20, MarkerLaneHeight));
+            onIconText = new TVColor(new Color(24, 20, 16));
             resizeBarFill = new TVFillSolidColor(new Color(58, 58, 72));
             rowReorderFrom = -1;
             laneBands = new List<LaneBandView>();

@@ -251,7 +251,7 @@ namespace RalriTor
                 var selected = pack == shownPack;
                 var holdsCurrent = current is { } c && c.Package == pack.Manifest.Id;
                 var row = new FilledRectangleElement(0, (int)(i * PackRowHeight - packScroll), 100, PackRowHeight,
-                    new TVFillSolidColor(selected ? new Color(ItemRowHeight, ItemRowHeight, 46) : new Color(20, 20, 26)), 1, new Color(36, 36, 46));
+                    new TVFillSolidColor(selected ? new Color(34, 34, 46) : new Color(20, 20, 26)), 1, new Color(36, 36, 46));
                 var tile = 40;
                 var cover = ContentPackArt.Get(pack.Manifest.Id);
                 if (cover is not null)

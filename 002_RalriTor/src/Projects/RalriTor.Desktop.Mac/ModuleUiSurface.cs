@@ -593,7 +593,7 @@ public sealed partial class ModuleUiSurface
             for (int lane = 0; lane < 2; lane++)
             {
                 // A fully-off lane has no finite level, so its tick hides.
-                float mark = factors[lane] <= 0 ? LevelBarsFloorDb : gain + NotchLowHz * MathF.Log10(factors[lane]);
+                float mark = factors[lane] <= 0 ? LevelBarsFloorDb : gain + 20f * MathF.Log10(factors[lane]);
 
                 int x = Span(mark) - Math.Max(2, owner.S(2)) / 2;
 
