@@ -46,9 +46,9 @@ namespace RalriTor
             int i = 0;
             foreach (SongMarker songMarker in songMarkers)
             {
-                float num1 = this.BodyXAtTick(songMarker.Tick);
-                float num2 = !songMarker.IsSection ? num1 : this.BodyXAtTick(songMarker.EndTick);
-                if (num2 >= -150.0 && num1 <= this.bodyWidth)
+                float startX = this.BodyXAtTick(songMarker.Tick);
+                float endX = !songMarker.IsSection ? startX : this.BodyXAtTick(songMarker.EndTick);
+                if (endX >= -150.0 && startX <= this.bodyWidth)
                 {
                     SequencerView.MarkerVisual markerVisual = this.MarkerVisualAt(i++);
                     Color color = SequencerView.ArgbColour(SongMarkers.ColourFor(markerSong, songMarker));
@@ -56,7 +56,7 @@ namespace RalriTor
                     {
                         markerVisual.ShownName = songMarker.Name;
                         string text = GustUI.Elements.TextElement.Ellipsise(songMarker.Name, SequencerView.MarkerLabelMaxPixels - 8f, this.fontSmall);
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVText>)((GustUI.Elements.Element)markerVisual.Label).ElementTrait<GustUI.Traits.TextTrait>()).Set(new GustUI.TraitValues.TVText(text));
+                        markerVisual.Label.ElementTrait<GustUI.Traits.TextTrait>().Set(new GustUI.TraitValues.TVText(text));
                         markerVisual.ShownWidth = System.Math.Min(SequencerView.MarkerLabelMaxPixels, GustUI.Elements.TextElement.Measure(text, this.fontSmall).X + 8f);
                     }
 
@@ -68,36 +68,36 @@ namespace RalriTor
                         GustUI.Elements.TooltipElement.Attach((GustUI.Elements.Element)markerVisual.Band, markerTooltip);
                     }
 
-                    float num3 = num1;
-                    float val2_1 = markerVisual.ShownWidth;
+                    float chipX = startX;
+                    float chipWidth = markerVisual.ShownWidth;
                     if (songMarker.IsSection)
                     {
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVFill>)((GustUI.Elements.Element)markerVisual.Band).ElementTrait<GustUI.Traits.BackgroundFillTrait>()).Set((GustUI.TraitValues.TVFill)new GustUI.TraitValues.TVFillSolidColor(color * 0.5f));
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.Band).ElementTrait<GustUI.Traits.PositionTrait>()).Set(new GustUI.TraitValues.TVVector(num1, 18f));
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.Band).ElementTrait<GustUI.Traits.SizeTrait>()).Set(new GustUI.TraitValues.TVVector(System.Math.Max(1f, num2 - num1), 16f));
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVFill>)((GustUI.Elements.Element)markerVisual.EndEdge).ElementTrait<GustUI.Traits.BackgroundFillTrait>()).Set((GustUI.TraitValues.TVFill)new GustUI.TraitValues.TVFillSolidColor(color * 0.8f));
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.EndEdge).ElementTrait<GustUI.Traits.PositionTrait>()).Set(new GustUI.TraitValues.TVVector(num2 - 1f, 18f));
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.EndEdge).ElementTrait<GustUI.Traits.SizeTrait>()).Set(new GustUI.TraitValues.TVVector(2f, 16f));
-                        num3 = System.Math.Max(num1 + 2f, 0.0f);
-                        val2_1 = System.Math.Max(0.0f, System.Math.Min(val2_1, num2 - num3 - 2f));
+                        markerVisual.Band.ElementTrait<GustUI.Traits.BackgroundFillTrait>().Set(new GustUI.TraitValues.TVFillSolidColor(color * 0.5f));
+                        markerVisual.Band.ElementTrait<GustUI.Traits.PositionTrait>().Set(new GustUI.TraitValues.TVVector(startX, 18f));
+                        markerVisual.Band.ElementTrait<GustUI.Traits.SizeTrait>().Set(new GustUI.TraitValues.TVVector(System.Math.Max(1f, endX - startX), 16f));
+                        markerVisual.EndEdge.ElementTrait<GustUI.Traits.BackgroundFillTrait>().Set(new GustUI.TraitValues.TVFillSolidColor(color * 0.8f));
+                        markerVisual.EndEdge.ElementTrait<GustUI.Traits.PositionTrait>().Set(new GustUI.TraitValues.TVVector(endX - 1f, 18f));
+                        markerVisual.EndEdge.ElementTrait<GustUI.Traits.SizeTrait>().Set(new GustUI.TraitValues.TVVector(2f, 16f));
+                        chipX = System.Math.Max(startX + 2f, 0.0f);
+                        chipWidth = System.Math.Max(0.0f, System.Math.Min(chipWidth, endX - chipX - 2f));
                         Hide(markerVisual.BodyLine);
                     }
                     else
                     {
                         Hide(markerVisual.Band);
                         Hide(markerVisual.EndEdge);
-                        num3 = num1 + 2f;
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVFill>)((GustUI.Elements.Element)markerVisual.BodyLine).ElementTrait<GustUI.Traits.BackgroundFillTrait>()).Set((GustUI.TraitValues.TVFill)new GustUI.TraitValues.TVFillSolidColor(color * 0.35f));
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.BodyLine).ElementTrait<GustUI.Traits.PositionTrait>()).Set(new GustUI.TraitValues.TVVector(num1, (float)-this.panY));
-                        ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.BodyLine).ElementTrait<GustUI.Traits.SizeTrait>()).Set(new GustUI.TraitValues.TVVector(1f, lineBottom));
+                        chipX = startX + 2f;
+                        markerVisual.BodyLine.ElementTrait<GustUI.Traits.BackgroundFillTrait>().Set(new GustUI.TraitValues.TVFillSolidColor(color * 0.35f));
+                        markerVisual.BodyLine.ElementTrait<GustUI.Traits.PositionTrait>().Set(new GustUI.TraitValues.TVVector(startX, (float)-this.panY));
+                        markerVisual.BodyLine.ElementTrait<GustUI.Traits.SizeTrait>().Set(new GustUI.TraitValues.TVVector(1f, lineBottom));
                     }
 
-                    ((GustUI.Traits.Trait<GustUI.TraitValues.TVFill>)((GustUI.Elements.Element)markerVisual.Edge).ElementTrait<GustUI.Traits.BackgroundFillTrait>()).Set((GustUI.TraitValues.TVFill)new GustUI.TraitValues.TVFillSolidColor(color));
-                    ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.Edge).ElementTrait<GustUI.Traits.PositionTrait>()).Set(new GustUI.TraitValues.TVVector(num1, 18f));
-                    ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.Edge).ElementTrait<GustUI.Traits.SizeTrait>()).Set(new GustUI.TraitValues.TVVector(2f, 16f));
-                    ((GustUI.Traits.Trait<GustUI.TraitValues.TVFill>)((GustUI.Elements.Element)markerVisual.Chip).ElementTrait<GustUI.Traits.BackgroundFillTrait>()).Set((GustUI.TraitValues.TVFill)new GustUI.TraitValues.TVFillSolidColor(color));
-                    ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.Chip).ElementTrait<GustUI.Traits.PositionTrait>()).Set(new GustUI.TraitValues.TVVector(num3, 19f));
-                    ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)markerVisual.Chip).ElementTrait<GustUI.Traits.SizeTrait>()).Set(new GustUI.TraitValues.TVVector(val2_1, 14f));
+                    markerVisual.Edge.ElementTrait<GustUI.Traits.BackgroundFillTrait>().Set(new GustUI.TraitValues.TVFillSolidColor(color));
+                    markerVisual.Edge.ElementTrait<GustUI.Traits.PositionTrait>().Set(new GustUI.TraitValues.TVVector(startX, 18f));
+                    markerVisual.Edge.ElementTrait<GustUI.Traits.SizeTrait>().Set(new GustUI.TraitValues.TVVector(2f, 16f));
+                    markerVisual.Chip.ElementTrait<GustUI.Traits.BackgroundFillTrait>().Set(new GustUI.TraitValues.TVFillSolidColor(color));
+                    markerVisual.Chip.ElementTrait<GustUI.Traits.PositionTrait>().Set(new GustUI.TraitValues.TVVector(chipX, 19f));
+                    markerVisual.Chip.ElementTrait<GustUI.Traits.SizeTrait>().Set(new GustUI.TraitValues.TVVector(chipWidth, 14f));
                 }
             }
 
@@ -156,7 +156,7 @@ namespace RalriTor
         private SongMarker MarkerUnder(float relativeX)
         {
             Song markerSong = MarkerSong;
-            if ((object)markerSong == null || (double)barWidth <= 0.0)
+            if (markerSong == null || (double)barWidth <= 0.0)
                 return default(SongMarker);
             int hitTolerance = System.Math.Max(1, (int)System.Math.Round((double)(5f / barWidth * 192f)));
             int num = (int)System.Math.Round((double)(SequencerView.RulerLabelMinSpacingPx / barWidth * 192f));
@@ -171,7 +171,7 @@ namespace RalriTor
         private bool TryBeginMarkerPress(GustUI.TraitValues.ClickEventArgs args)
         {
             float x = args.RelativeMousePosition.X;
-            if (!InMarkerLane(args.RelativeMousePosition.Y) || (object)MarkerSong == null || (object)editHistory == null)
+            if (!InMarkerLane(args.RelativeMousePosition.Y) || MarkerSong == null || editHistory == null)
                 return false;
             SongMarker markerUnder = MarkerUnder(x);
             bool doubled = markerClickClock.IsRunning
@@ -181,7 +181,7 @@ namespace RalriTor
             markerClickClock.Restart();
             markerClickX = x;
             markerClickId = markerUnder?.Id;
-            if ((object)markerUnder == null)
+            if (markerUnder == null)
             {
                 if (doubled)
                 {
@@ -197,7 +197,7 @@ namespace RalriTor
                 RenameMarker(markerUnder);
                 return true;
             }
-            int num1 = System.Math.Max(1, (int)System.Math.Round((double)(5f / System.Math.Max(1f, barWidth) * 192f)));
+            int edgeGrabTicks = System.Math.Max(1, (int)System.Math.Round((double)(5f / System.Math.Max(1f, barWidth) * 192f)));
             markerGesture++;
             markerDrag = new SequencerView.MarkerDrag()
             {
@@ -206,7 +206,7 @@ namespace RalriTor
                 PressX = x,
                 StartTick = markerUnder.Tick,
                 StartLength = markerUnder.LengthTicks,
-                Edge = SongMarkers.EdgeAt(markerUnder, TickAtBodyX(x), num1) > 0 ? 1 : 0,
+                Edge = SongMarkers.EdgeAt(markerUnder, TickAtBodyX(x), edgeGrabTicks) > 0 ? 1 : 0,
                 Key = "marker-drag:" + markerUnder.Id.ToString() + ":" + markerGesture.ToString(CultureInfo.InvariantCulture)
             };
             ((GustUI.Elements.Element)rulerPanel).CapturePointer();
@@ -222,22 +222,22 @@ namespace RalriTor
                 return;
             drag.Moved = true;
             Song markerSong = MarkerSong;
-            if ((object)markerSong == null || (object)editHistory == null)
+            if (markerSong == null || editHistory == null)
                 return;
-            int num1 = TickAtBodyX(x) - drag.PressTick;
+            int deltaTicks = TickAtBodyX(x) - drag.PressTick;
             List<SongMarker> old = SongMarkers.Snapshot(markerSong);
             SongMarker songMarker = ((IEnumerable<SongMarker>)old).FirstOrDefault<SongMarker>((Func<SongMarker, bool>)(m => m.Id == drag.Id));
-            if ((object)songMarker == null)
+            if (songMarker == null)
                 return;
             bool snapping = !IsShiftDown();
             if (drag.Edge > 0)
             {
-                int snapTick = TimeSelectionMath.SnapTick(drag.StartTick + drag.StartLength + num1, snapping);
+                int snapTick = TimeSelectionMath.SnapTick(drag.StartTick + drag.StartLength + deltaTicks, snapping);
                 songMarker.LengthTicks = System.Math.Max(snapping ? 192 : 1, snapTick - drag.StartTick);
             }
             else
             {
-                songMarker.Tick = TimeSelectionMath.SnapTick(drag.StartTick + num1, snapping);
+                songMarker.Tick = TimeSelectionMath.SnapTick(drag.StartTick + deltaTicks, snapping);
             }
 
             List<SongMarker> markers1 = markerSong.Markers;
@@ -248,7 +248,7 @@ namespace RalriTor
                 songMarker1 = ((IEnumerable<SongMarker>)markers1).FirstOrDefault<SongMarker>((Func<SongMarker, bool>)(m => m.Id == drag.Id));
 
             SongMarker songMarker2 = songMarker1;
-            if ((object)songMarker2 != null && songMarker2.Tick == songMarker.Tick && songMarker2.LengthTicks == songMarker.LengthTicks)
+            if (songMarker2 != null && songMarker2.Tick == songMarker.Tick && songMarker2.LengthTicks == songMarker.LengthTicks)
                 return;
             editHistory.Do((IEdit)new SetMarkersEdit((IEnumerable<SongMarker>)SongMarkers.Snapshot(markerSong), (IEnumerable<SongMarker>)old, drag.Edge > 0 ? "resize section" : (songMarker.IsSection ? "move section" : "move marker"), drag.Key));
             StatusBar.ShowTransient(songMarker.Name + " at " + (songMarker.IsSection ? "bars " + SequencerView.BarLabel(songMarker.Tick) + " to " + SequencerView.BarLabel(songMarker.EndTick) : "bar " + SequencerView.BarLabel(songMarker.Tick)));
@@ -278,7 +278,7 @@ namespace RalriTor
             }
 
             SongMarker marker = songMarker;
-            if ((object)marker == null)
+            if (marker == null)
                 return;
             JumpToMarker(marker);
         }
@@ -306,7 +306,7 @@ namespace RalriTor
         /// <summary>Jump the playhead to the next marker after it, with an instruction to be read where there is none.</summary>
         private void JumpToNextMarker()
         {
-            if ((object)this.MarkerSong == null)
+            if (this.MarkerSong == null)
                 return;
             SongMarker songMarker = SongMarkers.Next(this.MarkerSong, this.PlayheadTick());
             if (songMarker == null)
@@ -319,7 +319,7 @@ namespace RalriTor
 
         private void JumpToPreviousMarker()
         {
-            if ((object)this.MarkerSong == null)
+            if (this.MarkerSong == null)
                 return;
             SongMarker songMarker = SongMarkers.Previous(this.MarkerSong, this.PlayheadTick());
             if (songMarker == null)
@@ -359,7 +359,7 @@ namespace RalriTor
         private void AddMarkerAt(int tick, int? section)
         {
             Song parent = MarkerSong;
-            if ((object)parent == null || (object)editHistory == null)
+            if (parent == null || editHistory == null)
                 return;
             bool isSection = section.HasValue && section.GetValueOrDefault() > 0;
             SongMarker songMarker = new SongMarker() {
@@ -383,11 +383,11 @@ namespace RalriTor
             {
                 string name = (typed ?? "").Trim();
                 Song song = MarkerSong;
-                if (name.Length == 0 || name == current || (object)song == null || (object)editHistory == null)
+                if (name.Length == 0 || name == current || song == null || editHistory == null)
                     return;
                 List<SongMarker> list = SongMarkers.Snapshot(song);
                 SongMarker songMarker = ((IEnumerable<SongMarker>)list).FirstOrDefault<SongMarker>((Func<SongMarker, bool>)(m => m.Id == id));
-                if ((object)songMarker == null)
+                if (songMarker == null)
                     return;
                 songMarker.Name = name;
                 editHistory.Do((IEdit)new SetMarkersEdit((IEnumerable<SongMarker>)SongMarkers.Snapshot(song), (IEnumerable<SongMarker>)list, songMarker.IsSection ? "rename section" : "rename marker", null));
@@ -398,11 +398,11 @@ namespace RalriTor
         private void SetMarkerColour(Guid id, uint argb)
         {
             Song song = MarkerSong;
-            if ((object)song == null || (object)editHistory == null)
+            if (song == null || editHistory == null)
                 return;
             List<SongMarker> list = SongMarkers.Snapshot(song);
             SongMarker songMarker = ((IEnumerable<SongMarker>)list).FirstOrDefault<SongMarker>((Func<SongMarker, bool>)(m => m.Id == id));
-            if ((object)songMarker == null || (int)songMarker.ColorArgb == (int)argb)
+            if (songMarker == null || (int)songMarker.ColorArgb == (int)argb)
                 return;
             songMarker.ColorArgb = argb;
             editHistory.Do((IEdit)new SetMarkersEdit((IEnumerable<SongMarker>)SongMarkers.Snapshot(song), (IEnumerable<SongMarker>)list, "colour marker", null));
@@ -413,7 +413,7 @@ namespace RalriTor
         {
             CloseMarkerMenu();
             Song song = MarkerSong;
-            if ((object)song == null || (object)editHistory == null)
+            if (song == null || editHistory == null)
                 return;
             List<SongMarker> list = SongMarkers.Snapshot(song);
             list.RemoveAll((Predicate<SongMarker>)(m => m.Id == marker.Id));
@@ -426,14 +426,14 @@ namespace RalriTor
         {
             CloseMarkerMenu();
             Song song = MarkerSong;
-            if ((object)song == null || (object)editHistory == null)
+            if (song == null || editHistory == null)
                 return;
-            int num1 = SongMarkers.Next(song, marker.Tick)?.Tick ?? marker.Tick + 768;
+            int endTick = SongMarkers.Next(song, marker.Tick)?.Tick ?? marker.Tick + 768;
             List<SongMarker> list = SongMarkers.Snapshot(song);
             SongMarker songMarker = ((IEnumerable<SongMarker>)list).FirstOrDefault<SongMarker>((Func<SongMarker, bool>)(m => m.Id == marker.Id));
-            if ((object)songMarker == null)
+            if (songMarker == null)
                 return;
-            songMarker.LengthTicks = System.Math.Max(1, num1 - songMarker.Tick);
+            songMarker.LengthTicks = System.Math.Max(1, endTick - songMarker.Tick);
             editHistory.Do((IEdit)new SetMarkersEdit((IEnumerable<SongMarker>)SongMarkers.Snapshot(song), (IEnumerable<SongMarker>)list, "make section", null));
         }
 
@@ -465,9 +465,9 @@ namespace RalriTor
         private void LoopSectionAtPlayhead()
         {
             SongMarker songMarker = MarkerSong == null ? (SongMarker)null : SongMarkers.SectionAt(MarkerSong, PlayheadTick());
-            if ((object)songMarker == null)
+            if (songMarker == null)
             {
-                if ((object)MarkerSong != null && (MarkerSong.Markers?.Any<SongMarker>((Func<SongMarker, bool>)(m => m.IsSection))).GetValueOrDefault())
+                if (MarkerSong != null && (MarkerSong.Markers?.Any<SongMarker>((Func<SongMarker, bool>)(m => m.IsSection))).GetValueOrDefault())
                 {
                     StatusBar.ShowTransient("The playhead is not in a section");
                     return;
@@ -496,10 +496,10 @@ namespace RalriTor
         private void OpenRulerMenu(float relativeX, float relativeY, Microsoft.Xna.Framework.Vector2 screen, bool insideSelection)
         {
             this.CloseMarkerMenu();
-            if ((object)this.MarkerSong == null)
+            if (this.MarkerSong == null)
                 return;
             SongMarker marker = this.InMarkerLane(relativeY) ? this.MarkerUnder(relativeX) : (SongMarker)null;
-            if ((object)marker != null)
+            if (marker != null)
             {
                 this.ShowMarkerMenu(this.MarkerItems(marker), screen, 250);
             }
@@ -573,7 +573,7 @@ namespace RalriTor
         private void ShowMarkerMenu(List<MenuItemModel> items, Microsoft.Xna.Framework.Vector2 screen, int width)
         {
             this.markerMenu = new FruitPopupMenu(items, width, (Element)null);
-            ((GustUI.Traits.Trait<GustUI.TraitValues.TVVector>)((GustUI.Elements.Element)this.markerMenu).ElementTrait<GustUI.Traits.PositionTrait>()).Set(new GustUI.TraitValues.TVVector(screen.X, screen.Y));
+            this.markerMenu.ElementTrait<GustUI.Traits.PositionTrait>().Set(new GustUI.TraitValues.TVVector(screen.X, screen.Y));
             ((GustUI.Elements.Element)GustUI.Resources.StaticResources.RootWindow).AddChild((GustUI.Elements.Element)this.markerMenu, "marker-menu");
         }
     }
