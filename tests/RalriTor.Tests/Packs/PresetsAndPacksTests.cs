@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using GustUI.Elements;
 using GustUI.Elements.InputElements;
+using GustUI.TraitValues;
 using RalriTor.Data;
 using RalriTor.Tests.Shell;
 using Selbevex.Audio;
@@ -161,6 +162,16 @@ public sealed class PresetsAndPacksTests
         Assert.False(refused);
         var bundle = PresetPackExport.Write([preset], new PresetPackExport.Target(preset.TargetTypeId, "EQ", "", 0, false), "Air", "", null).Bytes!;
         Assert.Single(ModuleBundle.Read(bundle).Presets);  // the store reads a pack that carries no module
+
+        // A module's listing has a category box: its suggestion list goes when the dialog closes.
+        PublishModuleModal.Show(studio.Window, ModuleLibrary.LibraryDefinitions().First(d => d.Name == "Bifrost"), new Song(), 1);
+        studio.Frames(2);
+        var chevron = StudioFixture.Find(studio.Window, "category-chevron");
+        chevron.FindTrait<GustUI.Traits.OnMouseRelease>().Fire(new ClickEventArgs { Element = chevron });
+        studio.Frames(2);
+        Assert.NotNull(StudioFixture.Find(studio.Window, "category-suggestions"));
+        PublishModuleModal.Close();
+        Assert.Null(StudioFixture.Find(studio.Window, "category-suggestions"));
     }
 
     [Fact]

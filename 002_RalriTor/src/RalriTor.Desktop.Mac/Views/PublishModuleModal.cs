@@ -249,6 +249,7 @@ internal static class PublishModuleModal
 
     private static void Build(WindowElement window, State state)
     {
+        Close();
         var status = Paragraph("", () => DimText, RightWidth);
 
         // ---- two columns ----
@@ -500,7 +501,6 @@ internal static class PublishModuleModal
         Rebuild(state);
         refreshChecks();
 
-        Close();
         live = new ModalWindowElement(TitleFor(state), columns, footer, null,
             new TVVector(BodyWidth + 48, columns.GetSize().Y + 120), true, false, true, null, false, true)
         {
