@@ -58,6 +58,21 @@ public sealed class SongJobsTests
         studio.FramesUntil(() => SongRepository.Song?.Name == "The Dark");
         Assert.Equal(128, SongRepository.Song.Bpm);
         Assert.All(SongRepository.Song.Channels.Where(c => !c.IsMaster), c => Assert.NotEmpty(c.Chain));
+
+        // A song picked in the browser that is gone before it is read: the load ends, says why, and the demo stays.
+        string path = Path.Combine(Directory.CreateTempSubdirectory("ralritor-open-").FullName, "gone.ezproj");
+        File.WriteAllText(path, SongSerializer.Serialize(new Song { Name = "Gone" }));
+        studio.Game.MenuOpenProject();
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "pathField") != null);
+        ((TextFieldElement)StudioFixture.Find(studio.Window, "pathField")).OnSubmit(path);
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "message") is TextElement { Text: "Selected: gone.ezproj" });
+        File.Delete(path);
+        Answer("fileBrowser", "Open");
+        studio.FramesUntil(() => StudioFixture.Find(studio.Window, "songOpenError") != null);
+        Assert.NotNull(StudioFixture.Find(studio.Window, "songOpenError"));
+        Assert.Null(studio.Game.SongLoadStats().InProgress);
+        Assert.Equal(SongRepository.LoadState.Ready, SongRepository.State);
+        Answer("songOpenError", "Close");
     }
 
     [Fact]
